@@ -1,0 +1,413 @@
+using System.Collections.Concurrent;
+using System.Collections.ObjectModel;
+using System.IO;
+using System.Net.Http;
+using System.Net.WebSockets;
+using System.Speech.Synthesis;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media;
+using System.Windows.Media.Imaging;
+using System.Windows.Media.Animation;
+using System.Windows.Threading;
+using System.Speech.Recognition;
+using Mivovo.Models;
+using Mivovo.Services;
+using forms = System.Windows.Forms;
+using drawing = System.Drawing;
+using Microsoft.Web.WebView2.Core;
+using Microsoft.Web.WebView2.Wpf;
+using NAudio.Wave;
+
+namespace Mivovo
+{
+    /// Mivovo — the full app: a Mivovo profile with your friends list and private messages,
+    /// plus servers you can open — join your own Mivovo Server or any other person's.
+    public partial class MainWindow : Window
+    {
+        private readonly Dictionary<string, (string Version, GifPlayer.Frames Frames)> _adPictures = new(StringComparer.Ordinal); // the images you lay onto a live ad
+        private readonly System.Collections.ObjectModel.ObservableCollection<BlockedUserInfo> _blockedUsers = new();
+        private readonly System.Collections.Generic.HashSet<string> _cardBacksAsked = new(System.StringComparer.OrdinalIgnoreCase);
+        private DateTime _cardBacksAskedUtc = DateTime.MinValue;
+        private DateTime _cardBackPickedUtc = DateTime.MinValue;
+        private string _textCategoryName = ""; // "" while the Text category row is hidden
+        private string _voiceCategoryName = ""; // "" while the Voice category row is hidden
+
+        private readonly List<ChatMessage> _allMessages = new();          // every message for the current server
+        private int _currentPort = 7777;                                   // which server's messages we're currently viewing
+        private readonly ObservableCollection<ChatMessage> _displayedMessages = new();
+        private readonly ObservableCollection<DmConversationInfo> _dmConversations = new(); // one row per person you hold a private chat with
+        private readonly ObservableCollection<DirectMessageInfo> _displayedDmMessages = new(); // the messages in the private chat you have open
+        private long _dmMaxFileBytes = 25L * 1024 * 1024; // the most any person may send in one private file
+        private int _dmFileChunkBytes = 512 * 1024;       // how much of a private file is sent in each step
+        private readonly Dictionary<string, (string Peer, string FileName, bool Complete)> _dmFileStates = new(StringComparer.Ordinal); // files being sent or received privately, by file id
+
+        private readonly ObservableCollection<EmojiChoice> _emojiShown = new(); // the emoji tiles showing right now (search results, or one category)
+        private readonly ObservableCollection<EmojiCategoryChoice> _emojiCategories = new(); // the category tabs along the bottom
+        public ObservableCollection<QuickReaction> QuickReactions { get; } = new(); // the one-click reactions at the bottom of the picker, oldest first
+        private readonly MicTester _micTester = new();                    // the quick recording that tests the microphone
+        private readonly Dictionary<string, ImageSource> _eventPictureCache = new(); // picture bytes → image, so scrolling the channel does not decode again each time
+        private Dictionary<string, EventTally> _eventTallies = new();     // every reaction in this channel, counted, from the server
+        private readonly List<FeedRow> _feedRows = new();                  // every row in the feed, so the people going can be recounted
+        private readonly List<EventEditorRow> _eventRows = new(); // one row per channel in the event editor
+        private readonly List<(ShipInfo Ship, FrameworkElement Row, TextBox Count)> _fleetRows = new(); // one row per ship in the fleet editor
+        private readonly Dictionary<string, ImageSource> _moduleIconCache = new(); // each module's uploaded icon, so channel icons show them
+        private List<FleetCount> _serverFleet = ExampleOrgFleet.OrderByDescending(f => f.Count).ThenBy(f => f.Ship).ToList(); // most ships first
+        private readonly List<(string Heading, FrameworkElement Table)> _fleetHeadings = new(); // one row per type-heading in the fleet editor
+        private readonly ObservableCollection<FriendInfo> _friends = new();
+        private readonly ObservableCollection<FriendInfo> _incomingRequests = new();
+        private readonly ObservableCollection<FriendInfo> _outgoingRequests = new();
+        private readonly ObservableCollection<ServerInviteInfo> _incomingServerInvites = new(); // server invitations waiting for your answer
+        private readonly ObservableCollection<KlipyTile> _klipyTiles = new();        // the animations showing now: featured when you have searched nothing, search results after
+        private string _klipyKind = "gifs";                                          // which kind of animation the picker shows
+        private string _klipyQuery = "";                                             // what you last searched for; "" shows the featured ones
+        private readonly List<(Grid Row, TextBox Points, TextBox Label)> _tierRows = new(); // one row per level in the editor
+        private readonly Dictionary<string, int> _levelPoints = new();              // how much each reaction is worth here
+
+        private string _shownLevelsSetup = ""; // the level-up channel and ideas the levels panel was last drawn with — when that changes, the tiles are rebuilt
+
+        private readonly List<(Grid Row, TextBox Points, TextBox Label)> _donationRows = new(); // one row per donation type in the editor
+        private readonly ObservableCollection<MyTradeItem> _myTrades = new(); // what you have offered or bought, loaded from the server
+        private readonly HashSet<string> _micsNotWanted = new(StringComparer.Ordinal); // the microphones you have rejected
+        private readonly ObservableCollection<NoticeItem> _notices = new(); // the announcements, oldest first, each with a button for how often it comes back
+        private double _channelPanelWanted = 260;  // the left panel's width, in the tuning dialog's own numbers
+        private double _membersPanelWanted = 280;  // the right panel's width, in the tuning dialog's own numbers
+        private readonly Dictionary<string, Button> _picsElements = new(StringComparer.Ordinal); // each picture's room over the shared feed
+        private readonly Dictionary<string, (string Version, ImageSource Image)> _picsImages = new(StringComparer.Ordinal); // each group's decoded image, so scrolling does not load it again each time
+        private readonly PictureCache _pictureCache = PictureCache.ForThisPc(); // the pictures already downloaded, so they are not downloaded again
+        private readonly SemaphoreSlim _pictureFetches = new(3, 3); // no more than three downloads at once
+        private HashSet<string> _privateChannels = new(StringComparer.OrdinalIgnoreCase); // the private rooms right now
+        private HashSet<string> _readOnlyChannels = new(StringComparer.OrdinalIgnoreCase); // the announcement rooms right now
+        private Dictionary<string, ChannelAccessRule> _channelAccess = new(StringComparer.OrdinalIgnoreCase); // each channel's rule about who may see and post in it
+        private readonly HashSet<Button> _voiceChannelRows = new(); // the rows in Voice chats, for putting the active one back
+        private double _cropBaseScale = 1;    // how the fitted image's own dimensions map onto the box it is shown in
+        private double _cropPreviewScale = 1; // the extra zoom on top of that, for picking a smaller part of it
+        private readonly Dictionary<string, string> _remoteNameColors = new(StringComparer.OrdinalIgnoreCase);
+        private int _pushToTalkKey = (int)System.Windows.Forms.Keys.RControlKey;
+        private DateTime _pushToTalkLastDownUtc = DateTime.MinValue; // when the push-to-talk code last heard its key pressed, so it can tell a real release from a gap in the key's own presses
+
+        // Other members of your organization, as the server last said they were in this channel, by handle.
+        private readonly Dictionary<string, int> _railVoice = new();
+
+        private readonly ObservableCollection<MemberRowView> _members = new();
+        private List<UserRoleInfo> _roster = new();
+
+        private string _myRole = "Member";
+        private string _roleColor = "#99AAB5";
+        private readonly List<StreamWindow> _watchWindows = new();
+        private readonly HashSet<StreamWindow> _askedForSharePass = new(); // have had the password read already
+        private readonly HashSet<StreamWindow> _stoppedNoticeGiven = new(); // have been told its broadcast is already gone
+
+        private readonly ObservableCollection<string> _textChannels = new() { "general", "random" };
+        private readonly ObservableCollection<string> _voiceChannels = new() { "General", "Gaming", "Chill", "AFK" };
+        private string _channelKindToCreate = "text";
+        private string _channelKindBeingEdited = "text";
+        private string _channelNameBeingEdited = "";
+        private readonly SoundboardStore _soundboardStore = SoundboardStore.ForThisPc();
+        private readonly Dictionary<string, (SoundboardPlayedPayload Play, DateTime WhenUtc)> _soundsWaiting = new();
+        private readonly HashSet<string> _soundsAskedFor = new();
+        private DateTime _soundboardClosedUtc = DateTime.MinValue;
+        private string _myStatus = "online"; // the status you set for yourself — online, away, active
+        private DateTime _statusPickedAtUtc = DateTime.MinValue; // when you last set it
+        private readonly ReadTracker _read = new();                          // when each conversation was last read, so it can show what you have not seen
+        // Trade Hub pictures are never saved — memory only.
+        private readonly Dictionary<string, ImageSource> _tradePictures = new();
+        private readonly Dictionary<string, (bool Text, int Total)> _railUnread = new();    // per position in the left list: what to show, and how many — the channel rows carry their own
+        private readonly HashSet<System.Windows.Controls.Button> _textChannelRows = new();  // the row made for each channel in Text chats, whatever it is called
+        private readonly ObservableCollection<RecentServerView> _serverRail = new();
+        private readonly AudioClient _audioClient = new AudioClient(); // your microphone → people in your channel, and theirs back to your speakers
+        private readonly ObservableCollection<VoiceParticipantView> _voiceParticipants = new();
+        private List<VoiceParticipant> _lastVoiceParticipants = new();
+        private readonly Dictionary<string, ImageSource> _remoteAvatars = new(StringComparer.OrdinalIgnoreCase); // avatar images from server, cached — never own avatar
+        private readonly ConcurrentDictionary<string, DateTime> _lastSpokeAt = new(StringComparer.OrdinalIgnoreCase); // when each person was last heard speaking
+        private string _voiceAwayName = ""; // whoever on your list is on the voice channel somewhere else entirely
+        private DateTime _voiceHandoverQuietUntil = DateTime.MinValue;
+        private HashSet<string> _keeperLastPeople = new(StringComparer.OrdinalIgnoreCase);
+        private Dictionary<string, List<VoiceParticipant>> _voiceStateByChannel = new(StringComparer.OrdinalIgnoreCase); // everyone on every voice channel, by the server's own name for it
+        private readonly Dictionary<string, ObservableCollection<VoiceParticipantView>> _voiceSidebarRows = new(StringComparer.OrdinalIgnoreCase); // one live list per voice channel, under its row on the left — the same rows, in both places
+        private readonly ChatClient _chatClient = new ChatClient();
+        private readonly List<EmbeddedServerHost> _embeddedServers = new();
+        private string _currentTextChannel = "general";
+        private ServerSettings _settings = new ServerSettings();
+
+        // ---------- startup ----------
+        /// Takes the login screen's answer: who is signed in now. Everything this screen can show —
+        /// your profile, your servers, your friends — belongs to that account, and changes when it does.
+        public MainWindow(string userId, string accountUsername)
+        {
+            InitializeComponent();
+            FreezeWatch.Start(Dispatcher);
+            _account = new AccountConnection(() => ResolveAccountServerHost(), AccountServerPort);
+            PreviewKeyDown += MainWindow_PreviewKeyDown;
+            PreviewKeyUp += MainWindow_PreviewKeyUp;
+            PreviewMouseDown += MainWindow_PreviewMouseDown;
+            WindowIcon.Apply(this);
+
+            _userId = userId;
+            _accountUsername = (accountUsername ?? "").Trim();
+
+            MessagesList.ItemsSource = _displayedMessages;
+            _chatScroll = new StickyScroll(ChatScrollViewer);
+            VoiceParticipantsList.ItemsSource = _voiceParticipants;
+            MembersList.ItemsSource = _members;
+            TextChannelsList.ItemsSource = _textChannels;
+            VoiceChannelsList.ItemsSource = _voiceChannels;
+
+            _chatClient.MessageReceived += OnMessageReceived;
+            _chatClient.ChatHistoryReceived += OnChatHistoryReceived;
+            _chatClient.VoiceStateReceived += OnVoiceStateReceived;
+            _chatClient.ServerIdentityReceived += OnServerIdentityReceived;
+            _chatClient.RosterReceived += OnRosterReceived;
+            _chatClient.AvatarReceived += OnAvatarReceived;
+            _chatClient.NameColorReceived += OnNameColorReceived;
+            _chatClient.PermissionDenied += OnPermissionDenied;
+            _chatClient.Disconnected += OnDisconnected;
+            _chatClient.Kicked += OnKicked;
+            _chatClient.VoiceSessionReceived += OnVoiceSessionReceived;
+            _chatClient.OwnMembershipReceived += OnOwnMembershipReceived;
+            _chatClient.ServerRolesReceived += OnServerRolesReceived;
+            InitializeEditMessages();
+            _chatClient.ReadStateReceived += OnReadStateReceived;
+            _chatClient.ChannelRenamed += OnChannelRenamed;
+            ChatClient.SessionExpired += OnSessionExpired;
+
+            LoadSettings();
+            ApplyStartupWindowSize();
+            ApplyStartupPanelWidths();
+
+            InitializeFleet();
+            InitializeModuleDragging();
+            InitializeLevels();
+            InitializeEventResponses();
+            _audioClient.ApplyDeviceSelection(_settings.AudioInputDeviceName, _settings.AudioOutputDeviceName);
+            _audioClient.DevicesChanged += OnAudioDevicesChanged;
+            _audioClient.NewMicrophoneFound += OnNewMicrophoneFound;
+            _audioClient.WatchDevices();
+            InitializeVoiceVolumes();
+            InitializeNoiseReduction();
+            InitializeMicVolume();
+            InitializeMessageSounds();
+            InitializeSpeakingIndicator();
+            InitializePushToTalk();
+            InitializeUnread();
+            InitializeEmoji();
+            InitializeSoundboard();
+            InitializeMessageBar();
+            InitializeTradeHub();
+            _chatClient.OrgFleetMembersReceived += OnOrgFleetMembersReceived;
+            InitializePictures();
+            InitializeScreenShare();
+            InitializeNotices();
+            InitializeUpdates();
+            VersionStampText.Text = MivovoUpdater.CurrentVersion is { Length: > 0 } stamped
+                ? $"v{stamped}" : "";
+            InitializeUserHome();
+            InitializeFriends();
+            InitializeDirectMessages();
+            InitializeCardBacks();
+            InitializeFormatBar();
+            InitializeServerSettings();
+            RefreshIdentityEditVisibility();
+
+            // Startup always begins at the personal home screen (your stats),
+            // not whichever server you happened to be in last time.
+            ShowOnlyView(UserHomeView);
+            SyncAvatarWithAccountAsync();
+            // The account server is told your name and colour, so they follow you wherever you are.
+            PushDisplayNameToAccountServerAsync(_settings.Username);
+            PushNameColorToAccountServerAsync(_settings.NameColor);
+        }
+
+        private void LoadSettings()
+        {
+            _settings = SettingsStore.Load();
+            ResolveAccountData();
+            EmojiText.SetLabel(ServerNameText, _settings.ServerName);
+            RefreshServerFleetTile(_settings.ServerName);
+            EmojiText.SetLabel(TopBannerServerName, _settings.ServerName);
+            YourNameText.Text = _settings.Username;
+            UserBrandingHeader.Text = _settings.Username;
+            HomeTitleText.Text = _settings.HomeTitle;
+            EmojiText.SetText(HomeDescriptionText, _settings.HomeDescription);
+            ApplyNameColor(_settings.NameColor);
+            _chatClient.NameColor = _settings.NameColor;
+
+            if (_settings.AvatarImagePath is not null && TryLoadImage(_settings.AvatarImagePath, out var avatar))
+            {
+                YourAvatar.Fill = new ImageBrush(avatar) { Stretch = Stretch.UniformToFill };
+            }
+
+            if (_settings.BannerImagePath is not null && TryLoadImage(_settings.BannerImagePath, out var banner))
+            {
+                ServerBanner.Background = new ImageBrush(banner) { Stretch = Stretch.UniformToFill };
+                ServerBannerPlaceholder.Visibility = Visibility.Collapsed;
+            }
+            RefreshTopBannerDisplay();
+            RefreshFleetTile();
+            RefreshDailyDriverTile();
+            ShowDailyMivovo();
+
+            ApplyHomeModules();
+            ApplyServerModules();
+
+            if (_settings.HomeImagePath is not null && TryLoadImage(_settings.HomeImagePath, out var home))
+            {
+                HomeImageBackground.Background = new ImageBrush(home) { Stretch = Stretch.UniformToFill };
+                HomeImagePlaceholder.Visibility = Visibility.Collapsed;
+            }
+        }
+        /// Puts your account's own name and picture in front of whatever was stored on this computer. The first time after an account was removed,
+        /// the previous account's name and picture are still a file away — this is what stops them showing up on the account that came next.
+        private void ResolveAccountData()
+        {
+            if (string.IsNullOrEmpty(_userId)) return;
+            if (_settings.ProfilesByUserId.TryGetValue(_userId, out var profile))
+            {
+                _settings.Username = profile.Username;
+                _settings.AvatarImagePath = profile.AvatarImagePath;
+                _settings.NameColor = profile.NameColor;
+                _settings.UserTopBannerImagePath = profile.UserTopBannerImagePath;
+                _settings.FleetTileImagePath = profile.FleetTileImagePath;
+                _settings.DailyDriverImagePath = profile.DailyDriverImagePath;
+                _settings.HomeModules = profile.HomeModules;
+            }
+            else
+            {
+                _settings.Username = string.IsNullOrWhiteSpace(_settings.LoginUsername) ? "You" : _settings.LoginUsername;
+                _settings.AvatarImagePath = null;
+                _settings.NameColor = "#5865F2";
+                _settings.UserTopBannerImagePath = null;
+                _settings.FleetTileImagePath = null;
+                _settings.DailyDriverImagePath = null;
+                _settings.HomeModules = null;
+            }
+            _settings.RecentServers = _settings.RecentServersByUserId.TryGetValue(_userId, out var servers) ? servers : new List<RecentServerEntry>();
+            SaveSettings();
+        }
+
+        private void SaveSettings()
+        {
+            // What is on screen is written down under the account it belongs to — the same file as
+            // anyone else's, so switching back to that account puts the same things in front of it again.
+            if (!string.IsNullOrEmpty(_userId))
+            {
+                _settings.ProfilesByUserId[_userId] = new PersonalProfile
+                {
+                    Username = _settings.Username,
+                    AvatarImagePath = _settings.AvatarImagePath,
+                    NameColor = _settings.NameColor,
+                    UserTopBannerImagePath = _settings.UserTopBannerImagePath,
+                    FleetTileImagePath = _settings.FleetTileImagePath,
+                    DailyDriverImagePath = _settings.DailyDriverImagePath,
+                    HomeModules = _settings.HomeModules,
+                };
+                _settings.RecentServersByUserId[_userId] = _settings.RecentServers;
+            }
+            SettingsStore.Save(_settings);
+        }
+
+        private static bool TryLoadImage(string path, out BitmapImage bitmap)
+        {
+            bitmap = new BitmapImage();
+            if (!File.Exists(path)) return false;
+            try
+            {
+                bitmap.BeginInit();
+                bitmap.CacheOption = BitmapCacheOption.OnLoad;
+                bitmap.CreateOptions = BitmapCreateOptions.IgnoreImageCache; // re-uploaded files must not show a stale cached frame
+                bitmap.UriSource = new Uri(path);
+                bitmap.EndInit();
+                return true;
+            }
+            catch { return false; }
+        }
+
+        // ---------- nav ----------
+        private void ShowOnlyView(UIElement viewToShow)
+        {
+            var wasPersonalShown = _personalShown;
+            UserHomeView.Visibility = ReferenceEquals(viewToShow, UserHomeView) ? Visibility.Visible : Visibility.Collapsed;
+            ServerHomeView.Visibility = ReferenceEquals(viewToShow, ServerHomeView) ? Visibility.Visible : Visibility.Collapsed;
+            VoiceView.Visibility = ReferenceEquals(viewToShow, VoiceView) ? Visibility.Visible : Visibility.Collapsed;
+            ChatView.Visibility = ReferenceEquals(viewToShow, ChatView) ? Visibility.Visible : Visibility.Collapsed;
+            DmView.Visibility = ReferenceEquals(viewToShow, DmView) ? Visibility.Visible : Visibility.Collapsed;
+            TradeHubView.Visibility = ReferenceEquals(viewToShow, TradeHubView) ? Visibility.Visible : Visibility.Collapsed;
+
+            var isPersonal = ReferenceEquals(viewToShow, UserHomeView) || ReferenceEquals(viewToShow, DmView);
+            ServerBrandingHeader.Visibility = isPersonal ? Visibility.Collapsed : Visibility.Visible;
+            UserBrandingHeader.Visibility = isPersonal ? Visibility.Visible : Visibility.Collapsed;
+            ServerBanner.Visibility = isPersonal ? Visibility.Collapsed : Visibility.Visible;
+            ServerHomeRow.Visibility = isPersonal ? Visibility.Collapsed : Visibility.Visible;
+            HomeButton.Visibility = ReferenceEquals(viewToShow, UserHomeView) ? Visibility.Collapsed : Visibility.Visible;
+            ChannelListSection.Visibility = isPersonal ? Visibility.Collapsed : Visibility.Visible;
+            DirectMessagesSection.Visibility = isPersonal ? Visibility.Visible : Visibility.Collapsed;
+            MembersPanelContent.Visibility = isPersonal ? Visibility.Collapsed : Visibility.Visible;
+            FriendsPanelContent.Visibility = isPersonal ? Visibility.Visible : Visibility.Collapsed;
+            if (isPersonal && !wasPersonalShown)
+            {
+                RefreshFriendsAsync();
+                RefreshDmConversationsAsync();
+            }
+            _personalShown = isPersonal;
+            if (ReferenceEquals(viewToShow, UserHomeView)) SyncMyServersAsync();
+            RefreshTopBannerDisplay();
+            RefreshNotices();
+            RefreshConnectionText();
+        }
+        private void Home_Click(object sender, RoutedEventArgs e) => ShowOnlyView(UserHomeView);
+        private void ServerHome_Click(object sender, RoutedEventArgs e) => ShowOnlyView(ServerHomeView);
+        private async void VoiceChannel_Click(object sender, RoutedEventArgs e)
+        {
+            if (sender is not Button clicked) return;
+            // Whichever channel the row was made for — the list's own name for it, not
+            // the words shown, so renaming one changes nothing else about it.
+            var channel = clicked.Tag as string ?? "General";
+            await JoinVoiceChannelAsync(channel);
+        }
+        private async Task JoinVoiceChannelAsync(string channel)
+        {
+            FreezeWatch.Step($"joining voice channel '{channel}'");
+            if (_voiceKeeper != null) await EndAwayVoiceAsync(false); // joining a channel for real puts an away conversation down
+            EmojiText.SetLabel(ChannelTitle, channel);
+            _currentVoiceChannel = channel;
+            _audioClient.Username = _chatClient.Username;
+            // the audio on its own, before the server has said much: hearing people and being heard need no agreement, and a slow server must not keep you waiting in silence
+            _audioClient.CurrentChannel = channel;
+            _audioClient.StartCapture();
+            FreezeWatch.Step($"joining voice channel '{channel}': showing the voice page");
+            ShowOnlyView(VoiceView);
+            RefreshVoiceBar();
+            if (_chatClient.IsConnected)
+            {
+                RefreshConnectionText();
+                FreezeWatch.Step($"joining voice channel '{channel}': telling the server");
+                await _chatClient.JoinVoiceChannelAsync(channel);
+            }
+            else
+            {
+                EmojiText.SetLabel(ConnectionText, $"Viewing {channel} (connect from My Home to be seen by others)");
+                ShowLocalOnlyVoiceTile();
+            }
+        }
+        private void TextChannel_Click(object sender, RoutedEventArgs e)
+        {
+            if (sender is not Button clicked) return;
+            OpenTextChannel(clicked.Tag as string ?? "general");
+        }
+
+        /// Puts another channel on screen.
+        private void OpenTextChannel(string channel)
+        {
+            if (_replyingTo != null && !string.Equals(_replyingTo.Channel, channel, StringComparison.OrdinalIgnoreCase))
+                CancelReply(); // the message you were replying to belongs to the place you left
+            _currentTextChannel = channel;
+            RefreshChannelTitle();
+            RefreshDisplayedMessages();
+            RefreshMessageBoxPermission();
+            ShowOnlyView(ChatView);
+            UpdateUnread();       // reading it puts the count down
+            FocusTypingBox(MessageTextBox);
+        }
+
+    }
+}
