@@ -2,7 +2,7 @@ using System.Diagnostics;
 using System.Threading;
 using System.Windows.Threading;
 
-namespace Mivovo;
+namespace Mivovo.Services;
 
 /// <summary>
 /// Tells the log where a freeze is, while one is happening.

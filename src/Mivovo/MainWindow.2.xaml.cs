@@ -12,7 +12,6 @@ using System.Windows.Media.Effects;
 using Forms = System.Windows.Forms;
 using Mivovo.Models;
 using Mivovo.Services;
-using Mivovo.Voice;
 
 namespace Mivovo;
 

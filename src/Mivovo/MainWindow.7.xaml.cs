@@ -159,7 +159,7 @@ namespace Mivovo
                 if (size > _dmMaxFileBytes) return Fail($"It's bigger than {_dmMaxFileBytes / 1048576L} MB now.");
 
                 Report("Sending " + name + "...  0%", 0d);
-                DmFileUploadPayload begun = await _account.AskAsync<DmFileUploadPayload>(c => c.BeginDmFileUploadAsync(me, toUsername, name, size));
+                DmFileUploadPayload begun = await _account.AskAsync<DmFileUploadPayload>(c => c.BeginDmFileAsync(me, toUsername, name, size));
                 if (!begun.Ok) return Fail(begun.Message);
                 uploadId = begun.UploadId;
 
@@ -190,7 +190,7 @@ namespace Mivovo
                 Report("Sending " + name + "...", MostLevel);
                 string? replyToId = TakeDmReplyId();
                 string upload = uploadId;
-                (bool ok, string message, string _) = await _account.AskAsync<(bool, string, string)>(c => c.FinishDmFileUploadAsync(me, toUsername, upload, text, replyToId));
+                (bool ok, string message, string _) = await _account.AskAsync<(bool, string, string)>(c => c.SendDmAsync(me, toUsername, text, replyToId: replyToId, fileUploadId: upload));
                 if (!ok) return Fail(message);
 
                 uploadId = null;
@@ -215,7 +215,7 @@ namespace Mivovo
                 if (uploadId != null)
                 {
                     string id = uploadId;
-                    _ = _account.AskAsync<DmFileUploadPayload>(c => c.CancelDmFileUploadAsync(me, id))
+                    _ = _account.AskAsync<DmFileUploadPayload>(c => c.CancelDmFileAsync(me, id))
                         .ContinueWith(t => t.Exception, TaskScheduler.Default);
                 }
                 _dmFileSending = false;

@@ -17,7 +17,6 @@ using MediaBrush = System.Windows.Media.Brush;
 using WpfColor = System.Windows.Media.Color;
 using WpfColors = System.Windows.Media.Colors;
 using WinFormsMessageBox = System.Windows.Forms.MessageBox;
-using WebRtcClient = Mivovo.Services.WebRtcClient;
 using Rect = System.Windows.Rect;
 using Point = System.Windows.Point;
 

@@ -95,7 +95,7 @@ namespace Mivovo.Services
         public static List<string> GetOutputDeviceNames()
         {
             var names = new List<string> { "Default" };
-            for (var i = 0; i < WaveOut.DeviceCount; i++) names.Add(WaveOut.GetCapabilities(i).ProductName);
+            for (var i = 0; i < WaveInterop.waveOutGetNumDevs(); i++) names.Add(OutputCapabilities(i).ProductName);
             return names;
         }
 
@@ -183,9 +183,18 @@ namespace Mivovo.Services
         private static int FindOutputDevice(string name)
         {
             if (string.IsNullOrEmpty(name)) return -1; // meaning: "Default"
-            for (var i = 0; i < WaveOut.DeviceCount; i++)
-                if (WaveOut.GetCapabilities(i).ProductName == name) return i;
+            for (var i = 0; i < WaveInterop.waveOutGetNumDevs(); i++)
+                if (OutputCapabilities(i).ProductName == name) return i;
             return -1;
+        }
+
+        /// <summary>An output device's name and abilities, as NAudio's WaveOut.GetCapabilities gives them
+        /// (that class is in NAudio.WinForms, which MIVOVO doesn't use).</summary>
+        private static WaveOutCapabilities OutputCapabilities(int device)
+        {
+            NAudio.MmException.Try(WaveInterop.waveOutGetDevCaps((IntPtr)device, out var caps,
+                System.Runtime.InteropServices.Marshal.SizeOf<WaveOutCapabilities>()), "waveOutGetDevCaps");
+            return caps;
         }
 
         /// <summary>
@@ -560,7 +569,7 @@ namespace Mivovo.Services
             TakeMicAudio(d => d.Process(e.Buffer, e.BytesRecorded, _pendingSamples), () =>
             {
                 // The 16-bit little-endian samples WaveInEvent hands over, as-is.
-                for (var i = e.BytesRecorded / 2, n = 0; n < i; n++)
+                for (int i = e.BytesRecorded / 2, n = 0; n < i; n++)
                     _pendingSamples.Add((short)(e.Buffer[n * 2] | (e.Buffer[n * 2 + 1] << 8)));
             });
         }

@@ -124,7 +124,7 @@ public class RepRatingPayload
 }
 
 /// <summary>Formatting a trade's numbers the same way everywhere they show.</summary>
-public static class TradeText
+public static partial class TradeText
 {
     /// <summary>6000 -> "6,000 aUEC", 9500 -> "9,500 aUEC", 1.2M -> "1.2M aUEC", 0 -> "Free".</summary>
     public static string Money(long amount)
@@ -151,19 +151,4 @@ public static class TradeText
     }
     /// <summary>"👍 4   👎 1", or "New trader" with nothing on the books.</summary>
     public static string Rep(int up, int down) => up + down == 0 ? "New trader" : $"👍 {up}   👎 {down}";
-
-    private static System.Windows.Media.Brush Frozen(byte r, byte g, byte b)
-    {
-        var brush = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(r, g, b));
-        brush.Freeze();
-        return brush;
-    }
-
-    public static readonly System.Windows.Media.Brush SellingBadge = Frozen(109, 78, 216);
-    public static readonly System.Windows.Media.Brush BuyingBadge = Frozen(31, 158, 143);
-    public static readonly System.Windows.Media.Brush CardBorder = Frozen(75, 58, 158);
-    public static readonly System.Windows.Media.Brush CardBackground = Frozen(22, 26, 36);
-    public static readonly System.Windows.Media.Brush PictureBackground = Frozen(16, 19, 26);
-    public static readonly System.Windows.Media.Brush Soft = Frozen(141, 148, 163);
-    public static readonly System.Windows.Media.Brush Accent = Frozen(142, 161, 255);
 }

@@ -157,6 +157,11 @@ public sealed partial class AppSoundCapture : IDisposable
         public int ActivateCompleted(IActivateAudioInterfaceAsyncOperation activateOperation) { Done.Set(); return 0; }
     }
 
+    /// <summary>Marks the completion handler as callable from any thread, as ActivateAudioInterfaceAsync requires.</summary>
+    [ComImport, Guid("94EA2B94-E9CC-49E0-C0FF-EE64CA8F5B90"),
+     InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
+    private interface IAgileObject { }
+
     [ComImport, Guid("41D949AB-9862-444A-80F6-C261334DA5EB"),
      InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
     private interface IActivateAudioInterfaceCompletionHandler

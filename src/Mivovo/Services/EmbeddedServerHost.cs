@@ -45,16 +45,17 @@ public class EmbeddedServerHost
 
     public int Port { get; private set; }
 
-    public void Start(int port)
+    /// <param name="address">Where to listen; every address when left out.</param>
+    public void Start(int port, IPAddress? address = null)
     {
         if (IsRunning) return;
         Port = port;
         _stateFilePath = AppFolders.InRoaming("server_state_" + port + ".json");
         LoadPersistedState();
         _cts = new CancellationTokenSource();
-        _listener = new TcpListener(IPAddress.Any, port);
+        _listener = new TcpListener(address ?? IPAddress.Any, port);
         _listener.Start();
-        _audioUdp = new UdpClient(port + 1);
+        _audioUdp = new UdpClient(new IPEndPoint(address ?? IPAddress.Any, port + 1));
         IsRunning = true;
         _ = AcceptLoopAsync(_cts.Token);
         _ = AudioReceiveLoopAsync(_cts.Token);

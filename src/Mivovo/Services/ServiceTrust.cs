@@ -103,3 +103,11 @@ public class SecureConnectionException : Exception
 {
     public SecureConnectionException(string message, Exception inner = null) : base(message, inner) { }
 }
+
+/// <summary>What a service's certificate means against what this computer knows of that host.</summary>
+public enum ServiceTrustVerdict
+{
+    Trusted,
+    FirstTime,
+    Changed
+}

@@ -1,0 +1,82 @@
+using System;
+using System.Collections.Generic;
+
+namespace Mivovo.Models;
+
+/// <summary>
+/// One line of the wire protocol, in both directions: a chat line, a request,
+/// or a reply whose payload travels as JSON in <see cref="Text"/>. It is also
+/// the row shown in a channel; the view half is in ChatMessage.View.cs.
+/// </summary>
+public partial class ChatMessage
+{
+    public string Type { get; set; } = "";
+    public string Channel { get; set; } = "";
+    public string User { get; set; } = "";
+    public string Text { get; set; } = "";
+    public string Color { get; set; } = "";
+    public DateTime Time { get; set; }
+    /// <summary>Who or what a request is aimed at: a member key, an event id, "voice-only".</summary>
+    public string? Target { get; set; }
+    public string? DeviceId { get; set; }
+    /// <summary>The session token an account request carries.</summary>
+    public string? Token { get; set; }
+    /// <summary>Sent: the seq of the message this one answers.</summary>
+    public long? ReplyToSeq { get; set; }
+
+    /// <summary>The server's running number of this message in its channel.</summary>
+    public long Seq { get; set; }
+    /// <summary>The sender's member key.</summary>
+    public string From { get; set; } = "";
+    /// <summary>The member keys this message mentions.</summary>
+    public List<string>? Mentions { get; set; }
+    public List<ReactionPayload>? Reactions { get; set; }
+    public PictureInfo? Image { get; set; }
+    public DateTime? EditedAt { get; set; }
+    /// <summary>Received: the seq of the message this one answers.</summary>
+    public long? ReplyTo { get; set; }
+}
+
+/// <summary>One emoji on a channel message and the member keys that reacted with it.</summary>
+public class ReactionPayload
+{
+    public string Emoji { get; set; } = "";
+    public List<string> Keys { get; set; } = new();
+}
+
+/// <summary>Someone changed the text of a channel message (<c>message_edited</c>).</summary>
+public class MessageEditedPayload
+{
+    public long Seq { get; set; }
+    public string Text { get; set; } = "";
+    public DateTime? EditedAt { get; set; }
+    public List<string>? Mentions { get; set; }
+}
+
+/// <summary>A channel message's new reaction list (<c>message_reactions</c>).</summary>
+public class MessageReactionsPayload
+{
+    public long Seq { get; set; }
+    public List<ReactionPayload>? Reactions { get; set; }
+}
+
+/// <summary>A picture kept by the server: its id, size and kind.</summary>
+public class PictureInfo
+{
+    public string Id { get; set; } = "";
+    public int W { get; set; }
+    public int H { get; set; }
+    public long Bytes { get; set; }
+    /// <summary>"png", "jpeg", "gif"...</summary>
+    public string Kind { get; set; } = "";
+}
+
+/// <summary>The bytes of one picture, preview or full (<c>image_data</c>, <c>dm_image</c>).</summary>
+public class PictureReplyPayload
+{
+    public string Id { get; set; } = "";
+    /// <summary>Base64.</summary>
+    public string? Data { get; set; }
+    /// <summary>The server no longer has the picture at this size.</summary>
+    public bool Missing { get; set; }
+}
