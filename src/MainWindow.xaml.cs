@@ -64,7 +64,7 @@ public partial class MainWindow
         _dmShownSignature = null;
         _dmScroll?.ToBottom();
 
-        var refreshTask = RefreshOpenDmMessagesAsync();
+        var refreshTask = RefreshDmMessagesAsync();
         ShowOnlyView(DmView);
         FocusTypingBox(DmMessageTextBox);
         for (var i = 0; i < _dmConversations.Count; i++)
@@ -137,7 +137,7 @@ public partial class MainWindow
                 DmMessageTextBox.Text = text;
             if (fileOutcome == true)
             {
-                await RefreshOpenDmMessagesAsync();
+                await RefreshDmMessagesAsync();
                 RefreshDmConversationsAsync();
             }
             return;
@@ -150,7 +150,7 @@ public partial class MainWindow
                 DmMessageTextBox.Text = text;
             if (pictureOutcome == true)
             {
-                await RefreshOpenDmMessagesAsync();
+                await RefreshDmMessagesAsync();
                 RefreshDmConversationsAsync();
             }
             return;
@@ -165,7 +165,7 @@ public partial class MainWindow
                 DmStatusText.Text = sent.Message;
                 return;
             }
-            await RefreshOpenDmMessagesAsync();
+            await RefreshDmMessagesAsync();
             RefreshDmConversationsAsync();
         }
         catch (Exception ex)
@@ -353,7 +353,7 @@ public partial class MainWindow
         {
             ShowDmChangeProblem(ex, "edit");
         }
-        await RefreshOpenDmMessagesAsync();
+        await RefreshDmMessagesAsync();
     }
 
     // Up arrow in an empty message box - the same shortcut everything else offers for fixing the last
@@ -418,7 +418,7 @@ public partial class MainWindow
         {
             ShowDmChangeProblem(ex, "delete");
         }
-        await RefreshOpenDmMessagesAsync();
+        await RefreshDmMessagesAsync();
         RefreshDmConversationsAsync();
     }
 

@@ -340,7 +340,7 @@ namespace Mivovo
             try
             {
                 var result = await _account.AskAsync(c => c.AddFriendAsync(_userId, account));
-                MessageBox.Show(this, result.Success ? "Friend request sent to " + shownName + "." : result.Error,
+                MessageBox.Show(this, result.Success ? "Friend request sent to " + shownName + "." : result.Message,
                     "MIVOVO", MessageBoxButton.OK,
                     result.Success ? MessageBoxImage.Information : MessageBoxImage.Warning);
                 if (result.Success)

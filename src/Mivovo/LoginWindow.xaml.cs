@@ -59,7 +59,7 @@ namespace Mivovo
         {
             // Don't start a window drag when the user actually clicked a control inside the card.
             if (e.OriginalSource is TextBox
-                or PasswordBox
+                or System.Windows.Controls.PasswordBox
                 or Button
                 or CheckBox
                 or System.Windows.Documents.Hyperlink

@@ -394,11 +394,11 @@ public partial class MainWindow : Window
         switch ((sender as FrameworkElement)?.DataContext)
         {
             case ChatMessage { Image: { } image }:
-                return new MenuPicture(image, () => GetPictureAsync(image.Id, fetchFull: true));
+                return new MenuPicture(image, () => GetPictureAsync(image.Id, full: true));
 
             case DirectMessageInfo { Image: { } image }
                 when _currentDmUsername is { } withUsername:
-                return new MenuPicture(image, () => GetDmPictureAsync(withUsername, image.Id, fetchFull: true));
+                return new MenuPicture(image, () => GetDmPictureAsync(withUsername, image.Id, full: true));
 
             default:
                 return null;

@@ -52,7 +52,7 @@ public partial class MainWindow
         RecentServerEntry? entry = CurrentServerEntry();
         if (entry is { ServerId.Length: > 0 })
         {
-            await LeaveHostedServerAsync(entry, removeFromList: true);
+            await LeaveHostedServerAsync(entry, wantedDelete: true);
             return;
         }
 
@@ -229,7 +229,7 @@ public partial class MainWindow
             // Whichever part of the window is open is the one waiting for this.
             if (ServerSettingsOverlay.Visibility == Visibility.Visible && ServerSettingsPageSoundboard.Visibility == Visibility.Visible)
             {
-                ShowSoundboardStatus(result.Message, isError: !result.Ok);
+                ShowSoundboardStatus(result.Message, error: !result.Ok);
                 SoundSaveButton.IsEnabled = true;
                 if (result.Ok) ResetSoundEditor(keepStatus: true);
             }

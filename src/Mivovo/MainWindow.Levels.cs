@@ -42,7 +42,7 @@ public partial class MainWindow
                     DmStatusText.Text = message;
                     return;
                 }
-                await RefreshOpenDmMessagesAsync();
+                await RefreshDmMessagesAsync();
                 RefreshDmConversationsAsync();
             }
             catch (Exception ex)
@@ -97,6 +97,12 @@ public partial class MainWindow
         var brush = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(r, g, b));
         brush.Freeze();
         return brush;
+    }
+
+    static System.Windows.Media.SolidColorBrush Frozen(string hex)
+    {
+        var colour = (System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString(hex);
+        return Frozen(colour.R, colour.G, colour.B);
     }
 
     static int PointsForLevel(int level)

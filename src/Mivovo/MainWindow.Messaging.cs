@@ -176,7 +176,7 @@ public partial class MainWindow
                 }
 
                 _dmShownSignature = null;
-                await RefreshOpenDmMessagesAsync();
+                await RefreshDmMessagesAsync();
             }
             catch (Exception ex)
             {
@@ -254,7 +254,7 @@ public partial class MainWindow
                 row.BringIntoView();
             }
         }
-        else if (MessageItemOf(sender) is DirectMessageInfo { ReplyTo: { } id })
+        else if (MessageItemOf(sender) is DirectMessageInfo { ReplyTo.Id: { } id })
         {
             DirectMessageInfo? target = _displayedDmMessages.FirstOrDefault(x => x.Id == id);
             if (target is not null && DmMessagesList.ItemContainerGenerator.ContainerFromItem(target) is FrameworkElement row)
@@ -509,7 +509,7 @@ public partial class MainWindow
             // A forward into the conversation that's open shows up there straight away.
             if (toUsername is not null && string.Equals(toUsername, _currentDmUsername, StringComparison.OrdinalIgnoreCase))
             {
-                await RefreshOpenDmMessagesAsync();
+                await RefreshDmMessagesAsync();
             }
 
             _ = RefreshDmConversationsAsync();

@@ -1,4 +1,8 @@
+using System.IO;
 using System.Linq;
+using System.Windows;
+using System.Windows.Controls;
+using Mivovo.Models;
 
 namespace Mivovo;
 

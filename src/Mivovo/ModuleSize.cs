@@ -9,4 +9,5 @@ public enum ModuleSize
     Wide = 3,
     Tall = 4,
     Square = 5,
+    Icon = 6,
 }

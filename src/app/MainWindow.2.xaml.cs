@@ -29,7 +29,6 @@ public partial class MainWindow : Window
 {
     // ------------------------------------------------------------------ DTOs
 
-    private sealed record ModuleKind(string Key, string Name, bool OnServer, ModuleSize DefaultSize, ModuleSize[] Sizes);
     private sealed record FleetCount(string Ship, int Count);
     public sealed record SizeChoice(ModuleSize Size, string Label)
     {
@@ -51,5 +50,5 @@ public partial class MainWindow : Window
     // ------------------------------------------------------------------ Home page — Picture of the week
 
     /// One picture thumbnail together with the function that fetches its bytes.
-    private sealed record MenuPicture(PictureInfo Info, Func<Task<(byte[] Bytes, bool Exact)>> Fetch);
+    private sealed record MenuPicture(PictureInfo Info, Func<Task<(byte[]? Bytes, bool Gone)>> Fetch);
 }

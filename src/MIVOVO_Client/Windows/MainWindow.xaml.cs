@@ -18,6 +18,25 @@ namespace Mivovo;
 
 public partial class MainWindow : Window
 {
+    private const int AccountServerPort = 7700;   // the MIVOVO service
+    private const int ServerPort = 7777;           // a server of your own, unless you say otherwise
+    private const string ServiceDidNotAnswer = "The MIVOVO service didn't answer - check your connection and try again.";
+    private const string SupportUrl = "https://www.paypal.com/donate";
+    private const string ImageFileFilter = "Pictures (*.png;*.jpg;*.jpeg;*.gif;*.bmp)|*.png;*.jpg;*.jpeg;*.gif;*.bmp";
+    private const string AddFriendTag = "add-friend"; // the Tag of the Add Friend item in the member and chat-line menus
+
+    // The title bar's look (dwmapi attribute numbers; the dark mode one was 19 before Windows 10 20H1).
+    private const int DWMWA_USE_IMMERSIVE_DARK_MODE_OLD = 19;
+    private const int DWMWA_USE_IMMERSIVE_DARK_MODE = 20;
+    private const int DWMWA_BORDER_COLOR = 34;
+    private const int DWMWA_CAPTION_COLOR = 35;
+    private const int DWMWA_TEXT_COLOR = 36;
+    private const uint TitleBarTextColor = 0xFFFFFF;
+
+    private const string OwnerRoleId = "Owner";
+    private const string DefaultRoleId = "Member";   // the role everyone new gets
+    private const string MivovoKey = "mivovo";       // the member key MIVOVO's own messages come from
+
     // ADs window: how often to re-check / how long to show each "latest" announcement.
     private static readonly TimeSpan AdsRefreshEvery = TimeSpan.FromMinutes(5);
     private static readonly TimeSpan AdsRotateEvery = TimeSpan.FromMinutes(3);
@@ -40,6 +59,8 @@ public partial class MainWindow : Window
     private static readonly TimeSpan DmFileChunkTimeout = TimeSpan.FromSeconds(60);
 
     private static readonly TimeSpan DmPictureTimeout = TimeSpan.FromMinutes(2);
+    private const int MostSearchResults = 80;   // emoji found by a search; also the most of a message quoted back
+    private const int MostRecentKept = 32;      // recently used emoji kept
 
     private static readonly string[] CategoryIcons =
     [
@@ -55,12 +76,13 @@ public partial class MainWindow : Window
         new FeedShowChoice("top-week", "Top of the week (once a week)"),
         new FeedShowChoice("flair", "Only posts with a flair…"),
     ];
+    private const int MostFeeds = 10;
 
     private static readonly Brush StatusNeutralBrush = MakeFrozenBrush(155, 162, 177);
     private static readonly Brush StatusErrorBrush = MakeFrozenBrush(224, 108, 117);
     private static readonly Brush StatusGoodBrush = MakeFrozenBrush(87, 199, 133);
 
-    private static readonly (int From, Brush Back, Brush Text)[] LevelColours =
+    private static readonly (int Level, Brush back, Brush fore)[] LevelColours =
     [
         (1, Frozen(42, 51, 70), Frozen(183, 195, 214)),
         (5, Frozen(29, 63, 94), Frozen(159, 221, 255)),
@@ -76,6 +98,7 @@ public partial class MainWindow : Window
         new LevelTier { From = 10, Name = "Veteran" },
         new LevelTier { From = 20, Name = "Warlord" },
     ];
+    private const int MostLevel = 100;   // also the most a volume goes to, in percent, before the boost
 
     private static readonly string[] DefaultQuickReactions = ["👍", "😂", "❤\uFE0F"];
 
@@ -88,6 +111,12 @@ public partial class MainWindow : Window
         () => QuestionMark(WpfColor.FromRgb(255, 177, 59)));
     private static readonly EventAnswer AnswerDown = new("declined", "Can't make it", WpfColor.FromRgb(255, 75, 62),
         () => Thumb(WpfColor.FromRgb(255, 75, 62), true));
+    private const string ThumbPath = "M1,21 H5 V9 H1 Z M23,10 C23,8.9 22.1,8 21,8 H14.69 L15.64,3.43 L15.67,3.11 C15.67,2.7 15.5,2.32 15.23,2.05 L14.17,1 L7.59,7.59 C7.22,7.95 7,8.45 7,9 V19 C7,20.1 7.9,21 9,21 H18 C18.83,21 19.54,20.5 19.84,19.78 L22.86,12.73 C22.95,12.5 23,12.26 23,12 V10 Z";
+    private const int MostEvents = 20;
+    private const int MostEventPictureBytes = 256 * 1024;
+    private const int MostDonations = 200;   // also the most a volume goes to, in percent
+    private const long MostTreasury = 1_000_000_000_000;
+    private const int ModuleIconCanvas = 128;   // the pixels an uploaded icon or avatar is made to fit
 
     private static readonly (string Key, string Name)[] ModuleIcons =
     [
@@ -111,6 +140,14 @@ public partial class MainWindow : Window
     ];
 
     private static readonly string[] ServerModuleKeys = ["treasury", "events", "spotlight", "leaderboard", "tradehub", "fleet"];
+
+    private const string TreasuryModule = "treasury";
+    private const string EventsModule = "events";
+    private const string SpotlightModule = "spotlight";
+    private const string LeaderboardModule = "leaderboard";
+    private const string TradeHubModule = "tradehub";
+    private const string FleetViewModule = "fleetview";
+    private const string DailyDriverModule = "dailydriver";
 
     private static readonly ModuleKind[] ModuleKinds =
     [
@@ -137,19 +174,25 @@ public partial class MainWindow : Window
         new FleetCount("Polaris", 1),
         new FleetCount("Corsair", 2),
     ];
+    private const int MostOfOneShip = 99;
+    private const double FleetTileWidth = ModuleGrid.SmallWidth;
 
-    private static readonly (string Key, string Label, ModuleSize Size)[] PicsSizes =
+    private static readonly (string Size, string Label, ModuleSize Kind)[] PicsSizes =
     [
         ("Small", "Small - one block", ModuleSize.Small),
         ("Tall", "Medium - 1 wide, 2 tall", ModuleSize.Tall),
         ("Square", "Large - 2 wide, 2 tall", ModuleSize.Square),
     ];
+    private const string PicsPrefix = "pics:";         // a Pics module's key on Org Home, before its id
+    private const string HomePicsPrefix = "homepics:"; // and on My Home
+    private const int MostPicsBase64 = 1_000_000;
 
     private static readonly TimeSpan PushToTalkPollInterval = TimeSpan.FromMilliseconds(20);
     private static readonly TimeSpan PushToTalkReleaseDelay = TimeSpan.FromMilliseconds(200);
 
     private static readonly string[] TradeKindChoices = ["Selling and buying", "Selling (WTS)", "Buying (WTB)"];
     private static readonly string[] TradeSortChoices = ["Newest first", "Price: low to high", "Price: high to low", "Best reputation"];
+    private const string AllCategories = "All categories";
 
     private static readonly TimeSpan RailUnreadInterval = TimeSpan.FromSeconds(30);
     private static readonly TimeSpan UpdateCheckInterval = TimeSpan.FromHours(4);
@@ -163,6 +206,26 @@ public partial class MainWindow : Window
 
     private static readonly TimeSpan VoiceHandoverQuiet = TimeSpan.FromSeconds(5);
     private static readonly TimeSpan HandoverWait = TimeSpan.FromSeconds(4);
+
+    private const double VoiceTileWidth = 320;
+    private const double VoiceTileHeight = 180;
+    private const double VoiceTileMargin = 8;
+    private const double MostVoiceTileScale = 2.5;
+    private const double DefaultScreenWidthShare = 0.85;   // of the work area, on first run
+    private const double DefaultScreenHeightShare = 0.9;
+    private const double MembersPanelUsual = 280;
+    private const double MembersPanelLeast = 200;
+    private const double SettingsMinWidth = 720;
+    private const double SettingsMinHeight = 480;
+    private const double LeaderboardRowHeight = 24;   // a 20 px row and the gap under it
+    private const double GifTileWidth = 160;
+    private const double GifTileHeight = 110;
+    private const double StickerTile = 100;
+    private const int HostedMostSounds = 24;   // a soundboard's size when the server doesn't say
+    private const string DefaultTextCategory = "Text chats";
+    private const string DefaultVoiceCategory = "Voice chats";
+    private const string LockGlyph = "🔒";
+    private const string ChannelDragFormat = "MIVOVO.Channel";
 
     private static bool IsFriendNamed(FriendInfo f, string name)
         => string.Equals(f.Username, name, StringComparison.OrdinalIgnoreCase);
@@ -188,6 +251,17 @@ public partial class MainWindow : Window
 
     private bool SpokeJustNow(string name, DateTime now)
         => _lastSpokeAt.TryGetValue(name, out var at) && now - at < TimeSpan.FromMilliseconds(400);
+
+    private bool IsServerOwner => _chatClient.IsConnected && MyRoleId == OwnerRoleId;
+
+    /// <summary>The roles in the role editor: the Owner's above the rest.</summary>
+    private List<RoleInfo> EditorRoles => [OwnerRole, .. CurrentRoles];
+
+    private string MyAccount => _accountUsername;
+    private string? MyKey => _myMemberKey;
+
+    /// <summary>Loads a listing's picture, full size when asked, for the lightbox.</summary>
+    private Action<TradeListingPayload, Image, bool> Trades => LoadTradePicture;
 
     public sealed class EmojiChoice
     {

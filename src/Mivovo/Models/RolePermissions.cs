@@ -22,7 +22,7 @@ public static class RolePermissions
     /// <summary>
     /// Every permission, with the title and the explanation the role editor shows.
     /// </summary>
-    public static readonly (string Id, string Title, string Detail)[] All =
+    public static readonly (string Key, string Title, string Detail)[] All =
     {
         (ManageServer,      "Manage Server",        "Change the server's name, icon, banners and Org Home, and see or reset the invite code."),
         (ManageChannels,    "Manage Channels",      "Add, rename, delete and reorder channels, and rename the channel headings."),

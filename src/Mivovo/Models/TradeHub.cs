@@ -49,6 +49,8 @@ public class TradeListingPayload
     public PictureInfo? Picture { get; set; }
     public string SellerKey { get; set; } = "";
     public string SellerName { get; set; } = "";
+    /// <summary>The seller's account username; <see cref="SellerName"/> is the name they show.</summary>
+    public string SellerUsername { get; set; } = "";
     public int RepUp { get; set; }
     public int RepDown { get; set; }
     /// <summary>"open" or "pending".</summary>

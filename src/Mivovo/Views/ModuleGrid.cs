@@ -39,6 +39,7 @@ public sealed class ModuleGrid : Panel
             ModuleSize.Wide => (3, 0),
             ModuleSize.Tall => (1, 2),
             ModuleSize.Square => (2, 2),
+            ModuleSize.Icon => (1, 1),
             _ => (1, 1)
         };
     }

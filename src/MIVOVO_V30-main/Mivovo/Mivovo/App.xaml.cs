@@ -88,7 +88,7 @@ namespace Mivovo
                 client.Disconnect();
                 if (outcome.Success && !string.IsNullOrEmpty(outcome.UserId) && outcome.UserId == settings.RememberedUserId)
                 {
-                    var name = !string.IsNullOrEmpty(outcome.Username) ? outcome.Username : settings.RememberedUsername ?? "";
+                    var name = settings.RememberedUsername ?? "";
                     return (outcome.UserId!, name);
                 }
                 if (!outcome.Success)

@@ -26,6 +26,13 @@ namespace Mivovo
     public partial class MainWindow : Window
     {
         private readonly Dictionary<string, (string Version, GifPlayer.Frames Frames)> _adPictures = new(StringComparer.Ordinal); // the images you lay onto a live ad
+        private AdsPayload? _ads;                     // the ads the account server last gave; null before it has answered
+        private AdItem? _showingAd;                   // the ad on screen
+        private int _adIndex;                        // where the ad on screen is in the list
+        private bool _adsLoading;
+        private DispatcherTimer? _adsRefreshTimer;
+        private DispatcherTimer? _adsRotateTimer;
+        private DispatcherTimer? _adViewTimer;       // counts a view once an ad has been on screen long enough
         private readonly System.Collections.ObjectModel.ObservableCollection<BlockedUserInfo> _blockedUsers = new();
         private readonly System.Collections.Generic.HashSet<string> _cardBacksAsked = new(System.StringComparer.OrdinalIgnoreCase);
         private DateTime _cardBacksAskedUtc = DateTime.MinValue;
@@ -34,6 +41,20 @@ namespace Mivovo
         private string _voiceCategoryName = ""; // "" while the Voice category row is hidden
 
         private readonly List<ChatMessage> _allMessages = new();          // every message for the current server
+        private readonly AccountConnection _account;                      // the MIVOVO service, for what is about you rather than one server
+        private readonly string? _userId;                                  // the signed-in account
+        private readonly string _accountUsername;
+        private string? _currentHost;                                      // the server we're connected to; null for none
+        private bool _currentIsCentral;                                    // that server is on the MIVOVO service
+        private bool _isSwitchingServers;                                  // the disconnect coming is a change of server, not leaving
+        private string? _lastConnectFailure;                               // why the last connection didn't work, worded
+        private bool _sessionExpiredShown;
+        private bool _serverSyncRunning;                                   // your server list is being fetched
+        private bool _serverSyncQueued;                                    // and asked for again meanwhile
+        private bool _fillingKeepSignedIn;
+        private bool _personalShown;                                       // your home or private chats were showing last
+        private bool _devChecked;
+        private bool _isDeveloper;
         private int _currentPort = 7777;                                   // which server's messages we're currently viewing
         private readonly ObservableCollection<ChatMessage> _displayedMessages = new();
         private readonly ObservableCollection<DmConversationInfo> _dmConversations = new(); // one row per person you hold a private chat with
@@ -41,26 +62,69 @@ namespace Mivovo
         private long _dmMaxFileBytes = 25L * 1024 * 1024; // the most any person may send in one private file
         private int _dmFileChunkBytes = 512 * 1024;       // how much of a private file is sent in each step
         private readonly Dictionary<string, (string Peer, string FileName, bool Complete)> _dmFileStates = new(StringComparer.Ordinal); // files being sent or received privately, by file id
+        private string? _currentDmUsername;                 // whose private chat is open; null for none
+        private string? _currentDmUserId;
+        private DateTime _dmMessagesFetchedUtc;
+        private string? _dmShownSignature;                  // what the open chat last showed, so an unchanged one isn't redrawn
+        private StickyScroll? _dmScroll;
+        private DirectMessageInfo? _dmReplyingTo;
+        private Dictionary<string, DateTime>? _dmLastSeenFromThem; // the newest message seen from each person; null until first learnt
+        private bool _dmPicturesAllowed;
+        private int _dmMaxPictureBytes;
+        private int _dmMaxPreviewBytes;
+        private bool _dmFilesAllowed;
+        private PicturePreparer.Prepared? _pendingDmPicture; // the picture waiting above the private message box
+        private string? _pendingDmFile;                     // the file waiting there, by path
+        private bool _dmFileSending;
+        private CancellationTokenSource? _dmFileCancel;
+        private object? _lastRightClickedItem;              // the row a shared context menu was opened on
 
         private readonly ObservableCollection<EmojiChoice> _emojiShown = new(); // the emoji tiles showing right now (search results, or one category)
         private readonly ObservableCollection<EmojiCategoryChoice> _emojiCategories = new(); // the category tabs along the bottom
         public ObservableCollection<QuickReaction> QuickReactions { get; } = new(); // the one-click reactions at the bottom of the picker, oldest first
+        private TextBox? _emojiTarget;                      // the box a picked emoji goes into
+        private int _emojiCategory;                         // the category showing (-1: recently used)
+        private TextBox? _addTarget;                        // the message box the add menu was opened for
+        private TextBox? _formatBox;                         // the box the formatting bar is over
+        private object? _reactionTarget;                    // the message the picker reacts to
         private readonly MicTester _micTester = new();                    // the quick recording that tests the microphone
+        private DispatcherTimer? _micTestMeterTimer;
+        private double _micTestShownLevel;                                 // the meter's level, falling back slowly
+        private bool _loadingMicVolume;
         private readonly Dictionary<string, ImageSource> _eventPictureCache = new(); // picture bytes → image, so scrolling the channel does not decode again each time
         private Dictionary<string, EventTally> _eventTallies = new();     // every reaction in this channel, counted, from the server
+        private bool _eventTalliesKnown;                                   // the server has sent them
+        private EventEditorRow? _eventPictureRow;                          // the editor row a cropped event picture goes to
+        private ModuleEvent? _eventPictureOnModule;                        // or the event on the Next up row it goes to
+        private ImageSource? _eventPlaceholder;
+        private string? _spotlightPictureDraft;                            // the Custom module's picture in the editor, base64
+        private string? _moduleBeingEdited;                                // the module key the editor is open for
+        private bool _moduleDragged;                                       // a tile was just dragged, so its click is no click
         private readonly List<FeedRow> _feedRows = new();                  // every row in the feed, so the people going can be recounted
         private readonly List<EventEditorRow> _eventRows = new(); // one row per channel in the event editor
-        private readonly List<(ShipInfo Ship, FrameworkElement Row, TextBox Count)> _fleetRows = new(); // one row per ship in the fleet editor
+        private readonly List<(ShipInfo Info, FrameworkElement Pill, TextBox Box)> _fleetRows = new(); // one row per ship in the fleet editor
         private readonly Dictionary<string, ImageSource> _moduleIconCache = new(); // each module's uploaded icon, so channel icons show them
         private List<FleetCount> _serverFleet = ExampleOrgFleet.OrderByDescending(f => f.Count).ThenBy(f => f.Ship).ToList(); // most ships first
-        private readonly List<(string Heading, FrameworkElement Table)> _fleetHeadings = new(); // one row per type-heading in the fleet editor
+        private readonly List<(string Maker, FrameworkElement Heading)> _fleetHeadings = new(); // one row per type-heading in the fleet editor
+        private Dictionary<string, int>? _myFleet;                         // your ships, as the account server has them
+        private OrgFleetMembersPayload? _fleetMembers;                     // every member's ships, for the owner
+        private bool _serverFleetOpen;
         private readonly ObservableCollection<FriendInfo> _friends = new();
         private readonly ObservableCollection<FriendInfo> _incomingRequests = new();
         private readonly ObservableCollection<FriendInfo> _outgoingRequests = new();
         private readonly ObservableCollection<ServerInviteInfo> _incomingServerInvites = new(); // server invitations waiting for your answer
+        private DispatcherTimer? _addFriendStatusTimer;
+        private DispatcherTimer? _notificationsPollTimer;
         private readonly ObservableCollection<KlipyTile> _klipyTiles = new();        // the animations showing now: featured when you have searched nothing, search results after
         private string _klipyKind = "gifs";                                          // which kind of animation the picker shows
         private string _klipyQuery = "";                                             // what you last searched for; "" shows the featured ones
+        private string? _klipyFilledFor;                                             // the kind and search the tiles are for
+        private int _klipyPage;
+        private bool _klipyHasNext;
+        private bool _klipyLoading;
+        private int _klipyAsk;                                                       // counts searches, so an older answer is dropped
+        private bool _klipySilent;                                                   // the search box is being set, not typed in
+        private DispatcherTimer? _klipyTyping;                                       // waits for the typing to stop
         private readonly List<(Grid Row, TextBox Points, TextBox Label)> _tierRows = new(); // one row per level in the editor
         private readonly Dictionary<string, int> _levelPoints = new();              // how much each reaction is worth here
 
@@ -68,23 +132,60 @@ namespace Mivovo
 
         private readonly List<(Grid Row, TextBox Points, TextBox Label)> _donationRows = new(); // one row per donation type in the editor
         private readonly ObservableCollection<MyTradeItem> _myTrades = new(); // what you have offered or bought, loaded from the server
+        private TradesPayload? _trades;                           // the server's Trade Hub; null until it arrives
+        private string? _tradeDetailId;                           // the listing open in the detail view
+        private RepDetailPayload? _tradeRep;                      // the ratings shown there
+        private TradeListingPayload? _tradeTilePressed;
+        private string? _tradeEditingId;                          // the listing being edited; null for a new one
+        private PicturePreparer.Prepared? _tradeEditPicture;
+        private bool _tradeEditRemovePicture;
+        private bool _myTradesLoading;
+        private DispatcherTimer? _myTradesTimer;
+        private (string Host, int Port, string ListingId, DateTime Until)? _openListingOnArrival; // a listing to open once its server's hub arrives
         private readonly HashSet<string> _micsNotWanted = new(StringComparer.Ordinal); // the microphones you have rejected
+        private string? _offeredMic;                                       // the new microphone the banner offers
+        private DispatcherTimer? _newMicTimer;
+        private bool _fillingAudioDevices;
         private readonly ObservableCollection<NoticeItem> _notices = new(); // the announcements, oldest first, each with a button for how often it comes back
         private double _channelPanelWanted = 260;  // the left panel's width, in the tuning dialog's own numbers
         private double _membersPanelWanted = 280;  // the right panel's width, in the tuning dialog's own numbers
         private readonly Dictionary<string, Button> _picsElements = new(StringComparer.Ordinal); // each picture's room over the shared feed
         private readonly Dictionary<string, (string Version, ImageSource Image)> _picsImages = new(StringComparer.Ordinal); // each group's decoded image, so scrolling does not load it again each time
+        private (bool OnServer, string? Id, string Size)? _picsCropping; // the Pics module a cropped picture goes to
+        private byte[]? _viewerBytes;                                      // the full picture in the viewer
+        private PictureInfo? _viewerImage;
+        private object? _viewerMessage;                                    // the message it belongs to
+        private PicturePreparer.Prepared? _pendingPicture;                 // the picture waiting above the message box
+        private ServerFeaturesPayload? _serverFeatures;                    // what the connected server supports; null until it says
         private readonly PictureCache _pictureCache = PictureCache.ForThisPc(); // the pictures already downloaded, so they are not downloaded again
         private readonly SemaphoreSlim _pictureFetches = new(3, 3); // no more than three downloads at once
         private HashSet<string> _privateChannels = new(StringComparer.OrdinalIgnoreCase); // the private rooms right now
         private HashSet<string> _readOnlyChannels = new(StringComparer.OrdinalIgnoreCase); // the announcement rooms right now
         private Dictionary<string, ChannelAccessRule> _channelAccess = new(StringComparer.OrdinalIgnoreCase); // each channel's rule about who may see and post in it
-        private readonly HashSet<Button> _voiceChannelRows = new(); // the rows in Voice chats, for putting the active one back
+        private bool _fillingChannelAccess;
+        private ItemsControl? _channelDragList;                            // the channel list a drag started in
+        private string? _channelDragName;
+        private Point _channelDragStart;
+        private bool _channelDragInProgress;
+        private bool _closingCategoryBox;
         private double _cropBaseScale = 1;    // how the fitted image's own dimensions map onto the box it is shown in
         private double _cropPreviewScale = 1; // the extra zoom on top of that, for picking a smaller part of it
+        private CropTarget _cropTarget;
+        private BitmapImage? _cropSourceBitmap;
+        private bool _cropDragging;
+        private Point _cropDragStart;
+        private double _cropDragStartX;
+        private double _cropDragStartY;
+        private bool _cropReturnToAccountSettings; // the crop goes back to the settings it was opened from
+        private bool _cropReturnToServerSettings;
+        private string? _pendingNewServerIconPath; // the icon for a server not made yet
         private readonly Dictionary<string, string> _remoteNameColors = new(StringComparer.OrdinalIgnoreCase);
         private int _pushToTalkKey = (int)System.Windows.Forms.Keys.RControlKey;
         private DateTime _pushToTalkLastDownUtc = DateTime.MinValue; // when the push-to-talk code last heard its key pressed, so it can tell a real release from a gap in the key's own presses
+        private bool _pushToTalk;
+        private bool _pushToTalkHeld;
+        private bool _choosingPushToTalkKey; // the next key pressed becomes the push-to-talk key
+        private DispatcherTimer? _pushToTalkTimer;
 
         // Other members of your organization, as the server last said they were in this channel, by handle.
         private readonly Dictionary<string, int> _railVoice = new();
@@ -94,9 +195,28 @@ namespace Mivovo
 
         private string _myRole = "Member";
         private string _roleColor = "#99AAB5";
+        private string? _myMemberKey;                    // your member key on this server
+        private string? _myRoleFromServer;
+        private string? _myRoleIdFromServer;
+        private HashSet<string>? _myPermissionsFromServer;
+        private List<RoleInfo>? _serverRoles;            // null on a server without editable roles
+        private RoleInfo? _serverOwnerRole;
+        private string? _selectedRoleId;                 // the role open in the role editor
+        private bool _loadingRoleEditor;
+        private bool _roleEditorDirty;                   // it has changes not saved
+        private bool _roleSavePending;
+        private string? _pendingNewRoleName;             // a role just made, to select when it comes back
+        private string? _roleIconEmoji;
+        private string? _roleIconImage;                  // base64
         private readonly List<StreamWindow> _watchWindows = new();
         private readonly HashSet<StreamWindow> _askedForSharePass = new(); // have had the password read already
         private readonly HashSet<StreamWindow> _stoppedNoticeGiven = new(); // have been told its broadcast is already gone
+        private StreamWindow? _shareWindow;                // your own screen share
+        private bool _sharing;
+        private bool _seenOurselvesLive;
+        private StreamRelay? _streamRelay;                 // the one connection to the server's stream relay
+        private string? _watchWhenJoinedKey;               // a stream to open once the voice channel is joined
+        private DateTime _watchWhenJoinedUntil;
 
         private readonly ObservableCollection<string> _textChannels = new() { "general", "random" };
         private readonly ObservableCollection<string> _voiceChannels = new() { "General", "Gaming", "Chill", "AFK" };
@@ -104,15 +224,21 @@ namespace Mivovo
         private string _channelKindBeingEdited = "text";
         private string _channelNameBeingEdited = "";
         private readonly SoundboardStore _soundboardStore = SoundboardStore.ForThisPc();
-        private readonly Dictionary<string, (SoundboardPlayedPayload Play, DateTime WhenUtc)> _soundsWaiting = new();
+        private readonly Dictionary<string, (SoundboardPlayedPayload played, DateTime heardAt)> _soundsWaiting = new();
         private readonly HashSet<string> _soundsAskedFor = new();
         private DateTime _soundboardClosedUtc = DateTime.MinValue;
+        private SoundboardPayload? _soundboard;
+        private string? _editingSoundId;                   // the sound being changed; null when adding one
+        private SoundClip.Made? _chosenSoundClip;
+        private string? _chosenSoundEmoji;
         private string _myStatus = "online"; // the status you set for yourself — online, away, active
         private DateTime _statusPickedAtUtc = DateTime.MinValue; // when you last set it
+        private bool _serviceHasStatuses; // the MIVOVO service keeps statuses
         private readonly ReadTracker _read = new();                          // when each conversation was last read, so it can show what you have not seen
         // Trade Hub pictures are never saved — memory only.
         private readonly Dictionary<string, ImageSource> _tradePictures = new();
         private readonly Dictionary<string, (bool Text, int Total)> _railUnread = new();    // per position in the left list: what to show, and how many — the channel rows carry their own
+        private DispatcherTimer? _railUnreadTimer;
         private readonly HashSet<System.Windows.Controls.Button> _textChannelRows = new();  // the row made for each channel in Text chats, whatever it is called
         private readonly ObservableCollection<RecentServerView> _serverRail = new();
         private readonly AudioClient _audioClient = new AudioClient(); // your microphone → people in your channel, and theirs back to your speakers
@@ -125,10 +251,25 @@ namespace Mivovo
         private HashSet<string> _keeperLastPeople = new(StringComparer.OrdinalIgnoreCase);
         private Dictionary<string, List<VoiceParticipant>> _voiceStateByChannel = new(StringComparer.OrdinalIgnoreCase); // everyone on every voice channel, by the server's own name for it
         private readonly Dictionary<string, ObservableCollection<VoiceParticipantView>> _voiceSidebarRows = new(StringComparer.OrdinalIgnoreCase); // one live list per voice channel, under its row on the left — the same rows, in both places
+        private string? _currentVoiceChannel;              // the voice channel you're in; null for none
+        private bool _muted;
+        private bool _deafened;
+        private ChatClient? _voiceKeeper;                  // the second connection that keeps you in voice on another server
+        private string? _voiceAwayHost;
+        private int _voiceAwayPort;
+        private int _currentServerInVoice;
+        private int _awayServerInVoice;
+        private (uint SessionId, byte[] Key)? _mainVoiceSession; // this server's voice key, kept while voice is away
+        private bool _voiceTilesWatched;
+        private bool _avatarRedrawPending;
         private readonly ChatClient _chatClient = new ChatClient();
         private readonly List<EmbeddedServerHost> _embeddedServers = new();
         private string _currentTextChannel = "general";
         private ServerSettings _settings = new ServerSettings();
+        private readonly StickyScroll _chatScroll;
+        private ChatMessage? _replyingTo;
+        private object? _forwarding;                       // the message being forwarded
+        private ForwardTargetsPayload? _forwardTargets;
 
         // ---------- startup ----------
         /// Takes the login screen's answer: who is signed in now. Everything this screen can show —

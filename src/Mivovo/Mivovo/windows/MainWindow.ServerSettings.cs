@@ -110,6 +110,8 @@ namespace Mivovo
             if (_muted) return "🔇 Muted";
             return _pushToTalk ? "⌨ Push-to-talk" : "🟢 Speaking";
         }
+        [System.Runtime.InteropServices.DllImport("user32.dll")]
+        private static extern short GetAsyncKeyState(int vKey);
         private void PollPushToTalkKey()
         {
             var now = DateTime.UtcNow;

@@ -752,7 +752,7 @@ namespace Mivovo
                 if (_currentDmUsername != null && DmView.Visibility == Visibility.Visible &&
                     DateTime.UtcNow - _dmMessagesFetchedUtc > TimeSpan.FromSeconds(3))
                 {
-                    await RefreshOpenDmMessagesAsync();
+                    await RefreshDmMessagesAsync();
                 }
             }
             catch

@@ -251,7 +251,7 @@ public partial class MainWindow : Window
         keeper.VoiceSessionReceived += OnSession;
         try
         {
-            await keeper.ConnectAsync(host, port, _chatClient.Username, _userId, asVoiceKeeper: true);
+            await keeper.ConnectAsync(host, port, _chatClient.Username, _userId, voiceOnly: true);
             if (await Task.WhenAny(session.Task, Task.Delay(TimeSpan.FromSeconds(6))) != session.Task)
                 throw new TimeoutException("no voice key");
             var (sid, key) = await session.Task;
