@@ -91,6 +91,10 @@ public partial class MainWindow
         });
     }
 
+    /// Asks for a seller's ratings; they arrive in <see cref="OnRepDetail"/>, which shows them.
+    private Task ShowSellerRatingsAsync(string sellerKey, string sellerUsername) =>
+        _chatClient.SendTradeAsync("trade_reputation", new { key = sellerKey, username = sellerUsername });
+
     private void OnRepDetail(RepDetailPayload detail, int generation)
     {
         Dispatcher.BeginInvoke(() =>

@@ -193,6 +193,31 @@ public partial class MainWindow
         await BlockAsync(null, toBlock, member.DisplayText.Length > 0 ? member.DisplayText : member.Username);
     }
 
+    // Blocking asks first: it also ends a friendship, and there is no undoing it from the same menu.
+    private async Task BlockAsync(string? userId, string username, string shownName)
+    {
+        if (string.IsNullOrEmpty(_userId)) return;
+
+        var answer = MessageBox.Show(
+            $"Block {shownName}?\n\n" +
+            "They're taken off your friends, and you won't get direct messages or friend requests from them.",
+            "MIVOVO", MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.No);
+        if (answer != MessageBoxResult.Yes) return;
+
+        try
+        {
+            var (success, message, _) = await _account.AskAsync(c => c.BlockUserAsync(_userId, userId, username, true));
+            MessageBox.Show(success ? shownName + " is blocked." : message, "MIVOVO", MessageBoxButton.OK,
+                success ? MessageBoxImage.Information : MessageBoxImage.Warning);
+        }
+        catch
+        {
+            MessageBox.Show(ServiceDidNotAnswer, "MIVOVO", MessageBoxButton.OK, MessageBoxImage.Warning);
+            return;
+        }
+        await RefreshFriendsAsync();
+    }
+
     private async void SendDmFromFriend_Click(object sender, RoutedEventArgs e)
     {
         if (RightClickedItem<FriendInfo>(sender) is not { } friend) return;

@@ -58,6 +58,14 @@ namespace Mivovo
             AccountSettingsOverlay.Visibility = Visibility.Collapsed;
         }
 
+        private void ClearPasswordFields()
+        {
+            CurrentPasswordBox.Clear();
+            NewPasswordBox.Clear();
+            ConfirmPasswordBox.Clear();
+            ChangePasswordStatusText.Text = "";
+        }
+
         // Tabbed settings navigation.
         private void SettingsTab_Click(object sender, RoutedEventArgs e)
         {
@@ -90,6 +98,25 @@ namespace Mivovo
                 LoadBlockedListAsync();
         }
 
+        /// <summary>Fills the Privacy tab with the people you've blocked, as the account server has them.</summary>
+        private async Task LoadBlockedListAsync()
+        {
+            BlockedUsersList.ItemsSource = _blockedUsers;
+            if (string.IsNullOrEmpty(_userId))
+                return;
+            try
+            {
+                var payload = await _account.AskAsync(c => c.GetBlockedAsync(_userId));
+                _blockedUsers.Clear();
+                foreach (var blocked in payload.Blocked)
+                    _blockedUsers.Add(blocked);
+            }
+            catch
+            {
+                // Account server unreachable: the list stays as it was.
+            }
+        }
+
         private void RefreshAboutPage()
         {
             var version = MivovoUpdater.CurrentVersion;
@@ -106,6 +133,33 @@ namespace Mivovo
             }
         }
 
+        /// <summary>
+        /// Every few hours, looks for a newer MIVOVO. One found is downloaded, then put in and
+        /// started once you aren't in the middle of typing.
+        /// </summary>
+        private void InitializeUpdates()
+        {
+            if (!MivovoUpdater.CanUpdate) return;
+            var timer = new System.Windows.Threading.DispatcherTimer { Interval = UpdateCheckInterval };
+            timer.Tick += async (_, _) =>
+            {
+                var update = await MivovoUpdater.CheckAsync(TimeSpan.FromSeconds(8));
+                if (update == null || MivovoUpdater.TriedJustNow(update.TargetFullRelease.Version.ToString())) return;
+                timer.Stop();
+                try
+                {
+                    await MivovoUpdater.DownloadAsync(update);
+                    while (Keyboard.FocusedElement is TextBox { Text.Length: > 0 }) await Task.Delay(TimeSpan.FromSeconds(5));
+                    await MivovoUpdater.ApplyAndRestartAsync(update);
+                }
+                catch
+                {
+                    timer.Start(); // not this time: the next check tries again
+                }
+            };
+            timer.Start();
+        }
+
         // Profile previews.
         private void RefreshAccountSettingsPreviews()
         {
@@ -116,6 +170,79 @@ namespace Mivovo
                                                && TryLoadImage(_settings.UserTopBannerImagePath, out var userBanner)
                 ? userBanner
                 : null;
+        }
+
+        // Card backs: the plain back, then every bundled pattern; yours is outlined, and a click makes it yours.
+        private void BuildCardBackPicker()
+        {
+            CardBackPicker.Children.Clear();
+            var mine = CardBacks.NameFor(_accountUsername) ?? "";
+            foreach (var (name, label) in CardBacks.All.Prepend(("", "Plain")))
+            {
+                var tile = new Border
+                {
+                    Width = 150, Height = 40, Margin = new Thickness(0, 0, 8, 8), CornerRadius = new CornerRadius(6), Cursor = Cursors.Hand,
+                    Background = CardBacks.Make(name, PickerColor), BorderThickness = new Thickness(2),
+                    BorderBrush = name == mine ? AdsMivovoBlue : Brushes.Transparent, ToolTip = label,
+                    Child = new TextBlock { Text = label, Foreground = Brushes.White, FontWeight = FontWeights.SemiBold, Margin = new Thickness(8, 0, 8, 0), VerticalAlignment = VerticalAlignment.Center }
+                };
+                tile.MouseLeftButtonUp += async (_, _) =>
+                {
+                    if (string.IsNullOrEmpty(_userId))
+                        return;
+                    CardBackStatusText.Text = "Saving...";
+                    try
+                    {
+                        var (success, message, _) = await _account.AskAsync(c => c.SetCardBackAsync(_userId, name));
+                        if (!success)
+                        {
+                            CardBackStatusText.Text = message;
+                            return;
+                        }
+                        _cardBackPickedUtc = DateTime.UtcNow;
+                        CardBacks.SetOne(_accountUsername, name);
+                        BuildCardBackPicker();
+                        CardBackStatusText.Text = "Saved.";
+                    }
+                    catch
+                    {
+                        CardBackStatusText.Text = ServiceDidNotAnswer;
+                    }
+                };
+                CardBackPicker.Children.Add(tile);
+            }
+        }
+
+        /// <summary>
+        /// Keeps everyone shown here drawn with their own card back: asked for again as soon as someone new
+        /// is shown, and every CardBacksEvery anyway. An answer asked for before your own pick doesn't undo it.
+        /// </summary>
+        private void InitializeCardBacks()
+        {
+            var timer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromSeconds(5) };
+            timer.Tick += async (_, _) =>
+            {
+                var shown = _members.Select(AccountOf).Concat(_friends.Select(f => f.Username)).Append(_accountUsername)
+                    .Where(n => n.Length > 0).ToHashSet(StringComparer.OrdinalIgnoreCase);
+                if (string.IsNullOrEmpty(_userId)
+                    || shown.IsSubsetOf(_cardBacksAsked) && DateTime.UtcNow - _cardBacksAskedUtc < CardBacksEvery)
+                    return;
+                var asked = DateTime.UtcNow;
+                _cardBacksAsked.Clear();
+                _cardBacksAsked.UnionWith(shown);
+                _cardBacksAskedUtc = asked;
+                try
+                {
+                    var payload = await _account.AskAsync(c => c.GetCardBacksAsync(_userId, shown));
+                    if (_cardBackPickedUtc < asked)
+                        CardBacks.Set(payload.CardBacks);
+                }
+                catch
+                {
+                    // Account server unreachable: the card backs in hand stay.
+                }
+            };
+            timer.Start();
         }
 
         private async void SaveAccountSettings_Click(object sender, RoutedEventArgs e)
@@ -585,6 +712,23 @@ namespace Mivovo
         {
             e.Handled = true;                  // the whole tile opens the link, the notice is its own click
             ShowWhyAds();
+        }
+
+        /// <summary>A small card over the tile: why there are ads, and what one does.</summary>
+        private void ShowWhyAds()
+        {
+            var words = new StackPanel { Width = 260 };
+            words.Children.Add(new TextBlock { Text = "Why ads?", Foreground = AdsMivovoBlue, FontSize = 15, FontWeight = FontWeights.Bold });
+            words.Children.Add(WrappedText("Sponsors help pay for running MIVOVO.", AdsWords, 13, top: 6));
+            words.Children.Add(WrappedText("An ad is only a picture: it opens its sponsor's page in your browser when you click it, "
+                + "and MIVOVO counts its views and clicks for the sponsor.", AdsQuiet, 12, top: 8));
+            new System.Windows.Controls.Primitives.Popup
+            {
+                PlacementTarget = AdFrame, Placement = System.Windows.Controls.Primitives.PlacementMode.Top,
+                StaysOpen = false, AllowsTransparency = true,
+                Child = new Border { Background = new SolidColorBrush(PanelColor), CornerRadius = new CornerRadius(8), Padding = new Thickness(14), Child = words },
+                IsOpen = true
+            };
         }
 
         private static Brush FrozenAdsBrush(byte r, byte g, byte b)

@@ -293,6 +293,9 @@ namespace Mivovo
                 : "No ships entered yet - click to add yours";
         }
 
+        // The Fleet View tile on My Home opens your fleet.
+        private void FleetViewTile_Click(object sender, RoutedEventArgs e) => OpenFleetEditor();
+
         private async void OpenFleetEditor()
         {
             FleetEditorError.Visibility = Visibility.Collapsed;

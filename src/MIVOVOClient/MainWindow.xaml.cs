@@ -260,6 +260,80 @@ namespace Mivovo
             RefreshRecentServersList();
         }
 
+        /// <summary>The server rail's rows; the rail binds to it.</summary>
+        public System.Collections.ObjectModel.ObservableCollection<RecentServerView> ServerRail => _serverRail;
+
+        /// <summary>
+        /// Fills the server rail from the saved server list, in the order the servers were first joined.
+        /// </summary>
+        private void RefreshRecentServersList()
+        {
+            _serverRail.Clear();
+            foreach (RecentServerEntry entry in _settings.RecentServers.OrderBy(r => r.FirstConnectedUtc))
+            {
+                RecentServerView view = new RecentServerView
+                {
+                    ServerId = entry.ServerId,
+                    Host = entry.Host,
+                    Port = entry.Port,
+                    Name = entry.ServerName,
+                    IconSource = entry.IconImagePath != null && TryLoadImage(entry.IconImagePath, out var icon) ? icon : null,
+                    IsCurrent = IsCurrentServer(entry),
+                    HasUnread = RailHasUnread(entry.ServerId)
+                };
+                ApplyRailVoice(view);
+                _serverRail.Add(view);
+            }
+        }
+
+        /// <summary>
+        /// Keeps the connected server in the list, under the name and icon it has now.
+        /// </summary>
+        private void UpdateRecentServer(string? host, int port, string name, string? iconPath)
+        {
+            if (host == null)
+            {
+                return;
+            }
+
+            RecentServerEntry? entry = _settings.RecentServers.FirstOrDefault(r =>
+                string.Equals(r.Host, host, StringComparison.OrdinalIgnoreCase) && r.Port == port);
+            if (entry == null)
+            {
+                entry = new RecentServerEntry { Host = host, Port = port, FirstConnectedUtc = DateTime.UtcNow };
+                _settings.RecentServers.Add(entry);
+            }
+
+            entry.ServerName = name;
+            entry.IconImagePath = iconPath;
+            entry.LastConnectedUtc = DateTime.UtcNow;
+            SaveSettings();
+            RefreshRecentServersList();
+        }
+
+        private async void RailServer_Click(object sender, MouseButtonEventArgs e)
+        {
+            if ((sender as FrameworkElement)?.DataContext is RecentServerView server)
+            {
+                await GoToRailServerAsync(server);
+            }
+        }
+
+        /// <summary>
+        /// Takes you to a server in the rail: the one you're on is just shown, any other is connected
+        /// to (through the MIVOVO service when it hosts it).
+        /// </summary>
+        private async Task GoToRailServerAsync(RecentServerView server)
+        {
+            if (_chatClient.IsConnected && SameServer(server.Host, server.Port, _currentHost, _currentPort))
+            {
+                ShowOnlyView(ServerHomeView);
+                return;
+            }
+
+            await ConnectToHostAsync(server.Host, server.Port, central: server.ServerId.Length > 0);
+        }
+
         private static void SetInviteStatus(System.Windows.Controls.TextBlock target, string text, System.Windows.Media.Brush brush)
         {
             target.Foreground = brush;

@@ -373,6 +373,95 @@ public partial class MainWindow : Window
         PushServerIdentityAsync();
     }
 
+    private List<HomePicsInfo> HomePics() => _settings!.HomePics ?? [];
+
+    private List<PicsModuleInfo> ServerPics() => _settings!.ServerModules?.Pics ?? [];
+
+    /// <summary>My Home's Pics tiles in step with your list of them.</summary>
+    private void SyncHomePics()
+    {
+        SyncPicsTiles(HomeModuleGrid, HomePicsPrefix, HomePics().Select(p => (p.Id, p.Size, p.ImagePath,
+            (Func<ImageSource?>)(() => TryLoadImage(p.ImagePath, out var picture) ? picture : null))).ToList());
+        RefreshAddPicsButtons();
+    }
+
+    /// <summary>One grid's Pics tiles in step with its list: a tile for each picture, at its size, the
+    /// gone ones taken off. A click on one opens its editor.</summary>
+    private void SyncPicsTiles(Panel grid, string prefix, List<(string Id, string Size, string Version, Func<ImageSource?> Load)> pics)
+    {
+        foreach (var gone in _picsElements.Keys.Where(k => k.StartsWith(prefix, StringComparison.Ordinal) && pics.All(p => prefix + p.Id != k)).ToList())
+        {
+            grid.Children.Remove(_picsElements[gone]);
+            _picsElements.Remove(gone);
+            _picsImages.Remove(gone);
+        }
+
+        foreach (var (id, size, version, load) in pics)
+        {
+            var key = prefix + id;
+            if (!_picsElements.TryGetValue(key, out var tile))
+            {
+                tile = new Button { Tag = key, Style = (Style)FindResource("X2TileStyle"), Padding = new Thickness(0), Cursor = Cursors.Hand };
+                tile.Click += (_, _) =>
+                {
+                    if (!_moduleDragged)
+                    {
+                        OpenPicsEditor(key);
+                    }
+                };
+                grid.Children.Add(tile);
+                _picsElements[key] = tile;
+            }
+
+            ModuleGrid.SetSize(tile, PicsSizes.FirstOrDefault(s => s.Size == size).Kind);
+            if ((!_picsImages.TryGetValue(key, out var shown) || shown.Version != version) && load() is { } picture)
+            {
+                _picsImages[key] = shown = (version, picture);
+            }
+
+            tile.Background = shown.Image is null ? null : new ImageBrush(shown.Image) { Stretch = Stretch.UniformToFill };
+        }
+    }
+
+    /// <summary>The "+ Pics" tile at the end of each grid: Pics are for developers for now, the org's
+    /// only for its Owner, and six to a grid at most.</summary>
+    private void RefreshAddPicsButtons()
+    {
+        foreach (var (grid, onServer) in new[] { (HomeModuleGrid, false), (ServerModuleGrid, true) })
+        {
+            var add = grid.Children.OfType<Button>().FirstOrDefault(b => Equals(b.Tag, "addpics"));
+            if (add == null)
+            {
+                add = new Button { Tag = "addpics", Content = "+ Pics", ToolTip = "Add a picture module", Style = (Style)FindResource("X2TileStyle"), Cursor = Cursors.Hand };
+                add.Click += (_, _) => OpenPicsEditor(null!, onServer);
+            }
+
+            grid.Children.Remove(add);
+            grid.Children.Add(add); // always the last tile
+            var room = (onServer ? ServerPics().Count : HomePics().Count) < 6;
+            add.Visibility = _isDeveloper && room && (!onServer || IsServerOwner) ? Visibility.Visible : Visibility.Collapsed;
+        }
+    }
+
+    /// <summary>The crop box for the Pics picture being cut: its tile's shape, at most 320 px either way.</summary>
+    private (double, double) PicsCropBox()
+    {
+        var size = _picsCropping?.Size;
+        double columns = size == "Square" ? 2 : 1, rows = size is "Tall" or "Square" ? 2 : 1;
+        var width = columns * ModuleGrid.SmallWidth + (columns - 1) * ModuleGrid.Gap;
+        var height = rows * ModuleGrid.SmallHeight + (rows - 1) * ModuleGrid.Gap;
+        var fit = Math.Min(1, 320 / Math.Max(width, height));
+        return (Math.Round(width * fit), Math.Round(height * fit));
+    }
+
+    /// <summary>The widest a Pics picture is kept: its tile at the widest the grid draws it, twice over
+    /// for sharp screens.</summary>
+    private int PicsMostWidth()
+    {
+        var columns = _picsCropping?.Size == "Square" ? 2 : 1;
+        return (int)(2 * (columns * ServerModuleGrid.MaxUnitWidth + (columns - 1) * ModuleGrid.Gap));
+    }
+
     /// ===== Pictures =====
 
     /// The picture a context menu is about: the viewer's picture when the menu is on the viewer,

@@ -550,6 +550,24 @@ public partial class MainWindow : Window
         ServerSettingsOverlay.Visibility = Visibility.Collapsed;
     }
 
+    void ServerSettingsTab_Click(object sender, RoutedEventArgs e)
+    {
+        if (sender is Button tab) SelectServerSettingsTab(tab);
+    }
+
+    /// <summary>Lights the tab and shows its page - the one its Tag names - hiding the others.</summary>
+    void SelectServerSettingsTab(Button selected)
+    {
+        foreach (Button tab in ServerSettingsTabList.Children.OfType<Button>())
+        {
+            var isSelected = ReferenceEquals(tab, selected);
+            tab.Background = isSelected ? new SolidColorBrush(Color.FromRgb(46, 51, 64)) : Brushes.Transparent;
+            tab.Foreground = isSelected ? Brushes.White : new SolidColorBrush(Color.FromRgb(181, 186, 193));
+            if (tab.Tag is string page && FindName(page) is FrameworkElement content)
+                content.Visibility = isSelected ? Visibility.Visible : Visibility.Collapsed;
+        }
+    }
+
     void RefreshServerSettingsPreviews()
     {
         SettingsIconPreview.Source = _settings.IconImagePath != null && TryLoadImage(_settings.IconImagePath, out var img) ? img : null;

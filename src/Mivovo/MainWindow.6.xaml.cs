@@ -191,7 +191,7 @@ namespace Mivovo
 
             var menu = new ContextMenu { PlacementTarget = element };
             var sendMessage = new MenuItem { Header = "Send Message" };
-            sendMessage.Click += (_, _) => OpenNewPmByName(name);
+            sendMessage.Click += (_, _) => _ = StartDmByUsernameAsync(name);
             menu.Items.Add(sendMessage);
             menu.Items.Add(new Separator());
             // Slider ranges 0-200% with 100% dead-center; dragging it all the way left silences
@@ -263,6 +263,14 @@ namespace Mivovo
             menu.IsOpen = true;
         }
 
+        // Once a menu over the channels closes, no channel row is left holding the keyboard
+        // (where a Space or Enter would click it again).
+        private void ClearChannelSelection()
+        {
+            if (System.Windows.Input.Keyboard.FocusedElement is Visual focused && ChannelListSection.IsAncestorOf(focused))
+                System.Windows.Input.Keyboard.ClearFocus();
+        }
+
         // Sizes the window from the last session's saved size, or a share of the work area
         // on first run, and saves the size again when the window closes.
         private void ApplyStartupWindowSize()
@@ -275,6 +283,15 @@ namespace Mivovo
             if (_settings.WindowMaximized)
                 WindowState = WindowState.Maximized;
             Closing += (_, _) => RememberWindowSize();
+        }
+
+        // Puts the channel and member panels at the widths last kept, or the usual ones.
+        private void ApplyStartupPanelWidths()
+        {
+            _channelPanelWanted = _settings.ChannelPanelWidth ?? _channelPanelWanted;
+            _membersPanelWanted = _settings.MembersPanelWidth ?? _membersPanelWanted;
+            ((Grid)Content).ColumnDefinitions[1].Width = new GridLength(_channelPanelWanted);
+            MembersColumn.Width = new GridLength(_membersPanelWanted);
         }
 
         private void RememberWindowSize()

@@ -36,6 +36,63 @@ namespace Mivovo
             await StartDmByUsernameAsync(member.Account.Length > 0 ? member.Account : member.Username);
         }
 
+        /// <summary>
+        /// A member's card by the mouse: their picture, name, account, role and level.
+        /// </summary>
+        private void ShowMemberCard(MemberRowView member)
+        {
+            var picture = new System.Windows.Controls.ContentControl
+            {
+                Content = member, ContentTemplate = (DataTemplate)FindResource("X1Avatar"),
+                Width = 64, Height = 64, FontSize = 26, HorizontalAlignment = HorizontalAlignment.Left
+            };
+            var name = new System.Windows.Controls.TextBlock { Foreground = member.NameBrush, FontSize = 18, FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 10, 0, 0) };
+            EmojiText.SetLabel(name, member.DisplayText);
+
+            var card = new System.Windows.Controls.StackPanel();
+            card.Children.Add(picture);
+            card.Children.Add(name);
+            if (member.Account.Length > 0)
+                card.Children.Add(new System.Windows.Controls.TextBlock { Text = "@" + member.Account, Foreground = StatusLook.DimName, FontSize = 13 });
+            card.Children.Add(new System.Windows.Controls.TextBlock { Text = member.RoleName, Foreground = Brushes.White, FontSize = 13, Margin = new Thickness(0, 8, 0, 0) });
+            if (member.LevelText is { } level)
+            {
+                var pill = LevelPill(level, member.LevelBrush, member.LevelForeground);
+                pill.ToolTip = member.LevelTip;
+                pill.HorizontalAlignment = HorizontalAlignment.Left;
+                pill.Margin = new Thickness(0, 8, 0, 0);
+                card.Children.Add(pill);
+            }
+
+            MemberCardPopup.IsOpen = false;
+            MemberCardPopup.Child = new System.Windows.Controls.Border
+            {
+                Width = 260,
+                Padding = new Thickness(16),
+                CornerRadius = new CornerRadius(8),
+                Background = new SolidColorBrush(Color.FromRgb(0x22, 0x27, 0x33)),
+                BorderBrush = new SolidColorBrush(Color.FromRgb(0x2E, 0x33, 0x40)),
+                BorderThickness = new Thickness(1),
+                Child = card
+            };
+            MemberCardPopup.IsOpen = true;
+        }
+
+        // Whether a click on a member row landed on its mail mark (Tag "mail"), which answers it on its own.
+        private static bool IsOnMailMark(DependencyObject? from, DependencyObject? row)
+        {
+            for (DependencyObject? at = from; at != null && at != row; at = at is Visual ? VisualTreeHelper.GetParent(at) : LogicalTreeHelper.GetParent(at))
+                if (at is FrameworkElement { Tag: "mail" }) return true;
+            return false;
+        }
+
+        // A member who sent you direct messages you haven't read gets the mail mark on their row.
+        private void RefreshMailMarks()
+        {
+            foreach (MemberRowView member in _members)
+                member.HasMail = !member.IsYou && _dmConversations.Any(c => c.HasUnread && string.Equals(c.Username, AccountOf(member), StringComparison.OrdinalIgnoreCase));
+        }
+
         private async void MyTradeItem_Click(object sender, RoutedEventArgs e)
         {
             if ((sender as FrameworkElement)?.DataContext is not MyTradeItem item) return;
@@ -130,6 +187,23 @@ namespace Mivovo
             {
                 DmStatusText.Text = "Couldn't reach the account server: " + ex.Message;
             }
+        }
+
+        // While you have blocked them the box stays shut, and the header says why.
+        private void ShowDmBlocked(bool blocked, string name)
+        {
+            DmMessageTextBox.IsEnabled = !blocked;
+            if (blocked) DmStatusText.Text += "  ·  You've blocked " + name + ": neither of you can write here.";
+        }
+
+        // The file bar's line while a file goes out; the bar fills with the percent, and hides for none.
+        private void ShowDmFileProgress(string status, double? percent)
+        {
+            DmPendingFileHint.Text = status;
+            DmPendingFileHint.Visibility = Visibility.Visible;
+            DmPendingFileProgress.Visibility = percent == null ? Visibility.Collapsed : Visibility.Visible;
+            DmPendingFileProgress.IsIndeterminate = false;
+            DmPendingFileProgress.Value = percent ?? 0;
         }
 
         private async Task<bool?> SendPendingDmFileAsync(string toUsername, string text)

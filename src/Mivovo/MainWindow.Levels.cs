@@ -363,6 +363,117 @@ public partial class MainWindow
         else FillLevelsPage();
     }
 
+    /// <summary>Servers → Levels: on or off, what a level is called, the titles from a level up, the roles left
+    /// out, and one member's level set by hand.</summary>
+    void FillLevelsPage()
+    {
+        LevelsPageList.Children.Clear();
+        _tierRows.Clear();
+        var levels = _settings.ServerModules?.Levels ?? new LevelsInfo();
+        var soft = new SolidColorBrush(Color.FromRgb(141, 148, 163));
+        TextBlock Label(string text) => new() { Text = text, Foreground = soft, FontSize = 11, FontWeight = FontWeights.Bold, Margin = new Thickness(0, 16, 0, 5) };
+        var status = new TextBlock { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 8, 0, 0) };
+        void Show(string text, bool error)
+        {
+            status.Foreground = error ? new SolidColorBrush(Color.FromRgb(0xE0, 0x6C, 0x75)) : Brushes.LightGreen;
+            status.Text = text;
+        }
+
+        var on = new CheckBox { Content = "Levels on - members earn points as they chat", IsChecked = levels.Enabled };
+        var name = new TextBox { Text = levels.Name ?? "", MaxLength = 24, Width = 240, HorizontalAlignment = HorizontalAlignment.Left, ToolTip = "Level, Rank, Tier..." };
+
+        var tiers = new StackPanel();
+        void AddTier(LevelTier tier)
+        {
+            var row = new Grid { Margin = new Thickness(0, 0, 0, 6) };
+            row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(80) });
+            row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(240) });
+            row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+            var from = new TextBox { Text = tier.From.ToString(), ToolTip = "From this level up", Margin = new Thickness(0, 0, 8, 0) };
+            var label = new TextBox { Text = tier.Name, MaxLength = 24, ToolTip = "The title", Margin = new Thickness(0, 0, 8, 0) };
+            var remove = new Button { Content = "Remove" };
+            Grid.SetColumn(label, 1);
+            Grid.SetColumn(remove, 2);
+            row.Children.Add(from);
+            row.Children.Add(label);
+            row.Children.Add(remove);
+            var entry = (row, from, label);
+            remove.Click += (_, _) => { tiers.Children.Remove(row); _tierRows.Remove(entry); };
+            tiers.Children.Add(row);
+            _tierRows.Add(entry);
+        }
+        foreach (var tier in levels.Tiers.Count > 0 ? levels.Tiers : SuggestedTiers.ToList()) AddTier(tier);
+        var addTier = new Button { Content = "Add Title", HorizontalAlignment = HorizontalAlignment.Left };
+        addTier.Click += (_, _) => AddTier(new LevelTier { From = 1 });
+
+        var excluded = new StackPanel();
+        FillRoleChecks(excluded, CurrentRoles, levels.ExcludedRoles);
+
+        var save = new Button { Content = "Save", HorizontalAlignment = HorizontalAlignment.Left, Margin = new Thickness(0, 16, 0, 0) };
+        save.Click += (_, _) =>
+        {
+            if (!IsServerOwner) { Show("Only the server's Owner can set up Levels - and you need to be connected to it.", true); return; }
+            var chosen = new List<LevelTier>();
+            foreach (var (_, from, label) in _tierRows)
+            {
+                if (!int.TryParse(from.Text.Trim(), out var level) || level < 1 || level > MostLevel) { Show($"A title starts at a level from 1 to {MostLevel}.", true); from.Focus(); return; }
+                if (label.Text.Trim().Length == 0) { Show("Give each title a name, or remove it.", true); label.Focus(); return; }
+                chosen.Add(new LevelTier { From = level, Name = label.Text.Trim() });
+            }
+
+            var modules = _settings.ServerModules?.Copy() ?? new ServerModulesInfo();
+            modules.Levels = new LevelsInfo
+            {
+                Enabled = on.IsChecked == true,
+                Name = name.Text.Trim().Length > 0 ? name.Text.Trim() : null,
+                Tiers = chosen.OrderBy(t => t.From).ToList(),
+                ExcludedRoles = TickedRoles(excluded),
+            };
+            _settings.ServerModules = modules;
+            SaveSettings();
+            PushServerIdentityAsync();
+            RefreshLevelsIfSetupChanged();
+            Show("Saved.", false);
+        };
+
+        var member = new ComboBox
+        {
+            Style = (Style)FindResource("ModernComboBox"),
+            Width = 240,
+            ItemsSource = _roster.Where(r => r.Key.Length > 0 && !IsLeftOutOfLevels(r.Key))
+                .Select(r => new LevelMemberChoice(r.Key, r.Username)).ToList(),
+        };
+        var memberLevel = new TextBox { Width = 70, Margin = new Thickness(8, 0, 8, 0), ToolTip = $"A level from 1 to {MostLevel}" };
+        var setLevel = new Button { Content = "Set Level" };
+        setLevel.Click += async (_, _) =>
+        {
+            if (member.SelectedItem is not LevelMemberChoice who || !int.TryParse(memberLevel.Text.Trim(), out var level) || level < 1 || level > MostLevel)
+            {
+                Show($"Pick a member and a level from 1 to {MostLevel}.", true);
+                return;
+            }
+            await _chatClient.SetMemberLevelAsync(who.Key, level);
+            Show($"{who.Name} is set to level {level}.", false);
+        };
+        var setRow = new StackPanel { Orientation = Orientation.Horizontal };
+        setRow.Children.Add(member);
+        setRow.Children.Add(memberLevel);
+        setRow.Children.Add(setLevel);
+
+        LevelsPageList.Children.Add(on);
+        LevelsPageList.Children.Add(Label("WHAT A LEVEL IS CALLED"));
+        LevelsPageList.Children.Add(name);
+        LevelsPageList.Children.Add(Label("TITLES - FROM A LEVEL UP"));
+        LevelsPageList.Children.Add(tiers);
+        LevelsPageList.Children.Add(addTier);
+        LevelsPageList.Children.Add(Label("ROLES WITHOUT LEVELS"));
+        LevelsPageList.Children.Add(excluded);
+        LevelsPageList.Children.Add(save);
+        LevelsPageList.Children.Add(Label("SET A MEMBER'S LEVEL"));
+        LevelsPageList.Children.Add(setRow);
+        LevelsPageList.Children.Add(status);
+    }
+
     // ===== MODULES =====
 
     static bool ModuleIncluded(string key) =>

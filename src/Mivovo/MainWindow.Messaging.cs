@@ -87,6 +87,24 @@ public partial class MainWindow
         }));
     }
 
+    /// <summary>The channel or direct message a control belongs to: its own DataContext (a menu item in a row's menu has the row's),
+    /// or else that of the row it sits in.</summary>
+    private static object? MessageItemOf(object sender)
+    {
+        DependencyObject? current = sender as DependencyObject;
+        while (current != null)
+        {
+            if (current is FrameworkElement { DataContext: ChatMessage or DirectMessageInfo } element)
+            {
+                return element.DataContext;
+            }
+
+            current = current is Visual ? VisualTreeHelper.GetParent(current) : LogicalTreeHelper.GetParent(current);
+        }
+
+        return null;
+    }
+
     /// <summary>A quick-pick emoji right above someone's message.</summary>
     private void QuickReaction_Click(object sender, RoutedEventArgs e)
     {
@@ -183,6 +201,30 @@ public partial class MainWindow
                 DmStatusText.Text = "Couldn't react: " + ex.Message;
             }
         }
+    }
+
+    /// <summary>The hover bar's quick reactions: the three emoji used last (the usual ones until there are three), oldest first.</summary>
+    private void InitializeMessageBar()
+    {
+        QuickReactions.Clear();
+        foreach (string emoji in _settings.RecentEmojis.Concat(DefaultQuickReactions).Distinct().Take(DefaultQuickReactions.Length).Reverse())
+        {
+            QuickReactions.Add(new QuickReaction { Emoji = emoji });
+        }
+    }
+
+    /// <summary>Puts the emoji first among the recently used ones, and the quick reactions follow.</summary>
+    private void NoteRecentEmoji(string emoji)
+    {
+        _settings.RecentEmojis.Remove(emoji);
+        _settings.RecentEmojis.Insert(0, emoji);
+        if (_settings.RecentEmojis.Count > MostRecentKept)
+        {
+            _settings.RecentEmojis.RemoveRange(MostRecentKept, _settings.RecentEmojis.Count - MostRecentKept);
+        }
+
+        SaveSettings();
+        InitializeMessageBar();
     }
 
     /// <summary>The hover button turns into a reply: the next message you send is the reply.</summary>
@@ -407,6 +449,20 @@ public partial class MainWindow
                 Margin = new Thickness(2, 4, 0, 0)
             });
         }
+    }
+
+    /// <summary>Nothing searched for, or either text holds what was.</summary>
+    private static bool Match(string search, string first, string second)
+    {
+        return search.Length == 0
+               || first.Contains(search, StringComparison.CurrentCultureIgnoreCase)
+               || second.Contains(search, StringComparison.CurrentCultureIgnoreCase);
+    }
+
+    /// <summary>A channel for talking to MIVOVO itself: its name starts with MIVOVO's own key.</summary>
+    private static bool HasServicePrefix(string channel)
+    {
+        return channel.StartsWith(MivovoKey + ":", StringComparison.OrdinalIgnoreCase);
     }
 
     private void AddForwardHeading(string text)

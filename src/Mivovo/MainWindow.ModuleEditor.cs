@@ -530,4 +530,175 @@ public partial class MainWindow
         modules.Layout[key] = layout;
         _settings.ServerModules = modules;
     }
+
+    /// An icon picture the owner cut, onto the module the editor is open for - in place of
+    /// any preset it wore
+    private void ApplyUploadedModuleIcon(string croppedPath)
+    {
+        if (_moduleBeingEdited is not { } key || !IsServerOwner) return;
+
+        SetModuleIcon(key, null, Convert.ToBase64String(File.ReadAllBytes(MatchModuleIconSize(croppedPath))));
+        SaveSettings();
+        ApplyServerModules();
+        BuildModuleIconPicker(key);
+        PushServerIdentityAsync();
+    }
+
+    /// A copy of an icon picture made ModuleIconCanvas pixels square, the size every module
+    /// icon is kept at - its path
+    private static string MatchModuleIconSize(string path)
+    {
+        if (!TryLoadImage(path, out var image)) return path;
+
+        var fitted = new System.Windows.Media.Imaging.TransformedBitmap(image, new System.Windows.Media.ScaleTransform(
+            (double)ModuleIconCanvas / image.PixelWidth, (double)ModuleIconCanvas / image.PixelHeight));
+        var encoder = new System.Windows.Media.Imaging.PngBitmapEncoder();
+        encoder.Frames.Add(System.Windows.Media.Imaging.BitmapFrame.Create(fitted));
+        var fittedPath = Path.Combine(Path.GetDirectoryName(path)!, Path.GetFileNameWithoutExtension(path) + "_icon.png");
+        using var stream = File.Create(fittedPath);
+        encoder.Save(stream);
+        return fittedPath;
+    }
+
+    // ---------------------------------------------------------------
+    //  The tiles on Org Home and My Home - what each module is, how
+    //  it was laid out, and the order they show in
+    // ---------------------------------------------------------------
+
+    /// What a module key is - its name, where it lives and the sizes it comes in
+    private static ModuleKind KindOf(string key) => ModuleKinds.First(k => k.Key == key);
+
+    /// What was changed about a module: My Home's are kept on this computer, Org Home's come
+    /// with the server
+    private ModuleLayout? LayoutOf(string key) =>
+        (KindOf(key).OnServer ? _settings.ServerModules?.Layout : _settings.HomeModules)?.GetValueOrDefault(key);
+
+    /// The title a module shows - the one it was given, else its standard one
+    private string ModuleTitle(string key) =>
+        LayoutOf(key)?.Title?.Trim() is { Length: > 0 } title ? title : DefaultModuleTitle(key);
+
+    private static string DefaultModuleTitle(string key) => KindOf(key).Name;
+
+    /// The size a module shows at - the one it was given while the module comes in it, else its own
+    private ModuleSize ModuleSizeOf(string key) =>
+        Enum.TryParse<ModuleSize>(LayoutOf(key)?.Size, out var size) && KindOf(key).Sizes.Contains(size)
+            ? size
+            : KindOf(key).DefaultSize;
+
+    private static string SizeLabel(ModuleSize size) => size switch
+    {
+        ModuleSize.Small => "Small - one block",
+        ModuleSize.Medium => "Medium - 2 wide",
+        ModuleSize.Large => "Large - 3 wide, 2 tall",
+        ModuleSize.Wide => "Wide - the whole row",
+        _ => size.ToString(),
+    };
+
+    /// Org Home as the server has it set up: each module shown or hidden (the Trade Hub only once
+    /// the server has sent one), at its size, in its order with the Pics modules among them, and
+    /// every tile filled in again
+    private void ApplyServerModules()
+    {
+        SyncPicsTiles(ServerModuleGrid, PicsPrefix, ServerPics().Select(p => (p.Id, p.Size,
+            p.ImageBase64.Length + ":" + p.ImageBase64.GetHashCode(),
+            (Func<System.Windows.Media.ImageSource?>)(() => EventPictureSource(p.ImageBase64)))).ToList());
+
+        var tiles = ServerModuleGrid.Children.OfType<FrameworkElement>().ToList();
+        foreach (var key in ServerModuleKeys)
+        {
+            var tile = tiles.First(t => Equals(t.Tag, key));
+            var shown = LayoutOf(key) is not { Hidden: true } && (key != TradeHubModule || _trades != null);
+            tile.Visibility = shown ? Visibility.Visible : Visibility.Collapsed;
+            ModuleGrid.SetSize(tile, ModuleSizeOf(key));
+        }
+
+        ServerModuleGrid.Children.Clear();
+        foreach (var key in CurrentModuleOrder())
+            ServerModuleGrid.Children.Add(tiles.First(t => Equals(t.Tag, key)));
+        foreach (var rest in tiles.Where(t => !ServerModuleGrid.Children.Contains(t)))
+            ServerModuleGrid.Children.Add(rest);
+
+        RefreshTreasuryTile();
+        RefreshEventsTile();
+        RefreshSpotlightTile();
+        RefreshLeaderboardTile();
+        RefreshTradeHubTile();
+        RefreshAddPicsButtons();
+    }
+
+    /// My Home as you set it up: each module's title and size, and your Pics modules after them
+    private void ApplyHomeModules()
+    {
+        foreach (var kind in ModuleKinds.Where(k => !k.OnServer))
+            ModuleGrid.SetSize(HomeModuleGrid.Children.OfType<FrameworkElement>().First(t => Equals(t.Tag, kind.Key)), ModuleSizeOf(kind.Key));
+
+        EmojiText.SetLabel(FleetViewTitle, ModuleTitle(FleetViewModule));
+        EmojiText.SetLabel(DailyDriverTitle, ModuleTitle(DailyDriverModule));
+        EmojiText.SetLabel(RecentDmTitle, ModuleTitle("recentdm"));
+        SyncHomePics();
+    }
+
+    /// Org Home's module keys in the order they show: the saved order first, then whatever it
+    /// doesn't name, in the standard order
+    private List<string> CurrentModuleOrder()
+    {
+        var all = ServerModuleKeys.Concat(ServerPics().Select(p => PicsPrefix + p.Id)).ToList();
+        var saved = _settings.ServerModules?.Order ?? [];
+        return saved.Where(all.Contains).Concat(all.Where(k => !saved.Contains(k))).Distinct().ToList();
+    }
+
+    /// Org Home's new order, for everyone - the Owner's to set
+    private void SaveModuleOrder(List<string> order)
+    {
+        if (!IsServerOwner) return;
+
+        var modules = _settings.ServerModules?.Copy() ?? new ServerModulesInfo();
+        modules.Order = order;
+        SaveServerPics(modules);
+    }
+
+    /// The Owner drags an Org Home tile onto another to put it in that one's place, and the new
+    /// order is saved for everyone. A drag is no click, so the tile's own click stays away
+    private void InitializeModuleDragging()
+    {
+        Point? pressedAt = null;
+        ServerModuleGrid.AllowDrop = true;
+        ServerModuleGrid.PreviewMouseLeftButtonDown += (_, e) =>
+        {
+            pressedAt = e.GetPosition(ServerModuleGrid);
+            _moduleDragged = false;
+        };
+        ServerModuleGrid.PreviewMouseMove += (_, e) =>
+        {
+            if (pressedAt is not { } start || e.LeftButton != System.Windows.Input.MouseButtonState.Pressed || !IsServerOwner) return;
+            var moved = e.GetPosition(ServerModuleGrid) - start;
+            if (Math.Abs(moved.X) < SystemParameters.MinimumHorizontalDragDistance
+                && Math.Abs(moved.Y) < SystemParameters.MinimumVerticalDragDistance) return;
+
+            pressedAt = null;
+            if (TileUnder(e.OriginalSource) is not { Tag: string key }) return;
+            _moduleDragged = true;
+            DragDrop.DoDragDrop(ServerModuleGrid, new ModuleDragData(key), DragDropEffects.Move);
+        };
+        ServerModuleGrid.Drop += (_, e) =>
+        {
+            if (e.Data.GetData(typeof(ModuleDragData)) is not ModuleDragData dragged
+                || TileUnder(e.OriginalSource) is not { Tag: string target } || target == dragged.Key) return;
+
+            var order = CurrentModuleOrder();
+            var to = order.IndexOf(target);
+            if (to < 0 || !order.Remove(dragged.Key)) return;
+            order.Insert(to, dragged.Key);
+            SaveModuleOrder(order);
+        };
+
+        // The tile something on Org Home belongs to: the grid's own child it sits in
+        FrameworkElement? TileUnder(object source)
+        {
+            for (var at = source as DependencyObject; at != null;
+                 at = at is System.Windows.Media.Visual ? System.Windows.Media.VisualTreeHelper.GetParent(at) : LogicalTreeHelper.GetParent(at))
+                if (at is FrameworkElement { Parent: ModuleGrid } tile) return tile;
+            return null;
+        }
+    }
 }

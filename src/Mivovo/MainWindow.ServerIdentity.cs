@@ -817,6 +817,18 @@ public partial class MainWindow
         });
     }
 
+    /// <summary>A moderator put us out of this server: leave it as Leave does, then say so.</summary>
+    private void OnKicked(string why)
+    {
+        Dispatcher.InvokeAsync(async () =>
+        {
+            await LeaveVoiceIfNeededAsync();
+            _chatClient.Disconnect();
+            MessageBox.Show(string.IsNullOrWhiteSpace(why) ? "You were removed from this server." : why,
+                "MIVOVO", MessageBoxButton.OK, MessageBoxImage.Information);
+        });
+    }
+
     private void OnVoiceSessionReceived(uint sessionId, byte[] key, int generation)
     {
         Dispatcher.BeginInvoke(() =>

@@ -178,6 +178,15 @@ public partial class MainWindow
         PushServerIdentityAsync();
     }
 
+    // The treasury tile: its title, its icon (an uploaded one over the built-in) and the org's funds.
+    private void RefreshTreasuryTile()
+    {
+        EmojiText.SetLabel(TreasuryTitle, ModuleTitle(MainWindow.TreasuryModule));
+        var path = _settings.TreasuryIconImagePath;
+        TreasuryIconImage.Source = path != null && TryLoadImage(path, out var icon) ? icon : ModuleIconSource(MainWindow.TreasuryModule);
+        TreasuryAmountText.Text = _settings.TreasuryAmount is { } pot ? pot.ToString("N0", CultureInfo.InvariantCulture) + " aUEC" : "—";
+    }
+
     private void OpenModuleEditor(string moduleKey)
     {
         var kind = MainWindow.KindOf(moduleKey);
@@ -443,6 +452,14 @@ public partial class MainWindow
 
         ModuleEditorOverlay.Visibility = Visibility.Collapsed;
         _moduleBeingEdited = null;
+    }
+
+    // My Home's account side: the greeting, your trades and the sponsor tile.
+    private void InitializeUserHome()
+    {
+        UserHomeGreeting.Text = "Welcome, " + _settings.Username;
+        InitializeMyTrades();
+        InitializeAds();
     }
 
     // Whenever My Home comes into view the trades list is refreshed, and a 5-minute timer keeps it

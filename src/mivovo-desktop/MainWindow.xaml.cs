@@ -309,6 +309,25 @@ public partial class MainWindow : Window
         ServerFleetGroundCount.Text = groundTotal.ToString("N0", CultureInfo.InvariantCulture);
     }
 
+    // The org's ships and vehicles in columns, the most first, and the count pills above them.
+    private void LayoutServerFleet()
+    {
+        RefreshServerFleetCounts();
+        ServerFleetColumns.Children.Clear();
+        foreach (var (ship, count) in _serverFleet)
+        {
+            ServerFleetColumns.Children.Add(new TextBlock
+            {
+                Text = count.ToString(CultureInfo.InvariantCulture) + " × " + ship,
+                FontSize = 13, Margin = new Thickness(0, 2, 0, 2),
+            });
+        }
+    }
+
+    // The fleet tile is titled after the org.
+    private void RefreshServerFleetTile(string serverName)
+        => EmojiText.SetLabel(ServerFleetTitle, serverName + " Fleet");
+
     private void ResetOrgFleet()
     {
         _serverFleet = ExampleOrgFleet.OrderByDescending(f => f.Count).ThenBy(f => f.Ship).ToList();

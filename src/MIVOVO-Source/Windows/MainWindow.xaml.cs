@@ -44,6 +44,89 @@ public partial class MainWindow : Window
             && _chatClient.IsConnected && Can("ManageRoles");
     }
 
+    /// <summary>
+    /// A role you may change, with Manage Roles on a server that has roles: one below your own,
+    /// and the Owner role's look for the Owner.
+    /// </summary>
+    private bool CanEditRole(RoleInfo role) =>
+        ServerHasEditableRoles && _chatClient.IsConnected && Can("ManageRoles")
+        && (role.Id == OwnerRoleId ? MyRoleId == OwnerRoleId : AmAbove(role.Id));
+
+    /// <summary>One switch per permission in the role editor, each carrying its key.</summary>
+    private void BuildPermissionChecks()
+    {
+        foreach ((string key, string title, string detail) in RolePermissions.All)
+        {
+            var box = new CheckBox { Content = title, ToolTip = detail, Tag = key };
+            box.Click += (_, _) => MarkRoleEdited();
+            RolePermissionsPanel.Children.Add(box);
+        }
+    }
+
+    /// <summary>
+    /// The role list and the role open in the editor: a role just made opens, a save that landed
+    /// says so, and changes not saved yet stay as they are.
+    /// </summary>
+    private void RefreshRolesEditor()
+    {
+        _loadingRoleEditor = true;
+        RoleList.GetBindingExpression(ItemsControl.ItemsSourceProperty)?.UpdateTarget();
+        List<RoleInfo> roles = RoleList.Items.OfType<RoleInfo>().ToList();
+        if (_pendingNewRoleName != null && roles.FirstOrDefault(r => r.Name == _pendingNewRoleName) is { } made)
+        {
+            _pendingNewRoleName = null;
+            _selectedRoleId = made.Id;
+            _roleEditorDirty = false;
+        }
+
+        RoleInfo? role = roles.FirstOrDefault(r => r.Id == _selectedRoleId) ?? roles.FirstOrDefault(CanEditRole) ?? roles.FirstOrDefault();
+        _selectedRoleId = role?.Id;
+        RoleList.SelectedItem = role;
+        if (_roleSavePending)
+        {
+            _roleSavePending = false;
+            RoleEditorStatusText.Foreground = Brushes.LightGreen;
+            RoleEditorStatusText.Text = "Saved.";
+        }
+
+        if (role != null && !_roleEditorDirty)
+        {
+            RoleNameTextBox.Text = role.Name;
+            _roleColor = role.Color;
+            _roleIconEmoji = role.IconEmoji;
+            _roleIconImage = role.IconImage;
+            foreach (CheckBox box in RolePermissionsPanel.Children.OfType<CheckBox>())
+                box.IsChecked = role.Permissions.Contains((string)box.Tag);
+            ShowRoleLook();
+        }
+
+        bool canEdit = role != null && CanEditRole(role);
+        RoleNameTextBox.IsEnabled = RoleColorButton.IsEnabled = canEdit;
+        foreach (CheckBox box in RolePermissionsPanel.Children.OfType<CheckBox>())
+            box.IsEnabled = canEdit && role!.Id != OwnerRoleId && Can((string)box.Tag);
+        _loadingRoleEditor = false;
+        RefreshRoleButtons();
+    }
+
+    /// <summary>Choosing a role in the list opens it in the editor.</summary>
+    private void RoleList_SelectionChanged(object sender, SelectionChangedEventArgs e)
+    {
+        if (_loadingRoleEditor || RoleList.SelectedItem is not RoleInfo role) return;
+        _selectedRoleId = role.Id;
+        _roleEditorDirty = false;
+        RoleEditorStatusText.Text = "";
+        RefreshRolesEditor();
+    }
+
+    /// <summary>The colour and the icon the role is being given, as the editor shows them.</summary>
+    private void ShowRoleLook()
+    {
+        RoleColorSwatch.Background = RoleLook.Brush(_roleColor);
+        RoleIconPreview.Child = RoleLook.Icon(_roleIconEmoji, _roleIconImage) is { } icon
+            ? new Image { Source = icon, Margin = new Thickness(4) }
+            : null;
+    }
+
     private void RoleNameTextBox_TextChanged(object sender, TextChangedEventArgs e) => MarkRoleEdited();
 
     private void MarkRoleEdited()

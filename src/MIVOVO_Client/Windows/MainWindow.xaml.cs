@@ -59,6 +59,7 @@ public partial class MainWindow : Window
     private static readonly TimeSpan DmFileChunkTimeout = TimeSpan.FromSeconds(60);
 
     private static readonly TimeSpan DmPictureTimeout = TimeSpan.FromMinutes(2);
+
     private const int MostSearchResults = 80;   // emoji found by a search; also the most of a message quoted back
     private const int MostRecentKept = 32;      // recently used emoji kept
 
@@ -76,6 +77,7 @@ public partial class MainWindow : Window
         new FeedShowChoice("top-week", "Top of the week (once a week)"),
         new FeedShowChoice("flair", "Only posts with a flair…"),
     ];
+
     private const int MostFeeds = 10;
 
     private static readonly Brush StatusNeutralBrush = MakeFrozenBrush(155, 162, 177);
@@ -98,7 +100,8 @@ public partial class MainWindow : Window
         new LevelTier { From = 10, Name = "Veteran" },
         new LevelTier { From = 20, Name = "Warlord" },
     ];
-    private const int MostLevel = 100;   // also the most a volume goes to, in percent, before the boost
+
+    private const int MostLevel = 100;   // also a volume at its usual loudness, in percent
 
     private static readonly string[] DefaultQuickReactions = ["👍", "😂", "❤\uFE0F"];
 
@@ -111,6 +114,7 @@ public partial class MainWindow : Window
         () => QuestionMark(WpfColor.FromRgb(255, 177, 59)));
     private static readonly EventAnswer AnswerDown = new("declined", "Can't make it", WpfColor.FromRgb(255, 75, 62),
         () => Thumb(WpfColor.FromRgb(255, 75, 62), true));
+
     private const string ThumbPath = "M1,21 H5 V9 H1 Z M23,10 C23,8.9 22.1,8 21,8 H14.69 L15.64,3.43 L15.67,3.11 C15.67,2.7 15.5,2.32 15.23,2.05 L14.17,1 L7.59,7.59 C7.22,7.95 7,8.45 7,9 V19 C7,20.1 7.9,21 9,21 H18 C18.83,21 19.54,20.5 19.84,19.78 L22.86,12.73 C22.95,12.5 23,12.26 23,12 V10 Z";
     private const int MostEvents = 20;
     private const int MostEventPictureBytes = 256 * 1024;
@@ -174,6 +178,7 @@ public partial class MainWindow : Window
         new FleetCount("Polaris", 1),
         new FleetCount("Corsair", 2),
     ];
+
     private const int MostOfOneShip = 99;
     private const double FleetTileWidth = ModuleGrid.SmallWidth;
 
@@ -183,6 +188,7 @@ public partial class MainWindow : Window
         ("Tall", "Medium - 1 wide, 2 tall", ModuleSize.Tall),
         ("Square", "Large - 2 wide, 2 tall", ModuleSize.Square),
     ];
+
     private const string PicsPrefix = "pics:";         // a Pics module's key on Org Home, before its id
     private const string HomePicsPrefix = "homepics:"; // and on My Home
     private const int MostPicsBase64 = 1_000_000;
@@ -192,6 +198,7 @@ public partial class MainWindow : Window
 
     private static readonly string[] TradeKindChoices = ["Selling and buying", "Selling (WTS)", "Buying (WTB)"];
     private static readonly string[] TradeSortChoices = ["Newest first", "Price: low to high", "Price: high to low", "Best reputation"];
+
     private const string AllCategories = "All categories";
 
     private static readonly TimeSpan RailUnreadInterval = TimeSpan.FromSeconds(30);
@@ -227,7 +234,7 @@ public partial class MainWindow : Window
     private const string LockGlyph = "🔒";
     private const string ChannelDragFormat = "MIVOVO.Channel";
 
-    private static bool IsFriendNamed(FriendInfo f, string name)
+    private static bool IsFriend(FriendInfo f, string name)
         => string.Equals(f.Username, name, StringComparison.OrdinalIgnoreCase);
 
     private static TextBlock WrappedText(string text, Brush colour, double size = 14, FontWeight? weight = null, double top = 10)
@@ -255,7 +262,7 @@ public partial class MainWindow : Window
     private bool IsServerOwner => _chatClient.IsConnected && MyRoleId == OwnerRoleId;
 
     /// <summary>The roles in the role editor: the Owner's above the rest.</summary>
-    private List<RoleInfo> EditorRoles => [OwnerRole, .. CurrentRoles];
+    public List<RoleInfo> EditorRoles => [OwnerRole, .. CurrentRoles];
 
     private string MyAccount => _accountUsername;
     private string? MyKey => _myMemberKey;

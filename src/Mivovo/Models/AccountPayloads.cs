@@ -55,6 +55,9 @@ public class MyServerInfo
     public string? IconImageBase64 { get; set; }
     /// <summary>How many are in its voice channels.</summary>
     public int InVoice { get; set; }
+    /// <summary>Chat I haven't read in its text channels, and how many of those messages mention me.</summary>
+    public bool Unread { get; set; }
+    public int Mentions { get; set; }
 }
 
 /// <summary>The answer to <c>create_server</c>.</summary>

@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
+using System.Runtime.CompilerServices;
 
 namespace Mivovo.Models;
 
@@ -8,13 +10,20 @@ namespace Mivovo.Models;
 /// or a reply whose payload travels as JSON in <see cref="Text"/>. It is also
 /// the row shown in a channel; the view half is in ChatMessage.View.cs.
 /// </summary>
-public partial class ChatMessage
+public partial class ChatMessage : INotifyPropertyChanged
 {
+    public event PropertyChangedEventHandler? PropertyChanged;
+
+    // An edit or a name colour changes these on a message already shown, so they say so.
+    private string _text = "";
+    private string _color = "";
+    private DateTime? _editedAt;
+
     public string Type { get; set; } = "";
     public string Channel { get; set; } = "";
     public string User { get; set; } = "";
-    public string Text { get; set; } = "";
-    public string Color { get; set; } = "";
+    public string Text { get => _text; set => Set(ref _text, value); }
+    public string Color { get => _color; set => Set(ref _color, value); }
     public DateTime Time { get; set; }
     /// <summary>Who or what a request is aimed at: a member key, an event id, "voice-only".</summary>
     public string? Target { get; set; }
@@ -32,9 +41,16 @@ public partial class ChatMessage
     public List<string>? Mentions { get; set; }
     public List<ReactionPayload>? Reactions { get; set; }
     public PictureInfo? Image { get; set; }
-    public DateTime? EditedAt { get; set; }
+    public DateTime? EditedAt { get => _editedAt; set => Set(ref _editedAt, value); }
     /// <summary>Received: the seq of the message this one answers.</summary>
     public long? ReplyTo { get; set; }
+
+    private void Set<T>(ref T field, T value, [CallerMemberName] string name = "")
+    {
+        if (Equals(field, value)) return;
+        field = value;
+        PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(name));
+    }
 }
 
 /// <summary>One emoji on a channel message and the member keys that reacted with it.</summary>

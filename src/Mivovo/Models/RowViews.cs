@@ -18,6 +18,17 @@ public class MemberRowView : INotifyPropertyChanged
     public string DisplayText { get; set; } = "";
     public string RoleId { get; set; } = "";
     public bool IsYou { get; set; }
+    /// <summary>Their role's name, as the server's roles call it.</summary>
+    public string RoleName { get; set; } = "";
+    public Brush NameBrush { get; set; } = Brushes.White;
+    public Brush AvatarBrush { get; set; } = Brushes.Gray;
+    public System.Windows.Visibility InitialVisibility { get; set; }
+    /// <summary>First letter for the round photo placeholder - "?" when there is no name to show.</summary>
+    public string Initial => string.IsNullOrEmpty(DisplayText) ? "?" : DisplayText.Substring(0, 1).ToUpperInvariant();
+
+    private bool _hasMail;
+    /// <summary>They sent a direct message not read yet: the mail mark shows.</summary>
+    public bool HasMail { get => _hasMail; set => Set(ref _hasMail, value); }
 
     private string? _levelText;
     private Brush _levelBrush = Brushes.Transparent;
@@ -45,13 +56,20 @@ public class RecentServerView : INotifyPropertyChanged
     public string ServerId { get; set; } = "";
     public string Host { get; set; } = "";
     public int Port { get; set; }
+    public string Name { get; set; } = "";
+    /// <summary>First letter, shown while there is no icon.</summary>
+    public string Initial => string.IsNullOrEmpty(Name) ? "?" : Name.Substring(0, 1).ToUpperInvariant();
+    public ImageSource? IconSource { get; set; }
 
     private bool _isCurrent;
     private int _inVoice;
+    private bool _hasUnread;
     /// <summary>The server this window is connected to.</summary>
     public bool IsCurrent { get => _isCurrent; set => Set(ref _isCurrent, value); }
     /// <summary>How many are in its voice channels.</summary>
     public int InVoice { get => _inVoice; set => Set(ref _inVoice, value); }
+    /// <summary>Something new in its text channels.</summary>
+    public bool HasUnread { get => _hasUnread; set => Set(ref _hasUnread, value); }
 
     private void Set<T>(ref T field, T value, [CallerMemberName] string name = "")
     {

@@ -28,11 +28,11 @@ namespace Mivovo
         private readonly Dictionary<string, (string Version, GifPlayer.Frames Frames)> _adPictures = new(StringComparer.Ordinal); // the images you lay onto a live ad
         private AdsPayload? _ads;                     // the ads the account server last gave; null before it has answered
         private AdItem? _showingAd;                   // the ad on screen
-        private int _adIndex;                        // where the ad on screen is in the list
+        private int _adIndex;                         // where the ad on screen is in the list
         private bool _adsLoading;
         private DispatcherTimer? _adsRefreshTimer;
         private DispatcherTimer? _adsRotateTimer;
-        private DispatcherTimer? _adViewTimer;       // counts a view once an ad has been on screen long enough
+        private DispatcherTimer? _adViewTimer;        // counts a view once an ad has been on screen long enough
         private readonly System.Collections.ObjectModel.ObservableCollection<BlockedUserInfo> _blockedUsers = new();
         private readonly System.Collections.Generic.HashSet<string> _cardBacksAsked = new(System.StringComparer.OrdinalIgnoreCase);
         private DateTime _cardBacksAskedUtc = DateTime.MinValue;
@@ -548,6 +548,59 @@ namespace Mivovo
             ShowOnlyView(ChatView);
             UpdateUnread();       // reading it puts the count down
             FocusTypingBox(MessageTextBox);
+        }
+
+        // ---------- unread ----------
+        /// Asks the MIVOVO service now and then how much is unread on each of your servers, for the rail.
+        private void InitializeUnread()
+        {
+            _railUnreadTimer = new DispatcherTimer { Interval = RailUnreadInterval };
+            _railUnreadTimer.Tick += (_, _) => _ = SyncMyServersAsync();
+            _railUnreadTimer.Start();
+        }
+
+        /// The channel on screen is read: the server is told how far, so it counts as read everywhere.
+        /// Then the channel rows show what is still unread.
+        private void UpdateUnread()
+        {
+            if (ChatView.Visibility == Visibility.Visible)
+            {
+                var upTo = _read.MarkSeen(_currentTextChannel, _allMessages);
+                if (upTo > 0) _ = _chatClient.MarkReadAsync(_currentTextChannel, upTo);
+            }
+            RefreshUnreadMarkers();
+        }
+
+        /// Where you have read to on this server, from the server.
+        private void OnReadStateReceived(ReadStatePayload state, int generation)
+        {
+            Dispatcher.BeginInvoke(() =>
+            {
+                if (generation != _chatClient.CurrentGeneration) return;
+                _read.Apply(state);
+                UpdateUnread();
+            });
+        }
+
+        /// Another server's read state is not this one's: nothing counts as unread until it says.
+        private void ForgetReadState()
+        {
+            _read.Reset();
+            RefreshUnreadMarkers();
+        }
+
+        /// A text channel got a new name: its messages, how far it was read and being in it go with it.
+        private void OnChannelRenamed(string oldName, string newName, int generation)
+        {
+            Dispatcher.BeginInvoke(() =>
+            {
+                if (generation != _chatClient.CurrentGeneration) return;
+                _read.RenameChannel(oldName, newName);
+                foreach (var message in _allMessages.Where(m => m.Channel == oldName)) message.Channel = newName;
+                if (_currentTextChannel != oldName) return;
+                _currentTextChannel = newName;
+                RefreshChannelTitle();
+            });
         }
 
     }

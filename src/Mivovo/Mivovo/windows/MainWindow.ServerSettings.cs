@@ -162,6 +162,16 @@ namespace Mivovo
             if (!_choosingPushToTalkKey) PushToTalkKeyText.Text = keyName;
         }
 
+        /// <summary>
+        /// Lights Mute and Deafen in your panel while they're on, and Push-to-Talk while it's in use.
+        /// </summary>
+        private void RefreshUserPanelButtons()
+        {
+            MuteButton.Background = _muted ? PanelButtonOn : PanelButtonOff;
+            DeafenButton.Background = _deafened ? PanelButtonOn : PanelButtonOff;
+            PushToTalkButton.Background = _pushToTalk ? PanelTileActive : PanelTileNormal;
+        }
+
         private void PushToTalk_Click(object sender, RoutedEventArgs e)
         {
             SetPushToTalkEnabled(!_pushToTalk);
@@ -330,6 +340,20 @@ namespace Mivovo
                 if (!string.IsNullOrEmpty(server.ServerId)) _railVoice[server.ServerId] = server.InVoice;
             foreach (var view in _serverRail) ApplyRailVoice(view);
         }
+
+        /// <summary>
+        /// Keeps each joined server's unread chat as the MIVOVO service counts it, so the rail
+        /// marks a server with something new without having to switch to it.
+        /// </summary>
+        private void RememberRailUnread(IEnumerable<MyServerInfo> servers)
+        {
+            _railUnread.Clear();
+            foreach (var server in servers)
+                if (!string.IsNullOrEmpty(server.ServerId)) _railUnread[server.ServerId] = (server.Unread, server.Mentions);
+            foreach (var view in _serverRail) view.HasUnread = RailHasUnread(view.ServerId);
+        }
+        private bool RailHasUnread(string serverId) =>
+            _railUnread.TryGetValue(serverId, out var unread) && (unread.Text || unread.Total > 0);
         private void ShowCurrentServerVoice(Dictionary<string, List<VoiceParticipant>>? state)
         {
             _currentServerInVoice = state == null ? 0 : CountInVoice(state);
@@ -402,6 +426,16 @@ namespace Mivovo
             ApplyServerModules();
             if (ServerSettingsOverlay.Visibility == Visibility.Visible) RefreshServerSettingsAccess();
         }
+
+        /// <summary>
+        /// What the server settings offer your role: the soundboard tab, and what the role editor
+        /// lets you change.
+        /// </summary>
+        private void RefreshServerSettingsAccess()
+        {
+            RefreshSoundboardSettingsTab();
+            RefreshRolesEditor();
+        }
         private void OnRosterReceived(List<UserRoleInfo> roster)
         {
             Dispatcher.BeginInvoke(() =>
@@ -410,6 +444,44 @@ namespace Mivovo
                 ApplyMyRole();
                 RebuildMembersList();
             });
+        }
+
+        /// <summary>
+        /// The members list from the roster: online first, then by role, then by name - each row
+        /// with its picture, its name in its colour (dimmed when offline), its role and its level.
+        /// </summary>
+        private void RebuildMembersList()
+        {
+            var roles = EditorRoles;
+            _members.Clear();
+            foreach (var entry in _roster
+                         .OrderByDescending(r => r.Online)
+                         .ThenBy(r => RankOf(RoleIdOf(r)))
+                         .ThenBy(r => r.Username, StringComparer.CurrentCultureIgnoreCase))
+            {
+                var isYou = _myMemberKey != null
+                    ? entry.Key == _myMemberKey
+                    : string.Equals(entry.Username, _chatClient.Username, StringComparison.OrdinalIgnoreCase);
+                var hex = isYou ? _settings.NameColor : _remoteNameColors.GetValueOrDefault(entry.Username);
+                var hasPicture = TryResolveAvatarBrush(entry.Username, out var avatar);
+                var row = new MemberRowView
+                {
+                    Key = entry.Key,
+                    Username = entry.Username,
+                    Account = entry.Account,
+                    DisplayText = entry.Username,
+                    RoleId = RoleIdOf(entry),
+                    RoleName = roles.FirstOrDefault(r => r.Id == RoleIdOf(entry))?.Name ?? entry.Role,
+                    IsYou = isYou,
+                    NameBrush = StatusLook.Normal(entry.Status, entry.Online) == StatusLook.Offline ? StatusLook.DimName
+                        : hex == null ? Brushes.White : SafeBrush(hex),
+                    AvatarBrush = avatar,
+                    InitialVisibility = hasPicture ? Visibility.Collapsed : Visibility.Visible,
+                };
+                ApplyLevel(row);
+                _members.Add(row);
+            }
+            RefreshMailMarks();
         }
         private void OnOwnMembershipReceived(OwnMembershipPayload own, int generation)
         {
@@ -442,6 +514,25 @@ namespace Mivovo
                 RebuildMembersList();
                 RefreshIdentityEditVisibility();
                 RefreshRolesEditor();
+            });
+        }
+
+        /// <summary>
+        /// The server refused something: a role being saved says so under the role, anything
+        /// else in a box.
+        /// </summary>
+        private void OnPermissionDenied(string why)
+        {
+            Dispatcher.BeginInvoke(() =>
+            {
+                if (_roleSavePending)
+                {
+                    _roleSavePending = false;
+                    RoleEditorStatusText.Foreground = Brushes.IndianRed;
+                    RoleEditorStatusText.Text = why;
+                    return;
+                }
+                MessageBox.Show(why, "MIVOVO", MessageBoxButton.OK, MessageBoxImage.Information);
             });
         }
         private void ForgetOwnMembership()

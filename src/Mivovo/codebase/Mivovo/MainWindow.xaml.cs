@@ -131,6 +131,46 @@ namespace Mivovo
             }
         }
 
+        /// <summary>
+        /// Sent by this member, by its member key on this server.
+        /// </summary>
+        private bool IsMine(ChatMessage message) => ReadTracker.IsFrom(message, _myMemberKey ?? "");
+
+        /// <summary>
+        /// Marks a message that speaks to this member - by name or to everyone.
+        /// </summary>
+        private void FlagMention(ChatMessage message) =>
+            message.MentionsMe = ReadTracker.IsMentionOf(message, _myMemberKey ?? "");
+
+        /// <summary>
+        /// The quote of the message this one answers, when that one is here, and its reactions.
+        /// </summary>
+        private void ShowMessageExtras(ChatMessage message)
+        {
+            if (message.ReplyTo is { } seq && FindMessage(message.Channel, seq) is { } quoted)
+                message.Extras.SetReply(IsMine(quoted) ? "You" : quoted.User, quoted.Text, quoted.Image != null);
+            ShowReactions(message);
+        }
+
+        private bool ChatIsAtBottom() => _chatScroll.Stuck;
+
+        /// <summary>
+        /// Once the new rows are laid out, so the end it scrolls to is the real one.
+        /// </summary>
+        private void ScrollChatToBottomSoon() =>
+            Dispatcher.BeginInvoke(new Action(_chatScroll.ToBottom), System.Windows.Threading.DispatcherPriority.Loaded);
+
+        /// <summary>
+        /// After a message is in: its sound, unless the channel is in front of you, and the unread counts.
+        /// </summary>
+        private void OnChatMessageArrived(ChatMessage message)
+        {
+            bool looking = message.Channel == _currentTextChannel && ChatView.Visibility == Visibility.Visible
+                           && IsActive && WindowState != WindowState.Minimized;
+            MaybePlayChannelMessageSound(message, looking);
+            UpdateUnread();
+        }
+
         // === Top bar ===
 
         private void RefreshConnectionText()
@@ -281,6 +321,37 @@ namespace Mivovo
             _settings.DailyDriverImagePath = null;
             SaveSettings();
             RefreshDailyDriverTile();
+        }
+
+        /// <summary>
+        /// Shows the saved Fleet View picture behind its tile, or none.
+        /// </summary>
+        private void RefreshFleetTile()
+        {
+            string path = _settings.FleetTileImagePath;
+            FleetViewPicture.Background = path != null && TryLoadImage(path, out var bitmap)
+                ? new ImageBrush(bitmap) { Stretch = Stretch.UniformToFill }
+                : null;
+
+            // If the editor is open on this module, its Remove button should match too
+            if (_moduleBeingEdited == FleetViewModule)
+                FleetViewRemovePictureButton.IsEnabled = path != null;
+        }
+
+        /// <summary>
+        /// The module editor's Remove picture button: clears the picture of the tile it is open on.
+        /// </summary>
+        private void ModuleEditorRemovePicture_Click(object sender, RoutedEventArgs e)
+        {
+            if (_moduleBeingEdited == DailyDriverModule)
+            {
+                RemoveDailyDriverPicture();
+                return;
+            }
+
+            _settings.FleetTileImagePath = null;
+            SaveSettings();
+            RefreshFleetTile();
         }
 
         // === Today's Mivovo page ===
@@ -712,6 +783,23 @@ namespace Mivovo
         }
 
         /// <summary>
+        /// My Home's Most Recent Direct Message tile: whose conversation had the last word, and
+        /// when. A click on it opens that conversation.
+        /// </summary>
+        private void RefreshRecentDmTile()
+        {
+            var latest = _dmConversations.MaxBy(c => c.LastMessageAtUtc);
+            RecentDmTile.DataContext = latest;
+            RecentDmTile.Cursor = latest != null ? Cursors.Hand : null;
+            EmojiText.SetLabel(RecentDmText, latest == null
+                ? "No direct messages yet."
+                : (latest.LastMessageFromMe ? "You wrote to " : "From ")
+                  + (latest.DisplayName.Length > 0 ? latest.DisplayName : latest.Username)
+                  + " · " + latest.LastMessageAtUtc.ToLocalTime().ToString("MMM d, h:mm tt")
+                  + (latest.HasUnread ? " · new" : ""));
+        }
+
+        /// <summary>
         /// Pulls the account's conversations from the service and fills the Direct Messages
         /// page.
         /// </summary>
@@ -759,6 +847,40 @@ namespace Mivovo
             {
                 // Quiet on purpose: a server still starting up, or a network blip.
             }
+        }
+
+        private void InitializeNotices()
+        {
+            NoticesList.ItemsSource = _notices;
+            RefreshNotices();
+        }
+
+        /// <summary>
+        /// The notices under Notifications: one per person whose direct messages you haven't read,
+        /// oldest first, except the conversation you have open. "Nothing new" only shows when there
+        /// are no notices, friend requests or server invites at all.
+        /// </summary>
+        private void RefreshNotices()
+        {
+            _notices.Clear();
+            foreach (var conversation in _dmConversations.Where(c => c.HasUnread && !IsOpenDmConversation(c)).OrderBy(c => c.LastMessageAtUtc))
+            {
+                _notices.Add(new NoticeItem
+                {
+                    Text = conversation.DisplayName + " sent you a message",
+                    Tip = "Open your conversation with " + conversation.DisplayName,
+                    Open = () => OpenDmConversationAsync(conversation.Username, conversation.DisplayName)
+                });
+            }
+            NoNotificationsText.Visibility = _notices.Count == 0 && _incomingRequests.Count == 0 && _incomingServerInvites.Count == 0
+                ? Visibility.Visible
+                : Visibility.Collapsed;
+        }
+
+        private async void Notice_Click(object sender, MouseButtonEventArgs e)
+        {
+            if ((sender as FrameworkElement)?.DataContext is NoticeItem notice)
+                await notice.Open();
         }
     }
 }

@@ -70,6 +70,14 @@ public partial class MainWindow
         EmojiText.SetLabel(ChatChannelTitle, $"{TextChannelGlyph(_currentTextChannel)} {_currentTextChannel}");
     }
 
+    /// <summary>The message box and Send work only where your role may write: connected, with Send Messages, in a channel not read-only.</summary>
+    private void RefreshMessageBoxPermission()
+    {
+        bool mayWrite = _chatClient.IsConnected && Can("SendMessages") && !IsReadOnlyChannel(_currentTextChannel);
+        MessageTextBox.IsEnabled = mayWrite;
+        SendButton.IsEnabled = mayWrite;
+    }
+
     private void RefreshChannelLocks()
     {
         RefreshUnreadMarkers();
@@ -100,6 +108,45 @@ public partial class MainWindow
         if (sender is Button row)
         {
             _voiceChannelRows.Remove(row);
+        }
+    }
+
+    private void TextChannelRow_Loaded(object sender, RoutedEventArgs e)
+    {
+        if (sender is Button row && _textChannelRows.Add(row))
+        {
+            RefreshUnreadMarkers();
+        }
+    }
+
+    /// <summary>
+    /// Paints each text channel row: its glyph, bold while it has chat you haven't read, and the
+    /// count of those messages that mention you.
+    /// </summary>
+    private void RefreshUnreadMarkers()
+    {
+        _textChannelRows.RemoveWhere(row => !row.IsLoaded);
+        foreach (var row in _textChannelRows)
+        {
+            if (row.Tag is not string name || row.Content is not Panel panel)
+            {
+                continue;
+            }
+
+            var (unread, mentions) = _read.Unread(name, _allMessages, MyKey ?? "");
+            row.FontWeight = unread ? FontWeights.Bold : FontWeights.Normal;
+            foreach (var mark in panel.Children.OfType<TextBlock>())
+            {
+                if (mark.Tag as string == "glyph")
+                {
+                    mark.Text = TextChannelGlyph(name);
+                }
+                else if (mark.Tag as string == "unread")
+                {
+                    mark.Text = mentions.ToString();
+                    mark.Visibility = mentions > 0 ? Visibility.Visible : Visibility.Collapsed;
+                }
+            }
         }
     }
 
@@ -220,7 +267,7 @@ public partial class MainWindow
 
         _channelAccess.TryGetValue(AccessKey(kind, channel), out var stored);
 
-        return SameRule(chosen.ViewRoles, stored?.ViewRoles) && SameRule(chosen.PostRoles, stored?.PostRoles)
+        return SameItems(chosen.ViewRoles, stored?.ViewRoles) && SameItems(chosen.PostRoles, stored?.PostRoles)
             ? null
             : chosen;
     }

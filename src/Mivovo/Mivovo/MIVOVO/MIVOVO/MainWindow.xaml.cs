@@ -364,6 +364,63 @@ public partial class MainWindow : Window
         await PointSoundAtThisServerAsync();
     }
 
+    /// <summary>
+    /// Leaves the voice channel you're in, if any: the server is told, the microphone stops
+    /// and the voice page empties. Voice kept on another server is put down the same way.
+    /// </summary>
+    private async Task LeaveVoiceIfNeededAsync()
+    {
+        if (_voiceKeeper != null)
+        {
+            await EndAwayVoiceAsync(playSound: true);
+            return;
+        }
+        if (_currentVoiceChannel == null) return;
+
+        StopAllStreams();
+        if (_chatClient.IsConnected)
+        {
+            try { await _chatClient.LeaveVoiceChannelAsync(); } catch { }
+        }
+        Mivovo.Services.SoundEffects.PlayLeave(_audioClient.OutputDeviceNumber);
+
+        _audioClient.CurrentChannel = null;
+        _audioClient.StopCapture();
+        SaveLearntMicGain();
+
+        _currentVoiceChannel = null;
+        _voiceParticipants.Clear();
+        _lastVoiceParticipants = new List<VoiceParticipant>();
+        RefreshShareButtons();
+        RefreshVoiceBar();
+        RefreshConnectionText();
+    }
+
+    /// <summary>
+    /// The bar at the foot of the channels: the voice channel you're in (and the push-to-talk
+    /// state), or nothing - which hides it - when you're in none.
+    /// </summary>
+    private void RefreshVoiceBar()
+    {
+        if (_currentVoiceChannel == null) VoiceBarChannelText.Text = "";
+        RefreshPushToTalkDisplay();
+    }
+
+    /// <summary>
+    /// Lights the ring round whoever is speaking, on the voice page and under the channels,
+    /// and puts it out a moment after they stop.
+    /// </summary>
+    private void InitializeSpeakingIndicator()
+    {
+        _audioClient.SpeakingActivity += name => _lastSpokeAt[name] = DateTime.UtcNow;
+        new System.Windows.Threading.DispatcherTimer(TimeSpan.FromMilliseconds(100), System.Windows.Threading.DispatcherPriority.Background, (_, _) =>
+        {
+            var now = DateTime.UtcNow;
+            foreach (var view in _voiceParticipants.Concat(_voiceSidebarRows.Values.SelectMany(rows => rows)))
+                view.SpeakingRingVisibility = SpokeJustNow(view.Name, now) ? Visibility.Visible : Visibility.Collapsed;
+        }, Dispatcher);
+    }
+
     private async Task PointSoundAtThisServerAsync()
     {
         _audioClient.Disconnect();
