@@ -128,6 +128,7 @@ public partial class MainWindow : Window
             _settings.TreasuryIconImagePath = SaveSyncedImage(payload.TreasuryIconBase64, $"treasury_{key}.png");
             _settings.ServerModules = payload.Modules;
             ApplyServerModules();
+            RefreshLevelsIfSetupChanged();
 
             if (bannerPath != null && TryLoadImage(bannerPath, out var banner))
             {

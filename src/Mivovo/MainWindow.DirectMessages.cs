@@ -344,6 +344,7 @@ public partial class MainWindow
     {
         _chatClient.MessageEdited += OnMessageEdited;
         _chatClient.MessageDeleted += OnMessageDeleted;
+        _chatClient.MessageReactionsChanged += OnMessageReactionsChanged;
     }
 
     /// <summary>Re-derives what a message offers (edit, delete, the action

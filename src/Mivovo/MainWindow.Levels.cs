@@ -179,6 +179,7 @@ public partial class MainWindow
         _shownLevelsSetup = LevelsSetupNow();
         foreach (var message in _allMessages) ApplyLevel(message);
         RebuildMembersList();
+        RefreshLeaderboardTile();
     }
 
     string LevelsSetupNow()

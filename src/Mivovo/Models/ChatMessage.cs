@@ -24,7 +24,7 @@ public partial class ChatMessage : INotifyPropertyChanged
     public string User { get; set; } = "";
     public string Text { get => _text; set => Set(ref _text, value); }
     public string Color { get => _color; set => Set(ref _color, value); }
-    public DateTime Time { get; set; }
+    public DateTime Time { get; set; } = DateTime.UtcNow; // a server that stamps no time (the embedded one) passes on the sender's
     /// <summary>Who or what a request is aimed at: a member key, an event id, "voice-only".</summary>
     public string? Target { get; set; }
     public string? DeviceId { get; set; }

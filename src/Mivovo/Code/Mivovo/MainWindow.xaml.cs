@@ -305,6 +305,7 @@ namespace Mivovo
             _chatClient.Disconnected += OnDisconnected;
             _chatClient.Kicked += OnKicked;
             _chatClient.VoiceSessionReceived += OnVoiceSessionReceived;
+            _chatClient.VoiceMovedTo += OnVoiceMovedTo;
             _chatClient.OwnMembershipReceived += OnOwnMembershipReceived;
             _chatClient.ServerRolesReceived += OnServerRolesReceived;
             InitializeEditMessages();
@@ -414,7 +415,7 @@ namespace Mivovo
             }
             else
             {
-                _settings.Username = string.IsNullOrWhiteSpace(_settings.LoginUsername) ? "You" : _settings.LoginUsername;
+                _settings.Username = string.IsNullOrWhiteSpace(_accountUsername) ? "You" : _accountUsername;
                 _settings.AvatarImagePath = null;
                 _settings.NameColor = "#5865F2";
                 _settings.UserTopBannerImagePath = null;
@@ -551,9 +552,10 @@ namespace Mivovo
         }
 
         // ---------- unread ----------
-        /// Asks the MIVOVO service now and then how much is unread on each of your servers, for the rail.
+        /// Fills the rail with your saved servers, then asks the MIVOVO service now and then how much is unread on each.
         private void InitializeUnread()
         {
+            RefreshRecentServersList();
             _railUnreadTimer = new DispatcherTimer { Interval = RailUnreadInterval };
             _railUnreadTimer.Tick += (_, _) => _ = SyncMyServersAsync();
             _railUnreadTimer.Start();

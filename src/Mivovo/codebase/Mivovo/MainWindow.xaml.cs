@@ -113,6 +113,7 @@ namespace Mivovo
                 }
 
                 _allMessages.AddRange(history);
+                foreach (ChatMessage message in history) ShowMessageExtras(message);
                 RefreshDisplayedMessages();
                 UpdateUnread();
             });

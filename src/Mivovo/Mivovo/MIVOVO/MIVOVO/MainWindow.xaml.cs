@@ -251,7 +251,7 @@ public partial class MainWindow : Window
         keeper.VoiceSessionReceived += OnSession;
         try
         {
-            await keeper.ConnectAsync(host, port, _chatClient.Username, _userId, voiceOnly: true);
+            await keeper.ConnectAsync(host, port, _chatClient.Username, _userId, secure: _currentIsCentral, voiceOnly: true);
             if (await Task.WhenAny(session.Task, Task.Delay(TimeSpan.FromSeconds(6))) != session.Task)
                 throw new TimeoutException("no voice key");
             var (sid, key) = await session.Task;
@@ -398,12 +398,14 @@ public partial class MainWindow : Window
 
     /// <summary>
     /// The bar at the foot of the channels: the voice channel you're in (and the push-to-talk
-    /// state), or nothing - which hides it - when you're in none.
+    /// state), or nothing - which hides it - when you're in none. The push-to-talk key is only
+    /// listened for, and the soundboard only opens, while you're in one.
     /// </summary>
     private void RefreshVoiceBar()
     {
         if (_currentVoiceChannel == null) VoiceBarChannelText.Text = "";
-        RefreshPushToTalkDisplay();
+        ApplyPushToTalk();
+        RefreshSoundboardTile();
     }
 
     /// <summary>
