@@ -21,7 +21,7 @@ namespace Mivovo.Services;
 /// </summary>
 public class ChatClient : IDisposable
 {
-    private const int ProtocolVersion = 10;
+    private const int ProtocolVersion = MivovoProtocol.Version;
     private const int MinimumKeepAliveSeconds = 5;
 
     private static readonly TimeSpan ConnectTimeout = TimeSpan.FromSeconds(8);

@@ -39,6 +39,34 @@ public partial class MainWindow
         await OpenDmConversationAsync(conversation.Username, conversation.DisplayName);
     }
 
+    private async void DeleteDmConversation_Click(object sender, RoutedEventArgs e)
+    {
+        if (RightClickedItem<DmConversationInfo>(sender) is not { } conversation || string.IsNullOrEmpty(_userId)) return;
+
+        var answer = MessageBox.Show(
+            $"Delete your conversation with {conversation.DisplayName}?\n\nIt's taken off your Direct Messages.",
+            "MIVOVO", MessageBoxButton.YesNo, MessageBoxImage.Warning, MessageBoxResult.No);
+        if (answer != MessageBoxResult.Yes) return;
+
+        var wasOpen = IsOpenDmConversation(conversation);
+        try
+        {
+            var deleted = await _account.AskAsync(c => c.DeleteDmConversationAsync(_userId, conversation.Username));
+            if (!deleted.Success)
+            {
+                MessageBox.Show(deleted.Message, "MIVOVO", MessageBoxButton.OK, MessageBoxImage.Information);
+                return;
+            }
+        }
+        catch
+        {
+            MessageBox.Show(ServiceDidNotAnswer, "MIVOVO", MessageBoxButton.OK, MessageBoxImage.Warning);
+            return;
+        }
+        if (wasOpen) ShowOnlyView(UserHomeView);
+        await RefreshDmConversationsAsync();
+    }
+
     private async Task StartDmByUsernameAsync(string username)
     {
         if (string.IsNullOrWhiteSpace(username) || string.IsNullOrEmpty(_userId)) return;

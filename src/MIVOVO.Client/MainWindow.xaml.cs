@@ -117,6 +117,24 @@ namespace Mivovo
             }
         }
 
+        /// <summary>Unblocks one person on the Privacy tab, then shows the list as the account server has it.</summary>
+        private async void Unblock_Click(object sender, RoutedEventArgs e)
+        {
+            if ((sender as FrameworkElement)?.DataContext is not BlockedUserInfo blocked || string.IsNullOrEmpty(_userId))
+                return;
+            try
+            {
+                var (success, message, _) = await _account.AskAsync(c => c.BlockUserAsync(_userId, blocked.UserId, blocked.Username, false));
+                if (!success)
+                    MessageBox.Show(message, "MIVOVO", MessageBoxButton.OK, MessageBoxImage.Information);
+            }
+            catch
+            {
+                MessageBox.Show(ServiceDidNotAnswer, "MIVOVO", MessageBoxButton.OK, MessageBoxImage.Warning);
+            }
+            await LoadBlockedListAsync();
+        }
+
         private void RefreshAboutPage()
         {
             var version = MivovoUpdater.CurrentVersion;

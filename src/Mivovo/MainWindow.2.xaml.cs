@@ -87,16 +87,8 @@ public partial class MainWindow : Window
             new SolidColorBrush(Color.FromRgb(88, 101, 242)));
         pickBtn.Click += (_, _) =>
         {
-            var dlg = new Microsoft.Win32.OpenFileDialog
-            {
-                Title = "Choose a picture for your Pics module",
-                Filter = ImageFileFilter,
-            };
-            if (dlg.ShowDialog() == true)
-            {
-                _picsCropping = (onServer, id, PicsSizes[Math.Max(0, sizeCombo.SelectedIndex)].Size);
-                ShowCropOverlay(dlg.FileName, CropTarget.Pics);
-            }
+            box.Close(); // the crop overlay is on the main window, which this dialog blocks
+            ChoosePicsPicture(onServer, id, PicsSizes[Math.Max(0, sizeCombo.SelectedIndex)].Size);
         };
         picBar.Children.Add(pickBtn);
 

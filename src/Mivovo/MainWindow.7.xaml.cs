@@ -324,5 +324,21 @@ namespace Mivovo
             public uint Count;
             public uint Timeout;
         }
+
+        [System.Runtime.InteropServices.DllImport("user32.dll")]
+        private static extern bool FlashWindowEx(ref FlashInfo info);
+
+        // Flashes the taskbar button until the window comes to the front.
+        private void FlashTaskbar()
+        {
+            var info = new FlashInfo
+            {
+                Size = (uint)System.Runtime.InteropServices.Marshal.SizeOf<FlashInfo>(),
+                Window = new System.Windows.Interop.WindowInteropHelper(this).Handle,
+                Flags = 2 | 12, // FLASHW_TRAY | FLASHW_TIMERNOFG
+                Count = uint.MaxValue,
+            };
+            FlashWindowEx(ref info);
+        }
     }
 }

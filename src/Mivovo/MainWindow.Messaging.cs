@@ -629,7 +629,8 @@ public partial class MainWindow
 
     /// <summary>Goes through a roster looking for somebody else's message newer than the last one we knew about. The first roster after somebody
     /// logs in only records where things stand; every roster after that plays one sound if anything arrived - not one per conversation - unless
-    /// it arrived in the conversation already open in the active, unminimized window.</summary>
+    /// it arrived in the conversation already open in the active, unminimized window - and flashes the taskbar button while the window
+    /// isn't active.</summary>
     private void CheckForNewDirectMessages(IEnumerable<DmConversationInfo> conversations)
     {
         bool learning = _dmLastSeenFromThem is null;
@@ -653,6 +654,11 @@ public partial class MainWindow
         if (findAnything && _settings.SoundForDirectMessages)
         {
             SoundEffects.PlayMessage(_audioClient.OutputDeviceNumber);
+        }
+
+        if (findAnything && !IsActive)
+        {
+            FlashTaskbar();
         }
     }
 }

@@ -520,6 +520,22 @@ public partial class MainWindow
         PushServerIdentityAsync();
     }
 
+    /// The icon section's upload: a picture of the owner's own, cut to an icon - the treasury's
+    /// kept as its icon file, every other module's on its layout
+    private void ModuleIconUpload_Click(object sender, RoutedEventArgs e)
+    {
+        if (!IsServerOwner) return;
+
+        var dialog = new Microsoft.Win32.OpenFileDialog
+        {
+            Title = "Choose a picture for this module's icon",
+            Filter = ImageFileFilter,
+        };
+        if (dialog.ShowDialog() != true) return;
+
+        ShowCropOverlay(dialog.FileName, _moduleBeingEdited == TreasuryModule ? CropTarget.TreasuryIcon : CropTarget.ModuleIcon);
+    }
+
     /// Records one module's chosen icon back onto the layout, keeping the rest of it
     private void SetModuleIcon(string key, string? preset, string? picture)
     {

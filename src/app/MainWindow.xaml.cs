@@ -579,4 +579,19 @@ public partial class MainWindow
         _audioClient.EchoCancellation = _settings.EchoCancellation;
         EchoCancellationCheckBox.IsChecked = _settings.EchoCancellation;
     }
+
+    private void NoiseReductionCheckBox_Click(object sender, RoutedEventArgs e)
+    {
+        _settings.NoiseReduction = NoiseReductionCheckBox.IsChecked == true;
+        _audioClient.NoiseReduction = _settings.NoiseReduction;
+        SaveSettings();
+        RestartMicTestIfRunning();
+    }
+
+    private void EchoCancellationCheckBox_Click(object sender, RoutedEventArgs e)
+    {
+        _settings.EchoCancellation = EchoCancellationCheckBox.IsChecked == true;
+        _audioClient.EchoCancellation = _settings.EchoCancellation;
+        SaveSettings();
+    }
 }

@@ -146,7 +146,7 @@ namespace Mivovo
         private string? _offeredMic;                                       // the new microphone the banner offers
         private DispatcherTimer? _newMicTimer;
         private bool _fillingAudioDevices;
-        private readonly ObservableCollection<NoticeItem> _notices = new(); // the announcements, oldest first, each with a button for how often it comes back
+        private readonly ObservableCollection<NoticeItem> _notices = new(); // the notices on My Home, oldest first, each opening what it is about
         private double _channelPanelWanted = 260;  // the left panel's width, in the tuning dialog's own numbers
         private double _membersPanelWanted = 280;  // the right panel's width, in the tuning dialog's own numbers
         private readonly Dictionary<string, Button> _picsElements = new(StringComparer.Ordinal); // each picture's room over the shared feed

@@ -483,6 +483,58 @@ namespace Mivovo
             }
             RefreshMailMarks();
         }
+
+        /// <summary>
+        /// A member's menu as it opens: Add Friend as it stands, then what your role lets you do to
+        /// them - give a role below your own, kick, hand the server over, stop their trading.
+        /// </summary>
+        private void MemberMenu_Opening(object sender, ContextMenuEventArgs e)
+        {
+            if (sender is not FrameworkElement { DataContext: MemberRowView member, ContextMenu: { } menu }) return;
+            SetAddFriendItem(menu, AccountOf(member), member.IsYou);
+            foreach (var old in menu.Items.OfType<FrameworkElement>().Where(i => Equals(i.Tag, "role-items")).ToList())
+                menu.Items.Remove(old);
+
+            var items = new List<MenuItem>();
+            if (_chatClient.IsConnected && !member.IsYou && AmAbove(member.RoleId))
+            {
+                var give = new MenuItem { Header = "Give Role" };
+                foreach (var role in CurrentRoles.Where(CanEditRole))
+                {
+                    var item = new MenuItem { Header = role.Name, IsChecked = role.Id == member.RoleId };
+                    var roleId = role.Id;
+                    item.Click += (_, _) => _chatClient.SetRoleAsync(member.Username, roleId, member.Key);
+                    give.Items.Add(item);
+                }
+                if (give.Items.Count > 0) items.Add(give);
+                if (Can("KickMembers"))
+                {
+                    var kick = new MenuItem { Header = "Kick" };
+                    kick.Click += async (_, _) =>
+                    {
+                        if (MessageBox.Show($"Remove {member.Username} from this server?", "MIVOVO",
+                                MessageBoxButton.YesNo, MessageBoxImage.Warning, MessageBoxResult.No) == MessageBoxResult.Yes)
+                            await _chatClient.KickMemberAsync(member.Username, member.Key);
+                    };
+                    items.Add(kick);
+                }
+            }
+            if (CanTransferOwnership && !member.IsYou && member.Key.Length > 0)
+            {
+                var transfer = new MenuItem { Header = "Transfer Ownership..." };
+                transfer.Click += (_, _) => TransferOwnershipTo(member);
+                items.Add(transfer);
+            }
+            if (TradeBlockMenuItem(member) is { } tradeBlock) items.Add(tradeBlock);
+
+            if (items.Count > 0 && menu.Items.Count > 0) menu.Items.Add(new Separator { Tag = "role-items" });
+            foreach (var item in items)
+            {
+                item.Tag = "role-items";
+                menu.Items.Add(item);
+            }
+            e.Handled = menu.Items.Count == 0;
+        }
         private void OnOwnMembershipReceived(OwnMembershipPayload own, int generation)
         {
             Dispatcher.BeginInvoke(() =>

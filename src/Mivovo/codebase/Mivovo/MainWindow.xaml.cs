@@ -162,13 +162,14 @@ namespace Mivovo
             Dispatcher.BeginInvoke(new Action(_chatScroll.ToBottom), System.Windows.Threading.DispatcherPriority.Loaded);
 
         /// <summary>
-        /// After a message is in: its sound, unless the channel is in front of you, and the unread counts.
+        /// After a message is in: its sound or the mention ping, unless the channel is in front of you, and the unread counts.
         /// </summary>
         private void OnChatMessageArrived(ChatMessage message)
         {
             bool looking = message.Channel == _currentTextChannel && ChatView.Visibility == Visibility.Visible
                            && IsActive && WindowState != WindowState.Minimized;
             MaybePlayChannelMessageSound(message, looking);
+            if (message.MentionsMe && !looking) SoundEffects.PlayMention(_audioClient.OutputDeviceNumber);
             UpdateUnread();
         }
 
@@ -299,6 +300,16 @@ namespace Mivovo
             OpenModuleEditor(DailyDriverModule);
         }
 
+        /// <summary>
+        /// Right-click on the Fleet View tile opens its module editor, where its picture is chosen
+        /// (a plain click opens your fleet).
+        /// </summary>
+        private void FleetViewTile_RightClick(object sender, MouseButtonEventArgs e)
+        {
+            e.Handled = true;
+            OpenModuleEditor(FleetViewModule);
+        }
+
         private void ChooseDailyDriverPicture()
         {
             var dialog = new Microsoft.Win32.OpenFileDialog
@@ -337,6 +348,28 @@ namespace Mivovo
             // If the editor is open on this module, its Remove button should match too
             if (_moduleBeingEdited == FleetViewModule)
                 FleetViewRemovePictureButton.IsEnabled = path != null;
+        }
+
+        /// <summary>
+        /// The module editor's Choose picture button: picks and crops the picture of the tile it is open on.
+        /// </summary>
+        private void ModuleEditorChoosePicture_Click(object sender, RoutedEventArgs e)
+        {
+            if (_moduleBeingEdited == DailyDriverModule)
+            {
+                ChooseDailyDriverPicture();
+                return;
+            }
+
+            var dialog = new Microsoft.Win32.OpenFileDialog
+            {
+                Title = "Choose a picture for your Fleet View",
+                Filter = ImageFileFilter
+            };
+            if (dialog.ShowDialog() != true)
+                return;
+
+            ShowCropOverlay(dialog.FileName, CropTarget.FleetTile);
         }
 
         /// <summary>
