@@ -73,6 +73,19 @@ namespace Mivovo
                 SelectSettingsTab(tab);
         }
 
+        /// <summary>Lights the tab and shows its page - the one its Tag names - hiding the others of its list.</summary>
+        private void ShowTabPage(Panel tabs, Button selected)
+        {
+            foreach (Button tab in tabs.Children.OfType<Button>())
+            {
+                var isSelected = ReferenceEquals(tab, selected);
+                tab.Background = isSelected ? new SolidColorBrush(Color.FromRgb(46, 51, 64)) : Brushes.Transparent;
+                tab.Foreground = isSelected ? Brushes.White : new SolidColorBrush(Color.FromRgb(181, 186, 193));
+                if (tab.Tag is string panel && FindName(panel) is FrameworkElement content)
+                    content.Visibility = isSelected ? Visibility.Visible : Visibility.Collapsed;
+            }
+        }
+
         private void SelectSettingsTab(Button selected)
         {
             if (!ReferenceEquals(selected, SettingsTabVoice))
@@ -81,14 +94,7 @@ namespace Mivovo
                     StopChoosingPushToTalkKey();
                 StopMicTest();
             }
-            foreach (Button tab in SettingsTabList.Children.OfType<Button>())
-            {
-                var isSelected = ReferenceEquals(tab, selected);
-                tab.Background = isSelected ? new SolidColorBrush(Color.FromRgb(46, 51, 64)) : Brushes.Transparent;
-                tab.Foreground = isSelected ? Brushes.White : new SolidColorBrush(Color.FromRgb(181, 186, 193));
-                if (tab.Tag is string panel && FindName(panel) is FrameworkElement content)
-                    content.Visibility = isSelected ? Visibility.Visible : Visibility.Collapsed;
-            }
+            ShowTabPage(SettingsTabList, selected);
             SettingsPageTitle.Text = selected.Content as string
                 ?? (ReferenceEquals(selected, SettingsTabDeveloper) ? "Developer Tools" : "");
             SettingsPageScroll.ScrollToTop();

@@ -556,18 +556,8 @@ public partial class MainWindow : Window
         if (sender is Button tab) SelectServerSettingsTab(tab);
     }
 
-    /// <summary>Lights the tab and shows its page - the one its Tag names - hiding the others.</summary>
-    void SelectServerSettingsTab(Button selected)
-    {
-        foreach (Button tab in ServerSettingsTabList.Children.OfType<Button>())
-        {
-            var isSelected = ReferenceEquals(tab, selected);
-            tab.Background = isSelected ? new SolidColorBrush(Color.FromRgb(46, 51, 64)) : Brushes.Transparent;
-            tab.Foreground = isSelected ? Brushes.White : new SolidColorBrush(Color.FromRgb(181, 186, 193));
-            if (tab.Tag is string page && FindName(page) is FrameworkElement content)
-                content.Visibility = isSelected ? Visibility.Visible : Visibility.Collapsed;
-        }
-    }
+    /// <summary>Lights the tab and shows its page, as the account settings do.</summary>
+    void SelectServerSettingsTab(Button selected) => ShowTabPage(ServerSettingsTabList, selected);
 
     void RefreshServerSettingsPreviews()
     {

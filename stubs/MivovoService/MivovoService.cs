@@ -1,6 +1,7 @@
 // STAND-IN for the MIVOVO service: the listener. It takes TLS connections, reads newline-delimited
 // JSON ChatMessage lines (payloads as JSON strings in Text, the session token in Token) and answers
 // each account request with one line, computed from MivovoState, which keeps everything in memory.
+// It also runs a ServerHost for each server it hosts, on the same certificate, while it runs.
 
 using System.Net;
 using System.Net.Security;
@@ -19,6 +20,7 @@ public sealed class MivovoService
     private readonly IPAddress _address;
     private readonly X509Certificate2 _certificate;
     private readonly HashSet<Link> _links = new();
+    private readonly Dictionary<string, ServerHost> _hosts = new();
     private TcpListener? _listener;
 
     /// <summary>The connections open now, and whose sessions each one has carried.</summary>
@@ -37,7 +39,7 @@ public sealed class MivovoService
         Port = port;
         _certificate = certificate;
         // The hosted servers get every other port above this one: each one's voice rides on its port+1.
-        State = new MivovoState(port + 2);
+        State = new MivovoState(port + 2) { OpenServer = OpenServer, CloseServer = CloseServer };
     }
 
     public int Port { get; }
@@ -61,6 +63,13 @@ public sealed class MivovoService
         listener.Start();
         _listener = listener;
         _ = AcceptAsync(listener);
+        lock (State)
+        {
+            foreach (var server in State.Servers)
+            {
+                OpenServer(server);
+            }
+        }
     }
 
     /// <summary>Stops listening and closes every connection.</summary>
@@ -68,6 +77,14 @@ public sealed class MivovoService
     {
         _listener?.Stop();
         _listener = null;
+        lock (State)
+        {
+            foreach (var server in State.Servers)
+            {
+                CloseServer(server);
+            }
+        }
+
         lock (_links)
         {
             foreach (var link in _links)
@@ -75,6 +92,29 @@ public sealed class MivovoService
                 link.Socket.Close();
             }
         }
+    }
+
+    /// <summary>Starts a hosted server's listener: false only when its ports are taken.</summary>
+    private bool OpenServer(HostedServer server)
+    {
+        if (_listener is null || _hosts.ContainsKey(server.Id)) return true;
+        try
+        {
+            _hosts[server.Id] = new ServerHost(server, State, _address, _certificate);
+        }
+        catch (SocketException)
+        {
+            return false;
+        }
+
+        server.Running = true;
+        return true;
+    }
+
+    private void CloseServer(HostedServer server)
+    {
+        if (_hosts.Remove(server.Id, out var host)) host.Stop();
+        server.Running = false;
     }
 
     private async Task AcceptAsync(TcpListener listener)
@@ -247,7 +287,7 @@ public sealed class MivovoService
 
             // Hosted servers
             "create_server" => new Reply("create_server_result", s.CreateServer(me, q)),
-            "get_my_servers" => new Reply("my_servers", s.MyServers(me)),
+            "get_my_servers" => new Reply("my_servers", s.MyServers(me, q)),
             "get_invite_code" => new Reply("invite_code_result", s.InviteCode(me, q)),
             "join_by_invite" => new Reply("join_by_invite_result", s.JoinByInvite(me, q)),
             "leave_server" => Result(m.Type, s.LeaveServer(me, q)),

@@ -73,7 +73,7 @@ public sealed partial class MivovoState
         : them.Blocked.Contains(me.Id) ? $"{them.Username} isn't taking messages from you."
         : null;
 
-    private static byte[]? FromBase64(string text)
+    internal static byte[]? FromBase64(string text)
     {
         try
         {
@@ -356,26 +356,48 @@ public sealed partial class MivovoState
         return new DmFileDataPayload { Data = Convert.ToBase64String(file.Data, offset, count), Size = file.Data.Length };
     }
 
-    /// <summary>Copies a direct message into another conversation. Server channels aren't kept here yet.</summary>
+    /// <summary>Copies a message - a direct one, or one in a server's channel - into a conversation
+    /// or into a server's channel: its text and picture (a file goes to people only), and whose it was.</summary>
     public Outcome Forward(Account me, Body q)
     {
-        if (q.Str("FromServerId").Length > 0 || q.Str("FromChannel").Length > 0 || q.Str("ToServerId").Length > 0)
-            return No("Messages in servers can't be forwarded through this service yet.");
+        string text, authorId;
+        StoredPicture? picture;
+        StoredFile? file = null;
+        if (q.Str("FromServerId") is { Length: > 0 } fromServer)
+        {
+            if (_servers.GetValueOrDefault(fromServer)?.Original(me.Id, q.Str("FromChannel"), q.Long("FromSeq")) is not { } original)
+                return No("That message isn't there any more.");
+            (text, picture, authorId) = original;
+        }
+        else
+        {
+            var (_, dm) = Find(me, q.Str("FromDmWith"), q.Str("FromDmId"));
+            if (dm is null) return No("That message isn't there any more.");
+            (text, picture, file, authorId) = (dm.Text, dm.Picture, dm.File, dm.FromUserId);
+        }
 
-        var (_, original) = Find(me, q.Str("FromDmWith"), q.Str("FromDmId"));
+        picture = picture is null ? null : picture with { Id = NewId() };
+        if (q.Str("ToServerId") is { Length: > 0 } toServer)
+        {
+            var server = _servers.GetValueOrDefault(toServer);
+            var channel = server?.PostableBy(me.Id).FirstOrDefault(c => string.Equals(c, q.Str("ToChannel"), StringComparison.OrdinalIgnoreCase));
+            if (server is null || channel is null) return No("You can't write in that channel.");
+            if (file is not null) return No("A file can only be forwarded to a person.");
+            server.Post(server.Admit(me), channel, text, picture, null);
+            return Ok($"Forwarded to #{channel}.");
+        }
+
         var them = ByName(q.Str("ToUsername"));
-        if (original is null) return No("That message isn't there any more.");
         if (them is null || them == me) return No("There's no one like that to forward to.");
         if (Refused(me, them) is { } refused) return No(refused);
 
-        var author = ById(original.FromUserId)?.Username ?? "someone";
         var copy = new Dm
         {
             FromUserId = me.Id,
-            Text = original.Text,
-            Forwarded = "Forwarded from @" + author,
-            Picture = original.Picture is { } p ? p with { Id = NewId() } : null,
-            File = original.File is { } f ? f with { Id = NewId() } : null,
+            Text = text,
+            Forwarded = "Forwarded from @" + (ById(authorId)?.Username ?? "someone"),
+            Picture = picture,
+            File = file is null ? null : file with { Id = NewId() },
         };
         var conversation = Conversation(me, them);
         conversation.Messages.Add(copy);

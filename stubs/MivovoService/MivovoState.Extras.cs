@@ -1,5 +1,6 @@
-// STAND-IN for the MIVOVO service: each account's fleet and card back, kept in memory. (GIFs, ads
-// and the developer pages come from services that can't be had here: MivovoService answers them.)
+// STAND-IN for the MIVOVO service: each account's fleet (its servers' organisation fleets are made
+// of them) and card back, kept in memory. (GIFs, ads and the developer pages come from services
+// that can't be had here: MivovoService answers them.)
 
 using System.Text.RegularExpressions;
 using Mivovo.Models;
@@ -17,6 +18,11 @@ public sealed partial class MivovoState
         if (ships.Count > MostShipKinds || ships.Any(s => s.Key.Trim().Length is 0 or > 64 || s.Value is < 0 or > 9999))
             return No("That fleet can't be saved: each ship needs a name and 0 to 9999 of it.");
         me.Fleet = ships.Where(s => s.Value > 0).ToDictionary(s => s.Key.Trim(), s => s.Value);
+        foreach (var server in ServersOf(me))
+        {
+            server.FleetChanged();
+        }
+
         return Ok("Fleet saved.");
     }
 

@@ -87,8 +87,8 @@ public sealed partial class MivovoState
         };
         if (q.Str("ServerId") is { Length: > 0 } serverId)
         {
-            if (!_servers.TryGetValue(serverId, out var server) || !server.Members.Contains(me.Id)) return No("You're not in that server.");
-            if (server.Members.Contains(friend.Id)) return No($"{friend.DisplayName} is already in {server.Name}.");
+            if (!_servers.TryGetValue(serverId, out var server) || !server.IsMember(me.Id)) return No("You're not in that server.");
+            if (server.IsMember(friend.Id)) return No($"{friend.DisplayName} is already in {server.Name}.");
             (invite.ServerId, invite.ServerName, invite.Port) = (server.Id, server.Name, server.Port);
         }
         else if (invite.Host.Length == 0 || invite.Port is <= 0 or > 65535)
@@ -109,7 +109,7 @@ public sealed partial class MivovoState
         if (!q.Bool("Accept")) return Ok("Invite declined.");
         if (invite.ServerId.Length == 0) return Ok($"Joining {invite.ServerName}.");   // a server reached by address
         if (!_servers.TryGetValue(invite.ServerId, out var server)) return No($"{invite.ServerName} doesn't exist any more.");
-        server.Members.Add(me.Id);
+        server.Admit(me);
         return Ok($"You joined {server.Name}.");
     }
 

@@ -1,27 +1,12 @@
-// STAND-IN for the MIVOVO service: the servers it hosts, kept in memory. Here a server is only a
-// record - id, name, owner, members, port, invite code. Nothing listens on its port yet: a listener
-// per server would start where a server is made (CreateServer) and stop where it goes (DeleteServer),
-// and say so through Running.
+// STAND-IN for the MIVOVO service: the servers it hosts, as the account side sees them - making,
+// listing, inviting to, joining, leaving and deleting them. Each runs while it exists: MivovoService
+// opens its ServerHost through OpenServer where a server is made, and closes it through CloseServer
+// where it goes, and HostedServer (HostedServer*.cs) answers on it.
 
 using System.Security.Cryptography;
 using Mivovo.Models;
 
 namespace Mivovo.StandIns;
-
-/// <summary>One hosted server.</summary>
-public sealed class HostedServer
-{
-    public string Id { get; init; } = "";
-    public string Name { get; init; } = "";
-    public string OwnerId { get; init; } = "";
-    public int Port { get; init; }
-    public HashSet<string> Members { get; } = new();
-    public string InviteCode { get; set; } = "";
-    /// <summary>Whether a server answers on its port.</summary>
-    public bool Running { get; set; }
-    /// <summary>Its Trade Hub posts and whose they are; none until the servers themselves run.</summary>
-    public List<(string OwnerId, MyTradeItem Item)> Trades { get; } = new();
-}
 
 public sealed partial class MivovoState
 {
@@ -35,7 +20,15 @@ public sealed partial class MivovoState
 
     public int LastServerPort => FirstServerPort + 2 * (ServerCount - 1);
 
-    private IEnumerable<HostedServer> ServersOf(Account me) => _servers.Values.Where(s => s.Members.Contains(me.Id));
+    /// <summary>Starts a server's listener; false when it can't (its port is taken, or the service isn't running).</summary>
+    public Func<HostedServer, bool>? OpenServer { get; set; }
+
+    /// <summary>Stops a server's listener.</summary>
+    public Action<HostedServer>? CloseServer { get; set; }
+
+    public IEnumerable<HostedServer> Servers => _servers.Values;
+
+    private IEnumerable<HostedServer> ServersOf(Account me) => _servers.Values.Where(s => s.IsMember(me.Id));
 
     /// <summary>The server asked about, by id, or by its port when there is no id.</summary>
     private HostedServer? Server(Body q) =>
@@ -50,28 +43,47 @@ public sealed partial class MivovoState
         if (_servers.Values.Count(s => s.OwnerId == me.Id) >= MostOwnedServers)
             return new() { Message = $"You already own {MostOwnedServers} servers: delete one first." };
 
-        var port = Enumerable.Range(0, ServerCount).Select(i => FirstServerPort + 2 * i)
-            .FirstOrDefault(p => _servers.Values.All(s => s.Port != p));
-        if (port == 0) return new() { Message = "There's no room for another server right now." };
+        // The first free port whose listener starts: one taken by something else is passed over.
+        foreach (var port in Enumerable.Range(0, ServerCount).Select(i => FirstServerPort + 2 * i).Where(p => _servers.Values.All(s => s.Port != p)))
+        {
+            var server = new HostedServer(this) { Id = NewId(), Name = name, OwnerId = me.Id, Port = port };
+            if (OpenServer?.Invoke(server) == false) continue;
+            server.Admit(me);
+            _servers[server.Id] = server;
+            return new() { Success = true, Message = $"{name} is ready.", ServerId = server.Id, Port = port };
+        }
 
-        var server = new HostedServer { Id = NewId(), Name = name, OwnerId = me.Id, Port = port };
-        server.Members.Add(me.Id);
-        _servers[server.Id] = server;
-        return new() { Success = true, Message = $"{name} is ready.", ServerId = server.Id, Port = port };
+        return new() { Message = "There's no room for another server right now." };
     }
 
-    public MyServersPayload MyServers(Account me) => new()
+    /// <summary>My servers; an icon goes along only when it isn't the one the client says it holds.</summary>
+    public MyServersPayload MyServers(Account me, Body q)
     {
-        Success = true,
-        Servers = ServersOf(me).Select(s => new MyServerInfo
+        var known = q.As<Dictionary<string, string>>("KnownIcons") ?? new();
+        return new()
         {
-            ServerId = s.Id,
-            Name = s.Name,
-            Port = s.Port,
-            IsOwner = s.OwnerId == me.Id,
-            Available = s.Running,
-        }).ToList(),
-    };
+            Success = true,
+            Servers = ServersOf(me).Select(s =>
+            {
+                var icon = s.Identity.IconImageBase64 ?? "";
+                var hash = icon.Length == 0 ? "" : Convert.ToHexString(SHA256.HashData(System.Text.Encoding.ASCII.GetBytes(icon)))[..16].ToLowerInvariant();
+                var (unread, mentions) = s.UnreadFor(me.Id);
+                return new MyServerInfo
+                {
+                    ServerId = s.Id,
+                    Name = s.Name,
+                    Port = s.Port,
+                    IsOwner = s.OwnerId == me.Id,
+                    Available = s.Running,
+                    IconHash = hash,
+                    IconImageBase64 = hash.Length > 0 && known.GetValueOrDefault(s.Id) != hash ? icon : null,
+                    InVoice = s.InVoice,
+                    Unread = unread,
+                    Mentions = mentions,
+                };
+            }).ToList(),
+        };
+    }
 
     public InviteCodeResultPayload InviteCode(Account me, Body q)
     {
@@ -99,7 +111,8 @@ public sealed partial class MivovoState
         var server = _servers.Values.FirstOrDefault(s => s.InviteCode.Length > 0 && s.InviteCode == code);
         if (server is null) return new() { Message = "That invite code doesn't work." };
 
-        var already = !server.Members.Add(me.Id);
+        var already = server.IsMember(me.Id);
+        server.Admit(me);
         return new()
         {
             Success = true,
@@ -113,9 +126,9 @@ public sealed partial class MivovoState
     public Outcome LeaveServer(Account me, Body q)
     {
         var server = Server(q);
-        if (server is null || !server.Members.Contains(me.Id)) return No("You're not in that server.");
+        if (server is null || !server.IsMember(me.Id)) return No("You're not in that server.");
         if (server.OwnerId == me.Id) return No($"You own {server.Name}, so you can't leave it: delete it instead.");
-        server.Members.Remove(me.Id);
+        server.Dismiss(me.Id, null);
         return Ok($"You left {server.Name}.");
     }
 
@@ -125,6 +138,8 @@ public sealed partial class MivovoState
         if (server is null) return No("That server doesn't exist.");
         if (server.OwnerId != me.Id) return No("Only its owner can delete a server.");
         _servers.Remove(server.Id);
+        server.Shut($"{server.Name} was deleted by its owner.");
+        CloseServer?.Invoke(server);
         foreach (var account in _accounts.Values)
         {
             account.Invites.RemoveAll(i => i.ServerId == server.Id);
@@ -133,15 +148,15 @@ public sealed partial class MivovoState
         return Ok($"{server.Name} is deleted.");
     }
 
-    /// <summary>The servers one can forward into. Their channels come with the servers themselves.</summary>
+    /// <summary>The servers one can forward into, with the channels one may write in there.</summary>
     public ForwardTargetsPayload ForwardTargets(Account me) => new()
     {
-        Servers = ServersOf(me).Select(s => new ForwardTargetServer { ServerId = s.Id, Name = s.Name }).ToList(),
+        Servers = ServersOf(me).Select(s => new ForwardTargetServer { ServerId = s.Id, Name = s.Name, Channels = s.PostableBy(me.Id) }).ToList(),
     };
 
     public MyTradesPayload MyTrades(Account me) => new()
     {
         Success = true,
-        Items = ServersOf(me).SelectMany(s => s.Trades).Where(t => t.OwnerId == me.Id).Select(t => t.Item).ToList(),
+        Items = ServersOf(me).SelectMany(s => s.TradesOf(me.Id)).ToList(),
     };
 }

@@ -37,7 +37,9 @@ public sealed class Body
 
     public bool Bool(string name) => Get(name).ValueKind == JsonValueKind.True;
 
-    public long Long(string name) => Get(name) is { ValueKind: JsonValueKind.Number } value && value.TryGetInt64(out var n) ? n : 0;
+    public long Long(string name) => LongOrNull(name) ?? 0;
+
+    public long? LongOrNull(string name) => Get(name) is { ValueKind: JsonValueKind.Number } value && value.TryGetInt64(out var n) ? n : null;
 
     public T? As<T>(string name)
     {
@@ -260,7 +262,7 @@ public sealed partial class MivovoState(int firstServerPort)
     }
 
     /// <summary>"png", "jpeg", "gif" or "webp" from the first bytes, or null for anything else.</summary>
-    private static string? PictureKind(ReadOnlySpan<byte> data) =>
+    internal static string? PictureKind(ReadOnlySpan<byte> data) =>
         data.Length >= 4 && data[0] == 0x89 && data[1..4].SequenceEqual("PNG"u8) ? "png"
         : data.Length >= 3 && data[0] == 0xFF && data[1] == 0xD8 && data[2] == 0xFF ? "jpeg"
         : data.StartsWith("GIF8"u8) ? "gif"

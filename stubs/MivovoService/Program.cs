@@ -1,6 +1,7 @@
-// STAND-IN for the MIVOVO service, the account service the program signs in to (port 7700), which
-// is not part of this code. It answers the account requests ChatClient sends over TLS, on a
-// self-signed certificate made at start, and keeps everything in memory: stopping it forgets all.
+// STAND-IN for the MIVOVO service, the account service the program signs in to (port 7700), and for
+// the servers it hosts, none of which is part of this code. It answers what ChatClient sends over
+// TLS, on a self-signed certificate made at start, and keeps everything in memory: stopping it
+// forgets all.
 //
 //   dotnet run --project stubs/MivovoService -- [port]
 
@@ -13,7 +14,7 @@ using var certificate = MivovoService.MakeCertificate();
 var service = new MivovoService(IPAddress.Loopback, port, certificate);
 service.Start();
 
-Console.WriteLine($"MIVOVO service stand-in on 127.0.0.1:{port}, hosted servers on ports {service.State.FirstServerPort}-{service.State.LastServerPort}.");
+Console.WriteLine($"MIVOVO service stand-in on 127.0.0.1:{port}, hosted servers on ports {service.State.FirstServerPort}-{service.State.LastServerPort + 1} (voice on each one's port+1).");
 Console.WriteLine($"Certificate SHA-256 {certificate.GetCertHashString(HashAlgorithmName.SHA256)}. Everything is kept in memory; Ctrl+C stops it.");
 
 var stop = new TaskCompletionSource();

@@ -350,6 +350,17 @@ public partial class MainWindow : Window
         if (playSound)
             Mivovo.Services.SoundEffects.PlayLeave(_audioClient.OutputDeviceNumber);
 
+        ClearVoiceHere();
+        ShowAwayServerVoice(null);
+        RefreshVoiceBar();
+        RefreshConnectionText();
+
+        await PointSoundAtThisServerAsync();
+    }
+
+    /// <summary>Puts the call down on this computer: no channel, no microphone, an empty voice page.</summary>
+    private void ClearVoiceHere()
+    {
         _audioClient.CurrentChannel = null;
         _audioClient.StopCapture();
         SaveLearntMicGain();
@@ -357,11 +368,6 @@ public partial class MainWindow : Window
         _currentVoiceChannel = null;
         _voiceParticipants.Clear();
         _lastVoiceParticipants = new List<VoiceParticipant>();
-        ShowAwayServerVoice(null);
-        RefreshVoiceBar();
-        RefreshConnectionText();
-
-        await PointSoundAtThisServerAsync();
     }
 
     /// <summary>
@@ -384,13 +390,7 @@ public partial class MainWindow : Window
         }
         Mivovo.Services.SoundEffects.PlayLeave(_audioClient.OutputDeviceNumber);
 
-        _audioClient.CurrentChannel = null;
-        _audioClient.StopCapture();
-        SaveLearntMicGain();
-
-        _currentVoiceChannel = null;
-        _voiceParticipants.Clear();
-        _lastVoiceParticipants = new List<VoiceParticipant>();
+        ClearVoiceHere();
         RefreshShareButtons();
         RefreshVoiceBar();
         RefreshConnectionText();
