@@ -117,7 +117,6 @@ public sealed partial class MivovoState
         {
             Success = true,
             Message = already ? $"You're already in {server.Name}." : $"You joined {server.Name}.",
-            ServerId = server.Id,
             Name = server.Name,
             Port = server.Port,
         };

@@ -82,7 +82,6 @@ public class JoinByInviteResultPayload
 {
     public bool Success { get; set; }
     public string Message { get; set; } = "";
-    public string ServerId { get; set; } = "";
     public string Name { get; set; } = "";
     public int Port { get; set; }
 }

@@ -140,7 +140,7 @@ namespace Mivovo
                 {
                     WindowStartupLocation = WindowStartupLocation.CenterScreen;
                     Topmost = true;
-                    try { Icon = BitmapFrame.Create(new Uri(System.IO.Path.Combine(AppContext.BaseDirectory, "Assets", "app_icon.ico"))); } catch { }
+                    WindowIcon.Apply(this);
                 }
 
                 var choices = Choices(buttons);
