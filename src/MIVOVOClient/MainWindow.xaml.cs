@@ -279,6 +279,7 @@ namespace Mivovo
                     Name = entry.ServerName,
                     IconSource = entry.IconImagePath != null && TryLoadImage(entry.IconImagePath, out var icon) ? icon : null,
                     IsCurrent = IsCurrentServer(entry),
+                    IsOwner = OwnsServer(entry),
                     HasUnread = RailHasUnread(entry.ServerId)
                 };
                 ApplyRailVoice(view);

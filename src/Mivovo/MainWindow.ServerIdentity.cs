@@ -768,6 +768,15 @@ public partial class MainWindow
         }
     }
 
+    private async void DeleteServerMenuItem_Click(object sender, RoutedEventArgs e)
+    {
+        if ((sender as MenuItem)?.DataContext is RecentServerView entry
+            && _settings.RecentServers.FirstOrDefault(r => r.ServerId == entry.ServerId) is { } storedEntry)
+        {
+            await DeleteHostedServerAsync(storedEntry);
+        }
+    }
+
     private void OnDisconnected()
     {
         Dispatcher.BeginInvoke(() =>

@@ -60,6 +60,8 @@ public class RecentServerView : INotifyPropertyChanged
     /// <summary>First letter, shown while there is no icon.</summary>
     public string Initial => string.IsNullOrEmpty(Name) ? "?" : Name.Substring(0, 1).ToUpperInvariant();
     public ImageSource? IconSource { get; set; }
+    /// <summary>This account owns it: it can be deleted, not left.</summary>
+    public bool IsOwner { get; set; }
 
     private bool _isCurrent;
     private int _inVoice;
