@@ -145,7 +145,11 @@ public partial class MainWindow : Window
             }
 
             Paint();
-            box.TextChanged += (_, _) => Paint();
+            box.TextChanged += (_, _) =>
+            {
+                Paint();
+                RefreshFleetTotal();
+            };
             FleetEditorList.Children.Add(row);
             _fleetRows.Add((info, row, box));
         }
