@@ -333,33 +333,12 @@ public partial class MainWindow
         }
     }
 
-    // A friend's card, where the mouse is, looking like a member's (ShowMemberCard): their picture,
-    // names and whether they're online.
+    // A friend's card, where the mouse is, built as a member's: their picture, names and whether they're online.
     private void ShowFriendCard(FriendInfo friend)
-    {
-        var card = new StackPanel();
-        card.Children.Add(new ContentControl
-        {
-            Content = friend, ContentTemplate = (DataTemplate)FindResource("X1Avatar"),
-            Width = 64, Height = 64, FontSize = 26, HorizontalAlignment = HorizontalAlignment.Left
-        });
-        var name = new TextBlock { Foreground = Brushes.White, FontSize = 18, FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 10, 0, 0) };
-        EmojiText.SetLabel(name, friend.DisplayName);
-        card.Children.Add(name);
-        card.Children.Add(new TextBlock { Text = "@" + friend.Username, Foreground = StatusLook.DimName, FontSize = 13 });
-        card.Children.Add(new TextBlock
+        => ShowPersonCard(friend, Brushes.White, friend.DisplayName, friend.Username, new TextBlock
         {
             Text = friend.Online ? "Online" : "Offline", Foreground = friend.Online ? StatusLook.Green : StatusLook.DimName, FontSize = 13, Margin = new Thickness(0, 8, 0, 0)
         });
-        MemberCardPopup.IsOpen = false;
-        MemberCardPopup.Child = new Border
-        {
-            Width = 260, Padding = new Thickness(16), CornerRadius = new CornerRadius(8),
-            Background = new SolidColorBrush(Color.FromRgb(0x22, 0x27, 0x33)), BorderBrush = new SolidColorBrush(Color.FromRgb(0x2E, 0x33, 0x40)),
-            BorderThickness = new Thickness(1), Child = card
-        };
-        MemberCardPopup.IsOpen = true;
-    }
 
     private async Task PushAvatarToAccountServerAsync(string avatarBase64)
     {

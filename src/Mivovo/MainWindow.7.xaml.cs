@@ -41,28 +41,39 @@ namespace Mivovo
         /// </summary>
         private void ShowMemberCard(MemberRowView member)
         {
+            var role = new System.Windows.Controls.TextBlock { Text = member.RoleName, Foreground = Brushes.White, FontSize = 13, Margin = new Thickness(0, 8, 0, 0) };
+            if (member.LevelText is not { } level)
+            {
+                ShowPersonCard(member, member.NameBrush, member.DisplayText, member.Account, role);
+                return;
+            }
+            var pill = LevelPill(level, member.LevelBrush, member.LevelForeground);
+            pill.ToolTip = member.LevelTip;
+            pill.HorizontalAlignment = HorizontalAlignment.Left;
+            pill.Margin = new Thickness(0, 8, 0, 0);
+            ShowPersonCard(member, member.NameBrush, member.DisplayText, member.Account, role, pill);
+        }
+
+        /// <summary>
+        /// The card of a member or a friend, by the mouse: their picture, name and @account, then the caller's lines.
+        /// </summary>
+        private void ShowPersonCard(object person, Brush nameBrush, string displayName, string account, params UIElement[] lines)
+        {
             var picture = new System.Windows.Controls.ContentControl
             {
-                Content = member, ContentTemplate = (DataTemplate)FindResource("X1Avatar"),
+                Content = person, ContentTemplate = (DataTemplate)FindResource("X1Avatar"),
                 Width = 64, Height = 64, FontSize = 26, HorizontalAlignment = HorizontalAlignment.Left
             };
-            var name = new System.Windows.Controls.TextBlock { Foreground = member.NameBrush, FontSize = 18, FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 10, 0, 0) };
-            EmojiText.SetLabel(name, member.DisplayText);
+            var name = new System.Windows.Controls.TextBlock { Foreground = nameBrush, FontSize = 18, FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 10, 0, 0) };
+            EmojiText.SetLabel(name, displayName);
 
             var card = new System.Windows.Controls.StackPanel();
             card.Children.Add(picture);
             card.Children.Add(name);
-            if (member.Account.Length > 0)
-                card.Children.Add(new System.Windows.Controls.TextBlock { Text = "@" + member.Account, Foreground = StatusLook.DimName, FontSize = 13 });
-            card.Children.Add(new System.Windows.Controls.TextBlock { Text = member.RoleName, Foreground = Brushes.White, FontSize = 13, Margin = new Thickness(0, 8, 0, 0) });
-            if (member.LevelText is { } level)
-            {
-                var pill = LevelPill(level, member.LevelBrush, member.LevelForeground);
-                pill.ToolTip = member.LevelTip;
-                pill.HorizontalAlignment = HorizontalAlignment.Left;
-                pill.Margin = new Thickness(0, 8, 0, 0);
-                card.Children.Add(pill);
-            }
+            if (account.Length > 0)
+                card.Children.Add(new System.Windows.Controls.TextBlock { Text = "@" + account, Foreground = StatusLook.DimName, FontSize = 13 });
+            foreach (UIElement line in lines)
+                card.Children.Add(line);
 
             MemberCardPopup.IsOpen = false;
             MemberCardPopup.Child = new System.Windows.Controls.Border
