@@ -133,7 +133,7 @@ public sealed partial class HostedServer
     }
 
     /// <summary>Width and height from a PNG, GIF or JPEG header; nought for what can't be read.</summary>
-    private static (int W, int H) Size(byte[] data)
+    internal static (int W, int H) Size(byte[] data)
     {
         switch (MivovoState.PictureKind(data))
         {

@@ -12,11 +12,13 @@ public sealed partial class HostedServer
 {
     private const int MaxImageChars = 12 * 1024 * 1024;
 
-    /// <summary>Name, pictures, Org Home, treasury and modules. The channels and their access are
-    /// left as they are: those change through their own requests.</summary>
+    /// <summary>Name, pictures, Org Home, treasury, modules and the channel headings; with Manage
+    /// Channels only, the headings. The channels and their access are left as they are: those
+    /// change through their own requests.</summary>
     private void UpdateIdentity(Conn conn, string text)
     {
-        if (!Allowed(conn, ManageServer, "Your role can't change this server's name, pictures or Org Home (that takes Manage Server).")) return;
+        var headingsOnly = !Can(conn.Member!, ManageServer) && Can(conn.Member!, ManageChannels);
+        if (!headingsOnly && !Allowed(conn, ManageServer, "Your role can't change this server's name, pictures or Org Home (that takes Manage Server).")) return;
         ServerIdentityPayload? sent;
         try
         {
@@ -34,7 +36,16 @@ public sealed partial class HostedServer
             return;
         }
 
+        if (headingsOnly)
+        {
+            (Identity.TextCategoryName, Identity.VoiceCategoryName) = (sent.TextCategoryName, sent.VoiceCategoryName);
+            SendIdentity();
+            return;
+        }
+
         sent.ServerName = sent.ServerName.Trim();
+        // The service hands out the ids of new events; those it gave keep theirs.
+        foreach (var ev in sent.Modules?.Events.Where(e => e.Id.Length == 0) ?? []) ev.Id = MivovoState.NewId();
         sent.TreasuryAmount = sent.TreasuryAmount is { } coins ? Math.Clamp(coins, 0L, 999_999_999_999_999L) : Identity.TreasuryAmount;
         (sent.TextChannels, sent.VoiceChannels) = (Identity.TextChannels, Identity.VoiceChannels);
         (sent.ChannelAccess, sent.PrivateChannels, sent.ReadOnlyChannels) = (null, null, null);
@@ -92,7 +103,13 @@ public sealed partial class HostedServer
         }
         else
         {
-            foreach (var seat in Links.Where(c => c.VoiceChannel == old)) seat.VoiceChannel = fresh;
+            // The seats go with the name, and each is told so as the program follows a move.
+            foreach (var seat in Links.Where(c => c.VoiceChannel == old))
+            {
+                seat.VoiceChannel = fresh;
+                seat.Send(Say("voice_moved_to", "", fresh, conn.Member!.Name));
+            }
+
             SendVoiceState();
         }
 
@@ -150,18 +167,19 @@ public sealed partial class HostedServer
     private bool ManagesRoles(Conn conn) =>
         Allowed(conn, ManageRoles, "Your role can't change roles (that takes Manage Roles).");
 
-    /// <summary>Makes a role (no Id) or changes one below the caller's own; nobody grants what it hasn't.</summary>
+    /// <summary>Makes a role (no Id) or changes one below the caller's own; nobody grants what it hasn't.
+    /// The owner may change the Owner role's look, never its permissions.</summary>
     private void SaveRole(Conn conn, Body q)
     {
         var me = conn.Member!;
         if (!ManagesRoles(conn)) return;
         var id = q.Str("Id");
-        var role = _roles.FirstOrDefault(r => r.Id == id);
+        var role = id == OwnerRole && me.RoleId == OwnerRole ? Owner : _roles.FirstOrDefault(r => r.Id == id);
         var name = q.Str("Name").Trim();
         var icon = q.Str("IconImage");
         string? problem =
-            id.Length > 0 && (role is null || !Above(me, id)) ? "You can only change roles below your own."
-            : name.Length is 0 or > 32 || string.Equals(name, OwnerRole, StringComparison.OrdinalIgnoreCase) ? "A role's name is 1 to 32 characters, and not Owner."
+            id.Length > 0 && (role is null || (role != Owner && !Above(me, id))) ? "You can only change roles below your own."
+            : name.Length is 0 or > 32 || (role != Owner && string.Equals(name, OwnerRole, StringComparison.OrdinalIgnoreCase)) ? "A role's name is 1 to 32 characters, and not Owner."
             : _roles.Any(r => r != role && string.Equals(r.Name, name, StringComparison.OrdinalIgnoreCase)) ? "Another role already has that name."
             : icon.Length > 24 * 1024 ? "That icon is too big."
             : null;
@@ -184,7 +202,7 @@ public sealed partial class HostedServer
         role.IconEmoji = q.Str("IconEmoji") is { Length: > 0 and <= 16 } emoji ? emoji : null;
         role.IconImage = icon.Length > 0 ? icon : null;
         // What the caller hasn't got stays as it was.
-        role.Permissions = Permissions.Where(p => mine.Contains(p) ? asked.Contains(p) : role.Permissions.Contains(p)).ToList();
+        if (role != Owner) role.Permissions = Permissions.Where(p => mine.Contains(p) ? asked.Contains(p) : role.Permissions.Contains(p)).ToList();
         SendRoles();
     }
 

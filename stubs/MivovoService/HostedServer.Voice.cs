@@ -126,8 +126,9 @@ public sealed partial class HostedServer
 
     /// <summary>
     /// One datagram in: opened with its sender's key (direction 1), which also teaches where the
-    /// sender is, then sealed again for each other member in the sender's voice channel with that
-    /// member's key (direction 2). Everything else is dropped.
+    /// sender is, then, with the sender named as voice_state names it, sealed again for each other
+    /// member in the sender's voice channel with that member's key (direction 2). Everything else
+    /// is dropped.
     /// </summary>
     public List<(byte[] Datagram, IPEndPoint To)> Relay(byte[] datagram, IPEndPoint from)
     {
@@ -136,10 +137,32 @@ public sealed partial class HostedServer
         if (sender is null || VoiceCrypto.Open(sender.VoiceKey!, 1, datagram) is not { } plain || !sender.Replay.Accept(number)) return [];
 
         sender.Udp = from;
-        if (sender.VoiceChannel is null || !Can(sender.Member!, Speak)) return [];
+        if (sender.VoiceChannel is null || !Can(sender.Member!, Speak) || NamedAs(plain, sender.Member!.Name) is not { } named) return [];
         return Links
             .Where(c => c != sender && c.VoiceChannel == sender.VoiceChannel && c.Udp is not null && c.VoiceKey is not null)
-            .Select(c => (VoiceCrypto.Seal(c.VoiceKey!, 2, c.SessionId, ++c.SealCounter, plain), c.Udp!))
+            .Select(c => (VoiceCrypto.Seal(c.VoiceKey!, 2, c.SessionId, ++c.SealCounter, named), c.Udp!))
             .ToList();
+    }
+
+    /// <summary>AudioClient's [channel][user][the rest] with another user written in, or null for what isn't one.</summary>
+    private static byte[]? NamedAs(byte[] plain, string name)
+    {
+        try
+        {
+            var read = new MemoryStream(plain);
+            var reader = new BinaryReader(read);
+            var channel = reader.ReadString();
+            reader.ReadString();
+            var made = new MemoryStream();
+            var writer = new BinaryWriter(made);
+            writer.Write(channel);
+            writer.Write(name);
+            writer.Write(plain, (int)read.Position, plain.Length - (int)read.Position);
+            return made.ToArray();
+        }
+        catch (Exception)
+        {
+            return null;
+        }
     }
 }

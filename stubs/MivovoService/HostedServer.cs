@@ -62,7 +62,7 @@ public sealed partial class HostedServer(MivovoState state)
         new() { Id = MemberRole, Name = MemberRole, Color = "#99AAB5", Permissions = [SendMessages, PostPictures, Speak, UseSoundboard, PostTrades] },
     ];
 
-    private static readonly RoleInfo Owner = new() { Id = OwnerRole, Name = OwnerRole, Color = "#F1C40F", IconEmoji = "👑", Permissions = Permissions.ToList() };
+    private readonly RoleInfo Owner = new() { Id = OwnerRole, Name = OwnerRole, Color = "#F1C40F", IconEmoji = "👑", Permissions = Permissions.ToList() };
 
     private readonly Dictionary<string, ChannelAccessRule> _access = new(StringComparer.OrdinalIgnoreCase);
 
@@ -138,6 +138,9 @@ public sealed partial class HostedServer(MivovoState state)
     private RoleInfo? RoleOf(Member member) => member.RoleId == OwnerRole ? Owner : _roles.FirstOrDefault(r => r.Id == member.RoleId);
 
     private bool Can(Member member, string permission) => RoleOf(member)?.Permissions.Contains(permission) == true;
+
+    /// <summary>Whether an account has Manage Server here (the owner always has).</summary>
+    public bool Manages(string accountId) => Members.TryGetValue(accountId, out var member) && Can(member, ManageServer);
 
     /// <summary>Checks a permission, and says so when it isn't there.</summary>
     private bool Allowed(Conn conn, string permission, string why)
@@ -265,6 +268,7 @@ public sealed partial class HostedServer(MivovoState state)
     /// <summary>One request from one connection: the first has to be auth, the second join.</summary>
     public void Handle(Conn conn, ChatMessage m, string line)
     {
+        conn.LastHeard = DateTime.UtcNow;
         if (conn.Closed || m.Type == "ping") return;
         if (conn.Account is null)
         {
@@ -356,10 +360,11 @@ public sealed partial class HostedServer(MivovoState state)
     {
         var member = Members[conn.Account!.Id];
         conn.Member = member;
-        if (m.Target == "voice-only")
+        conn.VoiceOnly = m.Target == "voice-only";
+        state.Record(conn, Name, null);
+        if (conn.VoiceOnly)
         {
             // A second connection that only carries voice while the program looks at another server.
-            conn.VoiceOnly = true;
             conn.Send(Tell("voice_state", VoiceState()));
             NewVoiceSession(conn);
             return;
@@ -373,6 +378,16 @@ public sealed partial class HostedServer(MivovoState state)
         conn.Send(Tell("server_identity", IdentityFor(member)));
         conn.Send(Tell("you_are", YouAre(member)));
         conn.Send(Tell("server_roles", RolesPayload()));
+        // Pictures and colours before the roster and the history: the program paints them into
+        // member and chat rows as those arrive.
+        foreach (var other in Members.Values.Where(o => o != member))
+        {
+            if (other.Avatar is not null) conn.Send(Say("avatar_update", other.Avatar, user: other.Name));
+            conn.Send(Say("color_update", "", user: other.Name, color: other.Color));
+        }
+
+        ToAll(Say("color_update", "", user: member.Name, color: member.Color));
+        if (member.Avatar is not null) ToAll(Say("avatar_update", member.Avatar, user: member.Name));
         SendRoster();
         conn.Send(Say("chat_history", JsonSerializer.Serialize(_history.Where(h => CanView(member, "text", h.Channel)).Select(h => JsonSerializer.Serialize(h)))));
         conn.Send(Tell("read_state", new ReadStatePayload { Full = true, Baseline = member.Baseline, Channels = new(member.ReadUpTo) }));
@@ -383,21 +398,14 @@ public sealed partial class HostedServer(MivovoState state)
         conn.Send(Tell("levels", Levels()));
         conn.Send(Tell("event_tallies", TalliesFor(member)));
         conn.Send(Tell("org_fleet", OrgFleet()));
-        foreach (var other in Members.Values.Where(o => o != member))
-        {
-            if (other.Avatar is not null) conn.Send(Say("avatar_update", other.Avatar, user: other.Name));
-            conn.Send(Say("color_update", "", user: other.Name, color: other.Color));
-        }
-
         if (arriving) ToAll(Say("join", member.Name + " joined", user: member.Name, color: member.Color));
-        ToAll(Say("color_update", "", user: member.Name, color: member.Color));
-        if (member.Avatar is not null) ToAll(Say("avatar_update", member.Avatar, user: member.Name));
     }
 
-    /// <summary>A connection has gone: its voice goes with it, and its member may have left.</summary>
-    public void Drop(Conn conn)
+    /// <summary>A connection has gone (lost: it broke off): its voice goes with it, and its member may have left.</summary>
+    public void Drop(Conn conn, bool lost = false)
     {
         if (!Links.Remove(conn)) return;
+        if (conn.Member is not null) state.Record(conn, Name, lost ? MivovoState.Lost : conn.Closed ? "closed by the service" : "closed by the app");
         conn.Close();
         if (conn.VoiceChannel is not null) SendVoiceState();
         if (conn.Member is { } member && !conn.VoiceOnly && Members.ContainsValue(member) && !Present(member))

@@ -302,13 +302,13 @@ public sealed class MivovoService
             // The GIF service (Klipy) can't be had here: every search finds nothing.
             "klipy_search" => new Reply("klipy_results", new KlipyResultsPayload { Success = true }),
             "klipy_shared" => new Reply("klipy_shared_result", new { Success = true }),
-            // Nor can the ad service: everyone is ad-free, so there is no ad to show or count.
-            "ads" => new Reply("ads", new AdsPayload { Success = true, AdFree = true }),
-            "ad_image" => new Reply("ad_image", new AdImagePayload { Success = false }),
-            "ad_event" => new Reply("ad_event_result", new { Success = false, Message = "There is no such ad." }),
-            "dev_check" => new Reply("dev_check", new DevCheckPayload { Developer = false }),
-            "dev_overview" => new Reply("dev_overview", new { Allowed = false }),
-            "dev_history" => new Reply("dev_history", new { Allowed = false, KeptDays = 0, Events = Array.Empty<DevEventInfo>() }),
+            // Nor can the ad service: the service's own house ads stand in (MivovoState.Extras.cs).
+            "ads" => new Reply("ads", s.Ads(me)),
+            "ad_image" => new Reply("ad_image", s.AdImage(q)),
+            "ad_event" => Result(m.Type, s.AdEvent(q)),
+            "dev_check" => new Reply("dev_check", s.DevCheck(me)),
+            "dev_overview" => new Reply("dev_overview", s.DevOverview(me)),
+            "dev_history" => new Reply("dev_history", s.DevHistory(me)),
             _ => null,
         };
     }

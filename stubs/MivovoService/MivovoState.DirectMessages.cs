@@ -269,7 +269,7 @@ public sealed partial class MivovoState
             SentAtUtc = m.SentAtUtc,
             EditedAtUtc = m.EditedAtUtc,
             Forwarded = m.Forwarded,
-            Image = pictures && m.Picture is { } p ? new PictureInfo { Id = p.Id, Bytes = p.Full.Length, Kind = p.Kind } : null,
+            Image = pictures && m.Picture is { } p && HostedServer.Size(p.Full) is var (w, h) ? new PictureInfo { Id = p.Id, W = w, H = h, Bytes = p.Full.Length, Kind = p.Kind } : null,
             File = files && m.File is { } f ? new DmFileInfo { Id = f.Id, Name = f.Name, Size = f.Data.Length } : null,
             Reactions = m.Reactions.Count > 0 ? m.Reactions.Select(r => new DmReactionPayload { Emoji = r.Emoji, UserIds = r.UserIds.ToList() }).ToList() : null,
             ReplyTo = quoted is null ? null : new DmReplyPayload

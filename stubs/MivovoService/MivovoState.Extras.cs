@@ -1,6 +1,8 @@
 // STAND-IN for the MIVOVO service: each account's fleet (its servers' organisation fleets are made
-// of them) and card back, kept in memory. (GIFs, ads and the developer pages come from services
-// that can't be had here: MivovoService answers them.)
+// of them) and card back, kept in memory, and the sponsor tile's ads: the ad service can't be had
+// here, so the service shows every account a couple of house ads of its own, each a blank
+// placeholder picture (house_ad.png, beside the program), and counts their views and clicks.
+// (GIFs come from a service that can't be had either: MivovoService answers them.)
 
 using System.Text.RegularExpressions;
 using Mivovo.Models;
@@ -10,6 +12,18 @@ namespace Mivovo.StandIns;
 public sealed partial class MivovoState
 {
     private const int MostShipKinds = 500;
+
+    private readonly List<AdItem> _ads =
+    [
+        new() { Id = "house-support", Version = "1", Sponsor = "MIVOVO", Link = "https://www.paypal.com/donate" },
+        new() { Id = "house-your-ad", Version = "1", Sponsor = "Your ad here", Link = "https://example.org/" },
+    ];
+
+    /// <summary>Ad id → how often it was seen and clicked.</summary>
+    private readonly Dictionary<string, (int Views, int Clicks)> _adCounts = new();
+
+    /// <summary>The accounts that see no ads, by id: nobody's, unless a test puts one in.</summary>
+    public HashSet<string> AdFree { get; } = new();
 
     /// <summary>Replaces the whole fleet: ship name -> how many, the ones at nought left out.</summary>
     public Outcome SetFleet(Account me, Body q)
@@ -42,4 +56,20 @@ public sealed partial class MivovoState
             .Select(name => ByName(name)).OfType<Account>().Where(a => a.CardBack.Length > 0)
             .ToDictionary(a => a.Username, a => a.CardBack),
     };
+
+    public AdsPayload Ads(Account me) => new() { Success = true, AdFree = AdFree.Contains(me.Id), Ads = _ads };
+
+    public AdImagePayload AdImage(Body q) => _ads.Any(a => a.Id == q.Str("AdId"))
+        ? new() { Success = true, Base64 = Convert.ToBase64String(File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "house_ad.png"))) }
+        : new();
+
+    /// <summary>Counts a view, or a click, of a known ad.</summary>
+    public Outcome AdEvent(Body q)
+    {
+        var id = q.Str("AdId");
+        if (_ads.All(a => a.Id != id)) return No("There is no such ad.");
+        var (views, clicks) = _adCounts.GetValueOrDefault(id);
+        _adCounts[id] = q.Bool("Click") ? (views, clicks + 1) : (views + 1, clicks);
+        return Ok("");
+    }
 }

@@ -89,7 +89,7 @@ public sealed partial class MivovoState
     {
         var server = Server(q);
         if (server is null) return new() { Message = "That isn't a server this service hosts." };
-        if (server.OwnerId != me.Id) return new() { Message = "Only the owner can hand out invite codes." };
+        if (!server.Manages(me.Id)) return new() { Message = "Only a role with Manage Server can hand out invite codes." };
 
         var reset = q.Bool("Reset") || server.InviteCode.Length == 0;
         if (reset)

@@ -73,6 +73,8 @@ public sealed class Account
     public List<ServerInviteInfo> Invites { get; } = new();
     public Dictionary<string, int> Fleet { get; set; } = new();
     public string CardBack { get; set; } = "";
+    /// <summary>The app version it last logged in or resumed with; empty when it didn't say.</summary>
+    public string AppVersion { get; set; } = "";
 
     public void SetPassword(string password)
     {
@@ -152,7 +154,7 @@ public sealed partial class MivovoState(int firstServerPort)
         var account = new Account { Id = NewId(), Username = name, DisplayName = name, Email = q.Str("Email").Trim() };
         account.SetPassword(password);
         _accounts[account.Id] = account;
-        return SignIn(account, "Your account is ready.");
+        return SignIn(account, "Your account is ready.", q);
     }
 
     public Outcome Login(Body q)
@@ -160,12 +162,13 @@ public sealed partial class MivovoState(int firstServerPort)
         if (Outdated(q) is { } old) return No(old);
         var account = ByName(q.Str("Username"));
         return account is not null && account.HasPassword(q.Str("Password"))
-            ? SignIn(account, "Logged in.")
+            ? SignIn(account, "Logged in.", q)
             : No("That username and password don't match an account.");
     }
 
-    private Outcome SignIn(Account account, string message)
+    private Outcome SignIn(Account account, string message, Body q)
     {
+        account.AppVersion = q.Str("AppVersion");
         var token = Convert.ToBase64String(RandomNumberGenerator.GetBytes(32));
         _sessions[token] = account.Id;
         return new(true, message, account.Id, token);
@@ -174,7 +177,9 @@ public sealed partial class MivovoState(int firstServerPort)
     public Outcome Resume(string? token, Body q)
     {
         if (Outdated(q) is { } old) return No(old);
-        return BySession(token) is { } account ? new(true, "Welcome back.", account.Id) : No("That session has ended - log in again.");
+        if (BySession(token) is not { } account) return No("That session has ended - log in again.");
+        account.AppVersion = q.Str("AppVersion");
+        return new(true, "Welcome back.", account.Id);
     }
 
     public Outcome Logout(string token, HashSet<string> present)

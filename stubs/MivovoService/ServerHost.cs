@@ -28,6 +28,8 @@ public sealed class Conn
     public bool VoiceOnly { get; set; }
     public string? VoiceChannel { get; set; }
     public bool Streaming { get; set; }
+    public DateTime Since { get; } = DateTime.UtcNow;
+    public DateTime LastHeard { get; set; } = DateTime.UtcNow;
 
     // The voice session: its id and key, the counter of what was sealed for this side, the
     // numbers already taken from it, and the UDP address its datagrams come from.
@@ -186,7 +188,8 @@ public sealed class ServerHost
         {
             lock (_lock)
             {
-                _server.Drop(conn);
+                // Broken off, unless it was this side that hung up.
+                _server.Drop(conn, lost: !conn.Closed);
             }
         }
         finally

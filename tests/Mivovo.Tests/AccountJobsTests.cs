@@ -1,4 +1,5 @@
 using System.Security.Cryptography;
+using Mivovo.Models;
 using Mivovo.Services;
 
 namespace Mivovo.Tests;
@@ -181,5 +182,48 @@ public class AccountJobsTests
 
         Assert.True((await bob.AskAsync(c => c.LeaveServerAsync(bob.Id, created.ServerId, created.Port))).Success);
         Assert.Empty((await bob.AskAsync(c => c.GetMyServersAsync(bob.Id, new()))).Servers);
+    }
+
+    [Fact]
+    public async Task A_developer_named_at_the_start_sees_the_developer_page_with_its_own_connection_on_it()
+    {
+        var service = AccountService.StartNew();
+        try
+        {
+            await using var harriet = await AccountService.SignUpAsync("harriet", service.Port);
+            lock (service.State) service.State.Developers.Add(harriet.Name);   // as the stand-in's command line names one
+            var made = await HostedServers.MakeAsync(harriet);
+            using var seat = await HostedServers.JoinAsync(harriet, made.Port);
+
+            Assert.True((await harriet.AskAsync(c => c.DevAsync<DevCheckPayload>("dev_check", harriet.Id))).Developer);
+            var overview = await harriet.AskAsync(c => c.DevAsync<DevOverviewPayload>("dev_overview", harriet.Id));
+            var history = await harriet.AskAsync(c => c.DevAsync<DevHistoryPayload>("dev_history", harriet.Id));
+            var online = Assert.Single(overview.Online);
+            Assert.Equal((true, harriet.Name, "Hangar " + harriet.Name), (overview.Allowed, online.Username, online.Server));
+            Assert.Equal((harriet.Name, "joined"), (Assert.Single(history.Events).Username, history.Events[0].Kind));
+        }
+        finally
+        {
+            service.Stop();
+        }
+    }
+
+    [Fact]
+    public async Task The_sponsor_tile_gets_the_ads_and_each_ones_picture_and_reports_a_view_and_a_click()
+    {
+        await using var alice = await AccountService.SignUpAsync("alice");
+
+        var ads = await alice.AskAsync(c => c.GetAdsAsync(alice.Id));
+        Assert.Equal((true, false), (ads.Success, ads.AdFree));
+        Assert.NotEmpty(ads.Ads);
+        foreach (var ad in ads.Ads)
+        {
+            var picture = await alice.AskAsync(c => c.GetAdImageAsync(alice.Id, ad.Id));
+            Assert.True(picture.Success);
+            Assert.Equal(new byte[] { 0x89, (byte)'P', (byte)'N', (byte)'G' }, Convert.FromBase64String(picture.Base64)[..4]);
+        }
+
+        Assert.True(await alice.AskAsync(c => c.ReportAdAsync(alice.Id, ads.Ads[0].Id, click: false)));
+        Assert.True(await alice.AskAsync(c => c.ReportAdAsync(alice.Id, ads.Ads[0].Id, click: true)));
     }
 }

@@ -47,14 +47,16 @@ public class HostedServerModulesTests
         using var a = await HostedServers.JoinAsync(alice, made.Port);
         using var b = await HostedServers.JoinAsync(bob, made.Port);
         var identity = await a.Heard<ServerIdentityPayload>("server_identity");
-        identity.Modules = new ServerModulesInfo { Events = [new ModuleEvent { Id = "op-1", Name = "Mining op", When = "Saturday" }] };
+        // As the module editor adds one: no Id, which the service hands out.
+        identity.Modules = new ServerModulesInfo { Events = [new ModuleEvent { Name = "Mining op", When = "Saturday" }] };
         await a.Client.UpdateServerIdentityAsync(identity);
-        await b.Heard<ServerIdentityPayload>("server_identity", i => i.Modules?.Events.Count == 1);
+        var id = (await b.Heard<ServerIdentityPayload>("server_identity", i => i.Modules?.Events.Count == 1)).Modules!.Events[0].Id;
+        Assert.NotEmpty(id);
 
-        await b.Client.SetEventRsvpAsync("op-1", "interested");
+        await b.Client.SetEventRsvpAsync(id, "interested");
         var theirs = (await a.Heard<EventTalliesPayload>("event_tallies", t => t.Events?.FirstOrDefault()?.Interested == 1)).Events![0];
         var mine = (await b.Heard<EventTalliesPayload>("event_tallies", t => t.Events?.FirstOrDefault()?.Interested == 1)).Events![0];
-        Assert.Equal(("op-1", (string?)null, bob.Name), (theirs.Id, theirs.Mine, Assert.Single(theirs.Going)));
+        Assert.Equal((id, (string?)null, bob.Name), (theirs.Id, theirs.Mine, Assert.Single(theirs.Going)));
         Assert.Equal("interested", mine.Mine);
     }
 
