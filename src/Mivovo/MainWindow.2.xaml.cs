@@ -393,7 +393,7 @@ public partial class MainWindow : Window
             var key = prefix + id;
             if (!_picsElements.TryGetValue(key, out var tile))
             {
-                tile = new Button { Tag = key, Style = (Style)FindResource("X2TileStyle"), Padding = new Thickness(0), Cursor = Cursors.Hand };
+                tile = new Button { Tag = key, Style = (Style)FindResource("Tile"), Padding = new Thickness(0), Cursor = Cursors.Hand };
                 tile.Click += (_, _) =>
                 {
                     if (!_moduleDragged)
@@ -424,7 +424,7 @@ public partial class MainWindow : Window
             var add = grid.Children.OfType<Button>().FirstOrDefault(b => Equals(b.Tag, "addpics"));
             if (add == null)
             {
-                add = new Button { Tag = "addpics", Content = "+ Pics", ToolTip = "Add a picture module", Style = (Style)FindResource("X2TileStyle"), Cursor = Cursors.Hand };
+                add = new Button { Tag = "addpics", Content = "+ Pics", ToolTip = "Add a picture module", Style = (Style)FindResource("Tile"), Cursor = Cursors.Hand };
                 add.Click += (_, _) => OpenPicsEditor(null!, onServer);
             }
 

@@ -61,7 +61,7 @@ namespace Mivovo
         {
             var picture = new System.Windows.Controls.ContentControl
             {
-                Content = person, ContentTemplate = (DataTemplate)FindResource("X1Avatar"),
+                Content = person, ContentTemplate = (DataTemplate)FindResource("Avatar"),
                 Width = 64, Height = 64, FontSize = 26, HorizontalAlignment = HorizontalAlignment.Left
             };
             var name = new System.Windows.Controls.TextBlock { Foreground = nameBrush, FontSize = 18, FontWeight = FontWeights.SemiBold, Margin = new Thickness(0, 10, 0, 0) };
