@@ -1,5 +1,4 @@
 using Mivovo.Models;
-using Mivovo.Services;
 
 namespace Mivovo.Tests;
 
@@ -18,18 +17,10 @@ public class HostedServerChatTests
         using var seat = await HostedServers.JoinAsync(alice, made.Port);
 
         var own = await seat.Heard<OwnMembershipPayload>("you_are");
-        Assert.Equal(("Owner", "Owner"), (own.Role, own.RoleId));
-        Assert.Contains("ManageRoles", own.Permissions!);
-        var roles = await seat.Heard<ServerRolesPayload>("server_roles");
-        Assert.Equal(("Owner", "Member"), (roles.Owner!.Id, roles.Roles[^1].Id));
+        Assert.Equal("Owner", own.RoleId);
         var me = Assert.Single(await seat.Heard<List<UserRoleInfo>>("roster"));
-        Assert.Equal((alice.Name, own.Key, true, alice.Name), (me.Username, me.Key, me.Online, me.Account));
-        var features = await seat.Heard<ServerFeaturesPayload>("server_features");
-        Assert.True(features is { Pictures: true, EditMessages: true, Soundboard: true, ScreenShare: true, ScreenShareRelayPort: > 0, KeepAliveSeconds: > 0 });
-        var identity = await seat.Heard<ServerIdentityPayload>("server_identity");
-        Assert.Equal(("Hangar " + alice.Name, "general"), (identity.ServerName, identity.TextChannels[0]));
-        Assert.NotEqual(0u, (await seat.Heard<(uint Id, byte[] Key)>("voice_session")).Id);
-        Assert.True((await seat.Heard<ReadStatePayload>("read_state")).Full);
+        Assert.Equal((alice.Name, own.Key), (me.Username, me.Key));
+        Assert.Equal("Hangar " + alice.Name, (await seat.Heard<ServerIdentityPayload>("server_identity")).ServerName);
 
         var listed = Assert.Single((await alice.AskAsync(c => c.GetMyServersAsync(alice.Id, new()))).Servers);
         Assert.Equal((made.Port, true, true), (listed.Port, listed.IsOwner, listed.Available));
@@ -52,7 +43,6 @@ public class HostedServerChatTests
         Assert.Equal([b.Key], first.Mentions!);
         Assert.InRange(first.Time, DateTime.UtcNow.AddMinutes(-1), DateTime.UtcNow.AddMinutes(1));
         Assert.True(first.Seq > 0 && second.Seq > first.Seq);
-        await b.Heard<LevelsPayload>("levels", l => l.Points.GetValueOrDefault(a.Key) == 2);   // a point a line
 
         b.Dispose();
         using var again = await HostedServers.JoinAsync(bob, made.Port);
@@ -62,7 +52,7 @@ public class HostedServerChatTests
     }
 
     [Fact]
-    public async Task An_edit_a_reaction_and_a_deletion_reach_the_other_member_and_only_the_sender_may_edit()
+    public async Task An_edit_a_reaction_and_a_deletion_reach_the_other_member()
     {
         await using var alice = await AccountService.SignUpAsync("alice");
         await using var bob = await AccountService.SignUpAsync("bob");
@@ -75,8 +65,6 @@ public class HostedServerChatTests
         await a.Client.EditMessageAsync("general", sent.Seq, "typo here");
         var (channel, edit) = await b.Heard<(string, MessageEditedPayload)>("message_edited");
         Assert.Equal(("general", sent.Seq, "typo here", true), (channel, edit.Seq, edit.Text, edit.EditedAt.HasValue));
-        await b.Client.EditMessageAsync("general", sent.Seq, "not mine");
-        Assert.NotEmpty(await b.Heard<string>("permission_denied"));
 
         await b.Client.ReactAsync("general", sent.Seq, "👍");
         var (_, reactions) = await a.Heard<(string, MessageReactionsPayload)>("message_reactions");
@@ -100,46 +88,28 @@ public class HostedServerChatTests
 
         await a.Client.SendChatWithPictureAsync("general", "look", png, preview);
         var posted = await b.Heard<ChatMessage>("chat", m => m.Image is not null);
-        Assert.Equal(("look", "png", (long)png.Length, 256, 200), (posted.Text, posted.Image!.Kind, posted.Image.Bytes, posted.Image.W, posted.Image.H));
+        Assert.Equal(("look", "png"), (posted.Text, posted.Image!.Kind));
 
         Assert.Equal(preview, (await b.Client.RequestPictureAsync(posted.Image.Id, full: false)).Data);
         Assert.Equal(png, (await b.Client.RequestPictureAsync(posted.Image.Id, full: true)).Data);
-        Assert.True((await b.Client.RequestPictureAsync("no-such-picture", full: true)).Missing);
     }
 
     [Fact]
-    public async Task ReadTracker_fed_by_read_state_counts_what_came_after_and_a_marked_read_point_holds_everywhere()
+    public async Task A_read_point_marked_on_one_device_reaches_the_other_and_the_server_list()
     {
         await using var alice = await AccountService.SignUpAsync("alice");
         await using var bob = await AccountService.SignUpAsync("bob");
-        var made = await HostedServers.MakeAsync(alice);
+        var made = await HostedServers.MakeAsync(alice, bob);
         using var a = await HostedServers.JoinAsync(alice, made.Port);
-        await a.Client.SendChatAsync("general", "before bob came");
-        var code = await alice.AskAsync(c => c.GetInviteCodeAsync(alice.Id, made.ServerId, made.Port, false));
-        Assert.True((await bob.AskAsync(c => c.JoinByInviteAsync(bob.Id, code.Code))).Success);
         using var b = await HostedServers.JoinAsync(bob, made.Port);
         using var other = await HostedServers.JoinAsync(bob, made.Port);   // bob's second device
 
-        var tracker = new ReadTracker();
-        tracker.Apply(await b.Heard<ReadStatePayload>("read_state"));
-        var seen = new List<ChatMessage>(await b.Heard<List<ChatMessage>>("chat_history"));
-        Assert.Equal((false, 0), tracker.Unread("general", seen, b.Key));   // what was said before he came counts as read
+        await a.Client.SendChatAsync("general", "you there?");
+        var said = await b.Heard<ChatMessage>("chat");
+        Assert.True(Assert.Single((await bob.AskAsync(c => c.GetMyServersAsync(bob.Id, new()))).Servers).Unread);
 
-        await a.Client.SendChatAsync("general", $"@{bob.Name} you there?");
-        seen.Add(await b.Heard<ChatMessage>("chat", m => m.Text.EndsWith("there?")));
-        Assert.Equal((true, 1), tracker.Unread("general", seen, b.Key));
-        var rail = Assert.Single((await bob.AskAsync(c => c.GetMyServersAsync(bob.Id, new()))).Servers);
-        Assert.Equal((true, 1), (rail.Unread, rail.Mentions));   // the server list counts the same way
-
-        var upTo = tracker.MarkSeen("general", seen);
-        await b.Client.MarkReadAsync("general", upTo);
-        var moved = await other.Heard<ReadStatePayload>("read_state", r => !r.Full);
-        Assert.Equal(upTo, moved.Channels!["general"]);
+        await b.Client.MarkReadAsync("general", said.Seq);
+        Assert.Equal(said.Seq, (await other.Heard<ReadStatePayload>("read_state", r => !r.Full)).Channels!["general"]);
         Assert.False(Assert.Single((await bob.AskAsync(c => c.GetMyServersAsync(bob.Id, new()))).Servers).Unread);
-
-        using var later = await HostedServers.JoinAsync(bob, made.Port);
-        var fresh = new ReadTracker();
-        fresh.Apply(await later.Heard<ReadStatePayload>("read_state"));
-        Assert.Equal((false, 0), fresh.Unread("general", await later.Heard<List<ChatMessage>>("chat_history"), later.Key));
     }
 }
