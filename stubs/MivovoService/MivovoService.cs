@@ -3,6 +3,7 @@
 // each account request with one line, computed from MivovoState, which keeps everything in memory.
 // It also runs a ServerHost for each server it hosts, on the same certificate, while it runs.
 
+using System.Diagnostics;
 using System.Net;
 using System.Net.Security;
 using System.Net.Sockets;
@@ -22,6 +23,7 @@ public sealed class MivovoService
     private readonly HashSet<Link> _links = new();
     private readonly Dictionary<string, ServerHost> _hosts = new();
     private TcpListener? _listener;
+    private Timer? _cpuClock;
 
     /// <summary>The connections open now, and whose sessions each one has carried.</summary>
     private sealed class Link(TcpClient socket)
@@ -63,6 +65,7 @@ public sealed class MivovoService
         listener.Start();
         _listener = listener;
         _ = AcceptAsync(listener);
+        _cpuClock = new Timer(_ => { lock (State) State.MeasureCpu(); }, null, TimeSpan.Zero, TimeSpan.FromSeconds(15));
         lock (State)
         {
             foreach (var server in State.Servers)
@@ -77,6 +80,7 @@ public sealed class MivovoService
     {
         _listener?.Stop();
         _listener = null;
+        _cpuClock?.Dispose();
         lock (State)
         {
             foreach (var server in State.Servers)
@@ -170,9 +174,11 @@ public sealed class MivovoService
                 }
 
                 Reply? reply;
+                var timer = Stopwatch.StartNew();
                 lock (State)
                 {
                     reply = Answer(link, request);
+                    if (reply is not null) State.Timed(request.Type, timer.Elapsed.TotalMilliseconds);
                 }
 
                 if (reply is null)

@@ -1,7 +1,8 @@
 // STAND-IN for the MIVOVO service: its developer page. The developers are the usernames named on
 // the command line. For them the page is worked out from this process and from what the service
 // has seen since it started - who is connected to which server, the app versions accounts logged
-// in or resumed with, and the connections to its servers coming and going, kept in memory.
+// in or resumed with, the connections to its servers coming and going, and the account requests it
+// answered, kept in memory. It keeps nothing between starts, so this start is its only one.
 
 using System.Diagnostics;
 using Mivovo.Models;
@@ -17,6 +18,13 @@ public sealed partial class MivovoState
 
     /// <summary>Connections to the hosted servers coming and going, oldest first.</summary>
     private readonly List<DevEventInfo> _connections = new();
+
+    /// <summary>The account requests answered in the last five minutes, oldest first.</summary>
+    private readonly Queue<(DateTime AtUtc, string Type, double Ms)> _requests = new();
+
+    /// <summary>The process's processor time when last measured, and its share of all cores since the one before.</summary>
+    private (DateTime AtUtc, TimeSpan Used)? _cpuMark;
+    private double _cpuPercent;
 
     /// <summary>The usernames that may see the developer page.</summary>
     public HashSet<string> Developers { get; } = new(StringComparer.OrdinalIgnoreCase);
@@ -44,6 +52,24 @@ public sealed partial class MivovoState
         });
     }
 
+    /// <summary>An account request was answered, in this many milliseconds.</summary>
+    public void Timed(string type, double ms)
+    {
+        var now = DateTime.UtcNow;
+        while (_requests.TryPeek(out var oldest) && oldest.AtUtc < now.AddMinutes(-5)) _requests.Dequeue();
+        _requests.Enqueue((now, type, ms));
+    }
+
+    /// <summary>Called every 15 seconds: the process's share of all cores since the last call (the first time, since it started).</summary>
+    public void MeasureCpu()
+    {
+        using var process = Process.GetCurrentProcess();
+        var (at, used) = (DateTime.UtcNow, process.TotalProcessorTime);
+        var (lastAt, lastUsed) = _cpuMark ?? (process.StartTime.ToUniversalTime(), TimeSpan.Zero);
+        _cpuPercent = (used - lastUsed) / (at - lastAt) / Environment.ProcessorCount * 100;
+        _cpuMark = (at, used);
+    }
+
     private string VersionOf(Account account) => account.AppVersion.Length > 0 ? account.AppVersion : "older";
 
     public object DevOverview(Account me)
@@ -54,6 +80,11 @@ public sealed partial class MivovoState
         var started = process.StartTime.ToUniversalTime();
         var online = _servers.Values.SelectMany(s => s.Links.Where(c => c.Member is not null).Select(c => (s.Name, Conn: c))).ToList();
         var lastDay = _connections.Where(e => e.AtUtc > now.AddDays(-1)).ToList();
+        var requests = _requests.Where(r => r.AtUtc > now.AddMinutes(-5)).ToList();
+        var longest = requests.OrderByDescending(r => r.Ms).FirstOrDefault();
+        GC.Collect(0);   // the runtime reads the machine's memory at each collection: this one makes it now
+        var memory = GC.GetGCMemoryInfo();
+        var disk = new DriveInfo(AppContext.BaseDirectory);
         List<DevCountInfo> Counted(IEnumerable<DevEventInfo> events) => events.GroupBy(e => e.Username)
             .Select(g => new DevCountInfo { Username = g.Key, Count = g.Count(), LastUtc = g.Max(e => e.AtUtc) }).ToList();
         return new DevOverviewPayload
@@ -63,12 +94,23 @@ public sealed partial class MivovoState
             {
                 UptimeSeconds = (now - started).TotalSeconds,
                 StartedUtc = started,
+                StartsLastWeek = 1,
+                RecentStartsUtc = [started],
                 MemoryMb = process.WorkingSet64 / 1048576.0,
                 Threads = process.Threads.Count,
+                MachineMemoryTotalMb = memory.TotalAvailableMemoryBytes / 1048576.0,
+                MachineMemoryFreeMb = (memory.TotalAvailableMemoryBytes - memory.MemoryLoadBytes) / 1048576.0,
+                CpuPercent = _cpuPercent,
                 Cores = Environment.ProcessorCount,
+                DiskFreeGb = disk.AvailableFreeSpace / 1073741824.0,
+                DiskTotalGb = disk.TotalSize / 1073741824.0,
                 ServersRunning = _servers.Values.Count(s => s.Running),
                 OrgConnections = online.Count,
                 InVoice = online.Count(o => o.Conn.VoiceChannel is not null),
+                Requests5Min = requests.Count,
+                RequestAverageMs = requests.Count > 0 ? requests.Average(r => r.Ms) : 0,
+                RequestLongestMs = longest.Ms,
+                RequestLongestType = longest.Type ?? "",
             },
             OnlineAccounts = _openLinks.Count,
             Online = online.Select(o => new DevOnlineInfo
