@@ -1417,6 +1417,7 @@ public class ChatClient : IDisposable
                             myAvatar?.TrySetResult(null);
                             inviteCode?.TrySetResult(new InviteCodeResultPayload { Message = reason });
                             joinByInvite?.TrySetResult(new JoinByInviteResultPayload { Message = reason });
+                            FailWaits(expired);
                             continue;
                         }
                     case "read_state":
@@ -1884,9 +1885,38 @@ public class ChatClient : IDisposable
 
             if (generation == _connectionGeneration)
             {
+                FailWaits(new IOException("The connection was lost before the answer came."));
                 Disconnected?.Invoke();
             }
         }
+    }
+
+    /// <summary>Fails every request still waiting for its reply: none will come now.</summary>
+    private void FailWaits(Exception error)
+    {
+        _authTcs?.TrySetException(error);
+        _friendsTcs?.TrySetException(error);
+        _forwardTargetsTcs?.TrySetException(error);
+        _dmImageTcs?.TrySetException(error);
+        _dmFileUploadTcs?.TrySetException(error);
+        _dmFileDataTcs?.TrySetException(error);
+        _dmConversationsTcs?.TrySetException(error);
+        _dmMessagesTcs?.TrySetException(error);
+        _createServerTcs?.TrySetException(error);
+        _myServersTcs?.TrySetException(error);
+        _myAvatarTcs?.TrySetException(error);
+        _fleetTcs?.TrySetException(error);
+        _inviteCodeTcs?.TrySetException(error);
+        _joinByInviteTcs?.TrySetException(error);
+        _devTcs?.TrySetException(error);
+        _klipyTcs?.TrySetException(error);
+        _klipySharedTcs?.TrySetException(error);
+        _adsTcs?.TrySetException(error);
+        _adImageTcs?.TrySetException(error);
+        _adEventTcs?.TrySetException(error);
+        _cardBacksTcs?.TrySetException(error);
+        _myTradesTcs?.TrySetException(error);
+        _blockedTcs?.TrySetException(error);
     }
 
     /// <summary>

@@ -55,7 +55,7 @@ public sealed class AccountConnection
             {
                 throw new ObjectDisposedException(nameof(AccountConnection));
             }
-            var (client, lost) = await ConnectedAsync();
+            var (client, lost) = await ConnectedAsync(timeout);
 
             var request = ask(client);
             var first = await Task.WhenAny(request, lost, Task.Delay(timeout));
@@ -91,7 +91,8 @@ public sealed class AccountConnection
         }
     }
 
-    private async Task<(ChatClient Client, Task Lost)> ConnectedAsync()
+    // Connecting counts against the caller's timeout too.
+    private async Task<(ChatClient Client, Task Lost)> ConnectedAsync(TimeSpan timeout)
     {
         var host = _host();
         if (_client is { } client && _lost is { } currentLost && !currentLost.Task.IsCompleted
@@ -115,11 +116,17 @@ public sealed class AccountConnection
         newClient.Disconnected += () => lost.TrySetResult();
         try
         {
-            await newClient.ConnectWithoutJoiningAsync(host, _port);
+            var connecting = newClient.ConnectWithoutJoiningAsync(host, _port);
+            if (await Task.WhenAny(connecting, Task.Delay(timeout)) != connecting)
+            {
+                throw new TimeoutException("The MIVOVO service didn't answer.");
+            }
+            await connecting;
         }
         catch
         {
-            // Remember the failure so the next turns don't dial again straight away.
+            // Remember the failure so the next turns don't dial again straight away; closing
+            // the client ends a connect still under way.
             newClient.Disconnect();
             _lastConnectFailureUtc = DateTime.UtcNow;
             throw;

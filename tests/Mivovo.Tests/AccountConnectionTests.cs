@@ -98,4 +98,40 @@ public class AccountConnectionTests
             service.Stop();
         }
     }
+
+    [Fact]
+    public async Task A_request_waiting_when_the_connection_drops_fails_instead_of_waiting_forever()
+    {
+        var service = AccountService.StartNew();
+        try
+        {
+            using var client = await AccountService.ConnectAsync(service.Port);
+            var waiting = client.DevAsync<DevCheckPayload>("no_such_request", "nobody");   // a request type no service answers
+            service.Stop();
+            await Assert.ThrowsAsync<IOException>(() => waiting.Within());
+        }
+        finally
+        {
+            service.Stop();
+        }
+    }
+
+    [Fact]
+    public async Task Connecting_to_a_host_that_never_answers_ends_within_the_callers_timeout()
+    {
+        // Takes the connection and never starts the secure handshake.
+        var silent = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        silent.Start();
+        try
+        {
+            var connection = new AccountConnection(() => AccountService.Host, ((System.Net.IPEndPoint)silent.LocalEndpoint).Port);
+            var asked = connection.AskAsync(c => c.GetFriendsAsync("nobody"), TimeSpan.FromSeconds(1));
+            Assert.Same(asked, await Task.WhenAny(asked, Task.Delay(TimeSpan.FromSeconds(4))));
+            await Assert.ThrowsAsync<TimeoutException>(() => asked);
+        }
+        finally
+        {
+            silent.Stop();
+        }
+    }
 }

@@ -514,7 +514,7 @@ namespace Mivovo.Services
                 {
                     WaveFormat = waveFormat,
                     BufferMilliseconds = 20,
-                    DeviceNumber = Math.Max(inputDevice, 0)
+                    DeviceNumber = inputDevice // -1: NAudio's own default
                 };
                 _waveIn.DataAvailable += OnMicDataAvailable;
                 _waveIn.StartRecording();
@@ -713,8 +713,12 @@ namespace Mivovo.Services
             }
             finally
             {
-                _isConnected = false;
-                Disconnected?.Invoke();
+                // A loop that a newer connection has replaced leaves that connection be.
+                if (_cts?.Token == token)
+                {
+                    _isConnected = false;
+                    Disconnected?.Invoke();
+                }
             }
         }
 
@@ -893,6 +897,8 @@ namespace Mivovo.Services
         {
             try { if (_deviceWatcher != null) _deviceEvents?.UnregisterEndpointNotificationCallback(_deviceWatcher); }
             catch { }
+            _deviceSettle?.Dispose();
+            _deviceEvents?.Dispose();
             Disconnect();
             // Give the queued device work up to a second to finish, then stop taking more.
             using var done = new ManualResetEventSlim();
@@ -904,7 +910,8 @@ namespace Mivovo.Services
         private readonly List<short> _pendingSamples = [];
 
         private uint _sendSequence = (uint)(DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() / 16);
-        private readonly Dictionary<string, uint> _lastSequenceBySender = new(StringComparer.OrdinalIgnoreCase);
+        // Written by the receive loop and cleared by Disconnect, on different threads.
+        private readonly System.Collections.Concurrent.ConcurrentDictionary<string, uint> _lastSequenceBySender = new(StringComparer.OrdinalIgnoreCase);
 
         // The call's voice encryption - see VoiceCrypto. The keys stay null until SetVoiceSession.
         private readonly object _cryptoLock = new();

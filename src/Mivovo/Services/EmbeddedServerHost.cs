@@ -24,6 +24,7 @@ public class EmbeddedServerHost
     private System.Threading.Timer? _audioCleanupTimer;
     private static readonly TimeSpan AudioEndpointTimeout = TimeSpan.FromSeconds(10);
     private string _stateFilePath = "";
+    private readonly object _saveLock = new();
 
     private class PersistedServerState
     {
@@ -55,7 +56,14 @@ public class EmbeddedServerHost
         _cts = new CancellationTokenSource();
         _listener = new TcpListener(address ?? IPAddress.Any, port);
         _listener.Start();
-        _audioUdp = new UdpClient(new IPEndPoint(address ?? IPAddress.Any, port + 1));
+        try { _audioUdp = new UdpClient(new IPEndPoint(address ?? IPAddress.Any, port + 1)); }
+        catch
+        {
+            // The voice port is taken: give the chat port back too.
+            _listener.Stop();
+            _listener = null;
+            throw;
+        }
         IsRunning = true;
         _ = AcceptLoopAsync(_cts.Token);
         _ = AudioReceiveLoopAsync(_cts.Token);
@@ -107,7 +115,11 @@ public class EmbeddedServerHost
                 UdpReceiveResult result;
                 try { result = await _audioUdp.ReceiveAsync(token); }
                 catch (OperationCanceledException) { return; }
+                // Windows reports a relayed datagram that found a closed port as a ConnectionReset
+                // on the next receive: that listener is gone, the relay goes on.
+                catch (SocketException) when (!token.IsCancellationRequested) { continue; }
 
+                if (!IsVoiceMember(result)) continue;
                 _audioEndpoints[result.RemoteEndPoint] = DateTime.UtcNow;
                 foreach (var endpoint in _audioEndpoints.Keys)
                 {
@@ -119,6 +131,25 @@ public class EmbeddedServerHost
         }
         catch (OperationCanceledException) { }
         catch (ObjectDisposedException) { }
+    }
+
+    /// <summary>
+    /// Whether a datagram ([channel][username]...) comes from someone who joined that voice
+    /// channel over TCP, from the same address: nobody else is relayed to or from.
+    /// </summary>
+    private bool IsVoiceMember(UdpReceiveResult datagram)
+    {
+        string channel, user;
+        try
+        {
+            using var reader = new BinaryReader(new MemoryStream(datagram.Buffer), Encoding.UTF8);
+            channel = reader.ReadString();
+            user = reader.ReadString();
+        }
+        catch { return false; }
+        lock (_clientsLock)
+            return _clients.Any(c => c.VoiceChannel == channel && c.Username == user &&
+                                     datagram.RemoteEndPoint.Address.Equals(c.Address));
     }
 
     private void CleanupAudioEndpoints()
@@ -172,11 +203,18 @@ public class EmbeddedServerHost
                         _colorsByUsername[pair.Key] = pair.Value;
             }
         }
-        catch { }
+        catch (Exception ex)
+        {
+            // Starting empty would hand the Owner role to the next joiner and overwrite the
+            // file at the next save: the server doesn't start instead.
+            throw new InvalidDataException($"The saved state of the server on port {Port} ({_stateFilePath}) can't be read: {ex.Message}", ex);
+        }
     }
 
     private void SavePersistedState()
     {
+        // One save at a time, each writing the newest state.
+        lock (_saveLock)
         try
         {
             PersistedServerState state;
@@ -207,7 +245,7 @@ public class EmbeddedServerHost
         var stream = tcpClient.GetStream();
         var reader = new StreamReader(stream, Encoding.UTF8);
         var writer = new StreamWriter(stream, Encoding.UTF8) { AutoFlush = true };
-        var state = new ClientState { Writer = writer, TcpClient = tcpClient };
+        var state = new ClientState { Writer = writer, TcpClient = tcpClient, Address = (tcpClient.Client.RemoteEndPoint as IPEndPoint)?.Address };
 
         lock (_clientsLock) _clients.Add(state);
         SendIdentitySnapshotTo(state);
@@ -276,7 +314,8 @@ public class EmbeddedServerHost
 
             case "voice_join":
                 state.Username = message.User;
-                state.Color = message.Color;
+                if (IsHexColor(message.Color))
+                    state.Color = message.Color;
                 state.VoiceChannel = message.Channel;
                 BroadcastVoiceState();
                 break;
@@ -787,6 +826,7 @@ public class EmbeddedServerHost
     {
         public required StreamWriter Writer { get; init; }
         public required TcpClient TcpClient { get; init; }
+        public IPAddress? Address { get; init; }
         public string? Username { get; set; }
         public string? DeviceId { get; set; }
         public string Color { get; set; } = "#5865F2";

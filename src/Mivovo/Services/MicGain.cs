@@ -114,7 +114,7 @@ public sealed class MicGain
         var oldLim  = _limiterGain;
         var newLim  = want < _limiterGain
             ? want                                     // down at once - a loud sound has to be held
-            : Math.Min(1f, _limiterGain * (float)Math.Pow(10, 0.012 * frames)); // and up slowly
+            : Math.Min(want, _limiterGain * (float)Math.Pow(10, 0.012 * frames)); // and up slowly, no further than wanted
         _limiterGain = newLim;
 
         // unity gain and no limiting leaves the buffer as it is:
