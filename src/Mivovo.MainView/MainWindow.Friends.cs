@@ -442,8 +442,9 @@ public partial class MainWindow
                 SyncMyServersAsync();
             }
         }
-        catch
+        catch (Exception ex)
         {
+            MessageBox.Show($"Couldn't answer the invite to {invite.ServerName}: {ex.Message}", "MIVOVO", MessageBoxButton.OK, MessageBoxImage.Information);
         }
     }
 

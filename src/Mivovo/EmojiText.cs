@@ -101,6 +101,15 @@ namespace Mivovo
                 bool code = piece.Style.HasFlag(TextFormatting.Style.Code);
                 AddWithEmoji(piecesInlines, piece.Text, allowBig && !code, emojiSize,
                     hidden: piece.Style.HasFlag(TextFormatting.Style.Spoiler) ? revealed : null);
+                // A spoiler's links stay as hidden as its words until it is revealed
+                if (piece.Style.HasFlag(TextFormatting.Style.Spoiler))
+                {
+                    foreach (Hyperlink link in piecesInlines.OfType<Hyperlink>())
+                    {
+                        link.Foreground = SpoilerHidden;
+                        link.ToolTip = null;
+                    }
+                }
             }
         }
 
@@ -211,13 +220,19 @@ namespace Mivovo
                 span.Foreground = SpoilerHidden;
                 span.Cursor = Cursors.Hand;
                 span.ToolTip = "Spoiler - click to show";
-                span.MouseLeftButtonDown += (_, e) =>
+                // Ahead of a link inside it, so the first click reveals rather than opens
+                span.PreviewMouseLeftButtonDown += (_, e) =>
                 {
                     if (span.ToolTip == null)
                     {
                         return;
                     }
                     span.ClearValue(TextElement.ForegroundProperty);
+                    foreach (Hyperlink link in span.Inlines.OfType<Hyperlink>())
+                    {
+                        link.Foreground = LinkBrush;
+                        link.ToolTip = link.NavigateUri.AbsoluteUri;
+                    }
                     span.Background = SpoilerShown;
                     span.ClearValue(FrameworkContentElement.CursorProperty);
                     span.ToolTip = null;

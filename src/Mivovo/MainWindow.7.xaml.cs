@@ -134,6 +134,8 @@ namespace Mivovo
             try
             {
                 DmMessagesPayload result = await _account.AskAsync<DmMessagesPayload>(c => c.GetDmMessagesAsync(_userId, withUsername));
+                // Another conversation was opened meanwhile: this answer isn't for it.
+                if (!string.Equals(_currentDmUsername, withUsername, StringComparison.OrdinalIgnoreCase)) return;
                 if (!result.Success)
                 {
                     DmStatusText.Text = result.Message;

@@ -183,10 +183,12 @@ public partial class MainWindow
         DmPendingPictureBar.Visibility = Visibility.Visible;
         _pendingDmPicture = null;
         ClearPendingDmFile(); // a message holds one attachment, not two
+        var staging = ++_dmPictureStaging;
 
         try
         {
             var prepared = await Task.Run(() => PicturePreparer.Prepare(read(), maxPicture, maxPreview));
+            if (staging != _dmPictureStaging) return; // removed, or another picture staged since
             _pendingDmPicture = prepared;
             DmPendingPictureThumb.Source = prepared.Thumbnail;
             DmPendingPictureText.Text = $"{name}  ·  {prepared.Width} x {prepared.Height}  ·  " +
@@ -196,6 +198,7 @@ public partial class MainWindow
         }
         catch (Exception ex)
         {
+            if (staging != _dmPictureStaging) return;
             ClearPendingDmPicture();
             MessageBox.Show(
                 ex is PicturePreparer.PictureProblem ? ex.Message : "That picture couldn't be used: " + ex.Message,
@@ -207,6 +210,7 @@ public partial class MainWindow
 
     private void ClearPendingDmPicture()
     {
+        _dmPictureStaging++;
         _pendingDmPicture = null;
         DmPendingPictureThumb.Source = null;
         DmPendingPictureHint.Visibility = Visibility.Collapsed;

@@ -423,7 +423,7 @@ public partial class MainWindow
             List<string> channels = server.Channels.Where(c =>
                     !HasServicePrefix(c) // talking to Mivovo itself isn't a place to send a message from somewhere else
                     && Match(search, server.Name, c)
-                    && (server.ServerId.Length > 0 || !string.Equals(c, current, StringComparison.OrdinalIgnoreCase)))
+                    && !(server.ServerId == current && string.Equals(c, (_forwarding as ChatMessage)?.Channel, StringComparison.OrdinalIgnoreCase)))
                 .ToList();
             if (channels.Count == 0)
             {

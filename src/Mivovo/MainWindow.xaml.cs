@@ -437,12 +437,12 @@ public partial class MainWindow : Window
 		RefreshEventsList();
 
 		try { await _chatClient.SetEventRsvpAsync(eventId, answer); }
-		catch { }
+		catch (Exception ex) { SetConnectionStatus("Your answer to the event couldn't be sent: " + ex.Message); }
 	}
 
 	private void EventsListArea_SizeChanged(object sender, SizeChangedEventArgs e)
 	{
-		if (Math.Abs(e.NewSize.Height - e.PreviousSize.Height) < 1) return;
+		if (Math.Abs(e.NewSize.Height - e.PreviousSize.Height) < 1 && Math.Abs(e.NewSize.Width - e.PreviousSize.Width) < 1) return;
 		RefreshEventsList();
 	}
 

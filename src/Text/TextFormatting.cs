@@ -241,15 +241,22 @@ public static class TextFormatting
         return close - from > 0 ? close : -1;
     }
 
-    // IndexOf, but skipping any backtick span and any backslash escape on the way.
+    // IndexOf, but skipping any backtick span, web address and backslash escape on the way.
     private static int IndexOutsideCode(string s, string mark, int from)
     {
+        // A mark inside a web address closes nothing; one at its very end still can.
+        var links = WebAddress.Matches(s).ToDictionary(m => m.Index, m => m.Value.TrimEnd(mark[0]).Length);
         var i = from;
         while (i < s.Length)
         {
             if (s[i] == '\\' && i + 1 < s.Length)
             {
                 i += 2;
+                continue;
+            }
+            if (links.TryGetValue(i, out var length))
+            {
+                i += length;
                 continue;
             }
             if (s[i] == '`')

@@ -32,7 +32,7 @@ public partial class MainWindow : Window
         bool isDefault = selected?.Id == DefaultRoleId;
         bool isOwner   = _selectedRoleId == OwnerRoleId;
 
-        DeleteRoleButton.IsEnabled   = canEdit && !isDefault;
+        DeleteRoleButton.IsEnabled   = canEdit && !isDefault && !isOwner;
         DeleteRoleButton.ToolTip     = isOwner
             ? "The Owner role can't be deleted or given to anyone."
             : isDefault ? "The default role can't be deleted - everyone new gets it. You can rename it." : null;
@@ -194,7 +194,7 @@ public partial class MainWindow : Window
     private async void DeleteRole_Click(object sender, RoutedEventArgs e)
     {
         RoleInfo? role = CurrentRoles.FirstOrDefault(r => r.Id == _selectedRoleId);
-        if (role == null || role.Id == DefaultRoleId || !CanEditRole(role)) return;
+        if (role == null || role.Id == DefaultRoleId || role.Id == OwnerRoleId || !CanEditRole(role)) return;
 
         string fallback = CurrentRoles.LastOrDefault()?.Name ?? DefaultRoleId;
         if (MessageBox.Show($"Delete the role \"{role.Name}\"?\n\nAnyone who has it becomes \"{fallback}\".",

@@ -42,7 +42,8 @@ public sealed class EmojiCatalog
 
         _longest = imageByText.Count == 0 ? 0 : imageByText.Keys.Max(k => k.Length);
         _firstChars = imageByText.Keys.Select(k => k[0]).ToHashSet();
-        _emojiOnTheirOwn = byText.Keys.Where(k => k.Length == 1).Select(k => k[0]).ToHashSet();
+        // with the presentation selector dropped too, as keyboards send them
+        _emojiOnTheirOwn = byText.Keys.Select(k => k.Replace("\uFE0F", "")).Where(k => k.Length == 1).Select(k => k[0]).ToHashSet();
     }
 
     /// <summary>
@@ -108,6 +109,7 @@ public sealed class EmojiCatalog
             imageByText.Clear();
             byText.Clear();
             all.Clear();
+            categories.Clear();
             return new EmojiCatalog(categories, all, imageByText, byText, null);
         }
 

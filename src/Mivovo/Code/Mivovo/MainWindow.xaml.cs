@@ -74,6 +74,7 @@ namespace Mivovo
         private int _dmMaxPreviewBytes;
         private bool _dmFilesAllowed;
         private PicturePreparer.Prepared? _pendingDmPicture; // the picture waiting above the private message box
+        private int _dmPictureStaging;                      // counts pictures staged and cleared there
         private string? _pendingDmFile;                     // the file waiting there, by path
         private bool _dmFileSending;
         private CancellationTokenSource? _dmFileCancel;
@@ -156,6 +157,7 @@ namespace Mivovo
         private PictureInfo? _viewerImage;
         private object? _viewerMessage;                                    // the message it belongs to
         private PicturePreparer.Prepared? _pendingPicture;                 // the picture waiting above the message box
+        private int _pictureStaging;                                       // counts pictures staged and cleared there
         private ServerFeaturesPayload? _serverFeatures;                    // what the connected server supports; null until it says
         private readonly PictureCache _pictureCache = PictureCache.ForThisPc(); // the pictures already downloaded, so they are not downloaded again
         private readonly SemaphoreSlim _pictureFetches = new(3, 3); // no more than three downloads at once

@@ -26,7 +26,7 @@ public partial class MainWindow
 
     private static string AccessKey(string kind, string name) => (kind == "voice" ? "voice:" : "text:") + name.ToLowerInvariant();
 
-    private bool IsPrivateChannel(string kind, string name) => _chatClient.IsConnected && _privateChannels.Contains(AccessKey(kind, name));
+    private bool IsPrivateChannel(string kind, string? name) => _chatClient.IsConnected && name is not null && _privateChannels.Contains(AccessKey(kind, name));
 
     private bool IsReadOnlyChannel(string? channel) => _chatClient.IsConnected && channel is not null && _readOnlyChannels.Contains(channel);
 

@@ -43,10 +43,12 @@ public partial class MainWindow
         PendingPictureThumb.Source = null;
         PendingPictureBar.Visibility = Visibility.Visible;
         _pendingPicture = null;
+        var staging = ++_pictureStaging;
 
         try
         {
             var prepared = await Task.Run(() => PicturePreparer.Prepare(read(), features.MaxPictureBytes, features.MaxPreviewBytes));
+            if (staging != _pictureStaging) return; // removed, or another picture staged since
             _pendingPicture = prepared;
             PendingPictureThumb.Source = prepared.Thumbnail;
             PendingPictureText.Text = $"{display}  ·  {prepared.Width} x {prepared.Height}  ·  {DescribeSize(prepared.Picture.Length)}";
@@ -55,6 +57,7 @@ public partial class MainWindow
         }
         catch (Exception ex)
         {
+            if (staging != _pictureStaging) return;
             ClearPendingPicture();
             MessageBox.Show(
                 ex is PicturePreparer.PictureProblem ? ex.Message : $"That picture couldn't be used: {ex.Message}",
@@ -66,6 +69,7 @@ public partial class MainWindow
 
     private void ClearPendingPicture()
     {
+        _pictureStaging++;
         _pendingPicture = null;
         PendingPictureThumb.Source = null;
         PendingPictureHint.Visibility = Visibility.Collapsed;

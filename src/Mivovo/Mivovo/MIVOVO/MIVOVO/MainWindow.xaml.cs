@@ -277,12 +277,18 @@ public partial class MainWindow : Window
             void OnMovedOffMain(string _, int __) { mainOut.TrySetResult(true); }
             _chatClient.VoiceMovedElsewhere += OnMovedOffMain;
 
-            _audioClient.SetVoiceSession(sid, key);
-            await keeper.JoinVoiceChannelAsync(channel);
+            try
+            {
+                _audioClient.SetVoiceSession(sid, key);
+                await keeper.JoinVoiceChannelAsync(channel);
 
-            await Task.WhenAny(seated.Task, mainOut.Task, Task.Delay(HandoverWait));
-            keeper.VoiceStateReceived -= OnKeeperSeated;
-            _chatClient.VoiceMovedElsewhere -= OnMovedOffMain;
+                await Task.WhenAny(seated.Task, mainOut.Task, Task.Delay(HandoverWait));
+            }
+            finally
+            {
+                keeper.VoiceStateReceived -= OnKeeperSeated;
+                _chatClient.VoiceMovedElsewhere -= OnMovedOffMain;
+            }
 
             QuietVoiceSoundsForHandover();
             StopAllStreams();
