@@ -1,5 +1,5 @@
 // STAND-IN for MIVOVO's RNNoise microphone denoiser, whose network and model data are not in this
-// code (see src/Mivovo/Services/Denoise/RnNoiseModel.cs). It keeps the real one's shape for its
+// code (see src/Services/Denoise/RnNoiseModel.cs). It keeps the real one's shape for its
 // callers - 10 ms frames in, 16 kHz samples out, a guess at whether somebody is talking - and passes
 // the sound through without removing any noise.
 
