@@ -1,702 +1,611 @@
-using System.Diagnostics;
+using System.Collections.Concurrent;
+using System.Collections.ObjectModel;
 using System.IO;
-using System.Media;
+using System.Net.Http;
 using System.Net.WebSockets;
-using System.Security.Cryptography;
+using System.Speech.Synthesis;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
+using System.Windows.Media.Imaging;
+using System.Windows.Media.Animation;
 using System.Windows.Threading;
+using System.Speech.Recognition;
 using Mivovo.Models;
 using Mivovo.Services;
+using forms = System.Windows.Forms;
+using drawing = System.Drawing;
 using Microsoft.Web.WebView2.Core;
-using Velopack;
+using Microsoft.Web.WebView2.Wpf;
+using NAudio.Wave;
 
-namespace Mivovo;
-
-public partial class MainWindow
+namespace Mivovo
 {
-    private void ApplyAvatar(DmConversationInfo conversation)
+    /// Mivovo — the full app: a Mivovo profile with your friends list and private messages,
+    /// plus servers you can open — join your own Mivovo Server or any other person's.
+    public partial class MainWindow : Window
     {
-        if (!string.IsNullOrEmpty(conversation.AvatarBase64) &&
-            TryDecodeAvatar(conversation.AvatarBase64, out var image))
+        private readonly Dictionary<string, (string Version, GifPlayer.Frames Frames)> _adPictures = new(StringComparer.Ordinal); // the images you lay onto a live ad
+        private AdsPayload? _ads;                     // the ads the account server last gave; null before it has answered
+        private AdItem? _showingAd;                   // the ad on screen
+        private int _adIndex;                         // where the ad on screen is in the list
+        private bool _adsLoading;
+        private DispatcherTimer? _adsRefreshTimer;
+        private DispatcherTimer? _adsRotateTimer;
+        private DispatcherTimer? _adViewTimer;        // counts a view once an ad has been on screen long enough
+        private readonly System.Collections.ObjectModel.ObservableCollection<BlockedUserInfo> _blockedUsers = new();
+        private readonly System.Collections.Generic.HashSet<string> _cardBacksAsked = new(System.StringComparer.OrdinalIgnoreCase);
+        private DateTime _cardBacksAskedUtc = DateTime.MinValue;
+        private DateTime _cardBackPickedUtc = DateTime.MinValue;
+        private string _textCategoryName = ""; // "" while the Text category row is hidden
+        private string _voiceCategoryName = ""; // "" while the Voice category row is hidden
+
+        private readonly List<ChatMessage> _allMessages = new();          // every message for the current server
+        private readonly AccountConnection _account;                      // the MIVOVO service, for what is about you rather than one server
+        private readonly string? _userId;                                  // the signed-in account
+        private readonly string _accountUsername;
+        private string? _currentHost;                                      // the server we're connected to; null for none
+        private bool _currentIsCentral;                                    // that server is on the MIVOVO service
+        private bool _isSwitchingServers;                                  // the disconnect coming is a change of server, not leaving
+        private string? _lastConnectFailure;                               // why the last connection didn't work, worded
+        private bool _sessionExpiredShown;
+        private bool _serverSyncRunning;                                   // your server list is being fetched
+        private bool _serverSyncQueued;                                    // and asked for again meanwhile
+        private bool _fillingKeepSignedIn;
+        private bool _personalShown;                                       // your home or private chats were showing last
+        private bool _devChecked;
+        private bool _isDeveloper;
+        private int _currentPort = 7777;                                   // which server's messages we're currently viewing
+        private readonly ObservableCollection<ChatMessage> _displayedMessages = new();
+        private readonly ObservableCollection<DmConversationInfo> _dmConversations = new(); // one row per person you hold a private chat with
+        private readonly ObservableCollection<DirectMessageInfo> _displayedDmMessages = new(); // the messages in the private chat you have open
+        private long _dmMaxFileBytes = 25L * 1024 * 1024; // the most any person may send in one private file
+        private int _dmFileChunkBytes = 512 * 1024;       // how much of a private file is sent in each step
+        private readonly Dictionary<string, (string Peer, string FileName, bool Complete)> _dmFileStates = new(StringComparer.Ordinal); // files being sent or received privately, by file id
+        private string? _currentDmUsername;                 // whose private chat is open; null for none
+        private string? _currentDmUserId;
+        private DateTime _dmMessagesFetchedUtc;
+        private string? _dmShownSignature;                  // what the open chat last showed, so an unchanged one isn't redrawn
+        private StickyScroll? _dmScroll;
+        private DirectMessageInfo? _dmReplyingTo;
+        private Dictionary<string, DateTime>? _dmLastSeenFromThem; // the newest message seen from each person; null until first learnt
+        private bool _dmPicturesAllowed;
+        private int _dmMaxPictureBytes;
+        private int _dmMaxPreviewBytes;
+        private bool _dmFilesAllowed;
+        private PicturePreparer.Prepared? _pendingDmPicture; // the picture waiting above the private message box
+        private int _dmPictureStaging;                      // counts pictures staged and cleared there
+        private string? _pendingDmFile;                     // the file waiting there, by path
+        private bool _dmFileSending;
+        private CancellationTokenSource? _dmFileCancel;
+        private object? _lastRightClickedItem;              // the row a shared context menu was opened on
+
+        private readonly ObservableCollection<EmojiChoice> _emojiShown = new(); // the emoji tiles showing right now (search results, or one category)
+        private readonly ObservableCollection<EmojiCategoryChoice> _emojiCategories = new(); // the category tabs along the bottom
+        public ObservableCollection<QuickReaction> QuickReactions { get; } = new(); // the one-click reactions at the bottom of the picker, oldest first
+        private TextBox? _emojiTarget;                      // the box a picked emoji goes into
+        private int _emojiCategory;                         // the category showing (-1: recently used)
+        private TextBox? _addTarget;                        // the message box the add menu was opened for
+        private TextBox? _formatBox;                         // the box the formatting bar is over
+        private object? _reactionTarget;                    // the message the picker reacts to
+        private readonly MicTester _micTester = new();                    // the quick recording that tests the microphone
+        private DispatcherTimer? _micTestMeterTimer;
+        private double _micTestShownLevel;                                 // the meter's level, falling back slowly
+        private bool _loadingMicVolume;
+        private readonly Dictionary<string, ImageSource> _eventPictureCache = new(); // picture bytes → image, so scrolling the channel does not decode again each time
+        private Dictionary<string, EventTally> _eventTallies = new();     // every reaction in this channel, counted, from the server
+        private bool _eventTalliesKnown;                                   // the server has sent them
+        private EventEditorRow? _eventPictureRow;                          // the editor row a cropped event picture goes to
+        private ModuleEvent? _eventPictureOnModule;                        // or the event on the Next up row it goes to
+        private ImageSource? _eventPlaceholder;
+        private string? _spotlightPictureDraft;                            // the Custom module's picture in the editor, base64
+        private string? _moduleBeingEdited;                                // the module key the editor is open for
+        private bool _moduleDragged;                                       // a tile was just dragged, so its click is no click
+        private readonly List<FeedRow> _feedRows = new();                  // every row in the feed, so the people going can be recounted
+        private readonly List<EventEditorRow> _eventRows = new(); // one row per channel in the event editor
+        private readonly List<(ShipInfo Info, FrameworkElement Pill, TextBox Box)> _fleetRows = new(); // one row per ship in the fleet editor
+        private readonly Dictionary<string, ImageSource> _moduleIconCache = new(); // each module's uploaded icon, so channel icons show them
+        private List<FleetCount> _serverFleet = ExampleOrgFleet.OrderByDescending(f => f.Count).ThenBy(f => f.Ship).ToList(); // most ships first
+        private readonly List<(string Maker, FrameworkElement Heading)> _fleetHeadings = new(); // one row per type-heading in the fleet editor
+        private Dictionary<string, int>? _myFleet;                         // your ships, as the account server has them
+        private OrgFleetMembersPayload? _fleetMembers;                     // every member's ships, for the owner
+        private bool _serverFleetOpen;
+        private readonly ObservableCollection<FriendInfo> _friends = new();
+        private readonly ObservableCollection<FriendInfo> _incomingRequests = new();
+        private readonly ObservableCollection<FriendInfo> _outgoingRequests = new();
+        private readonly ObservableCollection<ServerInviteInfo> _incomingServerInvites = new(); // server invitations waiting for your answer
+        private DispatcherTimer? _addFriendStatusTimer;
+        private DispatcherTimer? _notificationsPollTimer;
+        private readonly ObservableCollection<KlipyTile> _klipyTiles = new();        // the animations showing now: featured when you have searched nothing, search results after
+        private string _klipyKind = "gifs";                                          // which kind of animation the picker shows
+        private string _klipyQuery = "";                                             // what you last searched for; "" shows the featured ones
+        private string? _klipyFilledFor;                                             // the kind and search the tiles are for
+        private int _klipyPage;
+        private bool _klipyHasNext;
+        private bool _klipyLoading;
+        private int _klipyAsk;                                                       // counts searches, so an older answer is dropped
+        private bool _klipySilent;                                                   // the search box is being set, not typed in
+        private DispatcherTimer? _klipyTyping;                                       // waits for the typing to stop
+        private readonly List<(Grid Row, TextBox Points, TextBox Label)> _tierRows = new(); // one row per level in the editor
+        private readonly Dictionary<string, int> _levelPoints = new();              // how much each reaction is worth here
+
+        private string _shownLevelsSetup = ""; // the level-up channel and ideas the levels panel was last drawn with — when that changes, the tiles are rebuilt
+
+        private readonly List<(Grid Row, TextBox Points, TextBox Label)> _donationRows = new(); // one row per donation type in the editor
+        private readonly ObservableCollection<MyTradeItem> _myTrades = new(); // what you have offered or bought, loaded from the server
+        private TradesPayload? _trades;                           // the server's Trade Hub; null until it arrives
+        private string? _tradeDetailId;                           // the listing open in the detail view
+        private RepDetailPayload? _tradeRep;                      // the ratings shown there
+        private TradeListingPayload? _tradeTilePressed;
+        private string? _tradeEditingId;                          // the listing being edited; null for a new one
+        private PicturePreparer.Prepared? _tradeEditPicture;
+        private bool _tradeEditRemovePicture;
+        private bool _myTradesLoading;
+        private DispatcherTimer? _myTradesTimer;
+        private (string Host, int Port, string ListingId, DateTime Until)? _openListingOnArrival; // a listing to open once its server's hub arrives
+        private readonly HashSet<string> _micsNotWanted = new(StringComparer.Ordinal); // the microphones you have rejected
+        private string? _offeredMic;                                       // the new microphone the banner offers
+        private DispatcherTimer? _newMicTimer;
+        private bool _fillingAudioDevices;
+        private readonly ObservableCollection<NoticeItem> _notices = new(); // the notices on My Home, oldest first, each opening what it is about
+        private double _channelPanelWanted = 260;  // the left panel's width, in the tuning dialog's own numbers
+        private double _membersPanelWanted = 280;  // the right panel's width, in the tuning dialog's own numbers
+        private readonly Dictionary<string, Button> _picsElements = new(StringComparer.Ordinal); // each picture's room over the shared feed
+        private readonly Dictionary<string, (string Version, ImageSource Image)> _picsImages = new(StringComparer.Ordinal); // each group's decoded image, so scrolling does not load it again each time
+        private (bool OnServer, string? Id, string Size)? _picsCropping; // the Pics module a cropped picture goes to
+        private byte[]? _viewerBytes;                                      // the full picture in the viewer
+        private PictureInfo? _viewerImage;
+        private object? _viewerMessage;                                    // the message it belongs to
+        private PicturePreparer.Prepared? _pendingPicture;                 // the picture waiting above the message box
+        private int _pictureStaging;                                       // counts pictures staged and cleared there
+        private ServerFeaturesPayload? _serverFeatures;                    // what the connected server supports; null until it says
+        private readonly PictureCache _pictureCache = PictureCache.ForThisPc(); // the pictures already downloaded, so they are not downloaded again
+        private readonly SemaphoreSlim _pictureFetches = new(3, 3); // no more than three downloads at once
+        private HashSet<string> _privateChannels = new(StringComparer.OrdinalIgnoreCase); // the private rooms right now
+        private HashSet<string> _readOnlyChannels = new(StringComparer.OrdinalIgnoreCase); // the announcement rooms right now
+        private Dictionary<string, ChannelAccessRule> _channelAccess = new(StringComparer.OrdinalIgnoreCase); // each channel's rule about who may see and post in it
+        private bool _fillingChannelAccess;
+        private ItemsControl? _channelDragList;                            // the channel list a drag started in
+        private string? _channelDragName;
+        private Point _channelDragStart;
+        private bool _channelDragInProgress;
+        private bool _closingCategoryBox;
+        private double _cropBaseScale = 1;    // how the fitted image's own dimensions map onto the box it is shown in
+        private double _cropPreviewScale = 1; // the extra zoom on top of that, for picking a smaller part of it
+        private CropTarget _cropTarget;
+        private BitmapImage? _cropSourceBitmap;
+        private bool _cropDragging;
+        private Point _cropDragStart;
+        private double _cropDragStartX;
+        private double _cropDragStartY;
+        private bool _cropReturnToAccountSettings; // the crop goes back to the settings it was opened from
+        private bool _cropReturnToServerSettings;
+        private string? _pendingNewServerIconPath; // the icon for a server not made yet
+        private readonly Dictionary<string, string> _remoteNameColors = new(StringComparer.OrdinalIgnoreCase);
+        private int _pushToTalkKey = (int)System.Windows.Forms.Keys.RControlKey;
+        private DateTime _pushToTalkLastDownUtc = DateTime.MinValue; // when the push-to-talk code last heard its key pressed, so it can tell a real release from a gap in the key's own presses
+        private bool _pushToTalk;
+        private bool _pushToTalkHeld;
+        private bool _choosingPushToTalkKey; // the next key pressed becomes the push-to-talk key
+        private DispatcherTimer? _pushToTalkTimer;
+
+        // Other members of your organization, as the server last said they were in this channel, by handle.
+        private readonly Dictionary<string, int> _railVoice = new();
+
+        private readonly ObservableCollection<MemberRowView> _members = new();
+        private List<UserRoleInfo> _roster = new();
+
+        private string _myRole = "Member";
+        private string _roleColor = "#99AAB5";
+        private string? _myMemberKey;                    // your member key on this server
+        private string? _myRoleFromServer;
+        private string? _myRoleIdFromServer;
+        private HashSet<string>? _myPermissionsFromServer;
+        private List<RoleInfo>? _serverRoles;            // null on a server without editable roles
+        private RoleInfo? _serverOwnerRole;
+        private string? _selectedRoleId;                 // the role open in the role editor
+        private bool _loadingRoleEditor;
+        private bool _roleEditorDirty;                   // it has changes not saved
+        private bool _roleSavePending;
+        private string? _pendingNewRoleName;             // a role just made, to select when it comes back
+        private string? _roleIconEmoji;
+        private string? _roleIconImage;                  // base64
+        private readonly List<StreamWindow> _watchWindows = new();
+        private readonly HashSet<StreamWindow> _askedForSharePass = new(); // have had the password read already
+        private readonly HashSet<StreamWindow> _stoppedNoticeGiven = new(); // have been told its broadcast is already gone
+        private StreamWindow? _shareWindow;                // your own screen share
+        private bool _sharing;
+        private bool _seenOurselvesLive;
+        private StreamRelay? _streamRelay;                 // the one connection to the server's stream relay
+        private string? _watchWhenJoinedKey;               // a stream to open once the voice channel is joined
+        private DateTime _watchWhenJoinedUntil;
+
+        private readonly ObservableCollection<string> _textChannels = new() { "general", "random" };
+        private readonly ObservableCollection<string> _voiceChannels = new() { "General", "Gaming", "Chill", "AFK" };
+        private string _channelKindToCreate = "text";
+        private string _channelKindBeingEdited = "text";
+        private string _channelNameBeingEdited = "";
+        private readonly SoundboardStore _soundboardStore = SoundboardStore.ForThisPc();
+        private readonly Dictionary<string, (SoundboardPlayedPayload played, DateTime heardAt)> _soundsWaiting = new();
+        private readonly HashSet<string> _soundsAskedFor = new();
+        private DateTime _soundboardClosedUtc = DateTime.MinValue;
+        private SoundboardPayload? _soundboard;
+        private string? _editingSoundId;                   // the sound being changed; null when adding one
+        private SoundClip.Made? _chosenSoundClip;
+        private string? _chosenSoundEmoji;
+        private string _myStatus = "online"; // the status you set for yourself — online, away, active
+        private DateTime _statusPickedAtUtc = DateTime.MinValue; // when you last set it
+        private bool _serviceHasStatuses; // the MIVOVO service keeps statuses
+        private readonly ReadTracker _read = new();                          // when each conversation was last read, so it can show what you have not seen
+        // Trade Hub pictures are never saved — memory only.
+        private readonly Dictionary<string, ImageSource> _tradePictures = new();
+        private readonly Dictionary<string, (bool Text, int Total)> _railUnread = new();    // per position in the left list: what to show, and how many — the channel rows carry their own
+        private DispatcherTimer? _railUnreadTimer;
+        private readonly HashSet<System.Windows.Controls.Button> _textChannelRows = new();  // the row made for each channel in Text chats, whatever it is called
+        private readonly ObservableCollection<RecentServerView> _serverRail = new();
+        private readonly AudioClient _audioClient = new AudioClient(); // your microphone → people in your channel, and theirs back to your speakers
+        private readonly ObservableCollection<VoiceParticipantView> _voiceParticipants = new();
+        private List<VoiceParticipant> _lastVoiceParticipants = new();
+        private readonly Dictionary<string, ImageSource> _remoteAvatars = new(StringComparer.OrdinalIgnoreCase); // avatar images from server, cached — never own avatar
+        private readonly ConcurrentDictionary<string, DateTime> _lastSpokeAt = new(StringComparer.OrdinalIgnoreCase); // when each person was last heard speaking
+        private string _voiceAwayName = ""; // whoever on your list is on the voice channel somewhere else entirely
+        private DateTime _voiceHandoverQuietUntil = DateTime.MinValue;
+        private HashSet<string> _keeperLastPeople = new(StringComparer.OrdinalIgnoreCase);
+        private Dictionary<string, List<VoiceParticipant>> _voiceStateByChannel = new(StringComparer.OrdinalIgnoreCase); // everyone on every voice channel, by the server's own name for it
+        private readonly Dictionary<string, ObservableCollection<VoiceParticipantView>> _voiceSidebarRows = new(StringComparer.OrdinalIgnoreCase); // one live list per voice channel, under its row on the left — the same rows, in both places
+        private string? _currentVoiceChannel;              // the voice channel you're in; null for none
+        private bool _muted;
+        private bool _deafened;
+        private ChatClient? _voiceKeeper;                  // the second connection that keeps you in voice on another server
+        private string? _voiceAwayHost;
+        private int _voiceAwayPort;
+        private int _currentServerInVoice;
+        private int _awayServerInVoice;
+        private (uint SessionId, byte[] Key)? _mainVoiceSession; // this server's voice key, kept while voice is away
+        private bool _voiceTilesWatched;
+        private bool _avatarRedrawPending;
+        private readonly ChatClient _chatClient = new ChatClient();
+        private readonly List<EmbeddedServerHost> _embeddedServers = new();
+        private string _currentTextChannel = "general";
+        private ServerSettings _settings = new ServerSettings();
+        private readonly StickyScroll _chatScroll;
+        private ChatMessage? _replyingTo;
+        private object? _forwarding;                       // the message being forwarded
+        private ForwardTargetsPayload? _forwardTargets;
+
+        // ---------- startup ----------
+        /// Takes the login screen's answer: who is signed in now. Everything this screen can show —
+        /// your profile, your servers, your friends — belongs to that account, and changes when it does.
+        public MainWindow(string userId, string accountUsername)
         {
-            conversation.AvatarBrush = new ImageBrush(image) { Stretch = Stretch.UniformToFill };
-            conversation.InitialVisibility = Visibility.Collapsed;
-            return;
+            InitializeComponent();
+            FreezeWatch.Start(Dispatcher);
+            _account = new AccountConnection(() => ResolveAccountServerHost(), AccountServerPort);
+            PreviewKeyDown += MainWindow_PreviewKeyDown;
+            PreviewKeyUp += MainWindow_PreviewKeyUp;
+            PreviewMouseDown += MainWindow_PreviewMouseDown;
+            WindowIcon.Apply(this);
+
+            _userId = userId;
+            _accountUsername = (accountUsername ?? "").Trim();
+
+            MessagesList.ItemsSource = _displayedMessages;
+            _chatScroll = new StickyScroll(ChatScrollViewer);
+            VoiceParticipantsList.ItemsSource = _voiceParticipants;
+            MembersList.ItemsSource = _members;
+            TextChannelsList.ItemsSource = _textChannels;
+            VoiceChannelsList.ItemsSource = _voiceChannels;
+
+            _chatClient.MessageReceived += OnMessageReceived;
+            _chatClient.ChatHistoryReceived += OnChatHistoryReceived;
+            _chatClient.VoiceStateReceived += OnVoiceStateReceived;
+            _chatClient.ServerIdentityReceived += OnServerIdentityReceived;
+            _chatClient.RosterReceived += OnRosterReceived;
+            _chatClient.AvatarReceived += OnAvatarReceived;
+            _chatClient.NameColorReceived += OnNameColorReceived;
+            _chatClient.PermissionDenied += OnPermissionDenied;
+            _chatClient.Disconnected += OnDisconnected;
+            _chatClient.Kicked += OnKicked;
+            _chatClient.VoiceSessionReceived += OnVoiceSessionReceived;
+            _chatClient.VoiceMovedTo += OnVoiceMovedTo;
+            _chatClient.OwnMembershipReceived += OnOwnMembershipReceived;
+            _chatClient.ServerRolesReceived += OnServerRolesReceived;
+            InitializeEditMessages();
+            _chatClient.ReadStateReceived += OnReadStateReceived;
+            _chatClient.ChannelRenamed += OnChannelRenamed;
+            ChatClient.SessionExpired += OnSessionExpired;
+
+            LoadSettings();
+            ApplyStartupWindowSize();
+            ApplyStartupPanelWidths();
+
+            InitializeFleet();
+            InitializeModuleDragging();
+            InitializeLevels();
+            InitializeEventResponses();
+            _audioClient.ApplyDeviceSelection(_settings.AudioInputDeviceName, _settings.AudioOutputDeviceName);
+            _audioClient.DevicesChanged += OnAudioDevicesChanged;
+            _audioClient.NewMicrophoneFound += OnNewMicrophoneFound;
+            _audioClient.WatchDevices();
+            InitializeVoiceVolumes();
+            InitializeNoiseReduction();
+            InitializeMicVolume();
+            InitializeMessageSounds();
+            InitializeSpeakingIndicator();
+            InitializePushToTalk();
+            InitializeUnread();
+            InitializeEmoji();
+            InitializeSoundboard();
+            InitializeMessageBar();
+            InitializeTradeHub();
+            _chatClient.OrgFleetMembersReceived += OnOrgFleetMembersReceived;
+            InitializePictures();
+            InitializeScreenShare();
+            InitializeNotices();
+            InitializeUpdates();
+            VersionStampText.Text = MivovoUpdater.CurrentVersion is { Length: > 0 } stamped
+                ? $"v{stamped}" : "";
+            InitializeUserHome();
+            InitializeFriends();
+            InitializeDirectMessages();
+            InitializeCardBacks();
+            InitializeFormatBar();
+            InitializeServerSettings();
+            RefreshIdentityEditVisibility();
+
+            // Startup always begins at the personal home screen (your stats),
+            // not whichever server you happened to be in last time.
+            ShowOnlyView(UserHomeView);
+            SyncAvatarWithAccountAsync();
+            // The account server is told your name and colour, so they follow you wherever you are.
+            PushDisplayNameToAccountServerAsync(_settings.Username);
+            PushNameColorToAccountServerAsync(_settings.NameColor);
         }
 
-        if (TryResolveAvatarBrush(conversation.DisplayName, out var brush))
+        private void LoadSettings()
         {
-            conversation.AvatarBrush = brush;
-            conversation.InitialVisibility = Visibility.Collapsed;
-        }
-    }
+            _settings = SettingsStore.Load();
+            ResolveAccountData();
+            EmojiText.SetLabel(ServerNameText, _settings.ServerName);
+            RefreshServerFleetTile(_settings.ServerName);
+            EmojiText.SetLabel(TopBannerServerName, _settings.ServerName);
+            YourNameText.Text = _settings.Username;
+            UserBrandingHeader.Text = _settings.Username;
+            HomeTitleText.Text = _settings.HomeTitle;
+            EmojiText.SetText(HomeDescriptionText, _settings.HomeDescription);
+            ApplyNameColor(_settings.NameColor);
+            _chatClient.NameColor = _settings.NameColor;
 
-    private async void DmConversation_Click(object sender, System.Windows.Input.MouseButtonEventArgs e)
-    {
-        if (sender is not FrameworkElement element || element.DataContext is not DmConversationInfo conversation) return;
-        await OpenDmConversationAsync(conversation.Username, conversation.DisplayName);
-    }
-
-    private async void DeleteDmConversation_Click(object sender, RoutedEventArgs e)
-    {
-        if (RightClickedItem<DmConversationInfo>(sender) is not { } conversation || string.IsNullOrEmpty(_userId)) return;
-
-        var answer = MessageBox.Show(
-            $"Delete your conversation with {conversation.DisplayName}?\n\nIt's taken off your Direct Messages.",
-            "MIVOVO", MessageBoxButton.YesNo, MessageBoxImage.Warning, MessageBoxResult.No);
-        if (answer != MessageBoxResult.Yes) return;
-
-        var wasOpen = IsOpenDmConversation(conversation);
-        try
-        {
-            var deleted = await _account.AskAsync(c => c.DeleteDmConversationAsync(_userId, conversation.Username));
-            if (!deleted.Success)
+            if (_settings.AvatarImagePath is not null && TryLoadImage(_settings.AvatarImagePath, out var avatar))
             {
-                MessageBox.Show(deleted.Message, "MIVOVO", MessageBoxButton.OK, MessageBoxImage.Information);
-                return;
-            }
-        }
-        catch
-        {
-            MessageBox.Show(ServiceDidNotAnswer, "MIVOVO", MessageBoxButton.OK, MessageBoxImage.Warning);
-            return;
-        }
-        if (wasOpen) ShowOnlyView(UserHomeView);
-        await RefreshDmConversationsAsync();
-    }
-
-    private async Task StartDmByUsernameAsync(string username)
-    {
-        if (string.IsNullOrWhiteSpace(username) || string.IsNullOrEmpty(_userId)) return;
-        if (string.Equals(username, _settings.Username, StringComparison.OrdinalIgnoreCase)) return;
-        await OpenDmConversationAsync(username, null);
-    }
-
-    private async Task OpenDmConversationAsync(string username, string? displayNameHint = null)
-    {
-        if (string.IsNullOrEmpty(_userId)) return;
-
-        if (!string.Equals(_currentDmUsername, username, StringComparison.OrdinalIgnoreCase))
-        {
-            ClearPendingDmPicture();
-            ClearPendingDmFile();
-            ShowDmBlocked(false, "");
-        }
-
-        _currentDmUsername = username;
-        DmChatTitle.Text = displayNameHint ?? username;
-        DmStatusText.Text = "Loading...";
-        _displayedDmMessages.Clear();
-        _dmShownSignature = null;
-        _dmScroll?.ToBottom();
-
-        var refreshTask = RefreshDmMessagesAsync();
-        ShowOnlyView(DmView);
-        FocusTypingBox(DmMessageTextBox);
-        for (var i = 0; i < _dmConversations.Count; i++)
-        {
-            var conversation = _dmConversations[i];
-            if (conversation.HasUnread && IsOpenDmConversation(conversation))
-            {
-                conversation.HasUnread = false;
-                _dmConversations[i] = conversation;
-            }
-        }
-        RefreshMailMarks();
-
-        await refreshTask;
-    }
-
-    private bool IsOpenDmConversation(DmConversationInfo conversation)
-    {
-        return _currentDmUsername is not null && DmView.Visibility == Visibility.Visible &&
-               string.Equals(conversation.Username, _currentDmUsername, StringComparison.OrdinalIgnoreCase);
-    }
-
-    private static System.Windows.Media.Brush ColorBrushFromHex(string hex)
-    {
-        try
-        {
-            return System.Windows.Media.ColorConverter.ConvertFromString(hex) is System.Windows.Media.Color color
-                ? new SolidColorBrush(color)
-                : System.Windows.Media.Brushes.CornflowerBlue;
-        }
-        catch
-        {
-            return System.Windows.Media.Brushes.CornflowerBlue;
-        }
-    }
-
-    private async void SendDm_Click(object sender, RoutedEventArgs e)
-    {
-        await SendCurrentDmAsync();
-    }
-
-    private async void DmMessageTextBox_KeyDown(object sender, System.Windows.Input.KeyEventArgs e)
-    {
-        if (e.Key == System.Windows.Input.Key.Enter)
-        {
-            await SendCurrentDmAsync();
-        }
-        else if (e.Key == System.Windows.Input.Key.Escape && _dmReplyingTo is not null)
-        {
-            e.Handled = true;
-            CancelDmReply();
-        }
-    }
-
-    private async Task SendCurrentDmAsync()
-    {
-        var text = DmMessageTextBox.Text.Trim();
-        if (string.IsNullOrEmpty(_userId) || _currentDmUsername is null) return;
-        if (_dmFileSending) return;
-        if (string.IsNullOrEmpty(text) && _pendingDmPicture is null && _pendingDmFile is null) return;
-
-        // whatever the result, leave the box clear so the same message can't go out twice
-        DmMessageTextBox.Clear();
-        var toUsername = _currentDmUsername;
-
-        var fileOutcome = await SendPendingDmFileAsync(toUsername, text);
-        if (fileOutcome is not null)
-        {
-            if (fileOutcome == false && text.Length > 0 && DmMessageTextBox.Text.Length == 0)
-                DmMessageTextBox.Text = text;
-            if (fileOutcome == true)
-            {
-                await RefreshDmMessagesAsync();
-                RefreshDmConversationsAsync();
-            }
-            return;
-        }
-
-        var pictureOutcome = await SendPendingDmPictureAsync(toUsername, text);
-        if (pictureOutcome is not null)
-        {
-            if (pictureOutcome == false && text.Length > 0)
-                DmMessageTextBox.Text = text;
-            if (pictureOutcome == true)
-            {
-                await RefreshDmMessagesAsync();
-                RefreshDmConversationsAsync();
-            }
-            return;
-        }
-
-        try
-        {
-            var replyToId = TakeDmReplyId();
-            var sent = await _account.AskAsync(c => c.SendDmAsync(_userId!, toUsername, text, null, null, replyToId, null));
-            if (!sent.Success)
-            {
-                DmStatusText.Text = sent.Message;
-                return;
-            }
-            await RefreshDmMessagesAsync();
-            RefreshDmConversationsAsync();
-        }
-        catch (Exception ex)
-        {
-            DmStatusText.Text = "Couldn't send: " + ex.Message;
-        }
-    }
-
-    private void ProfileFromMember_Click(object sender, RoutedEventArgs e)
-    {
-        if (RightClickedItem<MemberRowView>(sender) is { } member)
-            Dispatcher.InvokeAsync(() => ShowMemberCard(member), DispatcherPriority.Input);
-    }
-
-    private void ProfileFromFriend_Click(object sender, RoutedEventArgs e)
-    {
-        if (RightClickedItem<FriendInfo>(sender) is { } friend)
-            Dispatcher.InvokeAsync(() => ShowFriendCard(friend), DispatcherPriority.Input);
-    }
-
-    private async void BlockFromMember_Click(object sender, RoutedEventArgs e)
-    {
-        if (RightClickedItem<MemberRowView>(sender) is not { IsYou: false } member) return;
-        var toBlock = member.Account.Length > 0 ? member.Account : member.Username;
-        await BlockAsync(null, toBlock, member.DisplayText.Length > 0 ? member.DisplayText : member.Username);
-    }
-
-    // Blocking asks first: it also ends a friendship, and there is no undoing it from the same menu.
-    private async Task BlockAsync(string? userId, string username, string shownName)
-    {
-        if (string.IsNullOrEmpty(_userId)) return;
-
-        var answer = MessageBox.Show(
-            $"Block {shownName}?\n\n" +
-            "They're taken off your friends, and you won't get direct messages or friend requests from them.",
-            "MIVOVO", MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.No);
-        if (answer != MessageBoxResult.Yes) return;
-
-        try
-        {
-            var (success, message, _) = await _account.AskAsync(c => c.BlockUserAsync(_userId, userId, username, true));
-            MessageBox.Show(success ? shownName + " is blocked." : message, "MIVOVO", MessageBoxButton.OK,
-                success ? MessageBoxImage.Information : MessageBoxImage.Warning);
-        }
-        catch
-        {
-            MessageBox.Show(ServiceDidNotAnswer, "MIVOVO", MessageBoxButton.OK, MessageBoxImage.Warning);
-            return;
-        }
-        await RefreshFriendsAsync();
-    }
-
-    private async void SendDmFromFriend_Click(object sender, RoutedEventArgs e)
-    {
-        if (RightClickedItem<FriendInfo>(sender) is not { } friend) return;
-        await StartDmByUsernameAsync(friend.Username);
-    }
-
-    private async void RemoveFriend_Click(object sender, RoutedEventArgs e)
-    {
-        if (RightClickedItem<FriendInfo>(sender) is not { } friend || string.IsNullOrEmpty(_userId)) return;
-
-        var answer = MessageBox.Show(
-            $"Remove {friend.DisplayName} from your friends?\n\n" +
-            "You'll both stop seeing each other in your friends lists. Your Direct Messages stay, and you can add them again later.",
-            "MIVOVO", MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.No);
-        if (answer != MessageBoxResult.Yes) return;
-
-        try
-        {
-            var removed = await _account.AskAsync(c => c.RemoveFriendAsync(_userId, friend.UserId));
-            if (!removed.Success)
-            {
-                MessageBox.Show(removed.Message, "MIVOVO", MessageBoxButton.OK, MessageBoxImage.Information);
-            }
-        }
-        catch
-        {
-            MessageBox.Show(
-                "Couldn't remove them just now - check your connection and try again. " +
-                "(If this keeps happening, the service may need updating.)",
-                "MIVOVO", MessageBoxButton.OK, MessageBoxImage.Warning);
-            return;
-        }
-        await RefreshFriendsAsync();
-    }
-
-    private async void SendDmFromMember_Click(object sender, RoutedEventArgs e)
-    {
-        if (RightClickedItem<MemberRowView>(sender) is not { } member) return;
-        if (member.IsYou) return;
-        await StartDmByUsernameAsync(member.Account.Length > 0 ? member.Account : member.Username);
-    }
-
-    private async void SendDmFromVoiceTile_Click(object sender, RoutedEventArgs e)
-    {
-        if (RightClickedItem<VoiceParticipantView>(sender) is not { } participant) return;
-        await StartDmByUsernameAsync(participant.Name);
-    }
-
-    private async void SendDmFromChatMessage_Click(object sender, RoutedEventArgs e)
-    {
-        if (RightClickedItem<ChatMessage>(sender) is not { } message) return;
-        await StartDmByUsernameAsync(message.User);
-    }
-
-    // A ContextMenu belongs to the whole control it is attached to and isn't allowed to be shared
-    // between rows; rather than clone one per row or reach for a popup, every row shares one menu and
-    // remembers which item was right-clicked so a menu item's handler knows which one to act on.
-    private void RememberRightClickedItem(object sender, ContextMenuEventArgs e)
-    {
-        _lastRightClickedItem = e.OriginalSource switch
-        {
-            FrameworkElement fe => fe.DataContext,
-            FrameworkContentElement fce => fce.DataContext,
-            _ => null
-        };
-    }
-
-    private T? RightClickedItem<T>(object sender) where T : class
-    {
-        if (sender is not MenuItem menuItem) return null;
-        if (menuItem.DataContext is T fromDataContext) return fromDataContext;
-        if (menuItem.Parent is ContextMenu { PlacementTarget: FrameworkElement placementTarget } &&
-            placementTarget.DataContext is T fromTarget) return fromTarget;
-        return _lastRightClickedItem as T;
-    }
-
-    private static DirectMessageInfo? DmOf(object? sender)
-        => (sender as FrameworkElement)?.DataContext as DirectMessageInfo;
-
-    private void DmMessage_ContextMenuOpening(object sender, ContextMenuEventArgs e)
-    {
-        var message = DmOf(sender);
-        if (message is null || !message.CanChange && string.IsNullOrWhiteSpace(message.Text))
-            e.Handled = true;
-    }
-
-    private void EditDm_Click(object sender, RoutedEventArgs e)
-    {
-        if (DmOf(sender) is { CanChange: true } message) StartEditingDm(message);
-    }
-
-    // Edit in place: the message itself turns into a little text box, holding its current words,
-    // right where it is - no separate dialog to find it in.
-    private void StartEditingDm(DirectMessageInfo message)
-    {
-        // Only one message can be rewritten at a time; starting on another cancels whatever was
-        // half-written on the last one rather than leaving several boxes open at once.
-        foreach (var other in _displayedDmMessages.Where(m => m.IsEditing && !ReferenceEquals(m, message)))
-            other.IsEditing = false;
-        message.EditDraft = message.Text;
-        message.IsEditing = true;
-    }
-
-    // A list row's edit box takes the cursor as it's shown - its own box, whichever row it happens to be.
-    private void DmEditBox_IsVisibleChanged(object sender, DependencyPropertyChangedEventArgs e)
-    {
-        // only the box that just became visible should take the cursor - never any other box that
-        // happens to be showing at the same time
-        if (sender is not TextBox box || e.NewValue is not bool shown || !shown) return;
-
-        Dispatcher.BeginInvoke(new Action(() =>
-        {
-            box.Focus();
-            box.CaretIndex = box.Text.Length;
-        }), DispatcherPriority.Input);
-    }
-
-    private async void DmEditBox_KeyDown(object sender, System.Windows.Input.KeyEventArgs e)
-    {
-        if (sender is not TextBox { DataContext: DirectMessageInfo message }) return;
-
-        if (e.Key == System.Windows.Input.Key.Escape)
-        {
-            e.Handled = true;
-            message.IsEditing = false;
-            DmMessageTextBox.Focus();
-            return;
-        }
-
-        if (e.Key != System.Windows.Input.Key.Return ||
-            System.Windows.Input.Keyboard.Modifiers.HasFlag(System.Windows.Input.ModifierKeys.Shift)) return;
-
-        e.Handled = true;
-        var newText = message.EditDraft.Trim();
-        message.IsEditing = false;
-        DmMessageTextBox.Focus();
-
-        if (newText == message.Text.Trim()) return;
-
-        // Saving an edit down to nothing at all isn't kept as an empty bubble sitting there - it's
-        // deleted, which is what emptying it plainly means, unless there's still a picture in it.
-        if (newText.Length == 0 && message.Image is null)
-        {
-            await ConfirmAndDeleteDmAsync(message);
-            return;
-        }
-
-        if (string.IsNullOrEmpty(_userId) || _currentDmUsername is null) return;
-        var withUsername = _currentDmUsername;
-        try
-        {
-            var changed = await _account.AskAsync(c => c.EditDmAsync(_userId, withUsername, message.Id, newText));
-            if (!changed.Success)
-                throw new InvalidOperationException(changed.Message);
-            message.Text = newText;
-        }
-        catch (Exception ex)
-        {
-            ShowDmChangeProblem(ex, "edit");
-        }
-        await RefreshDmMessagesAsync();
-    }
-
-    // Up arrow in an empty message box - the same shortcut everything else offers for fixing the last
-    // thing you sent - rather than needing to find the message you want to change and reach for its
-    // menu. Only ever picks up your own most recent message, since that's the only kind you can edit.
-    private bool TryEditLastOwnDm()
-    {
-        if (DmMessageTextBox.Text.Length > 0) return false;
-        var last = _displayedDmMessages.LastOrDefault(m => m.CanChange);
-        if (last is null) return false;
-        StartEditingDm(last);
-        DmMessagesList.UpdateLayout();
-        _dmScroll?.ToBottom();
-        return true;
-    }
-
-    private async void DeleteDm_Click(object sender, RoutedEventArgs e)
-    {
-        var message = DmOf(sender);
-        if (message is null || !message.CanChange) return;
-
-        // Holding Shift while clicking the bin skips the "are you sure?" and deletes straight away -
-        // a faster path for people deleting lots of messages, while the confirmation is still the
-        // default for anyone just clicking through.
-        if (System.Windows.Input.Keyboard.Modifiers.HasFlag(System.Windows.Input.ModifierKeys.Shift))
-        {
-            await DeleteDmAsync(message);
-            return;
-        }
-
-        await ConfirmAndDeleteDmAsync(message);
-    }
-
-    private async Task ConfirmAndDeleteDmAsync(DirectMessageInfo message)
-    {
-        if (!message.CanChange) return;
-
-        var preview = message.Text.Length > MostSearchResults ? message.Text[..MostSearchResults] + "..." : message.Text;
-        if (preview.Length == 0 && message.Image is not null) preview = "(a picture)";
-
-        var answer = MessageBox.Show(
-            $"Delete this message?\n\n\"{preview}\"\n\n" +
-            "It's gone for both of you, and can't be brought back. (Tip: hold Shift when you click the bin to skip this question.)",
-            "MIVOVO", MessageBoxButton.YesNo, MessageBoxImage.Warning, MessageBoxResult.No);
-        if (answer != MessageBoxResult.Yes) return;
-
-        await DeleteDmAsync(message);
-    }
-
-    private async Task DeleteDmAsync(DirectMessageInfo message)
-    {
-        if (string.IsNullOrEmpty(_userId) || _currentDmUsername is null) return;
-        var withUsername = _currentDmUsername;
-        try
-        {
-            var deleted = await _account.AskAsync(c => c.DeleteDmAsync(_userId, withUsername, message.Id));
-            if (!deleted.Success)
-                throw new InvalidOperationException(deleted.Message);
-            _displayedDmMessages.Remove(message);
-        }
-        catch (Exception ex)
-        {
-            ShowDmChangeProblem(ex, "delete");
-        }
-        await RefreshDmMessagesAsync();
-        RefreshDmConversationsAsync();
-    }
-
-    private static void ShowDmChangeProblem(Exception ex, string what)
-        => MessageBox.Show(ex is InvalidOperationException && ex.Message.Length > 0
-                ? ex.Message
-                : "Couldn't " + what + " that message just now - check your connection and try again. " +
-                  "(If this keeps happening, the service may need updating.)",
-            "MIVOVO", MessageBoxButton.OK, MessageBoxImage.Information);
-
-    private void NoteDmFileLimits(DmMessagesPayload result)
-    {
-        // An older service doesn't make files at all, and an even older one doesn't know how to
-        // answer the question - so the button only ever appears once this has been confirmed true.
-        _dmFilesAllowed = result.Files && result.MaxFileBytes > 0;
-        if (result.MaxFileBytes > 0)
-            _dmMaxFileBytes = result.MaxFileBytes;
-        if (result.FileChunkBytes > 0)
-            _dmFileChunkBytes = result.FileChunkBytes;
-    }
-
-    private string? WhyNoDmFiles()
-    {
-        if (string.IsNullOrEmpty(_userId) || _currentDmUsername is null) return "Open a conversation first.";
-        if (!_dmFilesAllowed) return "The MIVOVO service needs updating before files can be sent in Direct Messages.";
-        if (_dmFileSending) return "A file is already on its way - wait for it to finish.";
-        return null;
-    }
-
-    private bool CanSendDmFiles => WhyNoDmFiles() is null && DmView.Visibility == Visibility.Visible;
-
-    private void UploadDmFile_Click(object sender, RoutedEventArgs e)
-    {
-        AddPopup.IsOpen = false;
-        if (!CanSendDmFiles) return;
-
-        var dialog = new Microsoft.Win32.OpenFileDialog
-        {
-            Title = "Choose a file to send",
-            Filter = "All files|*.*"
-        };
-        if (dialog.ShowDialog(this) != true) return;
-        StageDmFile(dialog.FileName);
-    }
-
-    // Showing the file in the compose area is not uploading it - the upload only starts when it's
-    // sent, so pressing Escape or changing conversation simply discards it.
-    private void StageDmFile(string path)
-    {
-        if (_dmFileSending) return;
-
-        FileInfo info;
-        try { info = new FileInfo(path); }
-        catch { return; }
-        if (!info.Exists)
-            return;
-
-        if (info.Length == 0)
-        {
-            MessageBox.Show("That file is empty.", "MIVOVO", MessageBoxButton.OK, MessageBoxImage.Information);
-            return;
-        }
-        if (info.Length > _dmMaxFileBytes)
-        {
-            MessageBox.Show(
-                $"\"{info.Name}\" is {DmFileInfo.DescribeSize(info.Length)} - files in Direct Messages can be up to {_dmMaxFileBytes / (1024 * 1024)} MB.",
-                "MIVOVO", MessageBoxButton.OK, MessageBoxImage.Information);
-            return;
-        }
-
-        // Only one thing waits in the compose area at a time - a picture and a file together
-        // would otherwise have nowhere sensible to go when the message was sent.
-        ClearPendingDmPicture();
-
-        _pendingDmFile = path;
-        DmPendingFileText.Text = info.Name + "  ·  " + DmFileInfo.DescribeSize(info.Length);
-        DmPendingFileHint.Text = "Press Enter to send it - type a message first if you'd like one with it.";
-        DmPendingFileHint.Visibility = Visibility.Visible;
-        DmPendingFileProgress.Visibility = Visibility.Collapsed;
-        DmPendingFileBar.Visibility = Visibility.Visible;
-        DmMessageTextBox.Focus();
-    }
-
-    private void RemovePendingDmFile_Click(object sender, RoutedEventArgs e)
-    {
-        if (_dmFileSending)
-        {
-            // Cancel the upload rather than removing it while it's still going.
-            _dmFileCancel?.Cancel();
-            return;
-        }
-        ClearPendingDmFile();
-    }
-
-    private void ClearPendingDmFile()
-    {
-        if (_dmFileSending) return;
-        _pendingDmFile = null;
-        DmPendingFileProgress.Visibility = Visibility.Collapsed;
-        DmPendingFileBar.Visibility = Visibility.Collapsed;
-    }
-
-    private async void DownloadDmFile_Click(object sender, RoutedEventArgs e)
-    {
-        if (sender is not FrameworkElement { DataContext: DirectMessageInfo { File: { Removed: false } @file } message }) return;
-        if (string.IsNullOrEmpty(_userId) || _currentDmUsername is null) return;
-
-        if (_dmFileStates.TryGetValue(file.Id, out var state) && state.Item3)
-            return; // already on its way - don't start it a second time
-
-        // Only a kind of file that can run programs is asked about - anything else saves straight
-        // away, since making people confirm a Word document would just teach them to click through.
-        if (DmFileInfo.IsRisky(file.Name))
-        {
-            var who = message.IsMine ? "you" : string.IsNullOrEmpty(message.FromDisplayName) ? message.FromUsername : message.FromDisplayName;
-            var answer = MessageBox.Show(
-                $"\"{file.Name}\" is a kind of file that can run programs on your PC.\n\n" +
-                $"Only open it if you trust {who} and were expecting it. Save it anyway?",
-                "MIVOVO", MessageBoxButton.YesNo, MessageBoxImage.Warning, MessageBoxResult.No);
-            if (answer != MessageBoxResult.Yes) return;
-        }
-
-        var extension = Path.GetExtension(file.Name);
-        var dialog = new Microsoft.Win32.SaveFileDialog
-        {
-            Title = "Save the file",
-            FileName = file.Name,
-            Filter = extension.Length > 1
-                ? extension.TrimStart('.').ToUpperInvariant() + " file|*" + extension + "|All files|*.*"
-                : "All files|*.*",
-            OverwritePrompt = true
-        };
-        // Offer the same place a browser would, rather than wherever this app last happened to look.
-        try
-        {
-            var downloads = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads");
-            if (Directory.Exists(downloads)) dialog.InitialDirectory = downloads;
-        }
-        catch { }
-        if (dialog.ShowDialog(this) != true) return;
-
-        await DownloadDmFileAsync(file, _currentDmUsername, dialog.FileName);
-    }
-
-    private async Task DownloadDmFileAsync(DmFileInfo file, string withUsername, string destination)
-    {
-        var me = _userId!;
-        var temporary = destination + ".mivovo-download";
-        SetDmFileState(file.Id, "Downloading...  0%", null, true);
-
-        try
-        {
-            await using (var output = new FileStream(temporary, FileMode.Create, FileAccess.Write, FileShare.None, 81920, useAsync: true))
-            {
-                long offset = 0;
-                var size = file.Size;
-                while (offset < size)
-                {
-                    var at = offset;
-                    var part = await _account.AskAsync(
-                        c => c.GetDmFileChunkAsync(me, withUsername, file.Id, at), DmFileChunkTimeout);
-                    if (part.Missing)
-                    {
-                        // The whole thing is only ever written to the destination once, complete, so
-                        // this temporary file is thrown away here rather than renamed over anything.
-                        output.Close();
-                        TryDeleteFile(temporary);
-                        SetDmFileState(file.Id, "That file is no longer available - it was removed to save space.", null, false);
-                        return;
-                    }
-
-                    var data = Convert.FromBase64String(part.Data ?? "");
-                    if (data.Length == 0)
-                        throw new IOException("The download stopped part-way.");
-                    if (part.Size > 0) size = part.Size; // authoritative once the service has seen it
-
-                    await output.WriteAsync(data);
-                    offset += data.Length;
-                    SetDmFileState(file.Id, $"Downloading...  {Math.Min(100, offset * 100 / Math.Max(1, size))}%", null, true);
-                }
+                YourAvatar.Fill = new ImageBrush(avatar) { Stretch = Stretch.UniformToFill };
             }
 
-            File.Move(temporary, destination, overwrite: true);
-            MarkAsDownloaded(destination);
-            SetDmFileState(file.Id, "Saved to " + Path.GetDirectoryName(destination), destination, false);
-        }
-        catch (Exception ex)
-        {
-            TryDeleteFile(temporary);
-            SetDmFileState(file.Id, "The download didn't finish: " + ex.Message, null, false);
-        }
-    }
+            if (_settings.BannerImagePath is not null && TryLoadImage(_settings.BannerImagePath, out var banner))
+            {
+                ServerBanner.Background = new ImageBrush(banner) { Stretch = Stretch.UniformToFill };
+                ServerBannerPlaceholder.Visibility = Visibility.Collapsed;
+            }
+            RefreshTopBannerDisplay();
+            RefreshFleetTile();
+            RefreshDailyDriverTile();
+            ShowDailyMivovo();
 
-    // Marks where the file came from, so Windows asks about it when it's opened rather than
-    // trusting it - the same thing a browser's Save does. Best-effort only: a filesystem that
-    // can't keep alternate data streams just misses the mark, which isn't worth failing over.
-    private static void MarkAsDownloaded(string path)
-    {
-        try
-        {
-            File.WriteAllText(path + ":Zone.Identifier", "[ZoneTransfer]\r\nZoneId=3\r\n");
+            ApplyHomeModules();
+            ApplyServerModules();
+
+            if (_settings.HomeImagePath is not null && TryLoadImage(_settings.HomeImagePath, out var home))
+            {
+                HomeImageBackground.Background = new ImageBrush(home) { Stretch = Stretch.UniformToFill };
+                HomeImagePlaceholder.Visibility = Visibility.Collapsed;
+            }
         }
-        catch { }
-    }
-
-    private static void TryDeleteFile(string path)
-    {
-        try { if (File.Exists(path)) File.Delete(path); }
-        catch { }
-    }
-
-    private void ShowDmFileInFolder_Click(object sender, RoutedEventArgs e)
-    {
-        if ((sender as FrameworkContentElement)?.DataContext is not DirectMessageInfo { FileSavedPath: { } path }) return;
-        try
+        /// Puts your account's own name and picture in front of whatever was stored on this computer. The first time after an account was removed,
+        /// the previous account's name and picture are still a file away — this is what stops them showing up on the account that came next.
+        private void ResolveAccountData()
         {
-            if (File.Exists(path))
-                Process.Start("explorer.exe", "/select,\"" + path + "\"");
+            if (string.IsNullOrEmpty(_userId)) return;
+            if (_settings.ProfilesByUserId.TryGetValue(_userId, out var profile))
+            {
+                _settings.Username = profile.Username;
+                _settings.AvatarImagePath = profile.AvatarImagePath;
+                _settings.NameColor = profile.NameColor;
+                _settings.UserTopBannerImagePath = profile.UserTopBannerImagePath;
+                _settings.FleetTileImagePath = profile.FleetTileImagePath;
+                _settings.DailyDriverImagePath = profile.DailyDriverImagePath;
+                _settings.HomeModules = profile.HomeModules;
+            }
             else
             {
-                var folder = Path.GetDirectoryName(path);
-                if (folder is not null && Directory.Exists(folder))
-                    Process.Start("explorer.exe", "\"" + folder + "\"");
+                _settings.Username = string.IsNullOrWhiteSpace(_accountUsername) ? "You" : _accountUsername;
+                _settings.AvatarImagePath = null;
+                _settings.NameColor = "#5865F2";
+                _settings.UserTopBannerImagePath = null;
+                _settings.FleetTileImagePath = null;
+                _settings.DailyDriverImagePath = null;
+                _settings.HomeModules = null;
+            }
+            _settings.RecentServers = _settings.RecentServersByUserId.TryGetValue(_userId, out var servers) ? servers : new List<RecentServerEntry>();
+            SaveSettings();
+        }
+
+        private void SaveSettings()
+        {
+            // What is on screen is written down under the account it belongs to — the same file as
+            // anyone else's, so switching back to that account puts the same things in front of it again.
+            if (!string.IsNullOrEmpty(_userId))
+            {
+                _settings.ProfilesByUserId[_userId] = new PersonalProfile
+                {
+                    Username = _settings.Username,
+                    AvatarImagePath = _settings.AvatarImagePath,
+                    NameColor = _settings.NameColor,
+                    UserTopBannerImagePath = _settings.UserTopBannerImagePath,
+                    FleetTileImagePath = _settings.FleetTileImagePath,
+                    DailyDriverImagePath = _settings.DailyDriverImagePath,
+                    HomeModules = _settings.HomeModules,
+                };
+                _settings.RecentServersByUserId[_userId] = _settings.RecentServers;
+            }
+            SettingsStore.Save(_settings);
+        }
+
+        private static bool TryLoadImage(string path, out BitmapImage bitmap)
+        {
+            bitmap = new BitmapImage();
+            if (!File.Exists(path)) return false;
+            try
+            {
+                bitmap.BeginInit();
+                bitmap.CacheOption = BitmapCacheOption.OnLoad;
+                bitmap.CreateOptions = BitmapCreateOptions.IgnoreImageCache; // re-uploaded files must not show a stale cached frame
+                bitmap.UriSource = new Uri(path);
+                bitmap.EndInit();
+                return true;
+            }
+            catch { return false; }
+        }
+
+        // ---------- nav ----------
+        private void ShowOnlyView(UIElement viewToShow)
+        {
+            var wasPersonalShown = _personalShown;
+            UserHomeView.Visibility = ReferenceEquals(viewToShow, UserHomeView) ? Visibility.Visible : Visibility.Collapsed;
+            ServerHomeView.Visibility = ReferenceEquals(viewToShow, ServerHomeView) ? Visibility.Visible : Visibility.Collapsed;
+            VoiceView.Visibility = ReferenceEquals(viewToShow, VoiceView) ? Visibility.Visible : Visibility.Collapsed;
+            ChatView.Visibility = ReferenceEquals(viewToShow, ChatView) ? Visibility.Visible : Visibility.Collapsed;
+            DmView.Visibility = ReferenceEquals(viewToShow, DmView) ? Visibility.Visible : Visibility.Collapsed;
+            TradeHubView.Visibility = ReferenceEquals(viewToShow, TradeHubView) ? Visibility.Visible : Visibility.Collapsed;
+
+            var isPersonal = ReferenceEquals(viewToShow, UserHomeView) || ReferenceEquals(viewToShow, DmView);
+            ServerBrandingHeader.Visibility = isPersonal ? Visibility.Collapsed : Visibility.Visible;
+            UserBrandingHeader.Visibility = isPersonal ? Visibility.Visible : Visibility.Collapsed;
+            ServerBanner.Visibility = isPersonal ? Visibility.Collapsed : Visibility.Visible;
+            ServerHomeRow.Visibility = isPersonal ? Visibility.Collapsed : Visibility.Visible;
+            HomeButton.Visibility = ReferenceEquals(viewToShow, UserHomeView) ? Visibility.Collapsed : Visibility.Visible;
+            ChannelListSection.Visibility = isPersonal ? Visibility.Collapsed : Visibility.Visible;
+            DirectMessagesSection.Visibility = isPersonal ? Visibility.Visible : Visibility.Collapsed;
+            MembersPanelContent.Visibility = isPersonal ? Visibility.Collapsed : Visibility.Visible;
+            FriendsPanelContent.Visibility = isPersonal ? Visibility.Visible : Visibility.Collapsed;
+            if (isPersonal && !wasPersonalShown)
+            {
+                RefreshFriendsAsync();
+                RefreshDmConversationsAsync();
+            }
+            _personalShown = isPersonal;
+            if (ReferenceEquals(viewToShow, UserHomeView)) SyncMyServersAsync();
+            RefreshTopBannerDisplay();
+            RefreshNotices();
+            RefreshConnectionText();
+        }
+        private void Home_Click(object sender, RoutedEventArgs e) => ShowOnlyView(UserHomeView);
+        private void ServerHome_Click(object sender, RoutedEventArgs e) => ShowOnlyView(ServerHomeView);
+        private async void VoiceChannel_Click(object sender, RoutedEventArgs e)
+        {
+            if (sender is not Button clicked) return;
+            // Whichever channel the row was made for — the list's own name for it, not
+            // the words shown, so renaming one changes nothing else about it.
+            var channel = clicked.Tag as string ?? "General";
+            await JoinVoiceChannelAsync(channel);
+        }
+        private async Task JoinVoiceChannelAsync(string channel)
+        {
+            FreezeWatch.Step($"joining voice channel '{channel}'");
+            if (_voiceKeeper != null) await EndAwayVoiceAsync(false); // joining a channel for real puts an away conversation down
+            EmojiText.SetLabel(ChannelTitle, channel);
+            _currentVoiceChannel = channel;
+            _audioClient.Username = _chatClient.Username;
+            // the audio on its own, before the server has said much: hearing people and being heard need no agreement, and a slow server must not keep you waiting in silence
+            _audioClient.CurrentChannel = channel;
+            _audioClient.StartCapture();
+            FreezeWatch.Step($"joining voice channel '{channel}': showing the voice page");
+            ShowOnlyView(VoiceView);
+            RefreshVoiceBar();
+            if (_chatClient.IsConnected)
+            {
+                RefreshConnectionText();
+                FreezeWatch.Step($"joining voice channel '{channel}': telling the server");
+                await _chatClient.JoinVoiceChannelAsync(channel);
+            }
+            else
+            {
+                EmojiText.SetLabel(ConnectionText, $"Viewing {channel} (connect from My Home to be seen by others)");
+                ShowLocalOnlyVoiceTile();
             }
         }
-        catch { }
+        private void TextChannel_Click(object sender, RoutedEventArgs e)
+        {
+            if (sender is not Button clicked) return;
+            OpenTextChannel(clicked.Tag as string ?? "general");
+        }
+
+        /// Puts another channel on screen.
+        private void OpenTextChannel(string channel)
+        {
+            if (_replyingTo != null && !string.Equals(_replyingTo.Channel, channel, StringComparison.OrdinalIgnoreCase))
+                CancelReply(); // the message you were replying to belongs to the place you left
+            _currentTextChannel = channel;
+            RefreshChannelTitle();
+            RefreshDisplayedMessages();
+            RefreshMessageBoxPermission();
+            ShowOnlyView(ChatView);
+            UpdateUnread();       // reading it puts the count down
+            FocusTypingBox(MessageTextBox);
+        }
+
+        // ---------- unread ----------
+        /// Fills the rail with your saved servers, then asks the MIVOVO service now and then how much is unread on each.
+        private void InitializeUnread()
+        {
+            RefreshRecentServersList();
+            _railUnreadTimer = new DispatcherTimer { Interval = RailUnreadInterval };
+            _railUnreadTimer.Tick += (_, _) => _ = SyncMyServersAsync();
+            _railUnreadTimer.Start();
+        }
+
+        /// The channel on screen is read: the server is told how far, so it counts as read everywhere.
+        /// Then the channel rows show what is still unread.
+        private void UpdateUnread()
+        {
+            if (ChatView.Visibility == Visibility.Visible)
+            {
+                var upTo = _read.MarkSeen(_currentTextChannel, _allMessages);
+                if (upTo > 0) _ = _chatClient.MarkReadAsync(_currentTextChannel, upTo);
+            }
+            RefreshUnreadMarkers();
+        }
+
+        /// Where you have read to on this server, from the server.
+        private void OnReadStateReceived(ReadStatePayload state, int generation)
+        {
+            Dispatcher.BeginInvoke(() =>
+            {
+                if (generation != _chatClient.CurrentGeneration) return;
+                _read.Apply(state);
+                UpdateUnread();
+            });
+        }
+
+        /// Another server's read state is not this one's: nothing counts as unread until it says.
+        private void ForgetReadState()
+        {
+            _read.Reset();
+            RefreshUnreadMarkers();
+        }
+
+        /// A text channel got a new name: its messages, how far it was read and being in it go with it.
+        private void OnChannelRenamed(string oldName, string newName, int generation)
+        {
+            Dispatcher.BeginInvoke(() =>
+            {
+                if (generation != _chatClient.CurrentGeneration) return;
+                _read.RenameChannel(oldName, newName);
+                foreach (var message in _allMessages.Where(m => m.Channel == oldName)) message.Channel = newName;
+                if (_currentTextChannel != oldName) return;
+                _currentTextChannel = newName;
+                RefreshChannelTitle();
+            });
+        }
+
     }
 }
