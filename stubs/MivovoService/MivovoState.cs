@@ -90,7 +90,7 @@ public sealed class Account
 
 public sealed partial class MivovoState(int firstServerPort)
 {
-    private const int ProtocolVersion = 10;
+    private const int ProtocolVersion = MivovoProtocol.Version;
     private const int MinPasswordLength = 6;
     private static readonly string[] Statuses = ["online", "away", "busy", "invisible"];
 
