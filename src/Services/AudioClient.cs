@@ -344,7 +344,7 @@ namespace Mivovo.Services
             _udpClient = new UdpClient(0); // system-assigned send/receive port
             _udpClient.Connect(_serverEndPoint);
 
-            _encoder = new OpusEncoder((int)Format.SampleRate, Format.Channels, OpusApplication.OPUS_APPLICATION_VOIP);
+            _encoder = new OpusEncoder(Format.SampleRate, Format.Channels, OpusApplication.OPUS_APPLICATION_VOIP);
 
 			var playbackBuffer = new BufferedWaveProvider(Format) { DiscardOnBufferOverflow = true };
             _playbackBuffer = playbackBuffer;            
@@ -934,7 +934,7 @@ namespace Mivovo.Services
         sealed class IncomingVoice
         {
             public bool Primed;
-            public readonly OpusDecoder Decoder = new OpusDecoder((int)Format.SampleRate, Format.Channels);
+            public readonly OpusDecoder Decoder = new OpusDecoder(Format.SampleRate, Format.Channels);
             public readonly Queue<short[]> Frames = new();
             public DateTime LastFrameUtc = DateTime.UtcNow;
         }
