@@ -94,13 +94,13 @@ public static class SoundClip {
     private static float[] ReadMono(ISampleProvider reader, int channels, int rate) {
         var most = (int)(MostReadSeconds * rate);
         var heard = new List<float>(Math.Min(most, rate * 10));
-        var raw = new float[(int)(4096 * channels)];
+        var raw = new float[4096 * channels];
         int read;
         while (heard.Count < most && (read = reader.Read(raw, 0, raw.Length)) > 0) {
             for (var i = 0; i + channels <= read; i += channels) {
-                var burst = 0f;
-                for (var c = 0; c < channels; c++) burst += raw[i + c];
-                heard.Add(burst / channels);
+                var sum = 0f;
+                for (var c = 0; c < channels; c++) sum += raw[i + c];
+                heard.Add(sum / channels);
             }
         }
         return heard.ToArray();
@@ -154,10 +154,10 @@ public static class SoundClip {
         }
         public WaveFormat WaveFormat { get; }
         public int Read(float[] buffer, int offset, int count) {
-            var count2 = Math.Min(count, _samples.Length - _at);
-            Array.Copy(_samples, _at, buffer, offset, count2);
-            _at += count2;
-            return count2;
+            var copied = Math.Min(count, _samples.Length - _at);
+            Array.Copy(_samples, _at, buffer, offset, copied);
+            _at += copied;
+            return copied;
         }
     }
 }
