@@ -14,7 +14,7 @@ public static class SoundboardPlayer {
     /// <summary>A few copies of a sound at once are still words; more and they're noise.</summary>
     private const int MostAtOnce = 4;
     private static int _playing;
-    private static readonly WaveFormat Format = new(48000, 16, 1);
+    private static readonly WaveFormat Format = new(SoundClip.SampleRate, 16, 1);
 
     /// <param name="volume">
     /// Multiplies the sound; the peak is clipped.
