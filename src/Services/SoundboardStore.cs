@@ -118,9 +118,9 @@ public sealed class SoundboardStore {
         if (string.IsNullOrEmpty(account) || string.IsNullOrEmpty(serverId)) return;
         lock (_lock) {
             var boards = Boards();
-            if (!boards.TryGetValue(account, out var folders)) boards[account] = folders = new();
-            if (sounds.Count == 0) folders.Remove(serverId);
-            else folders[serverId] = new SavedSoundboard { ServerName = serverName, Sounds = sounds.ToList() };
+            if (!boards.TryGetValue(account, out var byServer)) boards[account] = byServer = new();
+            if (sounds.Count == 0) byServer.Remove(serverId);
+            else byServer[serverId] = new SavedSoundboard { ServerName = serverName, Sounds = sounds.ToList() };
             WriteBoards();
         }
     }
@@ -129,10 +129,10 @@ public sealed class SoundboardStore {
     public void KeepOnly(string account, IEnumerable<string> serverIds) {
         var keep = serverIds.ToHashSet();
         lock (_lock) {
-            if (!Boards().TryGetValue(account, out var folders)) return;
-            var gone = folders.Keys.Where(id => !keep.Contains(id)).ToList();
+            if (!Boards().TryGetValue(account, out var byServer)) return;
+            var gone = byServer.Keys.Where(id => !keep.Contains(id)).ToList();
             if (gone.Count == 0) return;
-            foreach (var id in gone) folders.Remove(id);
+            foreach (var id in gone) byServer.Remove(id);
             WriteBoards();
         }
     }
