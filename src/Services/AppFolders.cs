@@ -6,7 +6,7 @@ namespace Mivovo.Services;
 /// Where this app keeps its files after a rename, without losing what the old
 /// name's folders already hold.
 ///
-/// Files live under <c>%AppData%\KROWL</c> for what the person made, and the same
+/// Files live under <c>%AppData%\MIVOVO</c> for what the person made, and the same
 /// name under <c>%LocalAppData%</c> for the machine's own caches and the WebView2
 /// profile. Older installs used the Echo folders instead; <see cref="Settle"/>
 /// moves the roaming one across while the old folder is still in place.
