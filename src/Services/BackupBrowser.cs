@@ -155,8 +155,8 @@ namespace Mivovo.Services
                 log?.Invoke("MIVOVO's own WebView2 is ready: " + folder);
                 // Older copies are only removed once the new one is ready, so there's never a
                 // time with no copy at all.
-                foreach (string còpia in Directory.GetDirectories(Root))
-                    if (!string.Equals(còpia, folder, StringComparison.OrdinalIgnoreCase)) TryDelete(còpia);
+                foreach (string copy in Directory.GetDirectories(Root))
+                    if (!string.Equals(copy, folder, StringComparison.OrdinalIgnoreCase)) TryDelete(copy);
                 return null;
             }
             catch (OperationCanceledException)
