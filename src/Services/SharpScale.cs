@@ -93,14 +93,14 @@ internal static class SharpScale
     public static string FileToBase64(string path, int maxWidth, int maxHeight)
     {
         if (path is null || !File.Exists(path)) return null;
-        string key, origin;
+        string key, cached;
         try
         {
             var fileInfo = new FileInfo(path);
             key = $"{fileInfo.FullName}|{fileInfo.Length}|{fileInfo.LastWriteTimeUtc.Ticks}|{maxWidth}x{maxHeight}";
         }
         catch { return null; }
-        lock (Shrunk) if (Shrunk.TryGetValue(key, out origin)) return origin;
+        lock (Shrunk) if (Shrunk.TryGetValue(key, out cached)) return cached;
         // And the answer is remembered per FILE, so the second look at a cut picture costs
         // nothing, and is dropped when the file changes.
         var encoded = MakeBase64(path, maxWidth, maxHeight);
