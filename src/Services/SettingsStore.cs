@@ -30,7 +30,7 @@ public static class SettingsStore
 
     /// <summary>
     /// The exiles came home. The installer used to ship as "Echo" and kept everyone's data
-    /// folder under that name; this moves the roaming folder back to where Mivovo looks.
+    /// folder under that name; AppFolders moves the roaming folder back to where Mivovo looks.
     ///
     /// <para>Absolute paths to OUR OWN folder are the trap: JsonSerializer would hand back the
     /// stale `...\Roaming\Echo\...` path and the embedded server would boot there. They're
