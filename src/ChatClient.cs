@@ -81,17 +81,16 @@ public class ChatClient : IDisposable
     public event Action<OrgFleetPayload, int>? OrgFleetReceived;
 
     /// <summary>
-    /// Asks the home server for the net-set per-member fleet to play with. The
-    /// answer arrives through <see cref="OrgFleetMembersReceived"/>; the caller
-    /// mounts it by name. No reply is one (the netset option is off, or there
-    /// is no home server), and the catalogue's default stands.
+    /// Asks the home server for each member's fleet, which only the owner may
+    /// see. The answer arrives through <see cref="OrgFleetMembersReceived"/>;
+    /// a refusal comes as <see cref="PermissionDenied"/>.
     /// </summary>
     public Task RequestOrgFleetMembersAsync() =>
         SendRawLineAsync(JsonSerializer.Serialize(new { Type = "org_fleet_members", Text = "" }));
     public event Action<OrgFleetMembersPayload, int>? OrgFleetMembersReceived;
     /// <summary>
-    /// How the community voted on events: the per-answer counts for one
-    /// channel, sent whenever either of them changes and once when it's
+    /// How the community voted on events: each event's per-answer counts,
+    /// sent whenever one of them changes and once when the server is
     /// opened.
     /// </summary>
     public event Action<EventTalliesPayload, int>? EventTalliesReceived;
@@ -195,7 +194,7 @@ public class ChatClient : IDisposable
     public event Action<List<UserRoleInfo>>? RosterReceived;
     public event Action<string>? PermissionDenied;
 
-    /// <summary>Fires when the connection drops: remote close, read error, or HUD reset.</summary>
+    /// <summary>Fires when the connection drops: remote close, read error, or <see cref="Disconnect"/>.</summary>
     public event Action? Disconnected;
 
     /// <summary>
@@ -428,13 +427,13 @@ public class ChatClient : IDisposable
 
     public Task<(bool Success, string Message, string UserId)> RegisterAsync(string username, string email, string password)
     {
-        _authTcs = new TaskCompletionSource<(bool, string, string)>();
+        _resultTcs = new TaskCompletionSource<(bool, string, string)>();
         _ = SendRawAsync(new ChatMessage
         {
             Type = "register",
             Text = JsonSerializer.Serialize(new { Username = username, Email = email, Password = password, CurrentVersion = ProtocolVersion, AppVersion })
         });
-        return _authTcs.Task;
+        return _resultTcs.Task;
     }
 
     /// <summary>
@@ -446,18 +445,18 @@ public class ChatClient : IDisposable
         // This connection's sends go out with the token from the last login -
         // which, on a second device, is not the one just resumed.
         SessionToken = token;
-        _authTcs = new TaskCompletionSource<(bool, string, string)>();
+        _resultTcs = new TaskCompletionSource<(bool, string, string)>();
         _ = SendRawAsync(new ChatMessage
         {
             Type = "resume_session",
             Text = JsonSerializer.Serialize(new { CurrentVersion = ProtocolVersion, AppVersion })
         });
-        return _authTcs.Task;
+        return _resultTcs.Task;
     }
 
     public Task<(bool Success, string Message, string UserId)> LoginAsync(string username, string password)
     {
-        _authTcs = new TaskCompletionSource<(bool, string, string)>();
+        _resultTcs = new TaskCompletionSource<(bool, string, string)>();
         _ = SendRawAsync(new ChatMessage
         {
             Type = "login",
@@ -465,25 +464,25 @@ public class ChatClient : IDisposable
             // can say what is out of date.
             Text = JsonSerializer.Serialize(new { Username = username, Password = password, CurrentVersion = ProtocolVersion, AppVersion })
         });
-        return _authTcs.Task;
+        return _resultTcs.Task;
     }
 
     public Task<(bool Success, string Message, string UserId)> LogoutAsync(string token)
     {
-        _authTcs = new TaskCompletionSource<(bool, string, string)>();
+        _resultTcs = new TaskCompletionSource<(bool, string, string)>();
         _ = SendRawAsync(new ChatMessage { Type = "logout", Token = token });
-        return _authTcs.Task;
+        return _resultTcs.Task;
     }
 
     public Task<(bool Success, string Message, string UserId)> SetStatusAsync(string status)   
     {
-        _authTcs = new TaskCompletionSource<(bool, string, string)>();
+        _resultTcs = new TaskCompletionSource<(bool, string, string)>();
         _ = SendRawAsync(new ChatMessage
         {
             Type = "set_status",
             Text = JsonSerializer.Serialize(new { Status = status })   
         });
-        return _authTcs.Task;
+        return _resultTcs.Task;
     }
 
     /// <summary>
@@ -493,68 +492,68 @@ public class ChatClient : IDisposable
     /// </summary>
     public Task<(bool Success, string Message, string UserId)> GoingOfflineAsync()
     {
-        _authTcs = new TaskCompletionSource<(bool, string, string)>();
+        _resultTcs = new TaskCompletionSource<(bool, string, string)>();
         _ = SendRawAsync(new ChatMessage
         {
             Type = "going_offline",
             Text = "{}"
         });
-        return _authTcs.Task;
+        return _resultTcs.Task;
     }
 
     public Task<(bool Success, string Message, string UserId)> AddFriendAsync(string myUserId, string friendUsername)
     {
-        _authTcs = new TaskCompletionSource<(bool, string, string)>();
+        _resultTcs = new TaskCompletionSource<(bool, string, string)>();
         _ = SendRawAsync(new ChatMessage
         {
             Type = "add_friend",
             Text = JsonSerializer.Serialize(new { MyUserId = myUserId, FriendUsername = friendUsername })
         });
-        return _authTcs.Task;
+        return _resultTcs.Task;
     }
 
     public Task<(bool Success, string Message, string UserId)> RespondToFriendRequestAsync(string myUserId, string fromUserId, bool accept)
     {
-        _authTcs = new TaskCompletionSource<(bool, string, string)>();
+        _resultTcs = new TaskCompletionSource<(bool, string, string)>();
         _ = SendRawAsync(new ChatMessage
         {
             Type = "respond_friend_request",
             Text = JsonSerializer.Serialize(new { MyUserId = myUserId, FromUserId = fromUserId, Accept = accept })
         });
-        return _authTcs.Task;
+        return _resultTcs.Task;
     }
 
     public Task<(bool Success, string Message, string UserId)> RemoveFriendAsync(string myUserId, string friendUserId)
     {
-        _authTcs = new TaskCompletionSource<(bool, string, string)>();
+        _resultTcs = new TaskCompletionSource<(bool, string, string)>();
         _ = SendRawAsync(new ChatMessage
         {
             Type = "remove_friend",
             Text = JsonSerializer.Serialize(new { MyUserId = myUserId, FriendUserId = friendUserId })
         });
-        return _authTcs.Task;
+        return _resultTcs.Task;
     }
 
     public Task<(bool Success, string Message, string UserId)> InviteToServerAsync(string myUserId, string friendUsername, string serverName, string host, int port, string serverId = "")
     {
-        _authTcs = new TaskCompletionSource<(bool, string, string)>();
+        _resultTcs = new TaskCompletionSource<(bool, string, string)>();
         _ = SendRawAsync(new ChatMessage
         {
             Type = "invite_to_server",
             Text = JsonSerializer.Serialize(new { MyUserId = myUserId, FriendUsername = friendUsername, ServerName = serverName, Host = host, Port = port, ServerId = serverId })
         });
-        return _authTcs.Task;
+        return _resultTcs.Task;
     }
 
     public Task<(bool Success, string Message, string UserId)> RespondToServerInviteAsync(string myUserId, string inviteId, bool accept)
     {
-        _authTcs = new TaskCompletionSource<(bool, string, string)>();
+        _resultTcs = new TaskCompletionSource<(bool, string, string)>();
         _ = SendRawAsync(new ChatMessage
         {
             Type = "respond_server_invite",
             Text = JsonSerializer.Serialize(new { MyUserId = myUserId, InviteId = inviteId, Accept = accept })
         });
-        return _authTcs.Task;
+        return _resultTcs.Task;
     }
 
     private TaskCompletionSource<FriendsListPayload>? _friendsTcs;
@@ -571,13 +570,13 @@ public class ChatClient : IDisposable
     }
     public Task<(bool Success, string Message, string UserId)> SetAvatarAsync(string myUserId, string avatarBase64)
     {
-        _authTcs = new TaskCompletionSource<(bool, string, string)>();
+        _resultTcs = new TaskCompletionSource<(bool, string, string)>();
         _ = SendRawAsync(new ChatMessage
         {
             Type = "set_avatar",
             Text = JsonSerializer.Serialize(new { MyUserId = myUserId, AvatarBase64 = avatarBase64 })
         });
-        return _authTcs.Task;
+        return _resultTcs.Task;
     }
 
     /// <summary>
@@ -587,7 +586,7 @@ public class ChatClient : IDisposable
     public Task<(bool Success, string Message, string UserId)> SendDmAsync(string myUserId, string toUsername, string text,
         byte[]? picture = null, byte[]? preview = null, string? replyToId = null, string? fileUploadId = null)
     {
-        _authTcs = new TaskCompletionSource<(bool, string, string)>();
+        _resultTcs = new TaskCompletionSource<(bool, string, string)>();
         _ = SendRawAsync(new ChatMessage
         {
             Type = "send_dm",
@@ -610,19 +609,19 @@ public class ChatClient : IDisposable
                     ReplyToId = replyToId
                 })
         });
-        return _authTcs.Task;
+        return _resultTcs.Task;
     }
 
     /// <summary>Sets or toggles one reaction on a private message.</summary>
     public Task<(bool Success, string Message, string UserId)> ReactDmAsync(string myUserId, string withUsername, string id, string emoji)
     {
-        _authTcs = new TaskCompletionSource<(bool, string, string)>();
+        _resultTcs = new TaskCompletionSource<(bool, string, string)>();
         _ = SendRawAsync(new ChatMessage
         {
             Type = "react_dm",
             Text = JsonSerializer.Serialize(new { MyUserId = myUserId, WithUsername = withUsername, Id = id, Emoji = emoji })
         });
-        return _authTcs.Task;
+        return _resultTcs.Task;
     }
 
     private TaskCompletionSource<ForwardTargetsPayload>? _forwardTargetsTcs;
@@ -650,7 +649,7 @@ public class ChatClient : IDisposable
         string fromDmWith, string fromDmId,
         string toServerId, string toChannel, string toUsername)
     {
-        _authTcs = new TaskCompletionSource<(bool, string, string)>();
+        _resultTcs = new TaskCompletionSource<(bool, string, string)>();
         _ = SendRawAsync(new ChatMessage
         {
             Type = "forward_message",
@@ -667,10 +666,10 @@ public class ChatClient : IDisposable
                 ToUsername = toUsername,
             })
         });
-        return _authTcs.Task;
+        return _resultTcs.Task;
     }
 
-    /// <summary>Fetches the full-size copy of an inline picture from the server.</summary>
+    /// <summary>Fetches the preview or the full-size copy of a direct message's picture from the server.</summary>
     private TaskCompletionSource<PictureReplyPayload>? _dmImageTcs;
 
     public async Task<PictureFetch> GetDmImageAsync(string myUserId, string withUsername, string id, bool full)
@@ -830,13 +829,13 @@ public class ChatClient : IDisposable
     /// </summary>
     public Task<(bool Success, string Message, string UserId)> SetFleetAsync(Dictionary<string, int> ships)
     {
-        _authTcs = new TaskCompletionSource<(bool, string, string)>();
+        _resultTcs = new TaskCompletionSource<(bool, string, string)>();
         _ = SendRawAsync(new ChatMessage
         {
             Type = "set_fleet",
             Text = JsonSerializer.Serialize(new FleetPayload { Ships = ships })
         });
-        return _authTcs.Task;
+        return _resultTcs.Task;
     }
 
     /// <summary>
@@ -885,13 +884,13 @@ public class ChatClient : IDisposable
     /// <summary>Leaves a server joined (not owned) through the launcher.</summary>
     public Task<(bool Success, string Message, string UserId)> LeaveServerAsync(string myUserId, string serverId, int port)
     {
-        _authTcs = new TaskCompletionSource<(bool, string, string)>();
+        _resultTcs = new TaskCompletionSource<(bool, string, string)>();
         _ = SendRawAsync(new ChatMessage
         {
             Type = "leave_server",
             Text = JsonSerializer.Serialize(new { MyUserId = myUserId, ServerId = serverId, Port = port })
         });
-        return _authTcs.Task;
+        return _resultTcs.Task;
     }
 
     /// <summary>
@@ -899,57 +898,57 @@ public class ChatClient : IDisposable
     /// </summary>
     public Task<(bool Success, string Message, string UserId)> DeleteServerAsync(string myUserId, string serverId)
     {
-        _authTcs = new TaskCompletionSource<(bool, string, string)>();
+        _resultTcs = new TaskCompletionSource<(bool, string, string)>();
         _ = SendRawAsync(new ChatMessage
         {
             Type = "delete_server",
             Text = JsonSerializer.Serialize(new { MyUserId = myUserId, ServerId = serverId })
         });
-        return _authTcs.Task;
+        return _resultTcs.Task;
     }
 
     public Task<(bool Success, string Message, string UserId)> EditDmAsync(string myUserId, string withUsername, string id, string text)
     {
-        _authTcs = new TaskCompletionSource<(bool, string, string)>();
+        _resultTcs = new TaskCompletionSource<(bool, string, string)>();
         _ = SendRawAsync(new ChatMessage
         {
             Type = "edit_dm",
             Text = JsonSerializer.Serialize(new { MyUserId = myUserId, WithUsername = withUsername, Id = id, Text = text })
         });
-        return _authTcs.Task;
+        return _resultTcs.Task;
     }
 
     public Task<(bool Success, string Message, string UserId)> DeleteDmAsync(string myUserId, string withUsername, string id)
     {
-        _authTcs = new TaskCompletionSource<(bool, string, string)>();
+        _resultTcs = new TaskCompletionSource<(bool, string, string)>();
         _ = SendRawAsync(new ChatMessage
         {
             Type = "delete_dm",
             Text = JsonSerializer.Serialize(new { MyUserId = myUserId, WithUsername = withUsername, Id = id })
         });
-        return _authTcs.Task;
+        return _resultTcs.Task;
     }
 
     public Task<(bool Success, string Message, string UserId)> DeleteDmConversationAsync(string myUserId, string withUsername)
     {
-        _authTcs = new TaskCompletionSource<(bool, string, string)>();
+        _resultTcs = new TaskCompletionSource<(bool, string, string)>();
         _ = SendRawAsync(new ChatMessage
         {
             Type = "delete_dm_conversation",
             Text = JsonSerializer.Serialize(new { MyUserId = myUserId, WithUsername = withUsername })
         });
-        return _authTcs.Task;
+        return _resultTcs.Task;
     }
 
     public Task<(bool Success, string Message, string UserId)> BlockUserAsync(string myUserId, string? userId, string? username, bool block)
     {
-        _authTcs = new TaskCompletionSource<(bool, string, string)>();
+        _resultTcs = new TaskCompletionSource<(bool, string, string)>();
         _ = SendRawAsync(new ChatMessage
         {
             Type = block ? "block_user" : "unblock_user",
             Text = JsonSerializer.Serialize(new { MyUserId = myUserId, UserId = userId ?? "", Username = username ?? "" })
         });
-        return _authTcs.Task;
+        return _resultTcs.Task;
     }
 
     private TaskCompletionSource<string>? _devTcs;
@@ -1072,13 +1071,13 @@ public class ChatClient : IDisposable
     /// </summary>
     public Task<(bool Success, string Message, string UserId)> SetCardBackAsync(string myUserId, string cardBack)
     {
-        _authTcs = new TaskCompletionSource<(bool, string, string)>();
+        _resultTcs = new TaskCompletionSource<(bool, string, string)>();
         _ = SendRawAsync(new ChatMessage
         {
             Type = "set_card_back",
             Text = JsonSerializer.Serialize(new { MyUserId = myUserId, CardBack = cardBack })
         });
-        return _authTcs.Task;
+        return _resultTcs.Task;
     }
 
     /// <summary>
@@ -1125,21 +1124,21 @@ public class ChatClient : IDisposable
         });
         return _dmMessagesTcs.Task;
     }
-    private TaskCompletionSource<(bool, string, string)>? _authTcs;
+    private TaskCompletionSource<(bool, string, string)>? _resultTcs;
 
     public Task<(bool Success, string Message, string UserId)> SetDisplayNameAsync(string myUserId, string displayName)
     {
-        _authTcs = new TaskCompletionSource<(bool, string, string)>();
+        _resultTcs = new TaskCompletionSource<(bool, string, string)>();
         _ = SendRawAsync(new ChatMessage
         {
             Type = "set_display_name",
             Text = JsonSerializer.Serialize(new { MyUserId = myUserId, DisplayName = displayName })
         });
-        return _authTcs.Task;
+        return _resultTcs.Task;
     }
     public Task<(bool Success, string Message, string UserId)> ChangePasswordAsync(string myUserId, string currentPassword, string newPassword)
     {
-        _authTcs = new TaskCompletionSource<(bool, string, string)>();
+        _resultTcs = new TaskCompletionSource<(bool, string, string)>();
         _ = SendRawAsync(new ChatMessage
         {
             Type = "change_password",
@@ -1150,7 +1149,7 @@ public class ChatClient : IDisposable
                 NewPassword = newPassword
             })
         });
-        return _authTcs.Task;
+        return _resultTcs.Task;
     }
 
     /// <summary>
@@ -1213,15 +1212,15 @@ public class ChatClient : IDisposable
 
     public Task<(bool Success, string Message, string UserId)> SetNameColorAsync(string myUserId, string nameColor)
     {
-        _authTcs = new TaskCompletionSource<(bool, string, string)>();
+        _resultTcs = new TaskCompletionSource<(bool, string, string)>();
         _ = SendRawAsync(new ChatMessage
         {
             Type = "set_name_color",
             Text = JsonSerializer.Serialize(new { MyUserId = myUserId, NameColor = nameColor })
         });
-        return _authTcs.Task;
+        return _resultTcs.Task;
     }
-    private class AuthResultPayload
+    private class ResultPayload
     {
         public bool Success
         {
@@ -1386,13 +1385,13 @@ public class ChatClient : IDisposable
                             // every "still waiting for an answer" into a failure,
                             // so the app lands on the login screen instead of
                             // spinning forever with a connection that's already gone.
-                            var payload = JsonSerializer.Deserialize<AuthResultPayload>(msg.Text);
+                            var payload = JsonSerializer.Deserialize<ResultPayload>(msg.Text);
                             var reason = string.IsNullOrEmpty(payload?.Message)
                                 ? "Your login has expired. Close MIVOVO, open it again and log in."
                                 : payload.Message;
                             var expired = new InvalidOperationException(reason);
 
-                            var auth = _authTcs;
+                            var result = _resultTcs;
                             var friends = _friendsTcs;
                             var dmConversations = _dmConversationsTcs;
                             var dmMessages = _dmMessagesTcs;
@@ -1408,7 +1407,7 @@ public class ChatClient : IDisposable
                             // in rather than assume they still are.
                             SessionExpired?.Invoke();
 
-                            auth?.TrySetResult((false, reason, null));
+                            result?.TrySetResult((false, reason, null));
                             friends?.TrySetException(expired);
                             dmConversations?.TrySetException(expired);
                             dmMessages?.TrySetException(expired);
@@ -1549,7 +1548,7 @@ public class ChatClient : IDisposable
                     case "set_fleet_result":
                     case "delete_dm_result":
                         {
-                            var payload = JsonSerializer.Deserialize<AuthResultPayload>(msg.Text);
+                            var payload = JsonSerializer.Deserialize<ResultPayload>(msg.Text);
                             if (payload is null)
                             {
                                 continue;
@@ -1562,7 +1561,7 @@ public class ChatClient : IDisposable
                                 SessionToken = payload.SessionToken;
                             }
 
-                            _authTcs?.TrySetResult((payload.Success, payload.Message, payload.UserId));
+                            _resultTcs?.TrySetResult((payload.Success, payload.Message, payload.UserId));
                             continue;
                         }
                     case "dev_history":
@@ -1894,7 +1893,7 @@ public class ChatClient : IDisposable
     /// <summary>Fails every request still waiting for its reply: none will come now.</summary>
     private void FailWaits(Exception error)
     {
-        _authTcs?.TrySetException(error);
+        _resultTcs?.TrySetException(error);
         _friendsTcs?.TrySetException(error);
         _forwardTargetsTcs?.TrySetException(error);
         _dmImageTcs?.TrySetException(error);

@@ -10,7 +10,7 @@ using Mivovo.Models;
 
 namespace Mivovo.StandIns;
 
-/// <summary>The answer to a request whose reply is a <c>*_result</c>: ChatClient's AuthResultPayload.</summary>
+/// <summary>The answer to a request whose reply is a <c>*_result</c>: ChatClient's ResultPayload.</summary>
 public readonly record struct Outcome(bool Success, string Message, string? UserId = null, string? SessionToken = null);
 
 /// <summary>A request's payload, the JSON object in its Text, read leniently: what is missing reads as empty.</summary>
