@@ -85,7 +85,7 @@ public sealed class EmojiCatalog
                 Add(imageByText, text, image);
                 byText.TryAdd(text, entry);
 
-                if (e.TryGetProperty("q", out var sh) && sh.GetString() is { Length: > 0 } q)
+                if (e.TryGetProperty("q", out var unqualified) && unqualified.GetString() is { Length: > 0 } q)
                     Add(imageByText, FromCodes(q), image);
 
                 // keyboards and phones drop the emoji presentation selector off plain symbols

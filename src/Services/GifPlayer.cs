@@ -67,9 +67,9 @@ public static class GifPlayer
                     return Task.FromResult<Frames?>(node.Value.Frames);
                 }
             }
-            if (Loading.TryGetValue(url, out var in_flight))
+            if (Loading.TryGetValue(url, out var inFlight))
             {
-                return in_flight;
+                return inFlight;
             }
             var task = Task.Run(() => FetchAndReadAsync(url));
             Loading[url] = task;
