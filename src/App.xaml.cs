@@ -62,9 +62,9 @@ namespace Mivovo
             var logged = await TryRememberedLoginAsync(loading);
             loading.Close();
 
-            if (logged is { } fixedAccount)
+            if (logged is { } remembered)
             {
-                OpenMainWindow(fixedAccount.UserId, fixedAccount.Username);
+                OpenMainWindow(remembered.UserId, remembered.Username);
             }
             else
             {
