@@ -69,7 +69,7 @@ namespace Mivovo
             }
 
             // Clicks anywhere inside the server dropdown belong to the dropdown, not to a drag.
-            if (e.OriginalSource is DependencyObject sourceAnchor && IsInside(sourceAnchor, AccountHostComboBox))
+            if (e.OriginalSource is DependencyObject source && IsInside(source, AccountHostComboBox))
             {
                 return;
             }
