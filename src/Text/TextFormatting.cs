@@ -6,7 +6,7 @@ namespace Mivovo;
 // What a message looks like. People write messages with the little markup
 // chat has had for decades:
 //
-//     *bold*   _italic_   __underline__   ~~strike~~   `code`   ||spoiler||
+//     **bold**   _italic_   __underline__   ~~strike~~   `code`   ||spoiler||
 //
 // …and we turn it into pieces of text, each carrying the styles that wrap it.
 // Code is kept exactly as written – nothing inside backticks is marked up, which
@@ -201,12 +201,12 @@ public static class TextFormatting
         {
             return -1;
         }
-        var from2 = from;
+        var searchFrom = from;
         int close;
         do
         {
-            close = mark == "```" || mark == "`" ? s.IndexOf(mark, from2, StringComparison.Ordinal)
-                : IndexOutsideCode(s, mark, from2);
+            close = mark == "```" || mark == "`" ? s.IndexOf(mark, searchFrom, StringComparison.Ordinal)
+                : IndexOutsideCode(s, mark, searchFrom);
             if (close < 0 || close == from)
             {
                 return close == from ? -1 : close;
@@ -223,17 +223,17 @@ public static class TextFormatting
             }
             if (mark is "*" or "_" && char.IsWhiteSpace(s[close - 1]))
             {
-                from2 = close + 1;  // "a * b * c" is three stars, not emphasis
+                searchFrom = close + 1;  // "a * b * c" is two stars, not emphasis
                 continue;
             }
             if (mark == "_" && close + 1 < s.Length && char.IsLetterOrDigit(s[close + 1]))
             {
-                from2 = close + 1;  // i_d doesn't end anything
+                searchFrom = close + 1;  // i_d doesn't end anything
                 continue;
             }
             if (mark == "*" && close + 1 < s.Length && s[close + 1] == '*' || mark == "*" && s[close - 1] == '*')
             {
-                from2 = close + 1;  // too: it isn't emphasis if it's one of two
+                searchFrom = close + 1;  // too: it isn't emphasis if it's one of two
                 continue;
             }
             break;
