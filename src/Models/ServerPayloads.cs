@@ -117,7 +117,7 @@ public class SoundboardPlayedPayload
 public class SoundboardClipPayload
 {
     public string Id { get; set; } = "";
-    /// <summary>The MP3, base64; null when the server doesn't have it.</summary>
+    /// <summary>The Opus clip, base64; null when the server doesn't have it.</summary>
     public string? Data { get; set; }
 }
 
