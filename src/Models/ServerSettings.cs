@@ -32,7 +32,7 @@ public class ServerSettings
     public string NameColor { get; set; } = "#5865F2";
 
     // audio & mixer
-    public int StreamWatchVolume { get; set; } = 50;   // per-person volume for stream audio, 0-100
+    public int StreamWatchVolume { get; set; } = 50;   // volume for stream audio, 0-100
     public bool NoiseReduction { get; set; } = true;
 
     // microphone processing, each its own switch
@@ -61,7 +61,7 @@ public class ServerSettings
     public Dictionary<string, ModuleLayout>? HomeModules { get; set; }
     public List<HomePicsInfo>? HomePics { get; set; }
 
-    // Per-person volume for other people in voice, 0-100 - a setting on this computer only.
+    // Per-person volume for other people in voice, 0-200 - a setting on this computer only.
     public Dictionary<string, int> VoiceVolumes { get; set; } = new();
 
     /// <summary>
@@ -91,7 +91,7 @@ public class ServerSettings
     public string LoginUsername { get; set; } = "";
 
     public string? AccountServerHost { get; set; } = DefaultAccountServerHost;
-    public string? LastDailyMivovo { get; set; }   // yyyy-MM-dd
+    public string? LastDailyMivovo { get; set; }   // the headline shown last
 
     public string? AvatarImagePath { get; set; }
     public string? AccountAvatarHash { get; set; }
