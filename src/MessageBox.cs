@@ -189,11 +189,11 @@ namespace Mivovo
                 DockPanel.SetDock(close, Dock.Right);
                 bar.Children.Add(close);
 
-                var crow = Crow();
-                if (crow != null)
+                var appIcon = AppIcon();
+                if (appIcon != null)
                 {
-                    DockPanel.SetDock(crow, Dock.Left);
-                    bar.Children.Add(crow);
+                    DockPanel.SetDock(appIcon, Dock.Left);
+                    bar.Children.Add(appIcon);
                 }
 
                 bar.Children.Add(new TextBlock
@@ -353,7 +353,7 @@ namespace Mivovo
 
             // ---------------------------------------------------------------- pieces
 
-            private static FrameworkElement? Crow()
+            private static FrameworkElement? AppIcon()
             {
                 try
                 {
