@@ -540,14 +540,14 @@ namespace Mivovo
             Dispatcher.BeginInvoke(() =>
             {
                 if (generation != _chatClient.CurrentGeneration) return;
-                var wasMe = _myMemberKey != own.Key;
+                var keyChanged = _myMemberKey != own.Key;
                 _myRoleFromServer = own.Role;
                 _myMemberKey = own.Key;
                 _myRoleIdFromServer = own.RoleId;
                 _myPermissionsFromServer = own.Permissions?.ToHashSet();
                 ApplyMyRole();
                 RebuildMembersList();
-                if (wasMe)
+                if (keyChanged)
                 {
                     foreach (var message in _allMessages) FlagMention(message);
                     UpdateUnread();
