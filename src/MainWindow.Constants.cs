@@ -268,7 +268,7 @@ public partial class MainWindow : Window
     private string? MyKey => _myMemberKey;
 
     /// <summary>Loads a listing's picture, full size when asked, for the lightbox.</summary>
-    private Action<TradeListingPayload, Image, bool> Trades => LoadTradePicture;
+    private Action<TradeListingPayload, Image, bool> TradePictureLoader => LoadTradePicture;
 
     public sealed class EmojiChoice
     {
