@@ -283,7 +283,7 @@ namespace Mivovo
 
             // If the editor is open on this page, its Remove button should match too
             if (_moduleBeingEdited == DailyDriverModule)
-                FleetViewRemovePictureButton.IsEnabled = path != null;
+                ModuleEditorRemovePictureButton.IsEnabled = path != null;
         }
 
         private void DailyDriverTile_Click(object sender, RoutedEventArgs e)
@@ -347,7 +347,7 @@ namespace Mivovo
 
             // If the editor is open on this module, its Remove button should match too
             if (_moduleBeingEdited == FleetViewModule)
-                FleetViewRemovePictureButton.IsEnabled = path != null;
+                ModuleEditorRemovePictureButton.IsEnabled = path != null;
         }
 
         /// <summary>

@@ -245,7 +245,7 @@ public partial class MainWindow
         if (moduleKey == MainWindow.FleetViewModule)
             RefreshFleetTile();      // the screenshot on its tile right now
         if (moduleKey == MainWindow.DailyDriverModule)
-            FleetViewRemovePictureButton.IsEnabled = _settings.DailyDriverImagePath != null;   // nothing to remove otherwise
+            ModuleEditorRemovePictureButton.IsEnabled = _settings.DailyDriverImagePath != null;   // nothing to remove otherwise
 
         ModuleEditorError.Visibility = Visibility.Collapsed;
         ModuleEditorOverlay.Visibility = Visibility.Visible;
