@@ -55,7 +55,7 @@ namespace Mivovo
         private bool _personalShown;                                       // your home or private chats were showing last
         private bool _devChecked;
         private bool _isDeveloper;
-        private int _currentPort = 7777;                                   // which server's messages we're currently viewing
+        private int _currentPort = ServerPort;                             // which server's messages we're currently viewing
         private readonly ObservableCollection<ChatMessage> _displayedMessages = new();
         private readonly ObservableCollection<DmConversationInfo> _dmConversations = new(); // one row per person you hold a private chat with
         private readonly ObservableCollection<DirectMessageInfo> _displayedDmMessages = new(); // the messages in the private chat you have open
@@ -149,7 +149,7 @@ namespace Mivovo
         private bool _fillingAudioDevices;
         private readonly ObservableCollection<NoticeItem> _notices = new(); // the notices on My Home, oldest first, each opening what it is about
         private double _channelPanelWanted = 260;  // the left panel's width, in the tuning dialog's own numbers
-        private double _membersPanelWanted = 280;  // the right panel's width, in the tuning dialog's own numbers
+        private double _membersPanelWanted = MembersPanelUsual;  // the right panel's width, in the tuning dialog's own numbers
         private readonly Dictionary<string, Button> _picsElements = new(StringComparer.Ordinal); // each picture's room over the shared feed
         private readonly Dictionary<string, (string Version, ImageSource Image)> _picsImages = new(StringComparer.Ordinal); // each group's decoded image, so scrolling does not load it again each time
         private (bool OnServer, string? Id, string Size)? _picsCropping; // the Pics module a cropped picture goes to
@@ -195,7 +195,7 @@ namespace Mivovo
         private readonly ObservableCollection<MemberRowView> _members = new();
         private List<UserRoleInfo> _roster = new();
 
-        private string _myRole = "Member";
+        private string _myRole = DefaultRoleId;
         private string _roleColor = "#99AAB5";
         private string? _myMemberKey;                    // your member key on this server
         private string? _myRoleFromServer;
