@@ -353,7 +353,7 @@ namespace Mivovo
             foreach (var view in _serverRail) view.HasUnread = RailHasUnread(view.ServerId);
         }
         private bool RailHasUnread(string serverId) =>
-            _railUnread.TryGetValue(serverId, out var unread) && (unread.Text || unread.Total > 0);
+            _railUnread.TryGetValue(serverId, out var unread) && (unread.Unread || unread.Mentions > 0);
         private void ShowCurrentServerVoice(Dictionary<string, List<VoiceParticipant>>? state)
         {
             _currentServerInVoice = state == null ? 0 : CountInVoice(state);

@@ -239,7 +239,7 @@ namespace Mivovo
         private readonly ReadTracker _read = new();                          // when each conversation was last read, so it can show what you have not seen
         // Trade Hub pictures are never saved — memory only.
         private readonly Dictionary<string, ImageSource> _tradePictures = new();
-        private readonly Dictionary<string, (bool Text, int Total)> _railUnread = new();    // per position in the left list: what to show, and how many — the channel rows carry their own
+        private readonly Dictionary<string, (bool Unread, int Mentions)> _railUnread = new();    // per server on the rail, by server id: unread chat, and how many mentions — the channel rows carry their own
         private DispatcherTimer? _railUnreadTimer;
         private readonly HashSet<System.Windows.Controls.Button> _textChannelRows = new();  // the row made for each channel in Text chats, whatever it is called
         private readonly ObservableCollection<RecentServerView> _serverRail = new();
