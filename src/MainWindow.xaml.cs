@@ -37,8 +37,8 @@ namespace Mivovo
         private readonly System.Collections.Generic.HashSet<string> _cardBacksAsked = new(System.StringComparer.OrdinalIgnoreCase);
         private DateTime _cardBacksAskedUtc = DateTime.MinValue;
         private DateTime _cardBackPickedUtc = DateTime.MinValue;
-        private string _textCategoryName = ""; // "" while the Text category row is hidden
-        private string _voiceCategoryName = ""; // "" while the Voice category row is hidden
+        private string _textCategoryName = ""; // "" while the Text category shows its default name
+        private string _voiceCategoryName = ""; // "" while the Voice category shows its default name
 
         private readonly List<ChatMessage> _allMessages = new();          // every message for the current server
         private readonly AccountConnection _account;                      // the MIVOVO service, for what is about you rather than one server
@@ -101,8 +101,8 @@ namespace Mivovo
         private string? _spotlightPictureDraft;                            // the Custom module's picture in the editor, base64
         private string? _moduleBeingEdited;                                // the module key the editor is open for
         private bool _moduleDragged;                                       // a tile was just dragged, so its click is no click
-        private readonly List<FeedRow> _feedRows = new();                  // every row in the feed, so the people going can be recounted
-        private readonly List<EventEditorRow> _eventRows = new(); // one row per channel in the event editor
+        private readonly List<FeedRow> _feedRows = new();                  // one row per feed on the Feeds page
+        private readonly List<EventEditorRow> _eventRows = new(); // one row per event in the event editor
         private readonly List<(ShipInfo Info, FrameworkElement Pill, TextBox Box)> _fleetRows = new(); // one row per ship in the fleet editor
         private readonly Dictionary<string, ImageSource> _moduleIconCache = new(); // each module's uploaded icon, so channel icons show them
         private List<FleetCount> _serverFleet = ExampleOrgFleet.OrderByDescending(f => f.Count).ThenBy(f => f.Ship).ToList(); // most ships first
@@ -150,8 +150,8 @@ namespace Mivovo
         private readonly ObservableCollection<NoticeItem> _notices = new(); // the notices on My Home, oldest first, each opening what it is about
         private double _channelPanelWanted = 260;  // the left panel's width, in the tuning dialog's own numbers
         private double _membersPanelWanted = MembersPanelUsual;  // the right panel's width, in the tuning dialog's own numbers
-        private readonly Dictionary<string, Button> _picsElements = new(StringComparer.Ordinal); // each picture's room over the shared feed
-        private readonly Dictionary<string, (string Version, ImageSource Image)> _picsImages = new(StringComparer.Ordinal); // each group's decoded image, so scrolling does not load it again each time
+        private readonly Dictionary<string, Button> _picsElements = new(StringComparer.Ordinal); // each Pics tile, by its key
+        private readonly Dictionary<string, (string Version, ImageSource Image)> _picsImages = new(StringComparer.Ordinal); // each Pics tile's decoded image, so scrolling does not load it again each time
         private (bool OnServer, string? Id, string Size)? _picsCropping; // the Pics module a cropped picture goes to
         private byte[]? _viewerBytes;                                      // the full picture in the viewer
         private PictureInfo? _viewerImage;
@@ -189,7 +189,7 @@ namespace Mivovo
         private bool _choosingPushToTalkKey; // the next key pressed becomes the push-to-talk key
         private DispatcherTimer? _pushToTalkTimer;
 
-        // Other members of your organization, as the server last said they were in this channel, by handle.
+        // How many are in voice on each of your servers, by server id.
         private readonly Dictionary<string, int> _railVoice = new();
 
         private readonly ObservableCollection<MemberRowView> _members = new();
@@ -211,7 +211,7 @@ namespace Mivovo
         private string? _roleIconEmoji;
         private string? _roleIconImage;                  // base64
         private readonly List<StreamWindow> _watchWindows = new();
-        private readonly HashSet<StreamWindow> _askedForSharePass = new(); // have had the password read already
+        private readonly HashSet<StreamWindow> _askedForSharePass = new(); // share windows the server has been asked for a pass for
         private readonly HashSet<StreamWindow> _stoppedNoticeGiven = new(); // have been told its broadcast is already gone
         private StreamWindow? _shareWindow;                // your own screen share
         private bool _sharing;
@@ -233,7 +233,7 @@ namespace Mivovo
         private string? _editingSoundId;                   // the sound being changed; null when adding one
         private SoundClip.Made? _chosenSoundClip;
         private string? _chosenSoundEmoji;
-        private string _myStatus = "online"; // the status you set for yourself — online, away, active
+        private string _myStatus = "online"; // the status you set for yourself — online, away, busy or invisible
         private DateTime _statusPickedAtUtc = DateTime.MinValue; // when you last set it
         private bool _serviceHasStatuses; // the MIVOVO service keeps statuses
         private readonly ReadTracker _read = new();                          // when each conversation was last read, so it can show what you have not seen
@@ -248,7 +248,7 @@ namespace Mivovo
         private List<VoiceParticipant> _lastVoiceParticipants = new();
         private readonly Dictionary<string, ImageSource> _remoteAvatars = new(StringComparer.OrdinalIgnoreCase); // avatar images from server, cached — never own avatar
         private readonly ConcurrentDictionary<string, DateTime> _lastSpokeAt = new(StringComparer.OrdinalIgnoreCase); // when each person was last heard speaking
-        private string _voiceAwayName = ""; // whoever on your list is on the voice channel somewhere else entirely
+        private string _voiceAwayName = ""; // the name of the server you're kept in voice on while looking at another
         private DateTime _voiceHandoverQuietUntil = DateTime.MinValue;
         private HashSet<string> _keeperLastPeople = new(StringComparer.OrdinalIgnoreCase);
         private Dictionary<string, List<VoiceParticipant>> _voiceStateByChannel = new(StringComparer.OrdinalIgnoreCase); // everyone on every voice channel, by the server's own name for it
