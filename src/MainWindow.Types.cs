@@ -47,7 +47,7 @@ public partial class MainWindow : Window
         public bool IsNew { get; set; }
     }
 
-    // ------------------------------------------------------------------ Home page — Picture of the week
+    // ------------------------------------------------------------------ Pictures — the one a context menu is about
 
     /// One picture thumbnail together with the function that fetches its bytes.
     private sealed record MenuPicture(PictureInfo Info, Func<Task<(byte[]? Bytes, bool Gone)>> Fetch);
