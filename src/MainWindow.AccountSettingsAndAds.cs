@@ -523,7 +523,7 @@ namespace Mivovo
             // Round the picture's own corners (it clips its image), at the size it has now
             // and every size it is resized to after this.
             AdImage.SizeChanged += (_, _) => AdImage.Clip = new System.Windows.Media.RectangleGeometry(
-                new Rect(0, 0, AdImage.ActualWidth, AdImage.ActualHeight), VoiceTileMargin, VoiceTileMargin);
+                new Rect(0, 0, AdImage.ActualWidth, AdImage.ActualHeight), 8, 8);
             // Re-check whether the ad fits whenever the window is resized, and restart the
             // view timer when the window comes back from being minimized.
             SizeChanged += (_, _) => UpdateAdBlock();
@@ -678,9 +678,9 @@ namespace Mivovo
         private void LeaveRoomForAd()
         {
             var bannerHeight = AdBlock.Visibility == Visibility.Visible ? AdBlock.ActualHeight + 6 : 0;
-            MembersList.Margin = new Thickness(VoiceTileMargin, 0, VoiceTileMargin, bannerHeight);
+            MembersList.Margin = new Thickness(8, 0, 8, bannerHeight);
             if (FriendsScroll.Content is FrameworkElement friendsList)
-                friendsList.Margin = new Thickness(VoiceTileMargin, 0, VoiceTileMargin, bannerHeight);
+                friendsList.Margin = new Thickness(8, 0, 8, bannerHeight);
         }
 
         /// <summary>Counts a view of the ad on screen, only while the tile is visible and the window isn't minimized.</summary>

@@ -565,7 +565,7 @@ namespace Mivovo
             }
 
             DevTable(new[] { "Who", "Org", "Connected", "Version", "Voice", "Last heard" },
-                new[] { 1.3, 1.3, DefaultScreenHeightShare, 0.7, DefaultScreenHeightShare, 0.8 },
+                new[] { 1.3, 1.3, 0.9, 0.7, 0.9, 0.8 },
                 o.Online.Select(r => new[]
                 {
                     DevWho(r.Username, r.DisplayName),
@@ -583,7 +583,7 @@ namespace Mivovo
         {
             DevSection("CLIENT VERSIONS");
             DevTable(new[] { "Version", "Accounts", "Who (● = MIVOVO open now)" },
-                new[] { 0.7, DefaultScreenHeightShare, 3.2 },
+                new[] { 0.7, 0.9, 3.2 },
                 o.Versions.Select(v =>
                 {
                     var online = new HashSet<string>(v.OnlineNames, StringComparer.OrdinalIgnoreCase);
@@ -631,7 +631,7 @@ namespace Mivovo
                 return;
             }
 
-            DevTable(new[] { "When", "Who", "Org", "What" }, new[] { DefaultScreenHeightShare, 1.1, 1.1, MostVoiceTileScale },
+            DevTable(new[] { "When", "Who", "Org", "What" }, new[] { 0.9, 1.1, 1.1, 2.5 },
                 history.Events.Select(e => new[]
                 {
                     e.AtUtc.ToLocalTime().ToString("MMM d h:mm:ss tt"),

@@ -29,7 +29,7 @@ namespace Mivovo
             switch (target)
             {
                 case CropTarget.Avatar:
-                    viewportWidth = viewportHeight = MembersPanelUsual;
+                    viewportWidth = viewportHeight = 280;
                     ellipseClip = true;
                     rectRadius = 0;
                     acceptButtonText = "Use this avatar";
@@ -38,7 +38,7 @@ namespace Mivovo
                 case CropTarget.ServerIcon:
                 case CropTarget.TreasuryIcon:
                 case CropTarget.ModuleIcon:
-                    viewportWidth = viewportHeight = MembersPanelUsual;
+                    viewportWidth = viewportHeight = 280;
                     ellipseClip = false;
                     rectRadius = 84;
                     acceptButtonText = "Use this icon";
@@ -66,7 +66,7 @@ namespace Mivovo
                     break;
                 case CropTarget.HomeImage:
                     viewportWidth = 300;
-                    viewportHeight = VoiceTileHeight;
+                    viewportHeight = 180;
                     ellipseClip = false;
                     rectRadius = 14;
                     acceptButtonText = "Use this image";
@@ -79,7 +79,7 @@ namespace Mivovo
                     break;
                 case CropTarget.EventPicture:
                     viewportWidth = 320;
-                    viewportHeight = VoiceTileHeight;
+                    viewportHeight = 180;
                     ellipseClip = false;
                     rectRadius = 12;
                     acceptButtonText = "Use this picture";
@@ -89,7 +89,7 @@ namespace Mivovo
                     viewportWidth = picsSize.Item1;
                     viewportHeight = picsSize.Item2;
                     ellipseClip = false;
-                    rectRadius = VoiceTileMargin;
+                    rectRadius = 8;
                     acceptButtonText = "Use this picture";
                     break;
                 case CropTarget.FleetTile:
@@ -97,11 +97,11 @@ namespace Mivovo
                     viewportWidth = FleetTileWidth;
                     viewportHeight = 200;
                     ellipseClip = false;
-                    rectRadius = VoiceTileMargin;
+                    rectRadius = 8;
                     acceptButtonText = "Use this picture";
                     break;
                 default:
-                    viewportWidth = viewportHeight = MembersPanelUsual;
+                    viewportWidth = viewportHeight = 280;
                     ellipseClip = true;
                     rectRadius = 0;
                     acceptButtonText = "Use this image";
@@ -122,7 +122,7 @@ namespace Mivovo
             else if (isHomePreview)
             {
                 double screenWidth = HomeImageBackground.ActualWidth > 0 ? HomeImageBackground.ActualWidth : 1040.0;
-                double screenHeight = HomeImageBackground.ActualHeight > 0 ? HomeImageBackground.ActualHeight : MembersPanelLeast;
+                double screenHeight = HomeImageBackground.ActualHeight > 0 ? HomeImageBackground.ActualHeight : 200;
                 viewportWidth = Math.Max(300.0, Math.Min(screenWidth, ActualWidth - 120 - 48));
                 viewportHeight = Math.Round(viewportWidth * screenHeight / screenWidth);
                 _cropPreviewScale = viewportWidth / screenWidth;
@@ -150,8 +150,8 @@ namespace Mivovo
             {
                 CropBannerNamePreview.FontSize = 44 * _cropPreviewScale;
                 EmojiText.SetLabel(CropBannerNamePreview, EmojiText.GetLabel(TopBannerServerName) ?? _settings.ServerName);
-                CropBannerNamePreview.Margin = new Thickness(LeaderboardRowHeight * _cropPreviewScale, 0,
-                    LeaderboardRowHeight * _cropPreviewScale, 8 * _cropPreviewScale);
+                CropBannerNamePreview.Margin = new Thickness(24 * _cropPreviewScale, 0,
+                    24 * _cropPreviewScale, 8 * _cropPreviewScale);
                 CropBannerNamePreview.MaxWidth = viewportWidth;
                 CropBannerNamePreview.Visibility = Visibility.Visible;
             }

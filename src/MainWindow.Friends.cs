@@ -63,7 +63,7 @@ public partial class MainWindow
             foreach (var ship in ships)
                 ships_.Children.Add(new Border
                 {
-                    Background = new SolidColorBrush(Color.FromRgb(27, (byte)MostRecentKept, 43)),
+                    Background = new SolidColorBrush(Color.FromRgb(27, 32, 43)),
                     BorderBrush = new SolidColorBrush(Color.FromRgb(42, 58, 84)), BorderThickness = new Thickness(1),
                     CornerRadius = new CornerRadius(5), Padding = new Thickness(8, 2, 8, 2), Margin = new Thickness(0, 0, 6, 6),
                     Child = new TextBlock
@@ -77,7 +77,7 @@ public partial class MainWindow
             card.Children.Add(ships_);
             FleetMembersPanel.Children.Add(new Border
             {
-                Background = new SolidColorBrush(Color.FromRgb((byte)DWMWA_BORDER_COLOR, 39, 51)), CornerRadius = new CornerRadius(8), Padding = new Thickness(14, VoiceTileMargin, 14, 6),
+                Background = new SolidColorBrush(Color.FromRgb(34, 39, 51)), CornerRadius = new CornerRadius(8), Padding = new Thickness(14, 8, 14, 6),
                 Margin = new Thickness(0, 0, 0, 8), Child = card
             });
         }

@@ -274,7 +274,7 @@ namespace Mivovo
                 }
 
                 cancel.Token.ThrowIfCancellationRequested();
-                Report("Sending " + name + "...", MostLevel);
+                Report("Sending " + name + "...", 100);
                 string? replyToId = TakeDmReplyId();
                 string upload = uploadId;
                 (bool ok, string message, string _) = await _account.AskAsync<(bool, string, string)>(c => c.SendDmAsync(me, toUsername, text, replyToId: replyToId, fileUploadId: upload));

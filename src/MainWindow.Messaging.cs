@@ -156,7 +156,7 @@ public partial class MainWindow
         }
 
         ReactionEmojiBox.Text = "";
-        if (emoji.Length <= MostRecentKept)
+        if (emoji.Length <= 32)
         {
             _ = ReactAsync(_reactionTarget, emoji);
         }
