@@ -635,7 +635,7 @@ public partial class MainWindow
     {
         bool learning = _dmLastSeenFromThem is null;
         _dmLastSeenFromThem ??= new Dictionary<string, DateTime>(StringComparer.OrdinalIgnoreCase);
-        var findAnything = false;
+        var anythingNew = false;
         foreach (DmConversationInfo conversation in conversations)
         {
             if (conversation.LastMessageFromMe
@@ -647,16 +647,16 @@ public partial class MainWindow
             _dmLastSeenFromThem[conversation.Username] = conversation.LastMessageAtUtc;
             if (!learning && (!IsOpenDmConversation(conversation) || !IsActive || WindowState == System.Windows.WindowState.Minimized))
             {
-                findAnything = true;
+                anythingNew = true;
             }
         }
 
-        if (findAnything && _settings.SoundForDirectMessages)
+        if (anythingNew && _settings.SoundForDirectMessages)
         {
             SoundEffects.PlayMessage(_audioClient.OutputDeviceNumber);
         }
 
-        if (findAnything && !IsActive)
+        if (anythingNew && !IsActive)
         {
             FlashTaskbar();
         }
