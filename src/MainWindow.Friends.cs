@@ -59,9 +59,9 @@ public partial class MainWindow
             };
             EmojiText.SetLabel(label, member.Name);
             row.Children.Add(label);
-            var ships_ = new WrapPanel();
+            var shipsPanel = new WrapPanel();
             foreach (var ship in ships)
-                ships_.Children.Add(new Border
+                shipsPanel.Children.Add(new Border
                 {
                     Background = new SolidColorBrush(Color.FromRgb(27, 32, 43)),
                     BorderBrush = new SolidColorBrush(Color.FromRgb(42, 58, 84)), BorderThickness = new Thickness(1),
@@ -74,7 +74,7 @@ public partial class MainWindow
                 });
             var card = new StackPanel();
             card.Children.Add(row);
-            card.Children.Add(ships_);
+            card.Children.Add(shipsPanel);
             FleetMembersPanel.Children.Add(new Border
             {
                 Background = new SolidColorBrush(Color.FromRgb(34, 39, 51)), CornerRadius = new CornerRadius(8), Padding = new Thickness(14, 8, 14, 6),
