@@ -273,10 +273,10 @@ public partial class MainWindow : Window
 
             var newId = NewPicsId();
             modules.Pics.Add(new PicsModuleInfo { Id = newId, Size = cropping.Size, ImageBase64 = encoded });
-            var orderC = CurrentModuleOrder();
-            orderC.Remove(PicsPrefix + newId);
-            orderC.Add(PicsPrefix + newId);
-            modules.Order = orderC;
+            var order = CurrentModuleOrder();
+            order.Remove(PicsPrefix + newId);
+            order.Add(PicsPrefix + newId);
+            modules.Order = order;
         }
 
         SaveServerPics(modules);
