@@ -380,8 +380,8 @@ namespace Mivovo
 
         private void CropAccept_Click(object sender, RoutedEventArgs e)
         {
-            string returnFolder = AppFolders.Roaming;
-            Directory.CreateDirectory(returnFolder);
+            string cropFolder = AppFolders.Roaming;
+            Directory.CreateDirectory(cropFolder);
 
             string savedPath;
             if (_cropTarget is CropTarget.ServerBanner or CropTarget.TopBanner or CropTarget.UserTopBanner or
@@ -420,7 +420,7 @@ namespace Mivovo
                     : new PngBitmapEncoder();
 
                 string fileName = $"crop_{Guid.NewGuid():N}{(hasAlpha ? ".png" : ".jpg")}";
-                savedPath = Path.Combine(returnFolder, fileName);
+                savedPath = Path.Combine(cropFolder, fileName);
                 encoder.Frames.Add(BitmapFrame.Create(cutting));
                 using var stream = File.Create(savedPath);
                 encoder.Save(stream);
@@ -433,7 +433,7 @@ namespace Mivovo
                 var rendered = new RenderTargetBitmap(width, height, 96 * showAt, 96 * showAt, PixelFormats.Pbgra32);
                 rendered.Render(CropViewport);
 
-                savedPath = Path.Combine(returnFolder, $"crop_{Guid.NewGuid():N}.png");
+                savedPath = Path.Combine(cropFolder, $"crop_{Guid.NewGuid():N}.png");
                 var encoder = new PngBitmapEncoder();
                 encoder.Frames.Add(BitmapFrame.Create(rendered));
                 using var stream = File.Create(savedPath);
