@@ -192,7 +192,7 @@ namespace Mivovo
                 }
 
                 // Only a server we are NOT connected to right now can be adopted from this list. While we
-                // are connected, the server's own ServerInfo push is the fresher word, and adopting here
+                // are connected, the server's own ServerIdentity push is the fresher word, and adopting here
                 // too would overwrite its just-renamed name with the account service's copy.
                 bool connectedToIt = _chatClient.IsConnected && _currentPort == existing.Port
                     && string.Equals(_currentHost, existing.Host, StringComparison.OrdinalIgnoreCase);
