@@ -53,12 +53,12 @@ public partial class MainWindow
         var picture = new MediaImage { Stretch = Stretch.UniformToFill };
         RenderOptions.SetBitmapScalingMode(picture, BitmapScalingMode.HighQuality);
         this.LoadTradePicture(listing, picture);
-        var immage = new Grid { Height = 122, Background = TradeText.PictureBackground };
-        immage.Children.Add(picture);
-        immage.Children.Add(TradeBadges(listing, small: false));
+        var pictureGrid = new Grid { Height = 122, Background = TradeText.PictureBackground };
+        pictureGrid.Children.Add(picture);
+        pictureGrid.Children.Add(TradeBadges(listing, small: false));
         if (listing.Pending)
         {
-            immage.Children.Add(new Border
+            pictureGrid.Children.Add(new Border
             {
                 Background = new SolidColorBrush(Color.FromArgb(204, 16, 19, 26)),
                 VerticalAlignment = VerticalAlignment.Bottom, Padding = new Thickness(8, 3, 8, 3),
@@ -72,18 +72,18 @@ public partial class MainWindow
         body.Children.Add(new TextBlock { Text = listing.Category,
             Foreground = new SolidColorBrush(Color.FromRgb(107, 114, 128)), FontSize = 12,
             Margin = new Thickness(0, 6, 0, 0) });
-        var separated = new TextBlock { Foreground = new SolidColorBrush(Color.FromRgb(201, 206, 216)), FontSize = 14,
+        var title = new TextBlock { Foreground = new SolidColorBrush(Color.FromRgb(201, 206, 216)), FontSize = 14,
             FontWeight = FontWeights.SemiBold, TextWrapping = TextWrapping.Wrap, TextTrimming = TextTrimming.CharacterEllipsis, MaxHeight = 40,
             Margin = new Thickness(0, 6, 0, 0) };
-        EmojiText.SetLabel(separated, listing.Title);
-        body.Children.Add(separated);
+        EmojiText.SetLabel(title, listing.Title);
+        body.Children.Add(title);
         var seller = new TextBlock { Foreground = TradeText.Accent, FontSize = 12, Margin = new Thickness(0, 8, 0, 0),
             TextTrimming = TextTrimming.CharacterEllipsis };
         EmojiText.SetLabel(seller, "✔ " + listing.SellerName + "   " + listing.RepText);
         body.Children.Add(seller);
 
         var wrap = new System.Windows.Controls.DockPanel();
-        var cover = new Border { CornerRadius = new CornerRadius(10, 10, 0, 0), ClipToBounds = true, Child = immage };
+        var cover = new Border { CornerRadius = new CornerRadius(10, 10, 0, 0), ClipToBounds = true, Child = pictureGrid };
         System.Windows.Controls.DockPanel.SetDock(cover, System.Windows.Controls.Dock.Top);
         wrap.Children.Add(cover);
         wrap.Children.Add(body);
