@@ -129,12 +129,12 @@ public partial class MainWindow : Window
     }
     private VoiceParticipantView BuildTile(string name, string colorHex, bool isYou)
     {
-        var listenBrush = SafeBrush(colorHex);
+        var colorBrush = SafeBrush(colorHex);
         var view = new VoiceParticipantView
         {
             Name = name,
-            NameBrush = listenBrush,
-            AvatarBrush = listenBrush,
+            NameBrush = colorBrush,
+            AvatarBrush = colorBrush,
             IsYou = isYou
         };
 
