@@ -39,7 +39,7 @@ public partial class MainWindow
         var margin = row.Margin;
         row.Margin = new WinThickness(0);
 
-        var border = new Border
+        return new Border
         {
             Child = row,
             Background = new SolidColorBrush(MediaColor.FromRgb(38, 51, 74)),
@@ -49,7 +49,6 @@ public partial class MainWindow
             Padding = new WinThickness(7, 0, 7, 0),
             Margin = margin
         };
-        return border;
     }
 
     // Donations ▸ opens a popup on top of Org Home listing every donation, newest first.
