@@ -102,7 +102,7 @@ public partial class MainWindow : Window
             {
                 CornerRadius = new CornerRadius(6), Background = pillFill,
                 BorderThickness = new Thickness(1), Padding = new Thickness(12, 6, 12, 6),
-                Margin = new Thickness(VoiceTileMargin, 0, 0, 0),
+                Margin = new Thickness(8, 0, 0, 0),
                 Cursor = System.Windows.Input.Cursors.Hand
             };
             var pillContent = new Grid();
@@ -120,7 +120,7 @@ public partial class MainWindow : Window
                 {
                     Text = "ground", Foreground = dimBrush, FontSize = 11,
                     VerticalAlignment = VerticalAlignment.Center,
-                    Margin = new Thickness(VoiceTileMargin, 0, 0, 0)
+                    Margin = new Thickness(8, 0, 0, 0)
                 };
                 Grid.SetColumn(ground, 1);
                 pillContent.Children.Add(ground);
@@ -347,7 +347,7 @@ public partial class MainWindow : Window
         ServerFleetNote.Visibility = visibility;
         ServerFleetToggleText.Text = _serverFleetOpen ? "Hide fleet" : "Show fleet";
         ServerFleetToggle.ToolTip = _serverFleetOpen ? "Fold the list away again" : "Show every ship and vehicle in the fleet";
-        ServerFleetToggle.Margin = _serverFleetOpen ? new Thickness(0, VoiceTileMargin, 0, 0) : new Thickness(0, -6, 0, 0);
+        ServerFleetToggle.Margin = _serverFleetOpen ? new Thickness(0, 8, 0, 0) : new Thickness(0, -6, 0, 0);
         if (ServerFleetToggleArrow.RenderTransform is RotateTransform turn)
             turn.Angle = _serverFleetOpen ? 180 : 0;
     }

@@ -84,7 +84,7 @@ public partial class MainWindow : Window
 			_micTestMeterTimer.Tick += (_, _) =>
 			{
 				float raw = _micTester.TakeLevel();
-				_micTestShownLevel = Math.Max(raw, _micTestShownLevel * DefaultScreenWidthShare);
+				_micTestShownLevel = Math.Max(raw, _micTestShownLevel * 0.85);
 				MicTestMeterScale.ScaleX = _micTestShownLevel;
 				MicTestMeterFill.Background = _micTester.Speaking ? MeterVoiceBrush : MeterQuietBrush;
 			};
@@ -252,7 +252,7 @@ public partial class MainWindow : Window
 
 		// As many events as fit in the tile, then how many more there are
 		bool wide = ModuleGrid.GetSize(EventsTile) == ModuleSize.Wide;
-		double width = EventsListArea.ActualWidth > 0 ? EventsListArea.ActualWidth : VoiceTileHeight;
+		double width = EventsListArea.ActualWidth > 0 ? EventsListArea.ActualWidth : 180;
 		double available = EventsListArea.ActualHeight;
 		double spacing = 18;
 		int shown = 0;
@@ -305,7 +305,7 @@ public partial class MainWindow : Window
 		ImageSource picture = EventPictureSource(e.ImageBase64) ?? EventPlaceholder();
 		if (picture != null)
 		{
-			double width = EventsListArea.ActualWidth > 0 ? EventsListArea.ActualWidth : VoiceTileHeight;
+			double width = EventsListArea.ActualWidth > 0 ? EventsListArea.ActualWidth : 180;
 			Border frame = new Border
 			{
 				Height = Math.Round(width * 9 / 16),

@@ -38,7 +38,7 @@ public partial class MainWindow
             if (SoundNameBox.Text.Trim().Length == 0)
             {
                 var name = System.IO.Path.GetFileNameWithoutExtension(path).Replace('_', ' ').Replace('-', ' ').Trim();
-                SoundNameBox.Text = name.Length > MostRecentKept ? name[..MostRecentKept].Trim() : name;
+                SoundNameBox.Text = name.Length > 32 ? name[..32].Trim() : name;
             }
             ShowSoundboardStatus(made.Cut ? "It's longer than 5 seconds - only the first 5 seconds are kept." : "", false);
         }));

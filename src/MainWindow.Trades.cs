@@ -123,7 +123,7 @@ public partial class MainWindow
         if (bytes == null) return;
         var image = PicturePreparer.Decode(bytes);
         if (image == null) return;
-        if (this._tradePictures.Count > MostDonations) this._tradePictures.Clear();
+        if (this._tradePictures.Count > 200) this._tradePictures.Clear();
         this._tradePictures[key] = image;
         if (Equals(target.Tag, key)) target.Source = image;
     }
@@ -148,7 +148,7 @@ public partial class MainWindow
         foreach (var waiting in this._trades.ToRate)
         {
             var id = waiting.TradeId;
-            var note = new TextBox { Width = 220, MaxLength = MostDonations, Margin = new Thickness(10, 0, 0, 0),
+            var note = new TextBox { Width = 220, MaxLength = 200, Margin = new Thickness(10, 0, 0, 0),
                 ToolTip = "A short note (optional) - shown with your rating", VerticalAlignment = VerticalAlignment.Center };
             var good = new Button { Content = "👍 Good trade", Margin = new Thickness(6, 0, 0, 0) };
             var bad = new Button { Content = "👎 Bad trade", Margin = new Thickness(6, 0, 0, 0) };
