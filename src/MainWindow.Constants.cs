@@ -60,7 +60,7 @@ public partial class MainWindow : Window
 
     private static readonly TimeSpan DmPictureTimeout = TimeSpan.FromMinutes(2);
 
-    private const int MostSearchResults = 80;   // emoji found by a search; also the most of a message quoted back
+    private const int MostSearchResults = 80;   // emoji found by a search
     private const int MostRecentKept = 32;      // recently used emoji kept
 
     private static readonly string[] CategoryIcons =
@@ -101,7 +101,7 @@ public partial class MainWindow : Window
         new LevelTier { From = 20, Name = "Warlord" },
     ];
 
-    private const int MostLevel = 100;   // also a volume at its usual loudness, in percent
+    private const int MostLevel = 100;
 
     private static readonly string[] DefaultQuickReactions = ["👍", "😂", "❤\uFE0F"];
 
@@ -118,7 +118,7 @@ public partial class MainWindow : Window
     private const string ThumbPath = "M1,21 H5 V9 H1 Z M23,10 C23,8.9 22.1,8 21,8 H14.69 L15.64,3.43 L15.67,3.11 C15.67,2.7 15.5,2.32 15.23,2.05 L14.17,1 L7.59,7.59 C7.22,7.95 7,8.45 7,9 V19 C7,20.1 7.9,21 9,21 H18 C18.83,21 19.54,20.5 19.84,19.78 L22.86,12.73 C22.95,12.5 23,12.26 23,12 V10 Z";
     private const int MostEvents = 20;
     private const int MostEventPictureBytes = 256 * 1024;
-    private const int MostDonations = 200;   // also the most a volume goes to, in percent
+    private const int MostDonations = 200;
     private const long MostTreasury = 1_000_000_000_000;
     private const int ModuleIconCanvas = 128;   // the pixels an uploaded icon or avatar is made to fit
 
@@ -216,12 +216,10 @@ public partial class MainWindow : Window
 
     private const double VoiceTileWidth = 320;
     private const double VoiceTileHeight = 180;
-    private const double VoiceTileMargin = 8;
     private const double MostVoiceTileScale = 2.5;
     private const double DefaultScreenWidthShare = 0.85;   // of the work area, on first run
     private const double DefaultScreenHeightShare = 0.9;
     private const double MembersPanelUsual = 280;
-    private const double MembersPanelLeast = 200;
     private const double SettingsMinWidth = 720;
     private const double SettingsMinHeight = 480;
     private const double LeaderboardRowHeight = 24;   // a 20 px row and the gap under it

@@ -471,8 +471,8 @@ public partial class MainWindow
     {
         if (!message.CanDelete) return;
 
-        string preview = message.Text.Length > MostSearchResults
-            ? message.Text[..MostSearchResults] + "..."
+        string preview = message.Text.Length > 80
+            ? message.Text[..80] + "..."
             : message.Text;
         if (preview.Length == 0 && message.Image is not null) preview = "(a picture)";
         string whose = IsMine(message) ? "this message" : "this message from " + message.User;

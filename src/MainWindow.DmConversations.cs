@@ -444,7 +444,7 @@ public partial class MainWindow
     {
         if (!message.CanChange) return;
 
-        var preview = message.Text.Length > MostSearchResults ? message.Text[..MostSearchResults] + "..." : message.Text;
+        var preview = message.Text.Length > 80 ? message.Text[..80] + "..." : message.Text;
         if (preview.Length == 0 && message.Image is not null) preview = "(a picture)";
 
         var answer = MessageBox.Show(

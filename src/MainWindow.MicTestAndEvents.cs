@@ -137,11 +137,11 @@ public partial class MainWindow : Window
 	{
 		// Apply the saved values
 		_audioClient.MicGain.Automatic = _settings.MicAutoGain;
-		_audioClient.MicGain.Volume = Math.Clamp(_settings.MicVolume, 0, MostDonations) / 100f;
+		_audioClient.MicGain.Volume = Math.Clamp(_settings.MicVolume, 0, 200) / 100f;
 		_audioClient.MicGain.GainDb = _settings.MicAutoGainDb;
 
 		_loadingMicVolume = true;
-		MicVolumeSlider.Value = Math.Clamp(_settings.MicVolume, 0, MostDonations);
+		MicVolumeSlider.Value = Math.Clamp(_settings.MicVolume, 0, 200);
 		MicAutoGainCheckBox.IsChecked = _settings.MicAutoGain;
 		_loadingMicVolume = false;
 		MicVolumeText.Text = $"{_settings.MicVolume}%";

@@ -84,7 +84,7 @@ public partial class MainWindow
         {
             var samples = SoundClip.Read(_chosenSoundClip.Clip);
             if (samples != null)
-                SoundboardPlayer.Play(samples, soundVolume / 100f * (Math.Clamp(_settings.SoundboardVolume, 0, MostLevel) / 100f), _audioClient.OutputDeviceNumber);
+                SoundboardPlayer.Play(samples, soundVolume / 100f * (Math.Clamp(_settings.SoundboardVolume, 0, 100) / 100f), _audioClient.OutputDeviceNumber);
         }
         else if (_editingSoundId != null) PlaySoundHere(_editingSoundId, soundVolume);
         else ShowSoundboardStatus("Choose a file first.", true);

@@ -95,7 +95,7 @@ public partial class MainWindow
         _chatClient.SoundboardPlayed += OnSoundboardPlayed;
         _chatClient.SoundboardResultReceived += OnSoundboardResult;
 
-        SoundboardVolumeSlider.Value = Math.Clamp(_settings.SoundboardVolume, 0, MostLevel);
+        SoundboardVolumeSlider.Value = Math.Clamp(_settings.SoundboardVolume, 0, 100);
         SoundboardVolumeText.Text = $"{(int)SoundboardVolumeSlider.Value}%";
         _ = Task.Run(_soundboardStore.Trim);
 
@@ -215,8 +215,8 @@ public partial class MainWindow
         short[]? audio = _soundboardStore.GetSound(id);
         if (audio == null) return;
 
-        float volume = Math.Clamp(soundVolume, 0, MostLevel) / 100f
-            * (Math.Clamp(_settings.SoundboardVolume, 0, MostLevel) / 100f);
+        float volume = Math.Clamp(soundVolume, 0, 100) / 100f
+            * (Math.Clamp(_settings.SoundboardVolume, 0, 100) / 100f);
         SoundboardPlayer.Play(audio, volume, _audioClient.OutputDeviceNumber);
     }
 
@@ -529,7 +529,7 @@ public partial class MainWindow
         SoundEditTitle.Text = "CHANGE A SOUND";
         SoundFilePanel.Visibility = Visibility.Collapsed;
         SoundNameBox.Text = sound.Name;
-        SoundVolumeSlider.Value = Math.Clamp(sound.Volume, 0, MostLevel);
+        SoundVolumeSlider.Value = Math.Clamp(sound.Volume, 0, 100);
         SoundSaveButton.Content = "Save";
         SoundCancelButton.Visibility = Visibility.Visible;
         SoundboardStatusText.Text = "";

@@ -131,20 +131,20 @@ namespace Mivovo
         {
             foreach (KeyValuePair<string, int> entry in _settings.VoiceVolumes)
                 if (string.Equals(entry.Key, name, StringComparison.OrdinalIgnoreCase))
-                    return Math.Clamp(entry.Value, 0, MostDonations);
-            return MostLevel;
+                    return Math.Clamp(entry.Value, 0, 200);
+            return 100;
         }
 
         private bool IsMutedForMe(string name) => _settings.VoiceMutedForMe.Any(n => string.Equals(n, name, StringComparison.OrdinalIgnoreCase));
 
         private void SetVolumePercent(string name, int percent)
         {
-            percent = Math.Clamp(percent, 0, MostDonations);
+            percent = Math.Clamp(percent, 0, 200);
             // Drop any stale key that only differs in casing before writing, so a person who's
             // been seen under two spellings doesn't end up with two conflicting entries.
             foreach (string key in _settings.VoiceVolumes.Keys.Where(k => string.Equals(k, name, StringComparison.OrdinalIgnoreCase)).ToList())
                 _settings.VoiceVolumes.Remove(key);
-            if (percent != MostLevel) _settings.VoiceVolumes[name] = percent;
+            if (percent != 100) _settings.VoiceVolumes[name] = percent;
             ApplyVolumeToAudio(name);
         }
 
@@ -165,7 +165,7 @@ namespace Mivovo
         {
             view.MutedForYou = IsMutedForMe(view.Name);
             int percent = VolumePercentFor(view.Name);
-            view.ListenText = view.MutedForYou ? "🔇 Muted for you" : percent != MostLevel ? $"Volume {percent}%" : "";
+            view.ListenText = view.MutedForYou ? "🔇 Muted for you" : percent != 100 ? $"Volume {percent}%" : "";
         }
 
         // Rebuilds every tile currently shown - both the voice chat pane's grid and the server
@@ -205,7 +205,7 @@ namespace Mivovo
             var slider = new System.Windows.Controls.Slider
             {
                 Minimum = 0,
-                Maximum = MostDonations,
+                Maximum = 200,
                 Value = VolumePercentFor(name),
                 Width = 200,
                 SmallChange = 5,
@@ -246,12 +246,12 @@ namespace Mivovo
             };
             menu.Items.Add(muteItem);
 
-            if (VolumePercentFor(name) != MostLevel)
+            if (VolumePercentFor(name) != 100)
             {
                 var resetItem = new MenuItem { Header = "Reset volume to 100%" };
                 resetItem.Click += (_, _) =>
                 {
-                    SetVolumePercent(name, MostLevel);
+                    SetVolumePercent(name, 100);
                     RefreshListenDisplays();
                 };
                 menu.Items.Add(resetItem);
