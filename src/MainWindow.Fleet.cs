@@ -211,7 +211,7 @@ public partial class MainWindow : Window
                     _ => true
                 };
             }
-            row.Pill.Visibility = matches ? Visibility.Visible : Visibility.Collapsed;
+            row.Row.Visibility = matches ? Visibility.Visible : Visibility.Collapsed;
             if (matches)
             {
                 shown.Add(row.Info.Maker);

@@ -93,7 +93,7 @@ namespace Mivovo
         private double _micTestShownLevel;                                 // the meter's level, falling back slowly
         private bool _loadingMicVolume;
         private readonly Dictionary<string, ImageSource> _eventPictureCache = new(); // picture bytes → image, so scrolling the channel does not decode again each time
-        private Dictionary<string, EventTally> _eventTallies = new();     // every reaction in this channel, counted, from the server
+        private Dictionary<string, EventTally> _eventTallies = new();     // each event's answers, counted, from the server
         private bool _eventTalliesKnown;                                   // the server has sent them
         private EventEditorRow? _eventPictureRow;                          // the editor row a cropped event picture goes to
         private ModuleEvent? _eventPictureOnModule;                        // or the event on the Next up row it goes to
@@ -103,7 +103,7 @@ namespace Mivovo
         private bool _moduleDragged;                                       // a tile was just dragged, so its click is no click
         private readonly List<FeedRow> _feedRows = new();                  // one row per feed on the Feeds page
         private readonly List<EventEditorRow> _eventRows = new(); // one row per event in the event editor
-        private readonly List<(ShipInfo Info, FrameworkElement Pill, TextBox Box)> _fleetRows = new(); // one row per ship in the fleet editor
+        private readonly List<(ShipInfo Info, FrameworkElement Row, TextBox Box)> _fleetRows = new(); // one row per ship in the fleet editor
         private readonly Dictionary<string, ImageSource> _moduleIconCache = new(); // each module's uploaded icon, so channel icons show them
         private List<FleetCount> _serverFleet = ExampleOrgFleet.OrderByDescending(f => f.Count).ThenBy(f => f.Ship).ToList(); // most ships first
         private readonly List<(string Maker, FrameworkElement Heading)> _fleetHeadings = new(); // one row per type-heading in the fleet editor
@@ -126,12 +126,12 @@ namespace Mivovo
         private int _klipyAsk;                                                       // counts searches, so an older answer is dropped
         private bool _klipySilent;                                                   // the search box is being set, not typed in
         private DispatcherTimer? _klipyTyping;                                       // waits for the typing to stop
-        private readonly List<(Grid Row, TextBox Points, TextBox Label)> _tierRows = new(); // one row per level in the editor
-        private readonly Dictionary<string, int> _levelPoints = new();              // how much each reaction is worth here
+        private readonly List<(Grid Row, TextBox From, TextBox Label)> _tierRows = new(); // one row per level in the editor
+        private readonly Dictionary<string, int> _levelPoints = new();              // each member's points here
 
-        private string _shownLevelsSetup = ""; // the level-up channel and ideas the levels panel was last drawn with — when that changes, the tiles are rebuilt
+        private string _shownLevelsSetup = ""; // the levels setup the levels panel was last drawn with — when that changes, the tiles are rebuilt
 
-        private readonly List<(Grid Row, TextBox Points, TextBox Label)> _donationRows = new(); // one row per donation type in the editor
+        private readonly List<(Grid Row, TextBox Name, TextBox Amount)> _donationRows = new(); // one row per donation in the editor
         private readonly ObservableCollection<MyTradeItem> _myTrades = new(); // what you have offered or bought, loaded from the server
         private TradesPayload? _trades;                           // the server's Trade Hub; null until it arrives
         private string? _tradeDetailId;                           // the listing open in the detail view
