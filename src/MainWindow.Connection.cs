@@ -21,7 +21,7 @@ public partial class MainWindow
         var confirm = ConfirmPasswordBox.Password;
         string? problem =
             current.Length == 0 ? "Type your current password." :
-            fresh.Length < 6 ? $"The new password needs to be at least {6} characters." :
+            fresh.Length < 6 ? "The new password needs to be at least 6 characters." :
             fresh != confirm ? "The new password and the confirmation don't match." :
             fresh == current ? "The new password is the same as the current one." :
             string.IsNullOrEmpty(_userId) ? "You're not logged in to the MIVOVO service." :
@@ -634,7 +634,7 @@ public partial class MainWindow
         try
         {
             ForgetReadState();
-            ForgetPictures(); // Downloaded pictures belong to the server they came from.
+            ForgetServerFeatures(); // Downloaded pictures belong to the server they came from.
             _currentHost = host;
             _currentPort = port;
             _currentIsCentral = central;
@@ -791,7 +791,7 @@ public partial class MainWindow
             if (!_isSwitchingServers)
             {
                 ForgetReadState();
-                ForgetPictures();
+                ForgetServerFeatures();
                 ResetServerBranding(); // One server's icon and banner never show for another.
                 ClearVoiceSidebar();
                 ServerSettingsOverlay.Visibility = Visibility.Collapsed;

@@ -691,7 +691,7 @@ public partial class MainWindow : Window
         });
     }
 
-    private void ForgetPictures()
+    private void ForgetServerFeatures()
     {
         _serverFeatures = null;
         StopAllStreams();
