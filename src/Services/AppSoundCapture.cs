@@ -60,7 +60,7 @@ public sealed partial class AppSoundCapture : IDisposable
             Marshal.WriteInt16(format, 2, Channels);
             Marshal.WriteInt32(format, 4, SampleRate);
             Marshal.WriteInt32(format, 8, SampleRate * Channels * 2);
-            Marshal.WriteInt16(format, 12, (short)(Channels * 2));
+            Marshal.WriteInt16(format, 12, Channels * 2);
             Marshal.WriteInt16(format, 14, 16);
             Marshal.WriteInt16(format, 16, 0);
 

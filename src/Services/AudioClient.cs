@@ -192,7 +192,7 @@ namespace Mivovo.Services
         /// (that class is in NAudio.WinForms, which MIVOVO doesn't use).</summary>
         private static WaveOutCapabilities OutputCapabilities(int device)
         {
-            NAudio.MmException.Try(WaveInterop.waveOutGetDevCaps((IntPtr)device, out var caps,
+            NAudio.MmException.Try(WaveInterop.waveOutGetDevCaps(device, out var caps,
                 System.Runtime.InteropServices.Marshal.SizeOf<WaveOutCapabilities>()), "waveOutGetDevCaps");
             return caps;
         }
