@@ -17,11 +17,11 @@ namespace Mivovo
         // The signatures below drop in over System.Windows.MessageBox call-for-call, so the
         // whole app picks up the dark dialog without a single call-site change.
 
-        public static MessageBoxResult Show(string text) => Show((Window?)null, text, "MIVOVO", MessageBoxButton.OK, MessageBoxImage.None, MessageBoxResult.None);
-        public static MessageBoxResult Show(string text, string caption) => Show((Window?)null, text, caption, MessageBoxButton.OK, MessageBoxImage.None, MessageBoxResult.None);
-        public static MessageBoxResult Show(string text, string caption, MessageBoxButton button) => Show((Window?)null, text, caption, button, MessageBoxImage.None, MessageBoxResult.None);
-        public static MessageBoxResult Show(string text, string caption, MessageBoxButton button, MessageBoxImage icon) => Show((Window?)null, text, caption, button, icon, MessageBoxResult.None);
-        public static MessageBoxResult Show(string text, string caption, MessageBoxButton button, MessageBoxImage icon, MessageBoxResult defaultResult) => Show((Window?)null, text, caption, button, icon, defaultResult);
+        public static MessageBoxResult Show(string text) => Show(null, text, "MIVOVO", MessageBoxButton.OK, MessageBoxImage.None, MessageBoxResult.None);
+        public static MessageBoxResult Show(string text, string caption) => Show(null, text, caption, MessageBoxButton.OK, MessageBoxImage.None, MessageBoxResult.None);
+        public static MessageBoxResult Show(string text, string caption, MessageBoxButton button) => Show(null, text, caption, button, MessageBoxImage.None, MessageBoxResult.None);
+        public static MessageBoxResult Show(string text, string caption, MessageBoxButton button, MessageBoxImage icon) => Show(null, text, caption, button, icon, MessageBoxResult.None);
+        public static MessageBoxResult Show(string text, string caption, MessageBoxButton button, MessageBoxImage icon, MessageBoxResult defaultResult) => Show(null, text, caption, button, icon, defaultResult);
 
         public static MessageBoxResult Show(Window? owner, string text) => Show(owner, text, "MIVOVO", MessageBoxButton.OK, MessageBoxImage.None, MessageBoxResult.None);
         public static MessageBoxResult Show(Window? owner, string text, string caption) => Show(owner, text, caption, MessageBoxButton.OK, MessageBoxImage.None, MessageBoxResult.None);
