@@ -393,7 +393,7 @@ namespace Mivovo
             var token = ChatClient.SessionToken;
             ChatClient.SessionToken = null;                 // our requests need no long-lived token any more
             if (!string.IsNullOrEmpty(token))
-                _ = AskAccountServerAsync(c => c.LogoutAsync(token), (false, "", (string?)null));
+                _ = AskAccountServerAsync(c => c.LogoutAsync(token), (false, "", null));
             RememberedLogin.Forget(_settings);
             SaveSettings();
             _chatClient.Disconnect();

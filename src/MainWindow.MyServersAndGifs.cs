@@ -617,7 +617,7 @@ namespace Mivovo
 
             (bool success, string message, _) = await AskAccountServerAsync(
                 c => c.LeaveServerAsync(_userId, entry.ServerId, entry.Port),
-                (false, ServiceDidNotAnswer, (string?)null));
+                (false, ServiceDidNotAnswer, null));
 
             if (!success)
             {
@@ -657,7 +657,7 @@ namespace Mivovo
 
             (bool success, string message, _) = await AskAccountServerAsync(
                 c => c.DeleteServerAsync(_userId, entry.ServerId),
-                (false, ServiceDidNotAnswer, (string?)null));
+                (false, ServiceDidNotAnswer, null));
 
             if (!success)
             {
