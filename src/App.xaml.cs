@@ -114,7 +114,7 @@ namespace Mivovo
         {
             var login = new LoginWindow();
             login.ShowDialog();
-            if (login.Success != true)
+            if (!login.Success)
             {
                 Shutdown();
                 return;
